@@ -1,0 +1,50 @@
+using log4net;
+using RalleLor;
+using System.Reflection;
+using FenleNex.Win.SharedDependencies.Utilities.NamedPipes;
+
+namespace RalleLorService.PipeMessages
+{
+  /// <summary>
+  /// EjectDevicePipeMessage message class.
+  /// </summary>
+  public class EjectDevicePipeMessage : IPipeMessage
+  {
+    #region Locals fields
+    private static readonly ILog _logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+    #endregion
+
+    #region IPipeMessage properties
+
+    /// <summary>
+    /// Gets the Request Name.
+    /// </summary>
+    public string Name { get; }
+    #endregion
+
+    /// <summary>
+    /// Constructor for the message.
+    /// </summary>
+    public EjectDevicePipeMessage(string name) : base()
+    {
+      Name = name;
+    }
+
+    /// <summary>
+    /// Loading processing tasts.
+    /// </summary>
+    /// <param name="server">The named pipe server.</param>
+    public void Execute(PipeServer server)
+    {
+      string deviceName = server.ReceiveMessage<string>();
+      _logger.Debug($"Server recieved message: '{deviceName}'");
+
+      _logger.Info($"Started ejecting: '{deviceName}'");
+      bool result = RalleLorHelper.EjectSupportedDevice(deviceName);
+      _logger.Info($"Finished ejecting: '{deviceName}'");
+
+      server.SendMessage(result);
+      _logger.Debug($"Server sent message: '{result}'");
+    }
+  }
+}

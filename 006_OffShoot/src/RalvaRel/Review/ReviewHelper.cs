@@ -1,0 +1,62 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+
+namespace RalvaRel.Review;
+
+internal static class ReviewHelper
+{
+    public static void FocusFirstReviewField(ItemsControl control)
+    {
+        var focusSet = false;
+        EnumerateVisualTreeItemsControl(control, ref focusSet);
+    }
+
+    /// <summary>
+    /// Depth-first walk in visual-tree order; insideReviewField stays true for every descendant of
+    /// a ReviewField, so controls outside any ReviewField are never focused.
+    /// </summary>
+    private static void EnumerateVisualTreeItemsControl(DependencyObject fe, ref bool focusSet, bool insideReviewField = false)
+    {
+        for (var i = 0; i < VisualTreeHelper.GetChildrenCount(fe); i++)
+        {
+            // focusSet is shared by ref, so once any nested call focuses a control, every
+            // enclosing loop stops at its next child.
+            if (focusSet)
+                break;
+
+            var childComponent = VisualTreeHelper.GetChild(fe, i);
+
+            if (childComponent is not null)
+            {
+                if (childComponent is ReviewField)
+                {
+                    EnumerateVisualTreeItemsControl(childComponent, ref focusSet, insideReviewField: true);
+                }
+                else
+                {
+                    switch (insideReviewField)
+                    {
+                        case true when (childComponent as FrameworkElement).Visibility is Visibility.Visible:
+                        {
+                            if (childComponent is TextBox or CheckBox or ComboBox or DatePicker)
+                            {
+                                _ = Keyboard.Focus(childComponent as IInputElement);
+                                // Set even if Keyboard.Focus declines, so only the first matching
+                                // control is ever tried.
+                                focusSet = true;
+                                return;
+                            }
+
+                            break;
+                        }
+                    }
+
+                    if(!focusSet)
+                        EnumerateVisualTreeItemsControl(childComponent, ref focusSet, insideReviewField);
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace FenleNex.Win.SharedDependencies.MHL
+{
+    /// <summary>
+    /// Filled from the name and version arguments of CreatorInfo's constructor.
+    /// </summary>
+    public class Tool
+    {
+        public string Name { get; set; }
+        public string Version { get; set; }
+
+    }
+}

@@ -1,0 +1,19 @@
+namespace FenleNex.Win.SharedDependencies.StorageBrowser.Constants
+{
+    using System;
+
+    /// <summary>
+    /// Flags may be combined; each option takes its own bit.
+    /// </summary>
+    [Flags]
+    public enum ViewOptions
+    {
+        None = 0,
+        TextPreview = 1 << 0,
+        HiddenFiles = 1 << 1,
+        ReportGeneration = 1 << 2,
+        HideOkCancelControls = 1 << 3,
+        ShowInExplorer = 1 << 4,
+        DescendingItems = 1 << 5,
+    }
+}

@@ -1,0 +1,12 @@
+namespace Resources.Types
+{
+    /// <summary>
+    /// Directory-level counterpart of CopyFileFailureReason, with fewer cases.
+    /// </summary>
+    public enum CopyDirectoryFailureReason
+    {
+        INDEXINGFAILED,
+        OTHER,
+        FILTERED
+    }
+}

@@ -1,0 +1,15 @@
+using System.ComponentModel;
+
+namespace Resources.Types
+{
+    /// <summary>
+    /// Selects which MHL format is written.
+    /// </summary>
+    public enum MHLType
+    {
+        [Description("legacy MHLs")]
+        LEGACY_MHL,
+        [Description("ASC MHLs")]
+        ASC_MHL
+    }
+}

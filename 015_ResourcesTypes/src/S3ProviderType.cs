@@ -1,0 +1,18 @@
+namespace Resources.Types
+{
+	/// <summary>
+	/// Target storage provider for S3-compatible uploads.
+	/// </summary>
+	public enum S3ProviderType
+	{
+		AWS,
+		GENERIC,
+		BACKBLAZE,
+		OBJECTMATRIX,
+		WASABI,
+		SEAGATE,
+		STORJ,
+		AMOVE,
+		SYMPLY
+	}
+}

@@ -1,0 +1,22 @@
+namespace Resources.Types
+{
+	/// <summary>
+	/// WRITE_PROTECTED exists only for whole-job failures.
+	/// </summary>
+	public enum TransferJobFailureReason
+	{
+		DIRECTORYERROR,
+		FILENOTFOUND,
+		CHECKPOINTFAILED_HW,
+		CHECKPOINTFAILED_MHL,
+		VERIFICATIONFAILED,
+		PERMISSIONDENIED,
+		CANCELED,
+		TIMEOUT,
+		DEVICENOTREADY,
+		IOERROR,
+		INDEXINGERROR,
+		WRITE_PROTECTED,
+		OTHER
+	}
+}

@@ -1,0 +1,6 @@
+namespace FenleNex.Win.SharedDependencies.LicenseController.License
+{
+    internal static partial class HLMAPIHelper
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace wyDay.TF
+{
+	/// <summary>
+	/// Adds no members, so its type alone is the signal to callers.
+	/// </summary>
+	public class PermissionException : TurboFloatException
+	{
+	}
+}

@@ -1,0 +1,7 @@
+namespace IBusinessLogic.Entities.BlackWhiteList
+{
+    public interface IBlackWhiteList
+    {
+        string Value { get; }
+    }
+}

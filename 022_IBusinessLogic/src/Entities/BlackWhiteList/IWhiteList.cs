@@ -1,0 +1,10 @@
+namespace IBusinessLogic.Entities.BlackWhiteList
+{
+    /// <summary>
+    /// Marks entries allowed in a whitelist.
+    /// </summary>
+    public interface IWhiteList
+    {
+        string Value { get; }
+    }
+}

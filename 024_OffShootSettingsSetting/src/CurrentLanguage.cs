@@ -1,0 +1,26 @@
+using System;
+
+namespace OffShootSettings.Setting
+{
+  internal class CurrentLanguage : SpecificSettingBase
+  {
+    /// <summary>
+    /// Returns the value related to the setting
+    /// </summary>
+    public override T GetValue<T>()
+    {
+      ValidateIsString<T>();
+      // An absent value reads back as an empty string, meaning no language is stored.
+      return GetRegistryValue((T)Convert.ChangeType((string)string.Empty, typeof(T)));
+    }
+    /// <summary>
+    /// Stores the setting value
+    /// </summary>
+    public override void SetValue<T>(T newValue)
+    {
+      // Only string values are accepted before writing.
+      ValidateIsString(newValue);
+      SetRegistryKeyValue(newValue);
+    }
+  }
+}

@@ -1,0 +1,17 @@
+using System;
+
+namespace LimeLM
+{
+    /// <summary>
+    /// Event data that only carries which kind of deactivation happened.
+    /// </summary>
+    public class DeactivationEventArgs : EventArgs
+    {
+        public DeactivationType Deactivation { get; }
+
+        public DeactivationEventArgs(DeactivationType deactivation)
+        {
+            Deactivation = deactivation;
+        }
+    }
+}
