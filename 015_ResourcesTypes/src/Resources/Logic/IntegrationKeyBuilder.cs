@@ -37,7 +37,7 @@ namespace Resources.Logic
 
             // A 128-bit MAC appends a 16-byte tag to the ciphertext.
             var parameters = new AeadParameters(new KeyParameter(key), MacSizeBits, nonce);
-            var cipher = new ChaCha20Poly1305();
+            var cipher = new Org.BouncyCastle.Crypto.Modes.ChaCha20Poly1305();
             cipher.Init(true, parameters);
 
             // GetOutputSize covers plaintext plus tag. For example, a 60-byte payload gives 76
