@@ -19,8 +19,8 @@ namespace HedgeEnabled
         public static HedgeEnabledModel GetHedgeEnabledModel(string rootPath)
         {
             HedgeEnabledModel modelToReturn = null;
-            // The path is built with backslash separators and no check on rootPath.
-            string jsonPath = $@"{rootPath}\{HEDGE_ENABLED_FOLDER}\{HEDGE_ENABLED_FILENAME}";
+            // The path is built with no check on rootPath.
+            string jsonPath = Path.Combine(rootPath, HEDGE_ENABLED_FOLDER, HEDGE_ENABLED_FILENAME);
 
             try
             {
@@ -74,8 +74,8 @@ namespace HedgeEnabled
             // Save failures are swallowed; the in-memory change is kept either way.
             try
             {
-                string filepath = modelToSave.RootPath + "\\" + HEDGE_ENABLED_FOLDER;
-                string jsonPath = $@"{modelToSave.RootPath}\{HEDGE_ENABLED_FOLDER}\{HEDGE_ENABLED_FILENAME}";
+                string filepath = Path.Combine(modelToSave.RootPath, HEDGE_ENABLED_FOLDER);
+                string jsonPath = Path.Combine(modelToSave.RootPath, HEDGE_ENABLED_FOLDER, HEDGE_ENABLED_FILENAME);
                 string jsonValue = JsonConvert.SerializeObject(modelToSave);
 
                 if (!Directory.Exists(filepath))
