@@ -124,10 +124,10 @@ public class SettingsTests
         var changed = new List<string>();
         provider.PropertyChanged += (sender, e) => changed.Add(e.PropertyName);
 
-        provider.SetValue("LabelPattern", "{Source Name}");
-        provider.DeleteValue("LabelPattern");
+        provider.SetValue("ScratchGroup", "{YYYY}");
+        provider.DeleteValue("ScratchGroup");
 
-        Assert.Equal(new[] { "LabelPattern" }, changed);
+        Assert.Equal(new[] { "ScratchGroup" }, changed);
     }
 
     [Fact]
