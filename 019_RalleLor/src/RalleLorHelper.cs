@@ -104,7 +104,7 @@ namespace RalleLor
             }
         }
 
-        public static (bool, Dictionary<string, string>) HealthCheckSupportedDevice(string driveLetter)
+        public static (bool Success, Dictionary<string, string> HealthCheckData) HealthCheckSupportedDevice(string driveLetter)
         {
             bool ret = false;
             // Built before the lookup so that callers always get the same field names, filled with

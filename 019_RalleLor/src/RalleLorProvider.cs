@@ -9,6 +9,7 @@ using FenleNex.Win.SharedDependencies.Utilities.NamedPipes;
 using FenleNex.Win.SharedDependencies.Utilities.Service;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
+using Service;
 
 namespace RalleLor
 {

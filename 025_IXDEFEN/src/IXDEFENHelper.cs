@@ -67,7 +67,7 @@ namespace IXDEFEN
             return (true, ownDevice);
         }
 
-        public static (bool success, Dictionary<string, IXDEFENDevice> deviceInfo) GetSupportedDevices()
+        public static (bool Success, Dictionary<string, IXDEFENDevice> Devices) GetSupportedDevices()
         {
             try
             {
@@ -113,7 +113,7 @@ namespace IXDEFEN
             return ejectResponse.success;
         }
 
-        public static (bool success, IXDEFENDevice device) HealthCheckSupportedDevice(string driveLetter)
+        public static (bool Success, IXDEFENDevice Device) HealthCheckSupportedDevice(string driveLetter)
         {
             var device = GetPhysicalDeviceForVolume(driveLetter.TrimEnd('\\'), 0, _deviceDetectionMaxRetries);
             if (device == null)
@@ -173,8 +173,8 @@ namespace IXDEFEN
 
             // Catalog paths may use forward slashes; they are converted and resolved under the
             // firmware updates folder.
-            string binFile = Path.Combine(GetFirmwareUpdatesPath(), fp.FileName.Replace('/', '\\'));
-            string headerFile = fp.HeaderFileName == null ? null : Path.Combine(GetFirmwareUpdatesPath(), fp.HeaderFileName.Replace('/', '\\'));
+            string binFile = Path.Combine(GetFirmwareUpdatesPath(), fp.FileName.Replace('/', Path.DirectorySeparatorChar));
+            string headerFile = fp.HeaderFileName == null ? null : Path.Combine(GetFirmwareUpdatesPath(), fp.HeaderFileName.Replace('/', Path.DirectorySeparatorChar));
 
             // Unlike the other operations, this call retries up to 100 times one second apart, so
             // a card that is re-enumerating after a previous update can wait about 100 seconds to
