@@ -182,7 +182,13 @@ namespace OffShoot.Tests
 
         #endregion
 
-        #region error paths and load
+        #region state, error paths and load
+
+        [Fact]
+        public void ServiceStateIsStartedWhileTheWorkerServesItsPipe()
+        {
+            Assert.Equal(ServiceState.STARTED, ServiceProvider.Instance.ServiceState);
+        }
 
         [Fact]
         public async Task UnknownMessageTypeIsLoggedAndAnsweredWithNothing()

@@ -182,7 +182,7 @@ public partial class App
 
         var waitForShutdown = false;
 
-        if (ServiceProvider.Instance.ServiceState == ServiceState.Running)
+        if (ServiceProvider.Instance.ServiceState == ServiceState.STARTED)
         {
             await ServiceProvider.Instance.StartServiceAsync();
         }

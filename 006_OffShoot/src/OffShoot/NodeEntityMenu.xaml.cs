@@ -341,15 +341,15 @@ namespace OffShoot
             var alertProgress = new AlertDialog(null, string.Format(Localized.RalleLorSanitizeProgressTitle, drive.VolumeName), Localized.RalleLorSanitizeProgressDescription,
                 new System.Tuple<string, bool, int>[] { new System.Tuple<string, bool, int>(Localized.AlertDismiss, false, 0)}, null, true);
 
-            if (ServiceProvider.Instance.ServiceState == Service.ServiceState.NotStarted)
+            if (ServiceProvider.Instance.ServiceState == Service.ServiceState.ERROR)
             {
                 // The async start runs on the thread pool, so its continuations do not need the UI
-                // thread that Wait is blocking. Any state other than Started after this takes the
+                // thread that Wait is blocking. Any state other than STARTED after this takes the
                 // error branch below.
                 Task.Run(async () => await ServiceProvider.Instance.StartServiceAsync()).Wait();
             }
 
-            if (ServiceProvider.Instance.ServiceState == Service.ServiceState.Started)
+            if (ServiceProvider.Instance.ServiceState == Service.ServiceState.STARTED)
             {
                 // The third tuple item is the code returned when that button is pressed: 0
                 // sanitizes, 2 opens the vendor page, 1 cancels. Erasing the card needs this
@@ -410,12 +410,12 @@ namespace OffShoot
             Drive drive = (DataContext as Node).Storage as Drive;
             var alertProgress = new AlertDialog(null, Localized.RalleLorHealthCheckProgressTitle, string.Empty, new System.Tuple<string, bool, int>[] { new System.Tuple<string, bool, int>(Localized.AlertDismiss, false, 0) }, null, true);
 
-            if (ServiceProvider.Instance.ServiceState == Service.ServiceState.NotStarted)
+            if (ServiceProvider.Instance.ServiceState == Service.ServiceState.ERROR)
             {
                 Task.Run(async () => await ServiceProvider.Instance.StartServiceAsync()).Wait();
             }
 
-            if (ServiceProvider.Instance.ServiceState == Service.ServiceState.Started)
+            if (ServiceProvider.Instance.ServiceState == Service.ServiceState.STARTED)
             {
                 int result = AlertDialog.ShowCustomDialog(null, Localized.RalleLorWarningOnHealthCheckDeviceTitle, Localized.RalleLorWarningOnHealthCheckDeviceDescription1 + "\n\n" + string.Format(Localized.RalleLorWarningOnHealthCheckDeviceDescription2, drive.VolumeName),
                                           new System.Tuple<string, bool, int>[] { new System.Tuple<string, bool, int>(Localized.RalleLorAlertButtonHealthCheckDevice, true, 0), new System.Tuple<string, bool, int>(Localized.LearnMoreButton, true, 2), new System.Tuple<string, bool, int>(Localized.AlertCancel, false, 1)});
@@ -524,12 +524,12 @@ namespace OffShoot
             var alertProgress = new AlertDialog(null, string.Format(Localized.IXDEFENSanitizeProgressTitle, drive.VolumeName), Localized.IXDEFENSanitizeProgressDescription,
                 new System.Tuple<string, bool, int>[] { new System.Tuple<string, bool, int>(Localized.AlertDismiss, false, 0) }, null, true);
 
-            if (ServiceProvider.Instance.ServiceState == Service.ServiceState.NotStarted)
+            if (ServiceProvider.Instance.ServiceState == Service.ServiceState.ERROR)
             {
                 Task.Run(async () => await ServiceProvider.Instance.StartServiceAsync()).Wait();
             }
 
-            if (ServiceProvider.Instance.ServiceState == Service.ServiceState.Started)
+            if (ServiceProvider.Instance.ServiceState == Service.ServiceState.STARTED)
             {
                 int result = AlertDialog.ShowCustomDialog(null, string.Format(Localized.IXDEFENWarningOnSanitizeDiskTitle, drive.VolumeName), Localized.IXDEFENWarningOnSanitizeDiskDescription1 + "\n\n" + string.Format(Localized.IXDEFENWarningOnSanitizeDiskDescription2, drive.VolumeName),
                     new System.Tuple<string, bool, int>[] { new System.Tuple<string, bool, int>(Localized.AlertButtonSanitizeDisk, true, 0), new System.Tuple<string, bool, int>(Localized.LearnMoreButton, true, 2), new System.Tuple<string, bool, int>(Localized.AlertCancel, false, 1)});
@@ -580,12 +580,12 @@ namespace OffShoot
             Drive drive = (DataContext as Node).Storage as Drive;
             var alertProgress = new AlertDialog(null, Localized.IXDEFENHealthCheckProgressTitle, string.Empty, new System.Tuple<string, bool, int>[] { new System.Tuple<string, bool, int>(Localized.AlertDismiss, false, 0) }, null, true);
 
-            if (ServiceProvider.Instance.ServiceState == Service.ServiceState.NotStarted)
+            if (ServiceProvider.Instance.ServiceState == Service.ServiceState.ERROR)
             {
                 Task.Run(async () => await ServiceProvider.Instance.StartServiceAsync()).Wait();
             }
 
-            if (ServiceProvider.Instance.ServiceState == Service.ServiceState.Started)
+            if (ServiceProvider.Instance.ServiceState == Service.ServiceState.STARTED)
             {
                 int result = AlertDialog.ShowCustomDialog(null, Localized.IXDEFENWarningOnHealthCheckDeviceTitle, Localized.IXDEFENWarningOnHealthCheckDeviceDescription1 + "\n\n" + string.Format(Localized.IXDEFENWarningOnHealthCheckDeviceDescription2, drive.VolumeName),
                                           new System.Tuple<string, bool, int>[] { new System.Tuple<string, bool, int>(Localized.IXDEFENAlertButtonHealthCheckDevice, true, 0), new System.Tuple<string, bool, int>(Localized.LearnMoreButton, true, 2), new System.Tuple<string, bool, int>(Localized.AlertCancel, false, 1) });

@@ -3025,9 +3025,9 @@ namespace OffShoot.Dialogs
         }
 
         /// <summary>
-        /// True while the service is in the NotReady state.
+        /// True while the service is in the ERROR state.
         /// </summary>
-        public bool OffShootServiceError => Service.ServiceProvider.Instance.ServiceState == ServiceState.NotReady;
+        public bool OffShootServiceError => Service.ServiceProvider.Instance.ServiceState == ServiceState.ERROR;
         
         private void RalleLorLearnMore_Click(object sender, RoutedEventArgs e)
         {

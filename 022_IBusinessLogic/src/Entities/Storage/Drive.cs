@@ -344,7 +344,7 @@ namespace IBusinessLogic.Entities.Storage
         {
             // Device lists are refreshed only on request and while the service is started.
             // Otherwise the features come from the managers' last known device lists.
-            if (reloadExtendedInfo && ServiceProvider.Instance.ServiceState == ServiceState.START)
+            if (reloadExtendedInfo && ServiceProvider.Instance.ServiceState == ServiceState.STARTED)
             {
                 await Task.WhenAll(new List<Task>
                 {
