@@ -4,7 +4,6 @@ using System.Linq;
 using System.IO;
 using NokitaKaze.Base58Check;
 using FenleNex.Win.SharedDependencies.MHL.Interfaces;
-using FenleNex.Win.SharedDependencies.MHL.Extensions;
 using FenleNex.Win.SharedDependencies.MHL.XML;
 using System.Xml.Serialization;
 using System.Xml;
@@ -268,7 +267,7 @@ namespace FenleNex.Win.SharedDependencies.MHL
                 },
                 processinfo = new ProcessInfoType
 				{
-                    process = processType == MhlProcess.TRANSFER ? ProcessType.transfer : processType == MhlProcess.FLAT ? ProcessType.flat : ProcessType.duplicate,
+                    process = processType == MhlProcess.TRANSFER ? ProcessType.transfer : processType == MhlProcess.FLATTEN ? ProcessType.flatten : ProcessType.inplace,
                     ignore = Constants.DEFAULTIGNOREPATTERNS.Union(ignorePatterns ?? new string[0]).ToArray(),
 				}
             };

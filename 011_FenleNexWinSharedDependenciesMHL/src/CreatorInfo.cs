@@ -18,13 +18,13 @@ namespace FenleNex.Win.SharedDependencies.MHL
             Authors = new List<Author>();
         }
 
-        public CreatorInfo(string name, string version, string hostName, string location = null, string comment = null) : this()
+        public CreatorInfo(string appName, string appVersion, string host, string location = null, string comment = null) : this()
         {
             // The creation time is stamped in UTC when this object is built.
             this.CreationDate = DateTime.UtcNow;
-            this.Tool.Name = name;
-            this.Tool.Version = version;
-            this.HostName = hostName;
+            this.Tool.Name = appName;
+            this.Tool.Version = appVersion;
+            this.HostName = host;
             this.Location = location;
             this.Comment = comment;
         }

@@ -19,7 +19,7 @@ namespace FenleNex.Win.SharedDependencies.MHL{
         private static readonly ILog _Logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         /// <summary>
-        /// Keys are absolute paths with backslashes. The dictionary is written on the processing
+        /// Keys are absolute paths with the platform's separator. The dictionary is written on the processing
         /// thread, so read it after WaitForCompletion is set.
         /// </summary>
         public Dictionary<string, IHashType> FileHashes { get; }
@@ -227,7 +227,7 @@ namespace FenleNex.Win.SharedDependencies.MHL{
                                 // added once per chain, after the first manifest that passes the
                                 // integrity check. An empty scope (a chain at the root) is not
                                 // added.
-                                var scope = Path.GetDirectoryName(string.IsNullOrEmpty(_rootScope) ? dir : dir.Replace(_rootScope, string.Empty)).TrimStart('\\');
+                                var scope = Path.GetDirectoryName(string.IsNullOrEmpty(_rootScope) ? dir : dir.Replace(_rootScope, string.Empty)).TrimStart(Path.DirectorySeparatorChar);
                                 if (!string.IsNullOrEmpty(scope)){
                                     rootScopeAdded = true;
                                     Scopes.Add(scope);
@@ -333,7 +333,7 @@ namespace FenleNex.Win.SharedDependencies.MHL{
                 var directoryPath = Path.GetDirectoryName(path);
                 foreach (Hash hash in mediaHashList.Hashes){
                     // Legacy paths are relative to the folder of the manifest itself.
-                    var fileName = directoryPath.TrimEnd('\\') + "\\" + hash.FileIncludingDirectoryPath.Replace('/', '\\');
+                    var fileName = directoryPath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar + hash.FileIncludingDirectoryPath.Replace('/', Path.DirectorySeparatorChar);
                     if (!FileHashes.ContainsKey(fileName)){
                         FileHashes.Add(fileName, hash);
                     } else if (FileHashes.TryGetValue(fileName, out var currentHashRecord) && currentHashRecord.GetHashDate(mediaHashList.Creator.Finished, out var currentHashDate) && currentHashDate.ToUniversalTime() < hash.HashDate.ToUniversalTime()){
@@ -349,7 +349,7 @@ namespace FenleNex.Win.SharedDependencies.MHL{
                 var directoryPath = Path.GetDirectoryName(Path.GetDirectoryName(path));
                 // Directory hashes are skipped; only file hashes are recorded.
                 foreach (HashType hash in hashListType.hashes.Where(hash => hash is HashType)){
-                    var fileName = directoryPath.TrimEnd('\\') + "\\" + hash.path.Value.Replace('/', '\\');
+                    var fileName = directoryPath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar + hash.path.Value.Replace('/', Path.DirectorySeparatorChar);
                     if (!FileHashes.ContainsKey(fileName)){
                         // A renamed file moves the record stored under previousPath to the new key
                         // and updates it in place. If no record exists under previousPath, the new
@@ -357,7 +357,7 @@ namespace FenleNex.Win.SharedDependencies.MHL{
                         if (String.IsNullOrEmpty(hash.previousPath)){
                             FileHashes.Add(fileName, hash);
                         } else {
-                            var previousFileName = directoryPath.TrimEnd('\\') + "\\" + hash.previousPath.Replace('/', '\\');
+                            var previousFileName = directoryPath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar + hash.previousPath.Replace('/', Path.DirectorySeparatorChar);
                             if (FileHashes.TryGetValue(previousFileName, out var previousHashRecord)){
                                 UpdateExistingHashWithNewValues(previousHashRecord as HashType, hash);
                                 FileHashes.Remove(previousFileName);

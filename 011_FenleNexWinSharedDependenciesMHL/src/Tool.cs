@@ -1,7 +1,7 @@
 namespace FenleNex.Win.SharedDependencies.MHL
 {
     /// <summary>
-    /// Filled from the name and version arguments of CreatorInfo's constructor.
+    /// Filled from the appName and appVersion arguments of CreatorInfo's constructor.
     /// </summary>
     public class Tool
     {
