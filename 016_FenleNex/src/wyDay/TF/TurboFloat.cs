@@ -1,4 +1,3 @@
-using FenleNex.Diagnostics;
 
 namespace wyDay.TF
 {
