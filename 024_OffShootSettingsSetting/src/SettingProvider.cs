@@ -32,9 +32,24 @@ namespace OffShootSettings
 
         private SettingProvider()
         {
-            _settings = typeof(SpecificSettingBase).Assembly.GetTypes()
+            _settings = LoadableTypes()
                 .Where(type => type.IsClass && !type.IsAbstract && typeof(SpecificSettingBase).IsAssignableFrom(type))
                 .ToDictionary(type => type.Name, type => (SpecificSettingBase)Activator.CreateInstance(type, true));
+        }
+
+        /// <summary>
+        /// The types of this assembly that load here: off Windows the types built on WPF do not load.
+        /// </summary>
+        private static IEnumerable<Type> LoadableTypes()
+        {
+            try
+            {
+                return typeof(SpecificSettingBase).Assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException e)
+            {
+                return e.Types.Where(type => type != null);
+            }
         }
 
         public static SettingProvider Instance

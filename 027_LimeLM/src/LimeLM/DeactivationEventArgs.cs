@@ -1,6 +1,7 @@
 using System;
+using FenleNex.Win.SharedDependencies.LicenseController.License.Types;
 
-namespace LimeLM
+namespace FenleNex.Win.SharedDependencies.LicenseController.License
 {
     /// <summary>
     /// Event data that only carries which kind of deactivation happened.

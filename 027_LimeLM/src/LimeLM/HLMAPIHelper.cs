@@ -13,7 +13,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 
-namespace LimeLM
+namespace FenleNex.Win.SharedDependencies.LicenseController.License
 {
     /// <summary>
     /// Static client for the license manager API. All state is process-wide: one HttpClient, one

@@ -1,6 +1,6 @@
 using System;
 
-namespace LimeLM
+namespace FenleNex.Win.SharedDependencies.LicenseController.License
 {
     /// <summary>
     /// One activation entry from the activations list; CreatedAt has no JsonProperty, so a

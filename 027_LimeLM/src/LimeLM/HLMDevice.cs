@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 
-namespace LimeLM
+namespace FenleNex.Win.SharedDependencies.LicenseController.License
 {
     /// <summary>
     /// Device entry; Id maps to the JSON field device_id.

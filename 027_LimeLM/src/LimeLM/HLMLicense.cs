@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 
-namespace LimeLM
+namespace FenleNex.Win.SharedDependencies.LicenseController.License
 {
     /// <summary>
     /// License details from the token response. The two device lists are filled separately by

@@ -1,6 +1,5 @@
 using FenleNex.Win.SharedDependencies.LicenseController.Interfaces;
 using FenleNex.Win.SharedDependencies.LicenseController.License.Types;
-using FenleNex.Win.SharedDependencies.LicenseController.Managers.Abstract;
 using FenleNex.Win.SharedDependencies.LicenseController.Managers;
 using FenleNex.Win.SharedDependencies.Utilities.Logging.Interfaces;
 using FenleNex.Win.SharedDependencies.Utilities.Settings.Interfaces;
@@ -93,14 +92,14 @@ public class LicenseController : ITurboBase, ITurboActivate, IHLM, ITurboFloat
         string apiHomeUrl,
         bool debugMode)
     {
-        // Node-locked and cloud-floating share one manager type; only local-floating gets the
+        // Remote and remote-floating share one manager type; only local-floating gets the
         // float manager. Any other enum value throws, so a new mode must be added here before it
         // can be used.
         ITurboBase manager;
         switch (mode)
         {
-            case LicenseActivationMode.NODE_LOCKED:
-            case LicenseActivationMode.CLOUD_FLOATING:
+            case LicenseActivationMode.REMOTE:
+            case LicenseActivationMode.REMOTE_FLOATING:
                 // The logger passed here is whatever this instance holds; no constructor in this
                 // class assigns it, so managers may receive null.
                 manager = new TurboActivateManager(_logger);
@@ -143,8 +142,8 @@ public class LicenseController : ITurboBase, ITurboActivate, IHLM, ITurboFloat
     /// </summary>
     /// <returns></returns>
     public async Task<bool> ActivateTrial(
-        string email, bool useIsEligibleForTrialCheck,
-        bool invokeLicenseChangedEvent)
+        string email, bool useIsEligibleForTrialCheck = true,
+        bool invokeLicenseChangedEvent = true)
     {
         // Operations that only the activate-style manager supports return false, a default or
         // nothing when the current manager lacks ITurboActivate, instead of throwing. Callers
@@ -163,7 +162,7 @@ public class LicenseController : ITurboBase, ITurboActivate, IHLM, ITurboFloat
     /// <param name="invokeLicenseChangedEvent"></param>
     /// <returns></returns>
     public async Task<bool> ActivateLicense(
-        string productKey, bool invokeLicenseChangedEvent)
+        string productKey = null, bool invokeLicenseChangedEvent = true)
     {
         var manageType = _turboManager as ITurboActivate;
         if (manageType is null)
@@ -179,7 +178,7 @@ public class LicenseController : ITurboBase, ITurboActivate, IHLM, ITurboFloat
     /// <param name="invokeLicenseChangedEvent"></param>
     /// <returns></returns>
     public async Task<bool> DeactivateLicense(
-        bool eraseProductKey, bool invokeLicenseChangedEvent)
+        bool eraseProductKey = true, bool invokeLicenseChangedEvent = true)
     {
         var manageType = _turboManager as ITurboActivate;
         if (manageType is null)
@@ -211,7 +210,7 @@ public class LicenseController : ITurboBase, ITurboActivate, IHLM, ITurboFloat
     /// CheckLicensePeriodically
     /// </summary>
     /// <param name="timeSpan"></param>
-    public void CheckLicensePeriodically(TimeSpan? timeSpan)
+    public void CheckLicensePeriodically(TimeSpan? timeSpan = null)
     {
         var manageType = _turboManager as ITurboActivate;
         if (manageType is null)
@@ -345,7 +344,7 @@ public class LicenseController : ITurboBase, ITurboActivate, IHLM, ITurboFloat
         {
             var manageType = _turboManager as ITurboActivate;
             if (manageType is null)
-                return ConversionToFloatingLicense.DEACTIVATED;
+                return ConversionToFloatingLicense.NOTALLOWED;
 
             return manageType.ConvertibleToFloatingLicense;
         }
@@ -554,6 +553,42 @@ public class LicenseController : ITurboBase, ITurboActivate, IHLM, ITurboFloat
     }
 
 
+
+    /// <summary>
+    /// RefreshLicense
+    /// </summary>
+    public async Task RefreshLicense()
+    {
+        var manageType = _turboManager as ITurboFloat;
+        if (manageType is null)
+            return;
+
+        await manageType.RefreshLicense();
+    }
+
+    /// <summary>
+    /// Cleanup
+    /// </summary>
+    public async Task Cleanup()
+    {
+        var manageType = _turboManager as ITurboFloat;
+        if (manageType is null)
+            return;
+
+        await manageType.Cleanup();
+    }
+
+    /// <summary>
+    /// HasLease
+    /// </summary>
+    public async Task<bool> HasLease()
+    {
+        var manageType = _turboManager as ITurboFloat;
+        if (manageType is null)
+            return false;
+
+        return await manageType.HasLease();
+    }
 
     #endregion
 

@@ -132,8 +132,8 @@ namespace FenleNex.Win.SharedDependencies.LicenseController.License
     /// </summary>
     public int TrialDaysLeft
     {
-      // There is no setter. The value changes only from inside this class.
       get => _trialDaysLeft;
+      set => _trialDaysLeft = value;
     }
 
     /// <summary>
@@ -383,6 +383,35 @@ namespace FenleNex.Win.SharedDependencies.LicenseController.License
       get => versions;
       set => versions = value;
     }
+    #endregion
+
+    #region Licence fields (as in LimeLM's LimeLicenseInformation)
+
+    public string ProductKey { get; set; }
+    public string FirstName { get; set; }
+    public string LastName { get; set; }
+    public string LicenseTypeDescription { get; set; }
+    public int LicenseTypeId { get; set; }
+    public int Validity { get; set; }
+    public string ApiKey { get; set; }
+    public string[] ClosedBeta { get; set; }
+    public string UserMessage { get; set; }
+    public LicenseError Error { get; set; }
+    public string ErrorDescription { get; set; }
+    public string[] Features { get; set; }
+    public bool Pro { get; set; }
+    public bool Windows { get; set; }
+    public bool FloatingLicense { get; set; }
+    public bool Salon { get; set; }
+    public bool ShowTeltaZaLogo { get; set; }
+    public bool ShowNorteTraLogo { get; set; }
+    public bool ShowIXDEFENLogo { get; set; }
+
+    /// <summary>
+    /// True when the licence library reports this device activated.
+    /// </summary>
+    public bool Activated { get; set; }
+
     #endregion
   }
 }

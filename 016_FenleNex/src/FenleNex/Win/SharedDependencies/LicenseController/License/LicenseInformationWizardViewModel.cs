@@ -166,9 +166,9 @@ public sealed partial class LicenseInformationWizardViewModel : INotifyPropertyC
     /// </summary>
     private bool CanQuit() => _initialized && !_disposed && !Outcome.HasValue;
 
-    public bool TrialExpired => LicenseState == LicenseController.License.Types.LicenseState.TRIALEXPIRED;
+    public bool TrialExpired => LicenseState == Types.LicenseState.TRIALEXPIRED;
 
-    public bool IsLicenseNotDeactivated => LicenseState != LicenseController.License.Types.LicenseState.DEACTIVATED;
+    public bool IsLicenseNotDeactivated => LicenseState != Types.LicenseState.DEACTIVATED;
 
     public string? TrialEmail
     {
@@ -189,9 +189,9 @@ public sealed partial class LicenseInformationWizardViewModel : INotifyPropertyC
 
     public string? LatestChangeLog { get; private set; }
 
-    public LicenseController.License.Types.LicenseState LicenseState { get; private set; }
+    public Types.LicenseState LicenseState { get; private set; }
 
-    public LicenseController.License.Types.PaidUpdatesState PaidUpdatesState { get; private set; }
+    public Types.PaidUpdatesState PaidUpdatesState { get; private set; }
 
     public bool CanStartTrial => CanInteract && _policy.TrialsAvailable && !TrialExpired;
 }

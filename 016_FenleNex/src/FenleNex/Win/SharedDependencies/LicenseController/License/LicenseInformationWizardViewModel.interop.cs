@@ -15,9 +15,9 @@ public partial class LicenseInformationWizardViewModel
 
         var info = _controller.LicenseInformation;
         LicenseState = info.LicenseState;
-        PaidUpdatesState = info.LicenseUpdateAccess;
+        PaidUpdatesState = info.PaidUpdatesState;
 
-        if (LicenseState == LicenseController.License.Types.LicenseState.LICENSEEXPIRED)
+        if (LicenseState == Types.LicenseState.LICENSEEXPIRED)
         {
             // Assigned directly, not through SetStep, so commands are re-notified even when the
             // step is unchanged.
@@ -26,14 +26,14 @@ public partial class LicenseInformationWizardViewModel
             return;
         }
 
-        if (!info.LicenseActive)
+        if (!info.IsTrialOrLicensed)
         {
             SetStep(LicenseInformationStep.TrialOrActivate);
             return;
         }
 
-        if (LicenseState is LicenseController.License.Types.LicenseState.TRIAL
-            or LicenseController.License.Types.LicenseState.TRIALEXTENDED)
+        if (LicenseState is Types.LicenseState.TRIAL
+            or Types.LicenseState.TRIALEXTENDED)
         {
             Complete(LicenseWizardOutcome.Succeeded);
             return;
@@ -41,16 +41,16 @@ public partial class LicenseInformationWizardViewModel
 
         // Active states other than TRIAL, TRIALEXTENDED and LICENSED leave the current step and
         // commands as they are.
-        if (LicenseState != LicenseController.License.Types.LicenseState.LICENSED)
+        if (LicenseState != Types.LicenseState.LICENSED)
         {
             return;
         }
 
-        if (PaidUpdatesState == LicenseController.License.Types.PaidUpdatesState.INVALID)
+        if (PaidUpdatesState == Types.PaidUpdatesState.INVALID)
         {
             _currentStep = LicenseInformationStep.InvalidOrOutdated;
         }
-        else if (PaidUpdatesState == LicenseController.License.Types.PaidUpdatesState.INCOMPATIBLE)
+        else if (PaidUpdatesState == Types.PaidUpdatesState.INCOMPATIBLE)
         {
             _currentStep = LicenseInformationStep.ExtendOrRollback;
         }

@@ -62,7 +62,7 @@ public partial class LicenseInformationWizardViewModel
         {
             // A thrown call is reported as a GENERAL error; a false result takes its error from
             // the controller state instead.
-            error = new LicenseWizardError(operation, LicenseController.License.Types.LicenseError.GENERAL, null, activationKey);
+            error = new LicenseWizardError(operation, Types.LicenseError.GENERAL, null, activationKey);
         }
 
         await DispatchAsync(() =>

@@ -64,7 +64,7 @@ public partial class LicenseInformationWizardViewModel
 
         // Returning to a selection step clears any error left by the step just left.
         SetError(null);
-        this.SetStep(_controller.LicenseInformation.LicenseState == LicenseController.License.Types.LicenseState.LICENSEEXPIRED
+        this.SetStep(_controller.LicenseInformation.LicenseState == Types.LicenseState.LICENSEEXPIRED
             ? LicenseInformationStep.Expired
             : LicenseInformationStep.TrialOrActivate);
     }

@@ -16,7 +16,7 @@ namespace FenleNex.Win.SharedDependencies.LicenseController.License
   /// wizards created this way share a single license state.
   /// </summary>
   public LicenseWizardControllerAdapter()
-   : this(SharedDependencies.LicenseController.License.LicenseController.SharedInstance)
+   : this(SharedDependencies.LicenseController.License.LicenseController.Instance)
   { }
 
   /// <summary>

@@ -11,8 +11,7 @@ namespace FenleNex.Win.SharedDependencies.LicenseController.License
     #region Members
 
     /// <summary>
-    /// These readonly fields are assigned only by field initializers or constructors. With no
-    /// initializer, each keeps its default: false, false and null.
+    /// These readonly fields are assigned only by the constructor.
     /// </summary>
     readonly bool autoActivateAndBypassActivationStep;
     readonly bool noSuccessMessage;
@@ -21,8 +20,21 @@ namespace FenleNex.Win.SharedDependencies.LicenseController.License
     /// invoking it.
     /// </summary>
     readonly System.Func<LicenseInformation, bool> licenseInformationPostActivationHandler;
+    readonly bool trialsAvailable;
+    readonly bool ownerInformationRequired;
 
     #endregion
+
+    public LicenseWizardPolicy(bool trialsAvailable = true, bool ownerInformationRequired = false,
+      bool autoActivateAndBypassActivationStep = false, bool noSuccessMessage = false,
+      System.Func<LicenseInformation, bool> licenseInformationPostActivationHandler = null)
+    {
+      this.trialsAvailable = trialsAvailable;
+      this.ownerInformationRequired = ownerInformationRequired;
+      this.autoActivateAndBypassActivationStep = autoActivateAndBypassActivationStep;
+      this.noSuccessMessage = noSuccessMessage;
+      this.licenseInformationPostActivationHandler = licenseInformationPostActivationHandler;
+    }
 
     #region Properties
 
@@ -43,6 +55,24 @@ namespace FenleNex.Win.SharedDependencies.LicenseController.License
     /// </summary>
     public System.Func<LicenseInformation, bool> LicenseInformationPostActivationHandler
     { get { return licenseInformationPostActivationHandler; } }
+
+    /// <summary>
+    /// True when the wizard may offer a trial.
+    /// </summary>
+    public bool TrialsAvailable
+    { get { return trialsAvailable; } }
+
+    /// <summary>
+    /// True when a licence without an owner e-mail must be given its owner's details.
+    /// </summary>
+    public bool OwnerInformationRequired
+    { get { return ownerInformationRequired; } }
+
+    /// <summary>
+    /// A licence whose paid updates are about to run out is offered an upgrade.
+    /// </summary>
+    public bool RequiresUpgrade(LicenseInformation licenseInformation)
+    { return licenseInformation.PaidUpdatesState == PaidUpdatesState.EXTEND; }
     #endregion
   }
 }

@@ -1,9 +1,8 @@
 using System;
 using System.Globalization;
 using System.Windows.Controls;
-using FenleNex.Diagnostics;
+using log4net;
 using FenleNex.Win.SharedDependencies.LicenseController.Interfaces;
-using static FenleNex.LicenseController.Localization.LoggingMessages;
 
 namespace FenleNex.Win.SharedDependencies.LicenseController.License
 {
@@ -18,14 +17,15 @@ namespace FenleNex.Win.SharedDependencies.LicenseController.License
         /// </summary>
         internal ITurboActivate LicenseController { get; set; }
 
+        private static readonly ILog _logger = LogManager.GetLogger(typeof(ProductKeyValidationRule));
+
         private const string INIT_ERROR = "LicenseController not initialzed";
 
         public override ValidationResult Validate(object value, CultureInfo cultureInfo)
         {
             if (LicenseController == null)
             {
-                Log.Critical(Template.NotInstantiated("ProductKeyValidationRule LicenseController Validate"),
-                    INIT_ERROR);
+                _logger.Fatal("ProductKeyValidationRule LicenseController Validate: " + INIT_ERROR);
                 throw new InvalidOperationException(INIT_ERROR);
             }
 

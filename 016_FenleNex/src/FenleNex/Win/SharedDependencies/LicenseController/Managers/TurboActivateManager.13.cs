@@ -1,21 +1,6 @@
 using System.Runtime.Versioning;
-using Sentry.Protocol;
-using FenleNex.Win.SharedDependencies.LicenseController.Events;
 using FenleNex.Win.SharedDependencies.LicenseController.Interfaces;
 using FenleNex.Win.SharedDependencies.LicenseController.License;
-using FenleNex.Win.SharedDependencies.LicenseController.License.Exceptions;
-using FenleNex.Win.SharedDependencies.LicenseController.License.Types;
-using FenleNex.Win.SharedDependencies.LicenseController.LicenseFile;
-using FenleNex.Win.SharedDependencies.LicenseController.Localization;
-using FenleNex.Win.SharedDependencies.LicenseController.Resources;
-using FenleNex.Win.SharedDependencies.LicenseController.TurboActivateInterop;
-using FenleNex.Win.SharedDependencies.LicenseController.TurboActivateInterop.TError;
-using FenleNex.Win.SharedDependencies.LicenseController.TurboActivateInterop.TFeatureFlags;
-using FenleNex.Win.SharedDependencies.LicenseController.TurboActivateInterop.TFlags;
-using FenleNex.Win.SharedDependencies.Resources;
-using FenleNex.Win.SharedDependencies.Security;
-using FenleNex.Win.SharedDependencies.UpdateController.DataManager;
-using EvaluationType = FenleNex.Win.SharedDependencies.LicenseController.TurboActivateInterop.TFlags.ActivateFlags.EvaluationType;
 
 
 namespace FenleNex.Win.SharedDependencies.LicenseController.Managers;
@@ -58,7 +43,7 @@ internal partial class TurboActivateManager : TurboManagerBase, ITurboActivate, 
             return null;
         }
 
-        return await HLMAPIHelper.GetAllowedDevicesV2();
+        return (await HLMAPIHelper.GetAllowedDevices())?.Select(id => new HLMDevice { Id = id }).ToList();
     }
 
 

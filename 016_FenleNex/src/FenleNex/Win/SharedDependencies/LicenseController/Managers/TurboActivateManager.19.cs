@@ -2,22 +2,10 @@ namespace FenleNex.Win.SharedDependencies.LicenseController.Managers
 {
     using System;
     using System.Threading.Tasks;
-    using Entities.License;
     using Interfaces;
     using License;
     using License.Types;
     using Utilities.Collection;
-    using Utilities.Log;
-    using Utilities.Process;
-    using LicenseController.Types;
-    using TurboActivate;
-    using LicenseController.Utilities.Localization;
-    using Utilities.Registry;
-    using Utilities.Types;
-    using Utilities.Types.Win32.Hid;
-    using LicenseController.Models.Version;
-    using LicenseController.Models.Update;
-    using LicenseController.Models.JsonConverter;
 
     /// <summary>
     /// Class TurboActivateManager provides activation and licensing logic based on TurboActivate.
@@ -69,7 +57,7 @@ namespace FenleNex.Win.SharedDependencies.LicenseController.Managers
                 await ActivateWithLockAsync();
 
                 //If user registered with a floating key, TA returns Trial mode, though we want Floating
-                LicenseActivationMode = LicenseInformation.FloatingLicense ? LicenseActivationMode.FLOATING : LicenseActivationMode;
+                LicenseActivationMode = LicenseInformation.FloatingLicense ? LicenseActivationMode.LOCAL_FLOATING : LicenseActivationMode;
 
                 // Only a LICENSED or LICENSEEXPIRED state can lead to a lease request, and only in
                 // REMOTE_FLOATING mode; FLOATING mode set just above never requests one here.

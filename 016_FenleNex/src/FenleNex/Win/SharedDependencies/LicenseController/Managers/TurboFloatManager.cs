@@ -6,6 +6,7 @@ using FenleNex.Win.SharedDependencies.LicenseController.License;
 using FenleNex.Win.SharedDependencies.LicenseController.License.Types;
 using FenleNex.Win.SharedDependencies.LicenseController.Localization;
 using FenleNex.Win.SharedDependencies.UpdateController;
+using FenleNex.Win.SharedDependencies.Utilities.Logging.Interfaces;
 using FenleNex.Win.SharedDependencies.Utilities.Settings.Interfaces;
 using wyDay.TF;
 
@@ -50,6 +51,52 @@ namespace FenleNex.Win.SharedDependencies.LicenseController.Managers
                     HandleTurboFloatException(tfException);
                 }
             }
+        }
+
+        /// <summary>
+        /// The licence controller builds the manager with its logger and passes the rest through
+        /// <see cref="Initialize"/>: the TurboFloat server comes as "address:port" in apiServer.
+        /// </summary>
+        public TurboFloatManager(IAbstractLogger logger) : base(logger)
+        {
+        }
+
+        public override void Initialize(LicenseActivationMode licenseType, string limeLMGUID, string currentAppName,
+            Func<VersionInformation, DateTime?, string[], Task<VersionInformation>> allowedToRunFunc,
+            bool remoteHLMFloatingEnabled = false, int daysBetweenChecks = 0, int graceDaysOnInetErr = 0,
+            ISettingsProvider settingsProvider = null, string apiServer = null, string licenseFileLocation = null,
+            bool assertUnitTestLogging = false)
+        {
+            var separator = (apiServer ?? string.Empty).LastIndexOf(':');
+            _address = separator < 0 ? apiServer : apiServer.Substring(0, separator);
+            _port = separator < 0 ? (ushort)0 : ushort.Parse(apiServer.Substring(separator + 1));
+            LicenseActivationMode = licenseType;
+            _appName = currentAppName;
+            _server ??= apiServer;
+            _getAllowedVersionInformation = allowedToRunFunc;
+            _limeLMGUID = limeLMGUID;
+            _settingsProvider = settingsProvider;
+            LicenseInformation = new LicenseInformation();
+
+            try
+            {
+                _turboFloat = new TurboFloat(limeLMGUID, null);
+                _turboFloat.LeaseChange += TurboFloat_LeaseChange;
+            }
+            catch (TurboFloatException tfException)
+            {
+                HandleTurboFloatException(tfException);
+            }
+        }
+
+        public override Task CheckLicense()
+        {
+            return CheckLicenseAndAcquireLease(true);
+        }
+
+        public override Task Finalize()
+        {
+            return Cleanup();
         }
 
         public async Task RefreshLicense()
@@ -446,19 +493,19 @@ namespace FenleNex.Win.SharedDependencies.LicenseController.Managers
 
             switch (e.Status)
             {
-                case TF_LeaseStatus.TF_LEASE_STATUS_OUTOFDATE:
+                case TF_LeaseStatus.TF_CB_EXPIRED:
                     LicenseInformation.Error = LicenseError.LEASE_EXPIRED;
                     LicenseInformation.ErrorDescription = Localized.LicenseErrorLeaseExpiredError;
                     await CheckLicenseAndAcquireLease(false);
                     break;
 
-                case TF_LeaseStatus.TF_LEASE_STATUS_SERVERERROR:
+                case TF_LeaseStatus.TF_CB_EXPIRED_INET:
                     LicenseInformation.Error = LicenseError.SERVER_ERROR;
                     LicenseInformation.ErrorDescription = string.Format(Localized.LicenseErrorServerError, _address, _port);
                     await CheckLicenseAndAcquireLease(false);
                     break;
 
-                case TF_LeaseStatus.TF_LEASE_STATUS_NOTINLEASE:
+                case TF_LeaseStatus.TF_CB_LEASE_DROPPED:
                     await CheckLicenseAndAcquireLease(false);
                     break;
 

@@ -96,12 +96,20 @@ namespace FenleNex.Win.SharedDependencies.LicenseController.Managers
 
         #endregion
 
+        /// <summary>
+        /// The logger is kept for subclasses; it may be null.
+        /// </summary>
+        protected TurboManagerBase(IAbstractLogger logger = null)
+        {
+            _logger = logger;
+        }
+
         #region Properties
 
         /// <summary>
         /// The activation mode of the license
         /// </summary>
-        public LicenseActivationMode LicenseType
+        public LicenseActivationMode LicenseActivationMode
         {
             // A plain field with no change notification, so binding to it will not update when it
             // is reassigned.
@@ -110,7 +118,7 @@ namespace FenleNex.Win.SharedDependencies.LicenseController.Managers
         }
 
         /// <summary>
-        /// Object containing information about the state of the license, changes of it are relayed through <see cref="PropertyChanged"/>
+        /// Object containing information about the state of the license, changes of it are relayed through <see cref="LicenseInformationChanged"/>
         /// </summary>
         public LicenseInformation LicenseInformation
         {
@@ -143,7 +151,7 @@ namespace FenleNex.Win.SharedDependencies.LicenseController.Managers
         /// <summary>
         /// See <see cref="_loadedVersionInformation"/>
         /// </summary>
-        public VersionInformation LoadedVersionInformation
+        public VersionInformation AllowedVersion
         {
             // No change notification is raised here either; only LicenseInformation changes reach
             // PropertyChanged.
@@ -154,7 +162,7 @@ namespace FenleNex.Win.SharedDependencies.LicenseController.Managers
         /// <summary>
         /// See <see cref="_getResponseDelegate"/>
         /// </summary>
-        public Func<DependencyObject, string, bool> GetResponseDelegate
+        public Func<DependencyObject, string, bool> ShowLicenseError
         {
             // This can be null until a caller assigns it, so code that invokes it needs to handle
             // the unassigned case.
@@ -288,7 +296,7 @@ namespace FenleNex.Win.SharedDependencies.LicenseController.Managers
         /// <summary>
         /// Event that is fired when a property of the license information changes
         /// </summary>
-        public event PropertyChangedEventHandler PropertyChanged
+        public event PropertyChangedEventHandler LicenseInformationChanged
         {
             add
             {
@@ -316,7 +324,20 @@ namespace FenleNex.Win.SharedDependencies.LicenseController.Managers
         }
         #endregion
 
+        /// <summary>
+        /// Event that is fired when the state of the license has changed
+        /// </summary>
+        public event EventHandler LicenseChangedEvent;
+
         #region Events Containers
+        /// <summary>
+        /// Method that raises the <see cref="LicenseChangedEvent"/>
+        /// </summary>
+        protected void OnLicenseChangedEvent()
+        {
+            this.LicenseChangedEvent?.Invoke(this, EventArgs.Empty);
+        }
+
         /// <summary>
         /// Method that raises the <see cref="MethodFinishedEvent"/>
         /// </summary>
@@ -339,7 +360,7 @@ namespace FenleNex.Win.SharedDependencies.LicenseController.Managers
         }
 
         /// <summary>
-        /// Relays property changes of the license information to the <see cref="PropertyChanged"/> listeners
+        /// Relays property changes of the license information to the <see cref="LicenseInformationChanged"/> listeners
         /// </summary>
         private void OnLicenseInformationChanged(object sender, PropertyChangedEventArgs e)
         {
