@@ -195,6 +195,57 @@ public class LicensingTests
         Assert.Equal(LicenseState.TRIALREQUESTED, SettingProvider.Instance.LicenseState);
     }
 
+    [Fact]
+    public async Task HLMAccessToken_IsIssuedByTheServerTheSettingNames_AndARefusalLeavesNoToken()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        StoreSetting("License", $"http://127.0.0.1:{port}/hlm", "HedgeLicenseManager");
+
+        try
+        {
+            Assert.Equal($"http://127.0.0.1:{port}/hlm/tokens", SettingProvider.Instance.API_LICENSE_MANAGER_TOKENS);
+
+            var refused = ServeOnce(listener, "401 Unauthorized", "{}");
+            Assert.False(await HLMAPIHelper.IssueAccessToken("machine", WellFormedKey));
+            await refused;
+            Assert.False(HLMAPIHelper.AccessTokenIssued);
+
+            var issued = ServeOnce(listener, "200 OK", TokenJson);
+            Assert.True(await HLMAPIHelper.IssueAccessToken("machine", WellFormedKey));
+            var request = await issued;
+
+            Assert.StartsWith("POST /hlm/tokens ", request);
+            Assert.Contains("X-Authorization: ", request);
+            Assert.True(HLMAPIHelper.AccessTokenIssued);
+            var license = await HLMAPIHelper.GetLicense();
+            Assert.Equal("lic-1", license.Id);
+            Assert.Equal(1, license.UsedActivations);
+            Assert.Equal(new[] { "device-1" }, license.AllowedDevices);
+
+            var revoked = ServeOnce(listener, "204 No Content", "");
+            Assert.True(await HLMAPIHelper.RevokeAccessToken());
+            Assert.StartsWith("DELETE /hlm/tokens ", await revoked);
+            Assert.False(HLMAPIHelper.AccessTokenIssued);
+        }
+        finally
+        {
+            StoreSetting("License", null, "HedgeLicenseManager");
+        }
+    }
+
+    private const string TokenJson = """
+        {
+          "data": { "token": "token-1" },
+          "additional_data": {
+            "license_details": { "id": "lic-1", "seats": 3, "activations": 1, "used_activations": 1 },
+            "allowed_devices": [ "device-1" ],
+            "activated_devices": [ { "device_id": "device-1", "name": "machine" } ]
+          }
+        }
+        """;
+
     #endregion
 
     #region Wizard
@@ -329,30 +380,34 @@ public class LicensingTests
         ]
         """;
 
-    private static async Task ServeOnce(TcpListener listener, string status, string body)
+    /// <summary>
+    /// Answers one HTTP request on the listener; gives the request's head and whatever body came with it.
+    /// </summary>
+    private static async Task<string> ServeOnce(TcpListener listener, string status, string body)
     {
         using var client = await listener.AcceptTcpClientAsync();
         using var stream = client.GetStream();
         var buffer = new byte[8192];
-        await stream.ReadAsync(buffer);
+        var read = await stream.ReadAsync(buffer);
         var bytes = Encoding.UTF8.GetBytes(body);
         var head = Encoding.ASCII.GetBytes($"HTTP/1.1 {status}\r\nContent-Type: application/json\r\nContent-Length: {bytes.Length}\r\nConnection: close\r\n\r\n");
         await stream.WriteAsync(head);
         await stream.WriteAsync(bytes);
+        return Encoding.UTF8.GetString(buffer, 0, read);
     }
 
     /// <summary>
-    /// Stores (or, with null, deletes) the plain value of a setting through its own registry storage.
+    /// Stores (or, with null, deletes) a value of a setting (its plain value, or a detail) through its own registry storage.
     /// </summary>
-    private static void StoreSetting(string settingName, string value)
+    private static void StoreSetting(string settingName, string value, string settingDetail = "")
     {
         var setting = SettingProvider.Instance.GetSetting(settingName);
         var flags = BindingFlags.Instance | BindingFlags.NonPublic;
         if (value == null)
-            typeof(SpecificSettingBase).GetMethod("DeleteRegistryKeyValue", flags, Type.EmptyTypes).Invoke(setting, null);
+            typeof(SpecificSettingBase).GetMethod("DeleteRegistryKeyValue", flags, new[] { typeof(string) }).Invoke(setting, new object[] { settingDetail });
         else
-            typeof(SpecificSettingBase).GetMethods(flags).Single(m => m.Name == "SetRegistryKeyValue" && m.GetParameters().Length == 1)
-                .MakeGenericMethod(typeof(string)).Invoke(setting, new object[] { value });
+            typeof(SpecificSettingBase).GetMethods(flags).Single(m => m.Name == "SetRegistryKeyValue" && m.GetParameters().Length == 2)
+                .MakeGenericMethod(typeof(string)).Invoke(setting, new object[] { value, settingDetail });
     }
 
     #endregion
