@@ -412,6 +412,11 @@ namespace FenleNex.Win.SharedDependencies.LicenseController.License
     /// </summary>
     public bool Activated { get; set; }
 
+    /// <summary>
+    /// When a floating licence last moved to another machine; null while it has not.
+    /// </summary>
+    public DateTime? FloatingLicenseSwitchedMachine { get; set; }
+
     #endregion
   }
 }

@@ -60,7 +60,7 @@ namespace FenleNex.Win.SharedDependencies.LicenseController.Managers
                 LicenseActivationMode = LicenseInformation.FloatingLicense ? LicenseActivationMode.LOCAL_FLOATING : LicenseActivationMode;
 
                 // Only a LICENSED or LICENSEEXPIRED state can lead to a lease request, and only in
-                // REMOTE_FLOATING mode; FLOATING mode set just above never requests one here.
+                // REMOTE_FLOATING mode; LOCAL_FLOATING mode set just above never requests one here.
                 if (CollectionHelper.In(LicenseInformation.LicenseState, LicenseState.LICENSED, LicenseState.LICENSEEXPIRED))
                     if (LicenseActivationMode == LicenseActivationMode.REMOTE_FLOATING)
                         await GetFloatingLease();
