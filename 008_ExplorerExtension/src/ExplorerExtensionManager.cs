@@ -142,7 +142,7 @@ namespace ExplorerExtension
                     if (paths[i].Contains('*'))
                     {
                         explorerkey.DeleteSubKeyTree(GetSubParent(Localized.ContextSetAsSource));
-                        explorerkey.DeleteSubKeyTree(GetSubParent(Localized.ContextCopyToClipboard));
+                        explorerkey.DeleteSubKeyTree(GetSubParent("Copy "));
                     }
                     else
                     {
