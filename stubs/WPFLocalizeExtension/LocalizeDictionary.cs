@@ -1,7 +1,9 @@
 // Stand-in for WPFLocalizeExtension (package not served): LocalizeDictionary (Instance, Culture,
-// MergedAvailableCultures), the {lex:Loc Key} markup extension and the ResxLocalizationProvider attached properties,
-// under the package's XAML namespace. The texts come from Localization.Localized; {lex:Loc} is a WPF binding to the
-// dictionary's indexer, so a change of Culture updates every bound text.
+// MergedAvailableCultures), the {lex:Loc Key} markup extension and the ResxLocalizationProvider attached properties.
+// The texts come from Localization.Localized; {lex:Loc} is a WPF binding to the dictionary's indexer, so a change of
+// Culture updates every bound text. Compiled into the app, whose XAML maps lex: to WPFLocalizeExtension.Extensions
+// (the markup compiler does not read XmlnsDefinition from the assembly it compiles), so the XAML-facing types,
+// LocExtension and ResxLocalizationProvider, both live there.
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Globalization;
@@ -10,11 +12,6 @@ using System.Windows;
 using System.Windows.Data;
 using System.Windows.Markup;
 using Localization;
-
-[assembly: XmlnsDefinition("http://wpflocalizeextension.codeplex.com", "WPFLocalizeExtension.Engine")]
-[assembly: XmlnsDefinition("http://wpflocalizeextension.codeplex.com", "WPFLocalizeExtension.Extensions")]
-[assembly: XmlnsDefinition("http://wpflocalizeextension.codeplex.com", "WPFLocalizeExtension.Providers")]
-[assembly: XmlnsPrefix("http://wpflocalizeextension.codeplex.com", "lex")]
 
 namespace WPFLocalizeExtension.Engine
 {
@@ -100,10 +97,7 @@ namespace WPFLocalizeExtension.Extensions
             return binding.ProvideValue(serviceProvider);
         }
     }
-}
 
-namespace WPFLocalizeExtension.Providers
-{
     /// <summary>
     /// The attached properties XAML sets to name the resource dictionary; the texts always come from Localized.
     /// </summary>

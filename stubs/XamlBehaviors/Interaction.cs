@@ -1,13 +1,10 @@
 // Stand-in for Microsoft.Xaml.Behaviors.Wpf (package not served): Interaction.Behaviors, Behavior<T> and
-// BehaviorCollection under the package's XAML namespace, as NodeEntity.xaml uses them. A behavior is attached to the
-// element whose Interaction.Behaviors holds it, and detached when it is taken out.
+// BehaviorCollection, as NodeEntity.xaml uses them. A behavior is attached to the element whose Interaction.Behaviors
+// holds it, and detached when it is taken out. Compiled into the app, whose XAML maps i: to the clr-namespace (the
+// markup compiler does not read XmlnsDefinition from the assembly it compiles).
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.Windows;
-using System.Windows.Markup;
-
-[assembly: XmlnsDefinition("http://schemas.microsoft.com/xaml/behaviors", "Microsoft.Xaml.Behaviors")]
-[assembly: XmlnsPrefix("http://schemas.microsoft.com/xaml/behaviors", "i")]
 
 namespace Microsoft.Xaml.Behaviors
 {
