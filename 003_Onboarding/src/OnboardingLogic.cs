@@ -85,10 +85,10 @@ namespace Onboarding
                 // state.
                 bool upgradeToProBeforeStarting = !LicenseController.Instance.LicenseInformation.Pro &&
                     OffShootSettings.SettingProvider.Instance.GetValue<bool>("OnboardingOffShootFirstLaunch") &&
-                    (LicenseController.Instance.LicenseInformation.LicenseState == LicenseState.LicenseValid ||
-                    LicenseController.Instance.LicenseInformation.PaidUpdatesState == PaidUpdatesState.InUserArea) &&
+                    (LicenseController.Instance.LicenseInformation.LicenseState == LicenseState.LICENSED ||
+                    LicenseController.Instance.LicenseInformation.PaidUpdatesState.In(PaidUpdatesState.ACTIVE, PaidUpdatesState.EXTEND)) &&
                     LicenseController.Instance.HLMLicenseRetrieved && // hard license migration was done and is a valid license
-                    LicenseController.Instance.LicenseInformation.PaidUpdatesState == PaidUpdatesState.PercentageExceeded;
+                    LicenseController.Instance.LicenseInformation.PaidUpdatesState == PaidUpdatesState.PERCENTAGEEXCEEDED;
 
                 if (e.Uri.ToString().StartsWith(OffShootSettings.SettingProvider.GetUrlString("activate")))
                 {
@@ -116,7 +116,7 @@ namespace Onboarding
 
                 else if (e.Uri.ToString().StartsWith(OffShootSettings.SettingProvider.GetUrlString("dont-upgrade-to-pro"), StringComparison.InvariantCultureIgnoreCase))
                 {
-                    if (LicenseController.Instance.ConvertibleToFloatingLicense == ConversionToFloatingLicense.Convertible &&
+                    if (LicenseController.Instance.ConvertibleToFloatingLicense == ConversionToFloatingLicense.ALLOWED &&
                         currentSlide == GetSlide(UPGRADE_TO_PRO))
                     {
                         await NavigateToUrlByAppendingAndClickingLink(CONVERT_TO_FLOATING, currentSlide);
@@ -242,8 +242,8 @@ namespace Onboarding
             string relativeUri = null;
 
             // Trial
-            if (OffShootSettings.SettingProvider.Instance.LicenseState == LicenseState.TrialActive ||
-                OffShootSettings.SettingProvider.Instance.LicenseState == LicenseState.TrialExpired)
+            if (OffShootSettings.SettingProvider.Instance.LicenseState == LicenseState.TRIAL ||
+                OffShootSettings.SettingProvider.Instance.LicenseState == LicenseState.TRIALEXPIRED)
             {
                 // With no trial running, relativeUri stays null, so no dialog opens and the result
                 // is an empty string.
@@ -276,19 +276,19 @@ namespace Onboarding
             // Only states outside Unknown, NotAllowed and PercentageExceeded reach the switch, so
             // its first three cases never match here; those states take the else branch and get
             // the intro, what's new or trial pages.
-            if (!license.PaidUpdatesState.In(PaidUpdatesState.Unknown, PaidUpdatesState.NotAllowed, PaidUpdatesState.PercentageExceeded))
+            if (!license.PaidUpdatesState.In(PaidUpdatesState.UNKNOWN, PaidUpdatesState.NOTALLOWED, PaidUpdatesState.PERCENTAGEEXCEEDED))
             {
                 switch (license.PaidUpdatesState)
                 {
-                    case PaidUpdatesState.Unknown:
-                    case PaidUpdatesState.NotAllowed:
-                    case PaidUpdatesState.PercentageExceeded:
+                    case PaidUpdatesState.UNKNOWN:
+                    case PaidUpdatesState.NOTALLOWED:
+                    case PaidUpdatesState.PERCENTAGEEXCEEDED:
                         relativeUri = null;
                         break;
-                    case PaidUpdatesState.InvalidKey:
+                    case PaidUpdatesState.INVALID:
                         relativeUri = string.Format(INVALID, (license.Pro ? "pro" : "normal"));
                         break;
-                    case PaidUpdatesState.Incompatible:
+                    case PaidUpdatesState.INCOMPATIBLE:
                         relativeUri = string.Format(INCOMPATIBLE,
                             license.ProductKey, license.Seats, license.Email,
                             license.UpdatesUntil?.ToString("yyyyMMdd") ?? string.Empty, license.LicenseTypeId, license.Pro ? "pro" : "normal", -1,
@@ -318,7 +318,7 @@ namespace Onboarding
                     // Pro users and active trials get the pro what's new and lose the first-launch
                     // flag, so the upgrade offer after what's new is only for the others.
                     if (license.Pro ||
-                        OffShootSettings.SettingProvider.Instance.LicenseState.In(LicenseState.TrialActive, LicenseState.LicenseExpiredButTrialLicenseValid))
+                        OffShootSettings.SettingProvider.Instance.LicenseState.In(LicenseState.TRIAL, LicenseState.TRIALEXTENDED))
                     {
                         OffShootSettings.SettingProvider.Instance.DeleteValue("OnboardingOffShootFirstLaunch");
                         relativeUri = string.Format(WHATSNEW_PRO, license.Pro ? "pro" : "normal");
@@ -329,23 +329,23 @@ namespace Onboarding
                     }
                 }
                 // Trial
-                else if (OffShootSettings.SettingProvider.Instance.LicenseState == LicenseState.TrialActive)
+                else if (OffShootSettings.SettingProvider.Instance.LicenseState == LicenseState.TRIAL)
                 {
                     relativeUri = string.Format(TRIAL, OffShootSettings.SettingProvider.Instance.TrialDaysLeft,
                         license.Pro ? "pro" : "normal");
                 }
                 // Trial end
-                else if (OffShootSettings.SettingProvider.Instance.LicenseState == LicenseState.TrialExpired)
+                else if (OffShootSettings.SettingProvider.Instance.LicenseState == LicenseState.TRIALEXPIRED)
                 {
                     relativeUri = string.Format(TRIAL_END, license.Pro ? "pro" : "normal");
                 }
                 // License Expired
-                else if (OffShootSettings.SettingProvider.Instance.LicenseState == LicenseState.LicenseExpired)
+                else if (OffShootSettings.SettingProvider.Instance.LicenseState == LicenseState.LICENSEEXPIRED)
                 {
                     relativeUri = string.Format(EXPIRED, license.Pro ? "pro" : "normal");
                 }
-                else if (OffShootSettings.SettingProvider.Instance.LicenseState == LicenseState.SoftActivation &&
-                    OffShootSettings.SettingProvider.Instance.SoftActivationState == SoftActivationState.Inactive)
+                else if (OffShootSettings.SettingProvider.Instance.LicenseState == LicenseState.DEACTIVATED &&
+                    OffShootSettings.SettingProvider.Instance.SoftActivationState == SoftActivationState.DEACTIVATED)
                 {
                     relativeUri = string.Format(DEACTIVATED, license.Pro ? "pro" : "normal");
                 }
@@ -367,11 +367,11 @@ namespace Onboarding
             string relativeUri = null;
 
             // Expiry and inactive soft activation take precedence over the paid-updates state.
-            if ((license.LicenseState == LicenseState.LicenseExpired))
+            if ((license.LicenseState == LicenseState.LICENSEEXPIRED))
             {
                 relativeUri = string.Format(EXPIRED, (license.Pro ? "pro" : "normal"));
             }
-            else if ((license.LicenseState == LicenseState.SoftActivation) && (license.SoftActivationState != SoftActivationState.Active))
+            else if ((license.LicenseState == LicenseState.DEACTIVATED) && (license.SoftActivationState != SoftActivationState.ACTIVATED))
             {
                 relativeUri = string.Format(DEACTIVATED, (license.Pro ? "pro" : "normal"));
             }
@@ -379,15 +379,15 @@ namespace Onboarding
             {
                 switch (license.PaidUpdatesState)
                 {
-                    case PaidUpdatesState.Unknown:
-                    case PaidUpdatesState.NotAllowed:
-                    case PaidUpdatesState.PercentageExceeded:
+                    case PaidUpdatesState.UNKNOWN:
+                    case PaidUpdatesState.NOTALLOWED:
+                    case PaidUpdatesState.PERCENTAGEEXCEEDED:
                         relativeUri = null;
                         break;
-                    case PaidUpdatesState.InvalidKey:
+                    case PaidUpdatesState.INVALID:
                         relativeUri = string.Format(INVALID, (license.Pro ? "pro" : "normal"));
                         break;
-                    case PaidUpdatesState.Incompatible:
+                    case PaidUpdatesState.INCOMPATIBLE:
                         relativeUri = string.Format(INCOMPATIBLE,
                             license.ProductKey, license.Seats, license.Email,
                             license.UpdatesUntil.HasValue ? license.UpdatesUntil.Value.ToString("yyyyMMdd") : string.Empty, license.LicenseTypeId,
@@ -408,10 +408,10 @@ namespace Onboarding
 
             string relativeUri = null;
 
-            if ((license.LicenseState == LicenseState.LicenseValid) && (license.PaidUpdatesState == PaidUpdatesState.InUserArea))
+            if ((license.LicenseState == LicenseState.LICENSED) && license.PaidUpdatesState.In(PaidUpdatesState.ACTIVE, PaidUpdatesState.EXTEND))
             {
                 // Update only available when start date stamp of a newer version is greater than UpdatesUntil
-                if (allowedVersion?.LatestVersion.PublishDate > license.UpdatesUntil)
+                if (allowedVersion?.LatestVersion.ReleaseDate > license.UpdatesUntil)
                 {
                     relativeUri = string.Format(UPGRADE,
                         license.ProductKey, license.Seats, license.Email,
@@ -520,8 +520,8 @@ namespace Onboarding
 
         private static async Task ShowCurrentUrlOrIncompatible(Window owner, bool activateOwner)
         {
-            if (LicenseController.Instance.LicenseInformation.LicenseState.In(LicenseState.LicenseValid) &&
-                LicenseController.Instance.LicenseInformation.PaidUpdatesState.In(PaidUpdatesState.Unknown, PaidUpdatesState.NotAllowed, PaidUpdatesState.PercentageExceeded))
+            if (LicenseController.Instance.LicenseInformation.LicenseState.In(LicenseState.LICENSED) &&
+                LicenseController.Instance.LicenseInformation.PaidUpdatesState.In(PaidUpdatesState.UNKNOWN, PaidUpdatesState.NOTALLOWED, PaidUpdatesState.PERCENTAGEEXCEEDED))
             {
                 await NavigateToUrl(_urlDuringActivation, owner, activateOwner);
             }

@@ -1,7 +1,7 @@
 namespace FenleNex.Win.SharedDependencies.LicenseController.License.Types;
 
 /// <summary>
-/// Numbered explicitly from 0 to 5; UNKNOWN is the default before any information is read.
+/// Numbered explicitly from 0 to 7; UNKNOWN is the default before any information is read.
 /// </summary>
 public enum PaidUpdatesState
 {
@@ -22,5 +22,11 @@ public enum PaidUpdatesState
     ACTIVE = 4,
 
     /// paid updates active but will possibly expire, TA_MajorVersionChange
-    EXTEND = 5
+    EXTEND = 5,
+
+    /// paid updates not allowed for this licence (read by the onboarding, which shows no page for it)
+    NOTALLOWED = 6,
+
+    /// paid updates percentage exceeded (read by the onboarding, which shows no page for it)
+    PERCENTAGEEXCEEDED = 7
 }
