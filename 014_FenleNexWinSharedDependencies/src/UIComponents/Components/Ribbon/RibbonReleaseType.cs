@@ -1,0 +1,9 @@
+namespace FenleNex.Win.SharedDependencies.UIComponents.Components.Ribbon
+{
+    public enum RibbonReleaseType
+    {
+        Stable,
+        Beta,
+        Alpha
+    }
+}
