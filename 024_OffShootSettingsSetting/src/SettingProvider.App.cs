@@ -1,13 +1,14 @@
+using System.Diagnostics;
+
 namespace OffShootSettings
 {
     /// <summary>
-    /// The app's members: its automation URLs and the start, window and quit values it keeps.
+    /// The app's members: its automation URLs, version log, roaming-folder migration, recent folders, UNC paths and
+    /// the locations of the tools and pages it uses.
     /// </summary>
     public partial class SettingProvider
     {
         #region App
-
-        public Version ApplicationVersion => ApplicationInfo.ApplicationVersion;
 
         /// <summary>
         /// The app's automation protocol, as the Explorer menu, the onboarding pages and other programs call it.
@@ -15,10 +16,147 @@ namespace OffShootSettings
         public const string URL_PROTOCOL = "offshoot://";
 
         /// <summary>
+        /// The roaming data folder name of the app's earlier name, moved into the current one at start.
+        /// </summary>
+        private const string LEGACY_ROAMING_FOLDER = "Hedge";
+
+        /// <summary>
+        /// Recent folders and UNC paths are each kept as one registry string, entries separated by this character
+        /// (which no Windows path holds). The newest recent folder comes first.
+        /// </summary>
+        private const char LIST_SEPARATOR = '|';
+
+        private const int MAX_RECENT_FOLDERS = 10;
+
+        private bool _diskStateVisible;
+
+        /// <summary>
+        /// The store, where licences are bought, extended and their activations managed.
+        /// </summary>
+        public const string STORE_HOME = "https://store.vendor.example";
+
+        public Version ApplicationVersion => ApplicationInfo.ApplicationVersion;
+
+        /// <summary>
+        /// The Hermes program (clip metadata and thumbnails), shipped beside the executable.
+        /// </summary>
+        public static string HermesPath => Path.Combine(ExecutablePath, "Hermes", OperatingSystem.IsWindows() ? "hermes.exe" : "hermes");
+
+        /// <summary>
         /// The automation URL of a command, e.g. "offshoot://quit".
         /// </summary>
         public static string GetUrlString(string command) => URL_PROTOCOL + command;
 
+        /// <summary>
+        /// Debug view: whether the nodes show their disk state. Kept for the session only.
+        /// </summary>
+        public bool DiskStateVisible
+        {
+            get => _diskStateVisible;
+            set
+            {
+                _diskStateVisible = value;
+                OnPropertyChanged();
+            }
+        }
+
+        /// <summary>
+        /// Writes the app's name, version, release type and OS to the log, once at start.
+        /// </summary>
+        public void LogApplicationVersion()
+        {
+            _logger.Info($"{Settings.SettingProvider.APPLICATION_NAME} {ApplicationVersion} ({GetValue<FenleNex.Win.SharedDependencies.UpdateController.Types.ReleaseTypeEnum>("ReleaseType")}) on {Environment.OSVersion}, .NET {Environment.Version}");
+        }
+
+        /// <summary>
+        /// Moves the roaming data of the app's earlier name into the current folder and leaves a junction (a symbolic
+        /// link off Windows) in its place, through the RoamingDataMigrator.
+        /// </summary>
+        public void MigrateRoamingFolder()
+        {
+            new RoamingDataMigrator(
+                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                LEGACY_ROAMING_FOLDER,
+                Settings.SettingProvider.APPLICATION_NAME,
+                CreateJunction,
+                path => File.GetAttributes(path).HasFlag(FileAttributes.ReparsePoint)).Migrate();
+        }
+
+        private static bool CreateJunction(string linkPath, string targetPath)
+        {
+            if (!OperatingSystem.IsWindows())
+            {
+                Directory.CreateSymbolicLink(linkPath, targetPath);
+                return true;
+            }
+
+            using var process = Process.Start(new ProcessStartInfo("cmd.exe", $"/c mklink /J \"{linkPath}\" \"{targetPath}\"")
+            {
+                CreateNoWindow = true,
+                UseShellExecute = false
+            });
+            process.WaitForExit();
+            return process.ExitCode == 0;
+        }
+
         #endregion
+
+        #region Recent folders
+
+        /// <summary>
+        /// The folders last chosen as source, relative to their storage's root, newest first.
+        /// </summary>
+        public List<string> RecentSources => ReadList("RecentSources");
+
+        /// <summary>
+        /// The folders last chosen as destination, relative to their storage's root, newest first.
+        /// </summary>
+        public List<string> RecentDestinations => ReadList("RecentDestinations");
+
+        public void AddRecentSource(string path) => AddRecent("RecentSources", path);
+
+        public void AddRecentDestination(string path) => AddRecent("RecentDestinations", path);
+
+        public void ClearRecentSources() => DeleteValue("RecentSources");
+
+        public void ClearRecentDestinations() => DeleteValue("RecentDestinations");
+
+        /// <summary>
+        /// Puts the path first, once (case ignored), keeping the newest ten.
+        /// </summary>
+        private void AddRecent(string key, string path)
+        {
+            if (string.IsNullOrWhiteSpace(path))
+                return;
+
+            var recent = ReadList(key);
+            recent.RemoveAll(entry => entry.Equals(path, StringComparison.OrdinalIgnoreCase));
+            recent.Insert(0, path);
+            SetValue(key, string.Join(LIST_SEPARATOR, recent.Take(MAX_RECENT_FOLDERS)));
+        }
+
+        #endregion
+
+        #region UNC paths
+
+        /// <summary>
+        /// Forgets a network (UNC) path, so it is no longer offered as a storage.
+        /// </summary>
+        public void RemoveUNCPath(string path)
+        {
+            var paths = ReadList("UNCPaths");
+            if (paths.RemoveAll(entry => entry.Equals(path, StringComparison.OrdinalIgnoreCase)) == 0)
+                return;
+
+            if (paths.Count == 0)
+                DeleteValue("UNCPaths");
+            else
+                SetValue("UNCPaths", string.Join(LIST_SEPARATOR, paths));
+        }
+
+        #endregion
+
+        private List<string> ReadList(string key) =>
+            GetValue<string>(key).Split(LIST_SEPARATOR, StringSplitOptions.RemoveEmptyEntries).ToList();
     }
 }
