@@ -1761,5 +1761,57 @@ namespace OffShoot
         {
             BusinessLogic.Engine.LANRINIAEngineProvider.Instance.ClearSuccessfulTransfers();
         }
+
+        #region Quit application
+        public void CloseApplication(bool restart = false, bool showOnboardingOnQuit = true)
+        {
+            // Confirmation is asked for only while files are being transferred or verified.
+            // Answering No leaves the application running. In every other state it quits straight
+            // away.
+            if (LANRINIAEngineProvider.Instance.EngineState.In(EngineState.TRANSFER, EngineState.VERIFICATION, EngineState.MHL_VERIFICATION))
+            {
+                MessageBoxResult isClosing = OffShoot.Dialogs.AlertDialog.ShowDialog(this, Localized.WarningOnQuitTitle, Localized.WarningOnQuitDescription, MessageBoxButton.YesNo);
+                if (isClosing == MessageBoxResult.Yes)
+                {
+                    _ = CancelAllJobsAndQuit(restart, showOnboardingOnQuit);
+                }
+            }
+            else
+            {
+                _ = CancelAllJobsAndQuit(restart, showOnboardingOnQuit);
+            }
+        }
+
+        public async Task CancelAllJobsAndQuit(bool restart, bool showOnboardingOnQuit)
+        {
+            // The engine cancels its jobs and waits for them to end; the settings are already in
+            // the registry, so there is nothing else to save.
+            await Task.Run(() => LANRINIAEngineProvider.Instance.Exit());
+
+            // The trial's quit page is shown before the application ends.
+            if (showOnboardingOnQuit)
+            {
+                await OnboardingLogic.ShowOnboardingOnQuit(this);
+            }
+
+            // On restart the same executable is started again with "waitforshutdown", so it waits
+            // until this instance has released the single-instance mutex.
+            if (restart)
+            {
+                try
+                {
+                    Process.Start(new ProcessStartInfo(Environment.ProcessPath, "waitforshutdown"));
+                }
+                catch (Exception e)
+                {
+                    _logger.Error("Exception while restarting OffShoot: " + e.Message);
+                }
+            }
+
+            // ShutdownMode is OnExplicitShutdown and Window_Closing cancels every close, so the
+            // application ends here.
+            Application.Current.Shutdown();
+        }
+        #endregion Quit application
     }
 }

@@ -10,6 +10,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using FenleNex.Win.SharedDependencies.Utilities.FileSystem;
+using FenleNex.Win.SharedDependencies.Utilities.Formatting;
 
 namespace OffShoot
 {
@@ -179,6 +180,17 @@ namespace OffShoot
             // clears it.
             EllipsisVisible = alsoSetEllipsis;
             TransferInfo = transferInfo;
+        }
+
+        /// <summary>
+        /// The time left is shown while the transfer runs and its speed gives an estimate; a
+        /// negative estimate means none yet.
+        /// </summary>
+        private void SetETA()
+        {
+            TransferETA = Job is { TransferInProgress: true } && Job.ExpectedTimeRemaining >= TimeSpan.Zero
+                ? Job.ExpectedTimeRemaining.ToFormattedString()
+                : string.Empty;
         }
 
         private string GetFailureDescription(TransferJobFailureReason failureReason)
