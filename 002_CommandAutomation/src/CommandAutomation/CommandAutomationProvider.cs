@@ -19,7 +19,6 @@ using FenleNex.Win.SharedDependencies.LicenseController.License;
 using FenleNex.Win.SharedDependencies.Utilities.Browser;
 using FenleNex.Win.SharedDependencies.Utilities.FileSystem;
 using FenleNex.Win.SharedDependencies.Utilities.Guids;
-using FenleNex.Win.SharedDependencies.Utilities.lang;
 using FenleNex.Win.SharedDependencies.Utilities.ProcessCommunication;
 using FenleNex.Win.SharedDependencies.UpdateController;
 using System;
@@ -389,6 +388,21 @@ namespace CommandAutomation
             _logger.Info("OffShoot Test Exception");
             _callbackLogger.Info("OffShoot Test Exception");
             SentrySdk.CaptureException(new Exception("Test Exception"));
+        }
+
+        /// <summary>
+        /// Turns on debug logging: the setting, read at the next start, and the log file of this
+        /// run, which from now on takes every level.
+        /// </summary>
+        private void SetDebugLoggingEnabled()
+        {
+            _logger.Info("Enabling debug logging");
+            _callbackLogger.Info("Enabling debug logging");
+            SettingProvider.Instance.SetValue("DebugLoggingEnabled", true);
+            foreach (var appender in LogManager.GetRepository().GetAppenders().OfType<log4net.Appender.AppenderSkeleton>().Where(appender => appender.Name == "RollingFileAppender"))
+            {
+                appender.Threshold = log4net.Core.Level.All;
+            }
         }
 
         #endregion
@@ -1002,26 +1016,26 @@ namespace CommandAutomation
 
             switch (ivnEx.Reason)
             {
-                case InvalidReasonType.NeedDirectoryAsDestination:
+                case InvalidReasonType.FILE_AS_DESTINATION:
                     logMessage = "Failed to set destination: '" + ivnEx.DiskLabel + "' is a file";
                     break;
 
-                case InvalidReasonType.PathDoesNotExists:
+                case InvalidReasonType.PATH_DOES_NOT_EXIST:
                     if (source)
                         logMessage = "Failed to set source: selected paths do not exists";
                     else
                         logMessage = "Failed to set destination: '" + ivnEx.DiskLabel + "' does not exists";
                     break;
 
-                case InvalidReasonType.SourceFilesFromMultipleDrives:
+                case InvalidReasonType.PATHS_ON_DIFFERENT_DRIVES:
                     logMessage = "Failed to set source: paths are on different drives";
                     break;
 
-                case InvalidReasonType.NonExistingDiskUsed:
+                case InvalidReasonType.DRIVE_DOES_NOT_EXIST:
                     logMessage = $"Failed to set {(source ? "source" : "destination")}: drive '{ivnEx.DiskLabel}' does not exist";
                     break;
 
-                case InvalidReasonType.DestinationNotWriteable:
+                case InvalidReasonType.DRIVE_IS_WRITE_PROTECTED:
                     logMessage = "Failed to set destination: '" + ivnEx.DiskLabel + "' is write protected";
                     break;
             }
