@@ -257,7 +257,7 @@ public partial class App
             // License-dependent properties are refreshed after CheckLicense so that
             // SoftActivationState and LicenseState below describe the current license.
             OffShootSettings.SettingProvider.Instance.UpdateLicenseDependantProperties();
-            if (OffShootSettings.SettingProvider.Instance.SoftActivationState == SoftActivationState.ValidSoftActivation &&
+            if (OffShootSettings.SettingProvider.Instance.SoftActivationState == SoftActivationState.ACTIVATIONPENDING &&
                 !LicenseController.Instance.ActivationsInUse)
             {
                 await LicenseController.Instance.ActivateLicense(null, true);
@@ -281,7 +281,7 @@ public partial class App
             }
 
             // Alert user and quit if the license is invalid
-            else if (OffShootSettings.SettingProvider.Instance.LicenseState == LicenseState.Invalid)
+            else if (OffShootSettings.SettingProvider.Instance.LicenseState == LicenseState.INVALID)
             {
                 Dialogs.AlertDialog.ShowCustomDialog(null,
                     Localization.Localized.LicenseInvalidErrorTitle,

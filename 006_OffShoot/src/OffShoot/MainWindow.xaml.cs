@@ -34,7 +34,6 @@ using Onboarding;
 using Resources;
 using Resources.Types;
 using Service;
-using Service.Arguments;
 using FenleNex.Win.SharedDependencies.HermesController;
 using FenleNex.Win.SharedDependencies.LicenseController.License;
 using FenleNex.Win.SharedDependencies.LicenseController.License.Types;
@@ -48,7 +47,6 @@ using FenleNex.Win.SharedDependencies.UIComponents.Components.Ribbon.ViewModels;
 using FenleNex.Win.SharedDependencies.UpdateController;
 using FenleNex.Win.SharedDependencies.UpdateController.Types;
 using FenleNex.Win.SharedDependencies.Utilities.Browser;
-using FenleNex.Win.SharedDependencies.Utilities.Cache;
 using FenleNex.Win.SharedDependencies.Utilities.Collection;
 using FenleNex.Win.SharedDependencies.Utilities.ExtendedClasses;
 using FenleNex.Win.SharedDependencies.Utilities.FileSystem;
@@ -605,7 +603,7 @@ namespace OffShoot
                         await Dispatcher.BeginInvoke(new Action(async () =>
                         {
                             if (BusinessLogic.Engine.LANRINIAEngineProvider.Instance.EngineState !=
-                                EngineState.Transferring)
+                                EngineState.TRANSFER)
                             {
                                 var onboardingCommands = await OnboardingLogic.ShowOnboardingForLicense(
                                     LicenseController.Instance.LicenseInformation,
@@ -987,7 +985,7 @@ namespace OffShoot
 
             // The tampered-clock alert is queued rather than shown inline, so Loaded finishes
             // first. When it applies, the soft-activation check is skipped.
-            if (LicenseController.Instance.LicenseInformation.Error == LicenseError.DateTimeTampered)
+            if (LicenseController.Instance.LicenseInformation.Error == LicenseError.DATETIME_TAMPERED)
             {
                 Application.Current?.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
                 {
@@ -995,7 +993,7 @@ namespace OffShoot
                 }));
             }
 
-            else if (SettingProvider.Instance.SoftActivationState == SoftActivationState.Detect)
+            else if (SettingProvider.Instance.SoftActivationState == SoftActivationState.DEACTIVATED)
             {
                 // The deactivation report is sent before the soft-activation alert is shown. The
                 // alert then blocks until the user chooses an option.
@@ -1012,12 +1010,12 @@ namespace OffShoot
             string title = string.Empty;
             string description = string.Empty;
 
-            if (deactivationType == DeactivationType.SOFT_DEACTIVATION)
+            if (deactivationType == DeactivationType.SOFT)
             {
                 title = Localized.SoftDeactivationAlertTitle;
                 description = Localized.SoftDeactivationAlertDescription;
             }
-            else if (deactivationType == DeactivationType.HARD_DEACTIVATION)
+            else if (deactivationType == DeactivationType.HARD)
             {
                 title = Localized.HardDeactivationAlertTitle;
                 description = Localized.HardDeactivationAlertDescription;
@@ -1088,60 +1086,60 @@ namespace OffShoot
 
         private void ShowActivationErrorIfNeeded(string key = null)
         {
-            if (LicenseController.Instance.LicenseInformation.Error != LicenseError.NoError)
+            if (LicenseController.Instance.LicenseInformation.Error != LicenseError.NONE)
             {
                 string title = string.Empty;
                 string description = string.Empty;
                 switch (LicenseController.Instance.LicenseInformation.Error)
                 {
-                    case LicenseError.TrialActivationError:
+                    case LicenseError.TRIAL_NOT_ELIGIBLE:
                         title = Localized.LicenseTrialActivationError;
                         description = Localized.LicenseErrorNotEligible;
                         break;
-                    case LicenseError.BadKeyPayloadError:
+                    case LicenseError.INVALID_KEY:
                         title = Localized.LicenseInvalidKey;
                         description = Localized.LicenseErrorInvalidKey;
                         break;
-                    case LicenseError.ServerKeyError:
+                    case LicenseError.KEY_NOT_FOUND:
                         title = Localized.LicenseInvalidKey;
                         description = Localized.LicenseErrorInvalidKey;
                         break;
-                    case LicenseError.Blocked:
+                    case LicenseError.BLOCKED:
                         title = Localized.LicenseActivationError;
                         description = Localized.LicenseErrorBlocked;
                         break;
-                    case LicenseError.AlreadyActivated:
+                    case LicenseError.ALREADY_ACTIVATED:
                         title = Localized.LicenseActivationError;
                         description = Localized.LicenseErrorAlreadyActivated;
                         break;
-                    case LicenseError.LicenseFull:
+                    case LicenseError.NO_ACTIVATIONS_LEFT:
                         title = Localized.LicenseNoActivationLeftError;
                         description = Localized.LicenseErrorNoActivationsLeft;
                         break;
-                    case LicenseError.ActivateProductError:
+                    case LicenseError.ACTIVATE_PROJECT_LICENSE_FAILED:
                         title = Localized.LicenseActivationError;
                         description = Localized.LicenseErrorActivateProjectLicenseFailed;
                         break;
-                    case LicenseError.ActivateLicenseError:
+                    case LicenseError.GENERAL:
                         title = Localized.LicenseGeneralError;
                         description = Localized.LicenseErrorGeneral;
                         break;
-                    case LicenseError.ProductUpgradeMaxActivations:
-                    case LicenseError.Unknown:
+                    case LicenseError.NO_LEASES_LEFT:
+                    case LicenseError.SERVER_ERROR:
                         title = Localized.LicenseActivationError;
                         // These two errors have no fixed text of their own. The description comes
                         // from the licence information itself.
                         description = LicenseController.Instance.LicenseInformation.ErrorDescription;
                         break;
-                    case LicenseError.NeedsInternet:
+                    case LicenseError.OFFLINE:
                         title = Localized.LicenseOfflineError;
                         description = Localized.LicenseErrorOffline;
                         break;
-                    case LicenseError.DateTimeTampered:
+                    case LicenseError.DATETIME_TAMPERED:
                         title = Localized.LicenseErrorDateTimeTamperedTitle;
                         description = Localized.LicenseErrorDateTimeTamperedDescription;
                         break;
-                    case LicenseError.NoError:
+                    case LicenseError.NONE:
                     default:
                         break;
                 }
@@ -1149,7 +1147,7 @@ namespace OffShoot
                 // All error dialogs are queued with BeginInvoke, so this method returns before the
                 // user answers them. Only NeedsInternet and LicenseFull offer link buttons, and
                 // each button index is tied to its own case in the switch that follows.
-                if (LicenseController.Instance.LicenseInformation.Error == LicenseError.NeedsInternet)
+                if (LicenseController.Instance.LicenseInformation.Error == LicenseError.OFFLINE)
                 {
                     Application.Current?.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
                     {
@@ -1168,7 +1166,7 @@ namespace OffShoot
                         }
                     }));
                 }
-                else if (LicenseController.Instance.LicenseInformation.Error == LicenseError.LicenseFull)
+                else if (LicenseController.Instance.LicenseInformation.Error == LicenseError.NO_ACTIVATIONS_LEFT)
                 {
                     Application.Current?.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
                     {
@@ -1218,7 +1216,7 @@ namespace OffShoot
                     // A licence change is never allowed to interrupt a transfer with onboarding
                     // dialogs. It is deferred, and ICopyEngine_PropertyChanged picks it up on the
                     // next EngineState change.
-                    if (LANRINIAEngineProvider.Instance.EngineState == EngineState.Transferring)
+                    if (LANRINIAEngineProvider.Instance.EngineState == EngineState.TRANSFER)
                     {
                         _showLicenseOnboardingOnIdle = true;
                     }
@@ -1244,12 +1242,12 @@ namespace OffShoot
             // MHL and ReportingMedia are kept only for an activated Pro licence or during
             // evaluation. Any other licence state forces them off. This runs after the onboarding
             // dispatch, whether or not that dispatch was cancelled.
-            if (LicenseController.Instance.LicenseInformation.LicenseState != LicenseState.AlreadyActivated ||
+            if (LicenseController.Instance.LicenseInformation.LicenseState != LicenseState.LICENSED ||
                 !LicenseController.Instance.LicenseInformation.Pro)
             {
                 if (!(FenleNex.Win.SharedDependencies.Utilities.Collection.CollectionHelper.In(
-                          LicenseController.Instance.LicenseInformation.LicenseState, LicenseState.Evaluation,
-                          LicenseState.EvaluationExpired)))
+                          LicenseController.Instance.LicenseInformation.LicenseState, LicenseState.TRIAL,
+                          LicenseState.TRIALEXPIRED)))
                 {
                     SettingProvider.Instance.SetValue("MHL", MHLType.None);
                     SettingProvider.Instance.SetValue("ReportingMedia", false);
@@ -1294,10 +1292,10 @@ namespace OffShoot
             {
                 RunningVersion = SettingProvider.Instance.ApplicationVersion,
                 RibbonReleaseType = ConvertReleaseType(SettingProvider.AppReleaseType),
-                Licensed = CollectionHelper.In(SettingProvider.Instance.LicenseState, LicenseState.AlreadyActivated),
+                Licensed = CollectionHelper.In(SettingProvider.Instance.LicenseState, LicenseState.LICENSED),
                 Trial = SettingProvider.Instance.InTrial,
                 NumberOfDaysLeftInTrial = SettingProvider.Instance.TrialDaysLeft,
-                UnlicensedText = Localized.DorbeRenModeUnLicensed,
+                UnlicensedText = Localized.OneGBModeUnLicensed,
                 NumberOfUpdates = SettingProvider.Instance.AvailableUpdatesCount,
             };
 

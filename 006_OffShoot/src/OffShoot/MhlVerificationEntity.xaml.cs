@@ -1,4 +1,3 @@
-using Dependencies;
 using IBusinessLogic.Entities.Job;
 using log4net;
 using Localization;

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
@@ -160,7 +161,7 @@ namespace OffShoot
                 // With a custom label in use, this action clears it. Otherwise the custom label is
                 // seeded from the auto label, or from the standard label when the auto label is
                 // empty. It is then focused, and the whole text gets selected for overwriting.
-                if ((DataContext as Node).LabelType == LabelType.CustomLabel)
+                if ((DataContext as Node).LabelType == LabelType.CUSTOM)
                 {
                     (DataContext as Node).CustomLabel = null;
                 }

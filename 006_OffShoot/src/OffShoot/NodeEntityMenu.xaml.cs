@@ -22,7 +22,6 @@ using Service;
 using Service.DriveVendors.Interfaces;
 using Service.DriveVendors.IXDEFEN;
 using IBusinessLogic.Exceptions;
-using FenleNex.Win.SharedDependencies.Utilities.Extensions;
 using FenleNex.Win.SharedDependencies.Utilities.FileSystem;
 using FenleNex.Win.SharedDependencies.LicenseController.License;
 using FenleNex.Win.SharedDependencies.LicenseController.License.Types;
@@ -741,7 +740,7 @@ namespace OffShoot
         /// </summary>
         private void BrowseIngestClick(object sender, RoutedEventArgs e)
         {
-            if (OffShootSettings.SettingProvider.Instance.LicenseState == LicenseState.Trial && !OffShootSettings.SettingProvider.Instance.IsProLicence)
+            if (OffShootSettings.SettingProvider.Instance.LicenseState == LicenseState.TRIAL && !OffShootSettings.SettingProvider.Instance.IsProLicence)
             {
                 OpenUpgradeProDialog();
                 return;
