@@ -182,7 +182,8 @@ public partial class App
 
         var waitForShutdown = false;
 
-        if (ServiceProvider.Instance.ServiceState == ServiceState.STARTED)
+        // The service is started when it is installed but not running (ERROR).
+        if (ServiceProvider.Instance.ServiceState == ServiceState.ERROR)
         {
             await ServiceProvider.Instance.StartServiceAsync();
         }
@@ -444,7 +445,8 @@ public partial class App
 
         var options = new SentryOptions
         {
-            Dsn = Constants.SENTRY_URL,
+            // Without a DSN the SDK is disabled, so nothing is sent.
+            Dsn = Constants.SENTRY_URL ?? SentryConstants.DisableSdkDsnValue,
             StackTraceMode = StackTraceMode.Original,
             AutoSessionTracking = true,
             Release = VersionFormatting.ToFriendlyString(OffShootSettings.SettingProvider.Instance.ApplicationVersion)
