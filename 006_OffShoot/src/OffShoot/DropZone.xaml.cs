@@ -77,13 +77,13 @@ namespace OffShoot
             AddSourceMode mode = SettingProvider.Instance.GetValue<AddSourceMode>("AddSourceMode");
             string?[]? selectedPaths = OpenDirectoryDialog();
 
-            if (mode == AddSourceMode.Negation) 
+            if (mode == AddSourceMode.INDEPENDENT) 
             { 
                 // In Negation mode, releasing Alt gives uncollection and holding Alt gives
                 // collection. Standard mode is the reverse. Any other mode always passes false.
                 uncollection = (Keyboard.Modifiers & ModifierKeys.Alt) != ModifierKeys.Alt;
             }
-            else if (mode == AddSourceMode.Standard) 
+            else if (mode == AddSourceMode.COLLECTION) 
             {
                 uncollection = (Keyboard.Modifiers & ModifierKeys.Alt) == ModifierKeys.Alt;
             }
@@ -350,11 +350,11 @@ namespace OffShoot
                 {
                     bool uncollection = false;
 
-                    if (mode == AddSourceMode.Negation)
+                    if (mode == AddSourceMode.INDEPENDENT)
                     {
                         uncollection = (Keyboard.Modifiers & ModifierKeys.Alt) != ModifierKeys.Alt;
                     }
-                    else if (mode == AddSourceMode.Standard)
+                    else if (mode == AddSourceMode.COLLECTION)
                     {
                         uncollection = (Keyboard.Modifiers & ModifierKeys.Alt) == ModifierKeys.Alt;
                     }

@@ -53,7 +53,7 @@ namespace OffShoot
         public bool Editing = false;
 
         protected const Int32 EllipsisCutoffLength = 26;
-        private CascadingGroupPosition _cascadingGroupPosition = CascadingGroupPosition.NonCascading;
+        private CascadingGroupPosition _cascadingGroupPosition = CascadingGroupPosition.NONE;
         private bool _dragging = false;
         private bool _isActive;
         private bool _isCascadingDropAllowed;
@@ -408,7 +408,7 @@ namespace OffShoot
                 // Local disks, buckets, or any disk while browsing is off open the node in
                 // Explorer. Remote disks follow the browse mode; any mode other than SourceFolder
                 // or IngestFolder does nothing.
-                if ((DataContext as Node).Location == NodeLocation.Local || diskbrowsemode == DiskBrowseMode.Off || (DataContext as Node).Storage is Bucket)
+                if ((DataContext as Node).Location == NodeLocation.Local || diskbrowsemode == DiskBrowseMode.WINDOWS_EXPLORER || (DataContext as Node).Storage is Bucket)
                 {
                     if (e.ChangedButton == MouseButton.Left)
                     {
@@ -431,12 +431,12 @@ namespace OffShoot
                 }
                 else
                 {
-                    if (diskbrowsemode == DiskBrowseMode.SourceFolder)
+                    if (diskbrowsemode == DiskBrowseMode.FOLDER_BROWSER)
                     {
                         BrowseDisks.BrowseSourceFolder(DataContext as Node);
                         return;
                     }
-                    if (diskbrowsemode == DiskBrowseMode.IngestFolder)
+                    if (diskbrowsemode == DiskBrowseMode.INGEST_BROWSER)
                     {
                         BrowseDisks.BrowseIngest(DataContext as Node);
                         return;
@@ -646,11 +646,11 @@ namespace OffShoot
                     //If this is first, and has no child nodes, its IS intermediate disk only.
                     if (node.CascadingNodes.Count == 0)
                     {
-                        this.CascadingGroupPosition = CascadingGroupPosition.NonCascading;
+                        this.CascadingGroupPosition = CascadingGroupPosition.NONE;
                     }
                     else //It has one or more children
                     {
-                        this.CascadingGroupPosition = CascadingGroupPosition.SingleFirst;
+                        this.CascadingGroupPosition = CascadingGroupPosition.TOP;
                     }
                     return;
                 }
@@ -664,17 +664,17 @@ namespace OffShoot
                         //Check whether node has any cascading nodes of its own!
                         if (node.CascadingNodes.Count == 0) //no, so set group position as last.
                         {
-                            this.CascadingGroupPosition = CascadingGroupPosition.SingleLast;
+                            this.CascadingGroupPosition = CascadingGroupPosition.BOTTOM;
                             return;
                         }
                         //otherwise (if it does have cascading children) fall through to set 'middle';
                     }
-                    this.CascadingGroupPosition = CascadingGroupPosition.Middle;
+                    this.CascadingGroupPosition = CascadingGroupPosition.MIDDLE;
                 }
                 else
                 {
                     //Remainder - the parent has no cascading nodes, so not part of a group.
-                    this.CascadingGroupPosition = CascadingGroupPosition.NonCascading;
+                    this.CascadingGroupPosition = CascadingGroupPosition.NONE;
                 }
             }
         }

@@ -98,7 +98,7 @@ namespace OffShoot
                 return (DataContext as Node).Storage is Drive drive
                     && drive is not UNCDrive
                     && drive is not CloudDrive
-                    && drive.StorageType == StorageType.UsbDrive;
+                    && drive.StorageType == StorageType.EXTERNAL;
             }
         }
         /// <summary>
@@ -127,7 +127,7 @@ namespace OffShoot
         {
             get
             {
-                return (DataContext as Node).Storage is UNCDrive && (DataContext as Node).Location == NodeLocation.Unused;
+                return (DataContext as Node).Storage is UNCDrive && (DataContext as Node).Location == NodeLocation.UNUSED;
             }
         }
         /// <summary>
@@ -139,7 +139,7 @@ namespace OffShoot
             {
                 return (DataContext as Node).Storage is Drive drive
                     && drive is not UNCDrive
-                    && drive.StorageType == StorageType.NetworkDrive;
+                    && drive.StorageType == StorageType.NETWORK;
             }
         }
         /// <summary>
@@ -258,7 +258,7 @@ namespace OffShoot
         private void SetLabelMenuItemEnabled()
         {
             Node node = DataContext as Node;
-            LabelMenuItemEnabled = node.Location != NodeLocation.Destinations
+            LabelMenuItemEnabled = node.Location != NodeLocation.DESTINATIONS
                                 && (node.WorkFlow == null || node.WorkFlow.SourceReview == null || !node.WorkFlow.LabelPatternIsUsed);
         }
 
@@ -286,7 +286,7 @@ namespace OffShoot
         {
             CascadeMenuEnabled = (DataContext as Node).CascadingNodes.Count == 0
                                 && (DataContext as Node).ParentCascadingNode == null
-                                && (DataContext as Node).Location != NodeLocation.Sources
+                                && (DataContext as Node).Location != NodeLocation.SOURCES
                                 && CurrentDestinations.Any();
         }
 
@@ -463,7 +463,7 @@ namespace OffShoot
                         case Service.DriveVendors.RalleLor.RalleLorMediaType.UKNOWN:
                             detailedDescription = string.Format(Localized.RalleLorHealthCheckResultDetailedUKNOWNDescription, ralleLorHealthCheckFinishedArgs.SpareLife, ralleLorHealthCheckFinishedArgs.ProgrammingLife);
                             break;
-                        case Service.DriveVendors.RalleLor.RalleLorMediaType.SD:
+                        case Service.DriveVendors.RalleLor.RalleLorMediaType.SDC:
                             detailedDescription = string.Format(Localized.RalleLorHealthCheckResultDetailedSDCDescription, ralleLorHealthCheckFinishedArgs.SpareBlockCount, ralleLorHealthCheckFinishedArgs.RTBBCount, ralleLorHealthCheckFinishedArgs.AverageEraseCount, ralleLorHealthCheckFinishedArgs.EraseCountRecommendedLimit);
                             break;
                         case Service.DriveVendors.RalleLor.RalleLorMediaType.CFX:
@@ -778,7 +778,7 @@ namespace OffShoot
                     Node node = DataContext as Node;
                     node.Paths = selectedPaths;
                     // A node that is already a destination only has its paths replaced.
-                    if (node.Location != NodeLocation.Destinations)
+                    if (node.Location != NodeLocation.DESTINATIONS)
                     {
                         HandleDroppedDrive(BusinessLogic.Engine.LANRINIAEngineProvider.Instance.Destinations);
                     }
@@ -912,7 +912,7 @@ namespace OffShoot
             node.Paths = selection;
             // A node not yet among the sources is moved there, and the move handles the rest. A
             // node that is already a source only logs when its paths actually changed.
-            if (node.Location != NodeLocation.Sources)
+            if (node.Location != NodeLocation.SOURCES)
             {
                 HandleDroppedDrive(BusinessLogic.Engine.LANRINIAEngineProvider.Instance.Sources);
             }
@@ -938,7 +938,7 @@ namespace OffShoot
             if (node.Storage.FileOrFolderExists(path))
             {
                 node.Paths = new string[] { path };
-                if (node.Location != NodeLocation.Destinations)
+                if (node.Location != NodeLocation.DESTINATIONS)
                 {
                     HandleDroppedDrive(BusinessLogic.Engine.LANRINIAEngineProvider.Instance.Destinations);
                 }
@@ -965,7 +965,7 @@ namespace OffShoot
                     if (node.Storage.FileOrFolderExists(path))
                     {
                         node.Paths = new string[] { path };
-                        if (node.Location != NodeLocation.Destinations)
+                        if (node.Location != NodeLocation.DESTINATIONS)
                         {
                             HandleDroppedDrive(BusinessLogic.Engine.LANRINIAEngineProvider.Instance.Destinations);
                         }

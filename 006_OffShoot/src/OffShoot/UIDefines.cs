@@ -355,12 +355,12 @@ namespace OffShoot
             // override path is present. Unknown node types give null.
             return node.NodeType switch
             {
-                NodeType.Root => GetNodeImageForRoot(node.Storage),
-                NodeType.Directory => IconHelper.GetIconForFolder(overridenPath ?? node.Paths[0]),
-                NodeType.File => IconHelper.GetIconForFile(overridenPath ?? node.Paths[0]),
-                NodeType.DirectoryCollection => FileCollectionImage,
-                NodeType.FileCollection => FolderCollectionImage,
-                NodeType.MixedCollection => MixedCollectionImage,
+                NodeType.ROOT => GetNodeImageForRoot(node.Storage),
+                NodeType.FOLDER => IconHelper.GetIconForFolder(overridenPath ?? node.Paths[0]),
+                NodeType.FILE => IconHelper.GetIconForFile(overridenPath ?? node.Paths[0]),
+                NodeType.FOLDERCOLLECTION => FileCollectionImage,
+                NodeType.FILECOLLECTION => FolderCollectionImage,
+                NodeType.MIXEDCOLLECTION => MixedCollectionImage,
                 _ => null
             };
         }
@@ -375,21 +375,21 @@ namespace OffShoot
 
             switch (nodeType)
             {
-                case NodeType.Root:
+                case NodeType.ROOT:
                     image = DiskImageDefault;
                     break;
 
-                case NodeType.File:
-                case NodeType.DirectoryCollection:
+                case NodeType.FILE:
+                case NodeType.FOLDERCOLLECTION:
                     image = FileCollectionImage;
                     break;
 
-                case NodeType.Directory:
-                case NodeType.FileCollection:
+                case NodeType.FOLDER:
+                case NodeType.FILECOLLECTION:
                     image = FolderCollectionImage;
                     break;
 
-                case NodeType.MixedCollection:
+                case NodeType.MIXEDCOLLECTION:
                     image = MixedCollectionImage;
                     break;
             }
@@ -424,11 +424,11 @@ namespace OffShoot
             {
                 // no unique icon exists, try to map to a core set of generic icons
 
-                if (storage.StorageType == IBusinessLogic.Entities.Storage.StorageType.DAS)
+                if (storage.StorageType == IBusinessLogic.Entities.Storage.StorageType.WINDRIVE)
                     finalIcon = DiskImageWindows;
-                else if (storage.StorageType == IBusinessLogic.Entities.Storage.StorageType.NAS)
+                else if (storage.StorageType == IBusinessLogic.Entities.Storage.StorageType.NETWORK)
                     finalIcon = DiskImageNetwork;
-                else if (storage.StorageType == IBusinessLogic.Entities.Storage.StorageType.S3Bucket)
+                else if (storage.StorageType == IBusinessLogic.Entities.Storage.StorageType.S3)
                 {
                     // An S3Bucket storage type is treated as a Bucket here. Providers not listed
                     // get the generic S3 icon.
@@ -437,25 +437,25 @@ namespace OffShoot
                         case Resources.Types.S3ProviderType.AWS:
                             finalIcon = DiskImageAWS;
                             break;
-                        case Resources.Types.S3ProviderType.AMove:
+                        case Resources.Types.S3ProviderType.AMOVE:
                             finalIcon = DiskImageAmove;
                             break;
-                        case Resources.Types.S3ProviderType.Backblaze:
+                        case Resources.Types.S3ProviderType.BACKBLAZE:
                             finalIcon = DiskImageBackblaze;
                             break;
-                        case Resources.Types.S3ProviderType.ObjectMatrix:
+                        case Resources.Types.S3ProviderType.OBJECTMATRIX:
                             finalIcon = DiskImageObjectMatrix;
                             break;
-                        case Resources.Types.S3ProviderType.Wasabi:
+                        case Resources.Types.S3ProviderType.WASABI:
                             finalIcon = DiskImageWasabi;
                             break;
-                        case Resources.Types.S3ProviderType.Seagate:
+                        case Resources.Types.S3ProviderType.SEAGATE:
                             finalIcon = DiskImageSeagate;
                             break;
-                        case Resources.Types.S3ProviderType.Storj:
+                        case Resources.Types.S3ProviderType.STORJ:
                             finalIcon = DiskImageStorj;
                             break;
-                        case Resources.Types.S3ProviderType.Symply:
+                        case Resources.Types.S3ProviderType.SYMPLY:
                             finalIcon = DiskImageSymply;
                             break;
                         default:

@@ -39,9 +39,9 @@ namespace OffShoot.UiUtils
                     // The dialog returns null when it is cancelled or a check fails. The exception
                     // this causes is caught by the catch at the end, and nothing changes.
                     paths = OpenDirectoryDialog(true, node).ToList();
-                    if (setting == AddSourceMode.Add)
+                    if (setting == AddSourceMode.INDEPENDENT)
                         shiftPressed = (Keyboard.Modifiers & ModifierKeys.Shift) != ModifierKeys.Shift;
-                    else if (setting == AddSourceMode.Replace)
+                    else if (setting == AddSourceMode.COLLECTION)
                         shiftPressed = (Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift;
                 }
                 else if (node.Storage is Bucket)
@@ -60,12 +60,12 @@ namespace OffShoot.UiUtils
                         // A source node is removed from both the source list and the review list,
                         // so the replacement is not reviewed twice. A disk-image node is removed
                         // from the unused list instead.
-                        if (node.Location == NodeLocation.Source)
+                        if (node.Location == NodeLocation.SOURCES)
                         {
                             LANRINIAEngineProvider.Instance.Sources.Remove(node);
                             LANRINIAEngineProvider.Instance.TransferReviews.Remove(node);
                         }
-                        else if (node.Location == NodeLocation.OffShootDiskImages)
+                        else if (node.Location == NodeLocation.UNUSED)
                             LANRINIAEngineProvider.Instance.Unused.Remove(node);
 
                         LANRINIAEngineProvider.Instance.HandlePathList(LANRINIAEngineProvider.Instance.Sources,
@@ -77,7 +77,7 @@ namespace OffShoot.UiUtils
                         // A non-source node with new paths is handed on as a dropped drive so the
                         // engine can add it to the sources.
                         node.Paths = paths.ToArray();
-                        if (node.Location == NodeLocation.Source)
+                        if (node.Location == NodeLocation.SOURCES)
                             EventLogging.EventLogsProvider.Instance.SourceAdded(node.CalculatedSourceLabel, node.Paths);
                         else
                             HandleDroppedDrive(LANRINIAEngineProvider.Instance.Sources, node);
@@ -105,7 +105,7 @@ namespace OffShoot.UiUtils
                     var indexList = ((IIndexDirectory)containerList[0].IndexRoot).GetSelectedItems().Result;
                     // The source node is removed only after a selection is confirmed. A cancelled
                     // dialog leaves the existing source in place.
-                    if (target.Location == NodeLocation.Source)
+                    if (target.Location == NodeLocation.SOURCES)
                     {
                         LANRINIAEngineProvider.Instance.Sources.Remove(target);
                         LANRINIAEngineProvider.Instance.TransferReviews.Remove(target);
