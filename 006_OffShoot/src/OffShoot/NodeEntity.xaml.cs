@@ -401,7 +401,7 @@ namespace OffShoot
 
         private void UserControl_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
-            var diskbrowsemode = SettingProvider.Instance.GetValue<DiskBrowseMode>(nameof(SettingProvider.DiskBrowseMode));
+            var diskbrowsemode = SettingProvider.Instance.GetValue<DiskBrowseMode>("DiskBrowseMode");
 
             if (!ReferenceEquals(DataContext, BindingOperations.DisconnectedSource))
             {

@@ -37,7 +37,7 @@ namespace OffShoot
 
 			SettingProvider.Instance.PropertyChanged += (s, e) =>
 			{
-				if (e.PropertyName == nameof(SettingProvider.MoveEnabled))
+				if (e.PropertyName == "MoveEnabled")
 				{
 					MoveEnabledSetting_PropertyChanged(s, e);
 				}

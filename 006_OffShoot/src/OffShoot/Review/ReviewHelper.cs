@@ -2,20 +2,27 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using IBusinessLogic.Entities.Review;
 
-namespace RalvaRel.Review;
+namespace OffShoot.Review;
 
 internal static class ReviewHelper
 {
-    public static void FocusFirstReviewField(ItemsControl control)
+    /// <summary>
+    /// Checks every review field shown and puts the keyboard focus in the first one that is not valid.
+    /// </summary>
+    public static void FocusFirstInvalidReviewField(ItemsControl control)
     {
+        foreach (var field in control.Items.OfType<IReviewField>())
+            field.Validate();
+
         var focusSet = false;
         EnumerateVisualTreeItemsControl(control, ref focusSet);
     }
 
     /// <summary>
     /// Depth-first walk in visual-tree order; insideReviewField stays true for every descendant of
-    /// a ReviewField, so controls outside any ReviewField are never focused.
+    /// an invalid ReviewField, so controls outside one are never focused.
     /// </summary>
     private static void EnumerateVisualTreeItemsControl(DependencyObject fe, ref bool focusSet, bool insideReviewField = false)
     {
@@ -30,9 +37,10 @@ internal static class ReviewHelper
 
             if (childComponent is not null)
             {
-                if (childComponent is ReviewField)
+                if (childComponent is ReviewField reviewField)
                 {
-                    EnumerateVisualTreeItemsControl(childComponent, ref focusSet, insideReviewField: true);
+                    if ((reviewField.DataContext as IReviewField)?.Valid == false)
+                        EnumerateVisualTreeItemsControl(childComponent, ref focusSet, insideReviewField: true);
                 }
                 else
                 {
