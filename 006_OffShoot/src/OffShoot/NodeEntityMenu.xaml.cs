@@ -777,6 +777,8 @@ namespace OffShoot
                 {
                     Node node = DataContext as Node;
                     node.Paths = selectedPaths;
+                    // The chosen folder is offered again under the node menu's recent folders.
+                    OffShootSettings.SettingProvider.Instance.AddRecentDestination(node.Storage.GetRelativePathFromRoot(selectedPaths[0]).Trim(Path.DirectorySeparatorChar));
                     // A node that is already a destination only has its paths replaced.
                     if (node.Location != NodeLocation.DESTINATIONS)
                     {

@@ -45,14 +45,14 @@ namespace OffShoot
 
         /// <summary>
         /// Exists is checked once, here, and is not updated if the folder is later created or
-        /// removed. The check path is driveLetter followed by a backslash and then path.
+        /// removed. The check path is path under driveLetter.
         /// </summary>
         public RecentFolder(string driveLetter, string path)
         {
             FullPath = path;
             // Path.GetFileName returns an empty string when the path ends in a separator.
             FolderName = Path.GetFileName(path);
-            Exists = Directory.Exists(driveLetter + @"\" + path);
+            Exists = Directory.Exists(Path.Combine(driveLetter, path));
         }
     }
 }

@@ -55,6 +55,9 @@ namespace OffShoot.UiUtils
                 // With no paths selected, the node is left untouched.
                 if (paths.Count > 0)
                 {
+                    // The chosen folders are offered again under the node menu's recent folders.
+                    paths.ForEach(path => OffShootSettings.SettingProvider.Instance.AddRecentSource(node.Storage.GetRelativePathFromRoot(path).Trim(Path.DirectorySeparatorChar)));
+
                     if (shiftPressed)
                     {
                         // A source node is removed from both the source list and the review list,
