@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using FenleNex.Win.SharedDependencies.Utilities.Formatting;
-using FenleNex.Win.SharedDependencies.StorageBrowserEntity.Controls;
 
 namespace OffShoot;
 
