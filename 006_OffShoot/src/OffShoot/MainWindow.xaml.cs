@@ -254,7 +254,7 @@ namespace OffShoot
                 }
                 else
                 {
-                    OffShoot.Dialogs.AlertDialog.Show(this, title, description);
+                    OffShoot.Dialogs.AlertDialog.Show(this, title, description, MessageBoxButton.OK);
                 }
             }
             else

@@ -689,7 +689,7 @@ namespace OffShoot
                     // handler closes it. Its title names the version of the first pending update,
                     // which is the one about to be applied.
                     var alertProgress = new AlertDialog(Window.GetWindow(this), string.Format(Localized.IXDEFENFirmwareUpdateProgressTitle, update.Item2),
-                                                        string.Format(Localized.IXDEFENFirmwareUpdateProgressDescription, drive.VolumeName), [], null, true);
+                                                        string.Format(Localized.IXDEFENFirmwareUpdateProgressDescription, drive.VolumeName), Array.Empty<Tuple<string, bool, Action>>(), null, true);
                     ServiceProvider.Instance.IXDEFENManager.FirmwareUpdateFinished += OnIXDEFENFirmwareUpdateFinished(alertProgress, drive);
                     drive.IXDEFENFirmwareUpdate();
                     alertProgress.Show();
