@@ -40,6 +40,14 @@ namespace Resources.Types
         /// Used when the one-gigabyte limit of OffShootMode.ONE_GB stops a copy.
         /// </summary>
         [Description("limited by 1 GB limit")]
-        LIMITED
+        LIMITED,
+        [Description("destination file is older")]
+        SKIPPED_DESTINATION_OLDER,
+        [Description("destination file is newer")]
+        SKIPPED_DESTINATION_NEWER,
+        [Description("destination file exists")]
+        DESTINATIONFILE_EXISTS,
+        [Description("destination file equals source")]
+        DESTINATIONFILE_EQUALS
     }
 }

@@ -10,6 +10,8 @@ namespace Resources.Types
         [Description("legacy MHLs")]
         LEGACY_MHL,
         [Description("ASC MHLs")]
-        ASC_MHL
+        ASC_MHL,
+        [Description("MHL seeds")]
+        MHLSeed
     }
 }

@@ -13,7 +13,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Resources.Types;
-using FenleNex.Win.SharedDependencies.Utilities.Json;
 using FenleNex.Win.SharedDependencies.Utilities.FileSystem;
 using IBusinessLogic.Entities.Hash;
 using FenleNex.Win.SharedDependencies.HermesController;
@@ -122,7 +121,7 @@ public class ExecutionLog : IExecutionLog
 
             // A partial job only downgrades a clean SUCCESS to SUCCESS_LIMITED; WARNINGS or FAILED
             // are kept. STOPPED overrides any earlier status.
-            if (ProcessReport.Status == ReportStatus.SUCCESS && status == JobStatus.PARTIAL)
+            if (ProcessReport.Status == ReportStatus.SUCCESS && status == JobStatus.LIMITED)
                 ProcessReport.Status = ReportStatus.SUCCESS_LIMITED;
             else if (status == JobStatus.STOPPED)
                 ProcessReport.Status = ReportStatus.STOPPED;

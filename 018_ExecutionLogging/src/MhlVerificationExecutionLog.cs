@@ -34,7 +34,7 @@ public class MhlVerificationExecutionLog : IMhlVerificationExecutionLog
         _reportImplementations.Add(new MhlVerificationLogBuilder(mhlType, mhlFilePath, sourceNode));
         // The extra AscMhl verification log is written only for ASCMHL lists; other list types get
         // just the general verification log.
-        if (mhlType == MHLType.ASCMHL)
+        if (mhlType == MHLType.ASC_MHL)
             _reportImplementations.Add(new AscMhlVerificationLogBuilder(mhlFilePath, sourceNode));
     }
 

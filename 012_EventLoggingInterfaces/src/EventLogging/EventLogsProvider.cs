@@ -207,7 +207,7 @@ namespace EventLogging
             var scriptEvent = new TransfersAddedEvent()
             {
                 AddedAt = addedAt.ToString("yyyyMMddHHmmss"),
-                TransferType = transferType == TransferType.Move ? "Move" : "Transfer",
+                TransferType = transferType == TransferType.MOVE ? "Move" : "Transfer",
                 TransferGroups = transferGroups.Select(transfergroup => new Transfergroup() 
                 { Id = transfergroup.Id,
                   SourcePaths = transfergroup.SourcePaths,

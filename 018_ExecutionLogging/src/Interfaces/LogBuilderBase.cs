@@ -8,6 +8,7 @@ using IBusinessLogic.Entities.Nodes;
 using log4net;
 using OffShootSettings;
 using FenleNex.Win.SharedDependencies.Utilities.Enums;
+using FenleNex.Win.SharedDependencies.Utilities.FileSystem;
 using FenleNex.Win.SharedDependencies.Utilities.Formatting;
 
 namespace ExecutionLogging.Interfaces
@@ -119,6 +120,16 @@ namespace ExecutionLogging.Interfaces
 
             sb.Append(fileExtension);
             return sb.ToString();
+        }
+
+        /// <summary>
+        /// Copies the file into the folder, which is created when missing. A name already taken
+        /// there gets a " (n)" suffix.
+        /// </summary>
+        protected void CopyToFolder(string folder, string file)
+        {
+            FileFolderHelper.CreateFolderIfNotExists(folder);
+            File.Copy(file, FilenameFormatting.EnsureValidFileName(folder, Path.GetFileName(file)));
         }
 
         #endregion

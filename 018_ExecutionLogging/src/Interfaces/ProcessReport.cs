@@ -80,7 +80,7 @@ namespace ExecutionLogging.Interfaces
         {
             var ht = new List<HashTypeEnum>();
 
-            if (!Equals(sourceNode.WorkFlow.HashType, HashTypeEnum.OFF))
+            if (!Equals(sourceNode.WorkFlow.HashType, HashTypeEnum.NONE))
             {
                 ht.Add(sourceNode.WorkFlow.HashType);
 

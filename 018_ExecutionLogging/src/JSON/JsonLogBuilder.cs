@@ -6,7 +6,6 @@ using Resources;
 using Resources.Types;
 using Newtonsoft.Json;
 using FenleNex.Win.SharedDependencies.HermesController.DirectoryParser;
-using FenleNex.MHLController.Logging;
 using FenleNex.Win.SharedDependencies.Utilities.Enums;
 using FenleNex.Win.SharedDependencies.Utilities.Formatting;
 using FenleNex.Win.SharedDependencies.Utilities.FileSystem;
@@ -17,7 +16,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
-using FenleNex.UpdateController.DTO;
 
 namespace ExecutionLogging.JSON
 {
@@ -196,7 +194,7 @@ namespace ExecutionLogging.JSON
                 // The common source prefix is cut off so the id depends on the path inside the
                 // source. If the asset path is shorter than the prefix, Substring throws and the
                 // id falls back to the session id alone.
-                relativePath = string.IsNullOrEmpty(firstAssetPath) || string.IsNullOrEmpty(_sourceNode.CommonPath) ? string.Empty : firstAssetPath.Substring(_sourceNode.CommonPath.TrimEnd('\\').Length);
+                relativePath = string.IsNullOrEmpty(firstAssetPath) || string.IsNullOrEmpty(_sourceNode.CommonPath) ? string.Empty : firstAssetPath.Substring(_sourceNode.CommonPath.TrimEnd(Path.DirectorySeparatorChar).Length);
             }
             catch (ArgumentException)
             {
@@ -267,8 +265,8 @@ namespace ExecutionLogging.JSON
             
             return _report.CheckpointMode switch
             {
-                CheckpointMode.OneFile => "source",
-                CheckpointMode.TwoFile => "source_destination",
+                CheckpointMode.BACKUP => "source",
+                CheckpointMode.ARCHIVE => "source_destination",
                 _ => "unknown"
             };
         }
@@ -292,10 +290,10 @@ namespace ExecutionLogging.JSON
 
             try
             {
-                // Keeps the text from the first backslash on, which drops the drive or volume
-                // prefix. When there is no backslash, IndexOf gives -1 and the range throws, which
+                // Keeps the text from the first path separator on, which drops the drive or volume
+                // prefix. When there is no separator, IndexOf gives -1 and the range throws, which
                 // the catch turns into an empty path.
-                sourceFormattedFullName = string.IsNullOrEmpty(file.FileNameSource) ? string.Empty : file.FileNameSource[file.FileNameSource.IndexOf('\\')..];
+                sourceFormattedFullName = string.IsNullOrEmpty(file.FileNameSource) ? string.Empty : file.FileNameSource[file.FileNameSource.IndexOf(Path.DirectorySeparatorChar)..];
             }
             catch (ArgumentException)
             {
@@ -313,7 +311,7 @@ namespace ExecutionLogging.JSON
 
             try
             {
-                destinationFormattedFilePath = string.IsNullOrEmpty(file.FullPathName) ? string.Empty : file.FullPathName[file.FullPathName.IndexOf('\\')..];
+                destinationFormattedFilePath = string.IsNullOrEmpty(file.FullPathName) ? string.Empty : file.FullPathName[file.FullPathName.IndexOf(Path.DirectorySeparatorChar)..];
             }
             catch (ArgumentException)
             {

@@ -69,7 +69,7 @@ namespace ExecutionLogging.MHL
                 HashDate = processedFile.ProcessDate,
                 HistorySourceHash = processedFile.ExpectedHash,
                 VerificationSourceHash = processedFile.Hash,
-                MainHashType = processedFile.HashType
+                MainHashType = (FenleNex.Win.SharedDependencies.MHL.Interfaces.MHLSupportedHashTypeEnum)processedFile.HashType
             };
 
             // The hash slot is chosen by the type recorded on each file. The error message,
@@ -109,7 +109,7 @@ namespace ExecutionLogging.MHL
         /// </summary>
         private CreatorInfo _offshootCreatorInfo => new CreatorInfo
         (
-            appName: SettingProvider.Instance.LicenseType == LicenseType.Premium ? SettingProvider.Instance.AppNamePro : SettingProvider.Instance.AppName,
+            appName: SettingProvider.Instance.LicenseType == LicenseType.PRO ? SettingProvider.Instance.AppNamePro : SettingProvider.Instance.AppName,
             appVersion: SettingProvider.Instance.ApplicationVersion.ToFriendlyString(includeSubBuildNumber: false),
             host: Environment.MachineName
         );

@@ -1,5 +1,4 @@
 using ExecutionLogging.Interfaces;
-using IBusinessLogic.Entities.Clips;
 using IBusinessLogic.Entities.Nodes;
 using IBusinessLogic.Entities.WorkFlow;
 using OffShootSettings;
@@ -7,6 +6,7 @@ using Resources.Types;
 using FenleNex.Win.SharedDependencies.HermesController.DirectoryParser;
 using FenleNex.Win.SharedDependencies.MHL;
 using FenleNex.Win.SharedDependencies.MHL.Legacy;
+using CreatorInfo = FenleNex.Win.SharedDependencies.MHL.CreatorInfo;
 using FenleNex.Win.SharedDependencies.Utilities;
 using FenleNex.Win.SharedDependencies.Utilities.Collection;
 using FenleNex.Win.SharedDependencies.Utilities.Formatting;
@@ -105,7 +105,7 @@ namespace ExecutionLogging.MHL
                 HistorySourceHash = processedFile.HashValues.CheckpointHash,
                 CopySourceHash = processedFile.HashValues.CopyReadHash,
                 VerificationSourceHash = processedFile.HashValues.VerificationSourceHash,
-                MainHashType = processedFile.HashValues.HashType
+                MainHashType = (FenleNex.Win.SharedDependencies.MHL.Interfaces.MHLSupportedHashTypeEnum)processedFile.HashValues.HashType
             };
 
             // Prefers the destination verification hash, then the source verification hash. When
@@ -233,7 +233,7 @@ namespace ExecutionLogging.MHL
             // The destination root is stripped by length, so FullPathName must start with
             // finaldestinationRootFolder. For example, root "D:\Day1" with "D:\Day1\A\c.mov" gives
             // "A/c.mov".
-            var file = processedFile.FullPathName.Remove(0, finaldestinationRootFolder.Length).TrimStart('\\').Replace('\\', '/');
+            var file = processedFile.FullPathName.Remove(0, finaldestinationRootFolder.Length).TrimStart(Path.DirectorySeparatorChar).Replace('\\', '/');
 
             // Files the copy skipped or found already present are left out of the legacy list.
             // Other failures are still listed.

@@ -116,15 +116,15 @@ namespace ExecutionLogging.TXT
             var fileLog = new StringBuilder();
 
             // Moved or renamed entries show the new path first and the manifest path in brackets.
-            // Both drop the source common path and the leading backslash, so they read relative to
+            // Both drop the source common path and the leading path separator, so they read relative to
             // the source.
             if (string.IsNullOrEmpty(file.MovedOrRenamedFileNameSource))
             {
-                fileLog.AppendLine($"{file.FileNameSource.Replace(_sourceNode.CommonPath, string.Empty).TrimStart('\\')}");
+                fileLog.AppendLine($"{file.FileNameSource.Replace(_sourceNode.CommonPath, string.Empty).TrimStart(Path.DirectorySeparatorChar)}");
             }
             else
             {
-                fileLog.AppendLine($"{file.MovedOrRenamedFileNameSource.Replace(_sourceNode.CommonPath, string.Empty).TrimStart('\\')}  ({file.FileNameSource.Replace(_sourceNode.CommonPath, string.Empty).TrimStart('\\')})");
+                fileLog.AppendLine($"{file.MovedOrRenamedFileNameSource.Replace(_sourceNode.CommonPath, string.Empty).TrimStart(Path.DirectorySeparatorChar)}  ({file.FileNameSource.Replace(_sourceNode.CommonPath, string.Empty).TrimStart(Path.DirectorySeparatorChar)})");
             }
 
             return fileLog.ToString();
@@ -198,7 +198,7 @@ namespace ExecutionLogging.TXT
             var hashTypes = report.Files
                 .Select(p => p.HashType)
                 .Distinct()
-                .Where(ht => ht != HashTypeEnum.None || !report.Files.Any(f => f.HashType != HashTypeEnum.None));
+                .Where(ht => ht != HashTypeEnum.NONE || !report.Files.Any(f => f.HashType != HashTypeEnum.NONE));
 
             reportHeader.AppendLine($"Hash Type: {string.Join(", ", hashTypes)}");
             reportHeader.AppendLine();

@@ -3,13 +3,8 @@ namespace ExecutionLogging.TXT
     using IBusinessLogic.Entities.Nodes;
     using IBusinessLogic.Entities.Storage;
     using ExecutionLogging.Interfaces;
-    using ExecutionLogging.PDF;
-#if !OFFSHOOT30
-    using ExecutionLogging.XML;
-#endif
     using FenleNex.Win.SharedDependencies.Utilities.FileSystem;
     using FenleNex.Win.SharedDependencies.Utilities.Collection;
-    using FenleNex.Win.SharedDependencies.Utilities.Logging;
     using FenleNex.Win.SharedDependencies.Utilities.Enums;
     using System;
     using System.Collections.Generic;
@@ -17,7 +12,6 @@ namespace ExecutionLogging.TXT
     using System.Linq;
     using OffShootSettings;
     using System.Text;
-    using FenleNex.Win.SharedDependencies.Utilities.Json;
     using System.Diagnostics.CodeAnalysis;
     using FenleNex.Win.SharedDependencies.HermesController.DirectoryParser;
     using FenleNex.Win.SharedDependencies.Utilities.Formatting;
@@ -262,11 +256,11 @@ namespace ExecutionLogging.TXT
             if (string.IsNullOrEmpty(file.FullPathName))
             {
                 //So file.FullPathName will be null in case we couldn't even gather a file list
-                sb.AppendLine($"Path: {file.FileNameSource.Replace(commonSourcePath, string.Empty).TrimStart('\\')}");
+                sb.AppendLine($"Path: {file.FileNameSource.Replace(commonSourcePath, string.Empty).TrimStart(Path.DirectorySeparatorChar)}");
             }
             else
             {
-                sb.AppendLine($"Path: {file.FullPathName.Remove(0, finaldestinationRootFolder.Length).TrimStart('\\')}");
+                sb.AppendLine($"Path: {file.FullPathName.Remove(0, finaldestinationRootFolder.Length).TrimStart(Path.DirectorySeparatorChar)}");
             }
             sb.AppendLine($"Size: {file.FileSize} bytes");
 
