@@ -13,6 +13,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Resources.Types;
+using FenleNex.Win.SharedDependencies.Utilities.Collection;
 using FenleNex.Win.SharedDependencies.Utilities.FileSystem;
 using IBusinessLogic.Entities.Hash;
 using FenleNex.Win.SharedDependencies.HermesController;
