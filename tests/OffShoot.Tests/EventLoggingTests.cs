@@ -1,0 +1,119 @@
+using EventLogging;
+using log4net;
+using log4net.Appender;
+using log4net.Core;
+using log4net.Repository.Hierarchy;
+using OffShootSettings;
+using Xunit;
+
+namespace OffShoot.Tests
+{
+    /// <summary>
+    /// Script events of 012: a user script assigned to an event runs only when scripting is allowed
+    /// and the Pro option is allowed by the licence, which is refused here.
+    /// </summary>
+    public class EventLoggingTests
+    {
+        private const string NotApproved = "Running scripts was not approved";
+
+        /// <summary>
+        /// Collects the messages the event provider logs while the test runs.
+        /// </summary>
+        private sealed class ProviderLog : IDisposable
+        {
+            private readonly Logger _logger;
+            private readonly MemoryAppender _appender = new MemoryAppender();
+
+            public ProviderLog()
+            {
+                var repository = (Hierarchy)LogManager.GetRepository(typeof(EventLogsProvider).Assembly);
+                _logger = (Logger)repository.GetLogger(typeof(EventLogsProvider).FullName);
+                _appender.ActivateOptions();
+                _logger.AddAppender(_appender);
+                _logger.Level = Level.All;
+                repository.Configured = true;
+            }
+
+            public string[] Messages => _appender.GetEvents().Select(e => e.RenderedMessage).ToArray();
+
+            public void Dispose() => _logger.RemoveAppender(_appender);
+        }
+
+        /// <summary>
+        /// A script that leaves a marker file when it runs.
+        /// </summary>
+        private static (string script, string marker) WriteMarkerScript()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "offshoot-events-" + Guid.NewGuid());
+            Directory.CreateDirectory(folder);
+            var marker = Path.Combine(folder, "ran.txt");
+            var script = Path.Combine(folder, "on_source.py");
+            File.WriteAllText(script, $"open(r'{marker}', 'w').write('ran')\n");
+            return (script, marker);
+        }
+
+        [Fact]
+        public void SourceAddedWithScriptAndScriptingAllowedStopsAtTheProOptionGate()
+        {
+            var (script, marker) = WriteMarkerScript();
+            SettingProvider.Instance.SetValue("EventScriptSourceAdded", script);
+            SettingProvider.Instance.SetValue("EventScriptAllowScripting", true);
+            try
+            {
+                Assert.False(SettingProvider.Instance.AllowProOption);
+
+                using (var log = new ProviderLog())
+                {
+                    EventLogsProvider.Instance.SourceAdded("CARD_A", new[] { "/media/CARD_A" });
+
+                    Assert.Contains(NotApproved, log.Messages);
+                }
+                Thread.Sleep(500);
+                Assert.False(File.Exists(marker));
+            }
+            finally
+            {
+                SettingProvider.Instance.SetValue("EventScriptSourceAdded", string.Empty);
+                SettingProvider.Instance.SetValue("EventScriptAllowScripting", false);
+            }
+        }
+
+        [Fact]
+        public void ScriptingNotAllowedIsRefusedAndNoScriptAssignedNeverReachesTheGate()
+        {
+            var (script, marker) = WriteMarkerScript();
+            SettingProvider.Instance.SetValue("EventScriptCheckpointIssue", script);
+            try
+            {
+                using (var log = new ProviderLog())
+                {
+                    // A script is assigned, but scripting is off (its default).
+                    EventLogsProvider.Instance.CheckpointIssue("/media/CARD_A/Clips/a.mov");
+                    Assert.Single(log.Messages, NotApproved);
+
+                    // No script is assigned to this event: it returns before the gate.
+                    EventLogsProvider.Instance.AppStarted();
+                    Assert.Single(log.Messages, NotApproved);
+                }
+                Assert.False(File.Exists(marker));
+            }
+            finally
+            {
+                SettingProvider.Instance.SetValue("EventScriptCheckpointIssue", string.Empty);
+            }
+        }
+
+        [Fact]
+        public void EverySupportedEventHasAScriptSettingThatItsHandlerReads()
+        {
+            var events = EventLogsProvider.Instance.GetSupportedEvents();
+
+            Assert.Equal(10, events.Count);
+            foreach (var scriptEvent in events)
+            {
+                Assert.False(string.IsNullOrEmpty(scriptEvent.Name));
+                Assert.Equal(string.Empty, SettingProvider.Instance.GetValue<string>("EventScript" + scriptEvent.Setting));
+            }
+        }
+    }
+}
