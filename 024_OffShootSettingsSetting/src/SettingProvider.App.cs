@@ -48,11 +48,6 @@ namespace OffShootSettings
         public int OSVersionBuild => Environment.OSVersion.Version.Build;
 
         /// <summary>
-        /// The pattern variable of the source name, as used in folder formats and review fields.
-        /// </summary>
-        public string VAR_SOURCENAME => "{Source Name}";
-
-        /// <summary>
         /// The Scratch executable registered for ARRIRAW files, or null when there is none.
         /// </summary>
         public string ScratchInstallLocation => GetSetting("Scratch").GetValue<string>("InstallLocation");

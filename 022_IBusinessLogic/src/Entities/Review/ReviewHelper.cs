@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 
 namespace IBusinessLogic.Entities.Review
 {
@@ -21,6 +22,14 @@ namespace IBusinessLogic.Entities.Review
                 result[field.Variable.Trim('{', '}')] = field.ValueToString();
             }
             return result;
+        }
+
+        /// <summary>
+        /// True when a field still needs the user's input.
+        /// </summary>
+        public static bool RequireInput(IEnumerable<IReviewField> fields)
+        {
+            return fields != null && fields.Any(field => field.InputRequired);
         }
     }
 }

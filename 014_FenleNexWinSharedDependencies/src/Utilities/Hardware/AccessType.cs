@@ -1,0 +1,9 @@
+namespace FenleNex.Win.SharedDependencies.Utilities.Hardware
+{
+    public enum AccessType
+    {
+        Normal,
+        ReadOnly,
+        ReadWrite
+    }
+}
