@@ -100,9 +100,10 @@ namespace FenleNex.Win.SharedDependencies.S3Controller.Client
                 roller.LockingModel = new FileAppender.MinimalLock(); //Allow reading of file, while program runs
                 roller.ActivateOptions();
 
-                // This routes the SDK's internal logging into log4net, under loggers below the
-                // "Amazon" name.
-                Amazon.Extensions.Logging.Log4NetAdaptor.Log4NetAWSExtensions.ConfigureAWSSDKLogging();
+                // This routes the SDK's internal logging into log4net, under the "Amazon" logger:
+                // the SDK traces to System.Diagnostics, and the listener hands each line on.
+                AWSConfigs.LoggingConfig.LogTo = LoggingOptions.SystemDiagnostics;
+                AWSConfigs.AddTraceListener("Amazon", new Log4NetTraceListener());
                 var awsLogger = (Logger)LogManager.GetLogger("Amazon").Logger;
                 // With additivity off, SDK entries go only to this file and not to the root's
                 // appenders.
@@ -118,6 +119,24 @@ namespace FenleNex.Win.SharedDependencies.S3Controller.Client
             else
             {
                 _logger.Error("S3 SDK Logging was not initialized due to non existing logging location.");
+            }
+        }
+
+        /// <summary>
+        /// Writes the SDK's trace output to the log4net "Amazon" logger.
+        /// </summary>
+        private class Log4NetTraceListener : System.Diagnostics.TraceListener
+        {
+            private static readonly ILog _awsLogger = LogManager.GetLogger("Amazon");
+
+            public override void Write(string message)
+            {
+                _awsLogger.Info(message);
+            }
+
+            public override void WriteLine(string message)
+            {
+                _awsLogger.Info(message);
             }
         }
 

@@ -3132,6 +3132,30 @@ namespace Localization
             }
         }
 
+        public static string SelectButtonText
+        {
+            get
+            {
+                return ResourceManager.GetString("SelectButtonText", resourceCulture);
+            }
+        }
+
+        public static string SelectSourceButtonText
+        {
+            get
+            {
+                return ResourceManager.GetString("SelectSourceButtonText", resourceCulture);
+            }
+        }
+
+        public static string SelectSourcesButtonText
+        {
+            get
+            {
+                return ResourceManager.GetString("SelectSourcesButtonText", resourceCulture);
+            }
+        }
+
         public static string SettingsBetaDownloadReleaseCancel
         {
             get

@@ -1,4 +1,5 @@
 using DialogComponent;
+using Localization;
 using CommunityToolkit.Mvvm.Input;
 using System;
 using System.Collections.Generic;
@@ -113,11 +114,11 @@ namespace FenleNex.Win.SharedDependencies.StorageBrowserDialog.ViewModels
                 this.SelectedFile = _storageBrowserVM.SelectedFile?.FullPath;
                 this.IsGenerateReportEnabled = false;
             }
-            // In Multiselect the checked count drives both buttons. With 3 checked,
+            // In MultiSourceSelection the checked count drives both buttons. With 3 checked,
             // SelectSourcesButtonText is formatted with 3, and with 1 the singular text is used.
             // The positive branch reacts only to SelectedDirectoriesCount events, while the zero
             // branch applies on any event.
-            if (_viewMode == ViewMode.Multiselect)
+            if (_viewMode == ViewMode.MultiSourceSelection)
             {
                 if (e.PropertyName == "SelectedDirectoriesCount" && _storageBrowserVM.SelectedDirectoriesCount > 0)
                 {
@@ -143,7 +144,7 @@ namespace FenleNex.Win.SharedDependencies.StorageBrowserDialog.ViewModels
             else
             {
                 // These modes recheck the count on every event, whatever property changed.
-                if (_viewMode.In(ViewMode.FileFolder, ViewMode.Generation))
+                if (_viewMode.In(ViewMode.MultiSelection, ViewMode.MultiFolderSelection))
                 {
                     if (_storageBrowserVM.SelectedDirectoriesCount > 0)
                     {
@@ -345,7 +346,7 @@ namespace FenleNex.Win.SharedDependencies.StorageBrowserDialog.ViewModels
         }
 
         /// <summary>
-        /// Sets the starting buttons and panels per mode. FileFolder, Generation and Multiselect
+        /// Sets the starting buttons and panels per mode. MultiSelection, MultiFolderSelection and MultiSourceSelection
         /// start with Select disabled until the selection handler enables it. An unlisted mode
         /// keeps the field defaults.
         /// </summary>
@@ -353,7 +354,7 @@ namespace FenleNex.Win.SharedDependencies.StorageBrowserDialog.ViewModels
         {
             switch (this._viewMode)
             {
-                case FenleNex.Win.SharedDependencies.StorageBrowser.Constants.ViewMode.FolderOnly:
+                case FenleNex.Win.SharedDependencies.StorageBrowser.Constants.ViewMode.SingleFolderSelection:
                     this.NewFolderVisibility = Visibility.Collapsed;
                     this.SelectCancelVisibility = Visibility.Visible;
                     this.SelectedFolderVisibility = Visibility.Visible;
@@ -362,7 +363,7 @@ namespace FenleNex.Win.SharedDependencies.StorageBrowserDialog.ViewModels
                     this.SelectButtonText = Localized.SelectButtonText;
                     break;
 
-                case FenleNex.Win.SharedDependencies.StorageBrowser.Constants.ViewMode.Single:
+                case FenleNex.Win.SharedDependencies.StorageBrowser.Constants.ViewMode.SingleSelection:
                     this.NewFolderVisibility = Visibility.Collapsed;
                     this.SelectCancelVisibility = Visibility.Visible;
                     this.SelectedFolderVisibility = Visibility.Visible;
@@ -371,7 +372,7 @@ namespace FenleNex.Win.SharedDependencies.StorageBrowserDialog.ViewModels
                     this.SelectButtonText = Localized.SelectButtonText;
                     break;
 
-                case FenleNex.Win.SharedDependencies.StorageBrowser.Constants.ViewMode.Multiple:
+                case FenleNex.Win.SharedDependencies.StorageBrowser.Constants.ViewMode.SingleFolderSelectionFolderCreation:
                     this.NewFolderVisibility = Visibility.Visible;
                     this.SelectCancelVisibility = Visibility.Visible;
                     this.SelectedFolderVisibility = Visibility.Visible;
@@ -389,8 +390,8 @@ namespace FenleNex.Win.SharedDependencies.StorageBrowserDialog.ViewModels
                     this.SelectButtonText = Localized.SelectButtonText;
                     break;
 
-                case FenleNex.Win.SharedDependencies.StorageBrowser.Constants.ViewMode.FileFolder:
-                case FenleNex.Win.SharedDependencies.StorageBrowser.Constants.ViewMode.Generation:
+                case FenleNex.Win.SharedDependencies.StorageBrowser.Constants.ViewMode.MultiSelection:
+                case FenleNex.Win.SharedDependencies.StorageBrowser.Constants.ViewMode.MultiFolderSelection:
                     this.NewFolderVisibility = Visibility.Collapsed;
                     this.SelectCancelVisibility = Visibility.Visible;
                     this.SelectedFolderVisibility = Visibility.Collapsed;
@@ -399,7 +400,7 @@ namespace FenleNex.Win.SharedDependencies.StorageBrowserDialog.ViewModels
                     this.SelectButtonText = Localized.SelectButtonText;
                     break;
 
-                case FenleNex.Win.SharedDependencies.StorageBrowser.Constants.ViewMode.Multiselect:
+                case FenleNex.Win.SharedDependencies.StorageBrowser.Constants.ViewMode.MultiSourceSelection:
                     this.NewFolderVisibility = Visibility.Collapsed;
                     this.SelectCancelVisibility = Visibility.Visible;
                     this.SelectedFolderVisibility = Visibility.Collapsed;
@@ -412,14 +413,14 @@ namespace FenleNex.Win.SharedDependencies.StorageBrowserDialog.ViewModels
 
         private void setViewOptions()
         {
-            this.TextPreview = _viewOptions.HasFlag(ViewOptions.ShowPreview);
+            this.TextPreview = _viewOptions.HasFlag(ViewOptions.TextPreview);
             this.ShowInExplorer = _viewOptions.HasFlag(ViewOptions.ShowInExplorer);
 
             // NoSelection never turns on ReportGeneration. In other modes ShowInExplorer replaces
             // the select/cancel and no-selection panels.
             if (_viewMode != ViewMode.NoSelection)
             {
-                this.ReportGeneration = _viewOptions.HasFlag(ViewOptions.Generation);
+                this.ReportGeneration = _viewOptions.HasFlag(ViewOptions.ReportGeneration);
 
                 if(_viewOptions.HasFlag(ViewOptions.ShowInExplorer))
                 {
@@ -524,27 +525,27 @@ namespace FenleNex.Win.SharedDependencies.StorageBrowserDialog.ViewModels
         }
 
         /// <summary>
-        /// EventData depends on the mode. It is a path string for FolderOnly, Single and Multiple,
+        /// EventData depends on the mode. It is a path string for the single selection modes,
         /// and the index root otherwise, so the receiver reads the selection itself. A null _action
         /// makes this a no-op.
         /// </summary>
         private void GenerateReportFromSelectedFolders()
         {
-            if (_viewMode == ViewMode.FolderOnly)
+            if (_viewMode == ViewMode.SingleFolderSelection)
             {
                 //return selected file or folder
                 if (_selectedFile != null)
-                    _action?.Invoke(new StorageBrowserEventArgs() { EventType = EventType.Generate, EventData = _selectedFile });
+                    _action?.Invoke(new StorageBrowserEventArgs() { EventType = EventType.GenerateReport, EventData = _selectedFile });
                 else
-                    _action?.Invoke(new StorageBrowserEventArgs() { EventType = EventType.Generate, EventData = this.SelectedFolder });
+                    _action?.Invoke(new StorageBrowserEventArgs() { EventType = EventType.GenerateReport, EventData = this.SelectedFolder });
             }
-            else if (_viewMode.In(ViewMode.Single, ViewMode.Multiple))
+            else if (_viewMode.In(ViewMode.SingleSelection, ViewMode.SingleFolderSelectionFolderCreation))
             {
-                _action?.Invoke(new StorageBrowserEventArgs() { EventType = EventType.Generate, EventData = this.SelectedFolder });
+                _action?.Invoke(new StorageBrowserEventArgs() { EventType = EventType.GenerateReport, EventData = this.SelectedFolder });
             }
             else
             {
-                _action?.Invoke(new StorageBrowserEventArgs() { EventType = EventType.Generate, EventData = _storageBrowserVM.GetIndexRoot() });
+                _action?.Invoke(new StorageBrowserEventArgs() { EventType = EventType.GenerateReport, EventData = _storageBrowserVM.GetIndexRoot() });
             }
         }
 
@@ -568,13 +569,13 @@ namespace FenleNex.Win.SharedDependencies.StorageBrowserDialog.ViewModels
             // ShowDialog returns.
             _dialogService.DialogCallbackResult = _viewMode switch
             {
-                ViewMode.FolderOnly => _selectedFolder,
-                ViewMode.Single => _selectedFolder,
-                ViewMode.Multiple => _selectedFolder,
+                ViewMode.SingleFolderSelection => _selectedFolder,
+                ViewMode.SingleSelection => _selectedFolder,
+                ViewMode.SingleFolderSelectionFolderCreation => _selectedFolder,
 
-                ViewMode.FileFolder => _storageBrowserVM.GetIndexRoot(),
-                ViewMode.Multiselect => _storageBrowserVM.GetIndexRoot(),
-                ViewMode.Generation => _storageBrowserVM.GetIndexRoot(),
+                ViewMode.MultiSelection => _storageBrowserVM.GetIndexRoot(),
+                ViewMode.MultiSourceSelection => _storageBrowserVM.GetIndexRoot(),
+                ViewMode.MultiFolderSelection => _storageBrowserVM.GetIndexRoot(),
                 ViewMode.NoSelection => true,
 
                 _ => true,

@@ -24,9 +24,9 @@ namespace FenleNex.Win.SharedDependencies.StorageBrowserDialog.ViewModels
                 // icon.
                 return this.Type switch
                 {
-                    StorageContainerType.Drive => IconLoader.GetDefaultFolder(),
-                    StorageContainerType.File => IconLoader.GetDefaultFolder(),
-                    StorageContainerType.Other => IconLoader.GetDefaultFolder(),
+                    StorageContainerType.LOCALDISK => IconLoader.GetDefaultFolder(),
+                    StorageContainerType.LTO => IconLoader.GetDefaultFolder(),
+                    StorageContainerType.S3 => IconLoader.GetDefaultFolder(),
                     _ => IconLoader.GetDefaultFolder()
                 };
             }

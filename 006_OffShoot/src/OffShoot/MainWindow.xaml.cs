@@ -412,14 +412,14 @@ namespace OffShoot
 
             var storageContainers = new List<IStorageContainer>
             {
-                new StorageContainer("Program Files", StorageContainerType.LocalRoot,
+                new StorageContainer("Program Files", StorageContainerType.LOCALDISK,
                     new LocalIndexRoot(ExecutionLog.TransferLogFolder, true))
             };
 
             var settings = ViewOptions.OnlyLocal | ViewOptions.ShowFolders | ViewOptions.FileFolderSearch |
                            ViewOptions.DefaultFile | ViewOptions.ShowFiles;
 
-            StorageBrowserDialog.ShowDialog(storageContainers, ViewMode.Browsers, "Transfer Logs", UIDefines.AppIcon, this,
+            StorageBrowserDialog.ShowDialog(storageContainers, ViewMode.MultiFolderSelection, "Transfer Logs", UIDefines.AppIcon, this,
                 settings, eventArgs => { ReportHelper.GenerateReport(eventArgs, this); });
         }
 

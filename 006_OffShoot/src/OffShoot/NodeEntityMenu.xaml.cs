@@ -768,7 +768,7 @@ namespace OffShoot
                 {
                     // The bucket's chosen path has any trailing backslash removed. An empty or
                     // null result leaves selectedPaths null and nothing changes.
-                    var selectedPath = StorageBrowserDialog.ShowDialog([bucket], ViewMode.Save, Localized.StorageBrowserSelectDestination, UIDefines.AppIcon, null, ViewOptions.None, null);
+                    var selectedPath = StorageBrowserDialog.ShowDialog([bucket], ViewMode.SingleFolderSelectionFolderCreation, Localized.StorageBrowserSelectDestination, UIDefines.AppIcon, null, ViewOptions.None, null);
                     if (!string.IsNullOrEmpty(selectedPath?.ToString()))
                     {
                         selectedPaths = new string[] { selectedPath.ToString().TrimEnd('\\') };

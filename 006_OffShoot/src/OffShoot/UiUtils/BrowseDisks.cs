@@ -49,7 +49,7 @@ namespace OffShoot.UiUtils
                     var containerList = new List<IStorageContainer> { (Bucket)node.Storage };
                     // A bucket allows only a single directory to be picked. The result is cast to
                     // a string.
-                    paths.Add((string)StorageBrowserDialog.ShowDialog(containerList, ViewMode.Directory, Localization.Localized.StorageBrowserSelectSource, UIDefines.AppIcon));
+                    paths.Add((string)StorageBrowserDialog.ShowDialog(containerList, ViewMode.SingleFolderSelection, Localization.Localized.StorageBrowserSelectSource, UIDefines.AppIcon));
                 }
 
                 // With no paths selected, the node is left untouched.
@@ -96,9 +96,9 @@ namespace OffShoot.UiUtils
             try
             {
                 var target = node;
-                var containerList = new List<IStorageContainer> { new StorageContainer(target.Storage.VolumeName, StorageContainerType.Drive, new LocalIndexRoot(target.CommonPath, true)) };
+                var containerList = new List<IStorageContainer> { new StorageContainer(target.Storage.VolumeName, StorageContainerType.LOCALDISK, new LocalIndexRoot(target.CommonPath, true)) };
 
-                if (StorageBrowserDialog.ShowDialog(containerList, ViewMode.Directories, Localization.Localized.StorageBrowserSelectSources, UIDefines.AppIcon) != null)
+                if (StorageBrowserDialog.ShowDialog(containerList, ViewMode.MultiSourceSelection, Localization.Localized.StorageBrowserSelectSources, UIDefines.AppIcon) != null)
                 {
                     // Blocks on the selection task. This runs after the dialog has closed, on the
                     // calling thread.

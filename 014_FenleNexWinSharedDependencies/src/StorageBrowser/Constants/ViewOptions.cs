@@ -15,5 +15,10 @@ namespace FenleNex.Win.SharedDependencies.StorageBrowser.Constants
         HideOkCancelControls = 1 << 3,
         ShowInExplorer = 1 << 4,
         DescendingItems = 1 << 5,
+        OnlyLocal = 1 << 6,
+        ShowFolders = 1 << 7,
+        ShowFiles = 1 << 8,
+        FileFolderSearch = 1 << 9,
+        DefaultFile = 1 << 10,
     }
 }

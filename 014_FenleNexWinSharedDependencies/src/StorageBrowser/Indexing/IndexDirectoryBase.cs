@@ -4,7 +4,6 @@ using FenleNex.Win.SharedDependencies.StorageBrowser.Constants;
 using FenleNex.Win.SharedDependencies.StorageBrowser.Entities;
 using FenleNex.Win.SharedDependencies.StorageBrowser.FileSystemInfo;
 using FenleNex.Win.SharedDependencies.Utilities.Collection;
-using FenleNex.Win.SharedDependencies.Utilities.Json;
 
 namespace FenleNex.Win.SharedDependencies.StorageBrowser.Indexing;
 

@@ -10,7 +10,7 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media.Imaging;
-using FenleNex.Win.SharedDependencies.Utilities.Json;
+using FenleNex.Win.SharedDependencies.Utilities.Collection;
 using System.Threading.Tasks;
 
 

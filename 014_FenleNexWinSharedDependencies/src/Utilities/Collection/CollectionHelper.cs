@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -11,6 +12,17 @@ namespace FenleNex.Win.SharedDependencies.Utilities.Collection
         public static bool In<T>(this T value, params T[] values)
         {
             return values.Contains(value, EqualityComparer<T>.Default);
+        }
+
+        /// <summary>
+        /// Runs the action on each item in order.
+        /// </summary>
+        public static void ForEach<T>(this IEnumerable<T> items, Action<T> action)
+        {
+            foreach (var item in items)
+            {
+                action(item);
+            }
         }
     }
 }

@@ -116,7 +116,7 @@ namespace IBusinessLogic.Entities.Nodes
             {
                 // A bucket opens in the storage browser for browsing. Other storage types do
                 // nothing here.
-                StorageBrowserDialog.ShowDialog([(Storage as Bucket)], ViewMode.Browsing, Storage.Name, IconHelper.GetIconForFile(Environment.ProcessPath), null);             
+                StorageBrowserDialog.ShowDialog([(Storage as Bucket)], ViewMode.NoSelection, Storage.Name, IconHelper.GetIconForFile(Environment.ProcessPath), null);             
             }
         }
     }

@@ -87,7 +87,7 @@ public class Bucket : IStorage
     /// Gets display name for UI. 
     /// </summary>
     public string Label => "Placeholder";
-    public StorageContainerType Type => StorageContainerType.Bucket;
+    public StorageContainerType Type => StorageContainerType.S3;
     public bool RenamePossible => false;
     /// <summary>
     /// A null value is allowed; GetRelativePathFromRoot treats it as an empty prefix.

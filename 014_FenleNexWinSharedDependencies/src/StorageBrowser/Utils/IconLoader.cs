@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Media.Imaging;
 
-namespace FenleNex.Win.SharedDependencies.StorageBrowserComponent.Utils
+namespace FenleNex.Win.SharedDependencies.StorageBrowser.Utils
 {
     /// <summary>
     /// Each default icon is built once, on first request, and the same shared instance is returned
@@ -20,7 +20,7 @@ namespace FenleNex.Win.SharedDependencies.StorageBrowserComponent.Utils
                 folderIcon = new BitmapImage();
                 folderIcon.BeginInit();
                 // The pack URI loads the image from the component assembly's resources.
-                folderIcon.UriSource = new Uri("pack://application:,,,/FenleNex.StorageBrowserComponent;component/Resources/Folder.png");
+                folderIcon.UriSource = new Uri("pack://application:,,,/OffShoot.Core;component/Resources/Folder.png");
                 folderIcon.EndInit();
             }
             return folderIcon;
@@ -32,7 +32,7 @@ namespace FenleNex.Win.SharedDependencies.StorageBrowserComponent.Utils
             {
                 fileIcon = new BitmapImage();
                 fileIcon.BeginInit();
-                fileIcon.UriSource = new Uri("pack://application:,,,/FenleNex.StorageBrowserComponent;component/Resources/File.png");
+                fileIcon.UriSource = new Uri("pack://application:,,,/OffShoot.Core;component/Resources/File.png");
                 fileIcon.EndInit();
             }
 

@@ -5,10 +5,10 @@ using System.Windows;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.Input;
 using FenleNex.Win.SharedDependencies.StorageBrowser.Entities;
-using FenleNex.Win.SharedDependencies.StorageBrowserComponent.Constants;
-using FenleNex.Win.SharedDependencies.StorageBrowserComponent.Indexing;
+using FenleNex.Win.SharedDependencies.StorageBrowser.Constants;
+using FenleNex.Win.SharedDependencies.StorageBrowser.Indexing;
 
-namespace FenleNex.Win.SharedDependencies.StorageBrowserComponent.ViewModels
+namespace FenleNex.Win.SharedDependencies.StorageBrowser.ViewModels
 {
     /// <summary>
     /// Tree node view model wrapping an IIndexItem. Children load lazily on the first expand, and
@@ -239,6 +239,11 @@ namespace FenleNex.Win.SharedDependencies.StorageBrowserComponent.ViewModels
                     this.FolderCheckboxVisibility = System.Windows.Visibility.Visible;
                     this.FileCheckboxVisibility = System.Windows.Visibility.Visible;
                     this.ItemContextMenuVisibility = Visibility.Visible;
+                    break;
+                case ViewMode.MultiFolderSelection:
+                    this.FolderCheckboxVisibility = System.Windows.Visibility.Visible;
+                    this.FileCheckboxVisibility = System.Windows.Visibility.Collapsed;
+                    this.ItemContextMenuVisibility = Visibility.Collapsed;
                     break;
                 case ViewMode.SingleSelection:
                     break;
