@@ -435,7 +435,7 @@ public abstract class IndexDirectoryBase : IIndexDirectory
 	{
 		// The folder is inserted at index 0 so it lists first. Reading Directories loads this
 		// folder's contents first.
-		var newFolder = new IndexNewFolder(FullPath + @"\" + name, this);
+		var newFolder = new IndexNewFolder(FullPath + Path.DirectorySeparatorChar + name, this);
 		newFolder.Name = name;
 		Directories.Insert(0, newFolder);
 		return newFolder;

@@ -39,7 +39,7 @@ namespace FenleNex.Win.SharedDependencies.StorageBrowser.ViewModels
             {
                 _newFolder.Name = value;
                 IndexDirectoryBase parent = _newFolder.Parent as IndexDirectoryBase;
-                _newFolder.FullPath = parent.FullPath + "\\" + value;
+                _newFolder.FullPath = parent.FullPath + System.IO.Path.DirectorySeparatorChar + value;
                 OnPropertyChanged("FolderName");
                 Parent.ChildSelectionChanged();
             }
