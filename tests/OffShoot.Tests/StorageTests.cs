@@ -264,6 +264,14 @@ public class S3StorageTests : IClassFixture<MotoServerFixture>
         Assert.Equal(SHA256.HashData(large), SHA256.HashData(Download(client, largeKey)));
         Assert.Equal(SHA256.HashData(small), SHA256.HashData(Download(client, smallKey)));
 
+        // The copy's read loop takes a short block for the end of the file, so a read fills the buffer.
+        using (var download = client.GetInputStream(largeKey))
+        {
+            var block = new byte[4 * 1024 * 1024];
+            Assert.Equal(block.Length, download.Read(block, 0, block.Length));
+            Assert.Equal(large.AsSpan(0, block.Length).ToArray(), block);
+        }
+
         var information = client.GetFileInformation(largeKey);
         Assert.Equal(large.Length, information.Size);
         Assert.Equal(new DateTime(2026, 12, 1, 9, 30, 15, DateTimeKind.Utc), information.LastWriteTimeUtc);

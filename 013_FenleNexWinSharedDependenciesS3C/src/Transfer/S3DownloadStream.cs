@@ -60,10 +60,14 @@ namespace FenleNex.Win.SharedDependencies.S3Controller.Transfer
             }
         }
 
+        /// <summary>
+        /// Fills the buffer as a file read does: fewer bytes than asked for only at the end of the
+        /// object (the network hands the body over in smaller pieces).
+        /// </summary>
         public override int Read(byte[] buffer, int offset, int count)
         {
             var responseStream = Response.ResponseStream;
-            var bytes = Run(() => responseStream.Read(buffer, offset, count));
+            var bytes = Run(() => responseStream.ReadAtLeast(buffer.AsSpan(offset, count), count, throwOnEndOfStream: false));
             _position += bytes;
             return bytes;
         }
