@@ -27,9 +27,17 @@ namespace FenleNex.Win.SharedDependencies.Utilities.FileSystem
             return !string.IsNullOrEmpty(path) && Directory.Exists(path);
         }
 
-        public static bool FileOrFolderExists(string path)
+        public static bool FileOrFolderExists(this string path)
         {
             return IsFile(path) || IsFolder(path);
+        }
+
+        /// <summary>
+        /// True for a network (UNC) path, e.g. "\\server\share\clip.mov".
+        /// </summary>
+        public static bool IsPathUnc(this string path)
+        {
+            return !string.IsNullOrEmpty(path) && Uri.TryCreate(path, UriKind.Absolute, out var uri) && uri.IsUnc;
         }
 
         /// <summary>
