@@ -570,6 +570,32 @@ namespace CommandAutomation
             }
         }
 
+        /// <summary>
+        /// Runs an ended transfer again, named by its identifier; the engine refuses a transfer
+        /// that is still running or whose source or destination is gone.
+        /// </summary>
+        private void RestartTransfer(RestartTransfer restartTransfer)
+        {
+            _logger.Info("Restarting transfer '" + restartTransfer.id + "'");
+            _callbackLogger.Info("Restarting transfer '" + restartTransfer.id + "'");
+
+            var restarted = false;
+            if (Guid.TryParse(restartTransfer.id, out var identifier))
+            {
+                Application.Current?.Dispatcher.Invoke(() =>
+                    {
+                        restarted = LANRINIAEngineProvider.Instance.RestartTransfer(identifier);
+                    }
+                );
+            }
+
+            if (!restarted)
+            {
+                _logger.Info("Unable to restart transfer '" + restartTransfer.id + "'");
+                _callbackLogger.Info("Unable to restart transfer '" + restartTransfer.id + "'");
+            }
+        }
+
         private void ReloadPresets()
         {
             _logger.Info("Reloading presets through api");
