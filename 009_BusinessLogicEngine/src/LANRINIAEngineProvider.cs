@@ -1,47 +1,18 @@
-using BusinessLogic.Alert;
-using BusinessLogic.Categories.AlertDialogCategory;
-using BusinessLogic.GUIObjects.Job;
-using BusinessLogic.GUIObjects.LogRetention;
-using BusinessLogic.GUIObjects.Main;
-using BusinessLogic.GUIObjects.Plan;
-using BusinessLogic.GUIObjects.Review;
-using BusinessLogic.GUIObjects.Settings;
-using BusinessLogic.GUIObjects.Storage;
-using BusinessLogic.Localization.Enum;
-using BusinessLogic.Service;
-using BusinessLogic.S3Controller;
-using BusinessLogic.S3Controller.Message;
-using BusinessLogic.S3Controller.MessageArgs;
-using ConnectController;
-using ConnectController.Messages;
-using ConnectController.Messages.Arg;
 using EventLogging;
 using HedgeEnabled;
 using IBusinessLogic;
 using IBusinessLogic.Alert;
-using IBusinessLogic.BookMark;
-using IBusinessLogic.Categories;
-using IBusinessLogic.GUIObjects;
-using IBusinessLogic.GUIObjects.Job;
-using IBusinessLogic.GUIObjects.Storage;
-using IBusinessLogic.GUIObjects.Review;
 using IBusinessLogic.Engine;
 using IBusinessLogic.Entities;
 using IBusinessLogic.Entities.Job;
-using IBusinessLogic.Entities.LogRetention;
 using IBusinessLogic.Entities.Nodes;
 using IBusinessLogic.Entities.Plan;
 using IBusinessLogic.Entities.Review;
 using IBusinessLogic.Entities.Storage;
-using IBusinessLogic.Entities.WorkOrder;
 using IBusinessLogic.Entities.WorkFlow;
-using IBusinessLogic.Execution;
-using IBusinessLogic.S3Controller;
 using Newtonsoft.Json;
 using OffShootSettings;
-using FenleNex.Resources.Client.UI.BookmarkUI;
 using FenleNex.Win.SharedDependencies.Utilities.Log;
-using BusinessLogic.ProService;
 using FenleNex.Win.SharedDependencies.Utilities.ExtendedClasses;
 using System;
 using System.Collections.Generic;
@@ -51,37 +22,15 @@ using System.Reflection;
 using System.Timers;
 using System.Windows;
 using System.Net.NetworkInformation;
-using FenleNex.Win.SharedDependencies.StorageBrowserComponent.GUIObjects.Main;
-using BusinessLogic.Localization.Array;
 using FenleNex.Win.SharedDependencies.LicenseController.License;
-using FenleNex.Win.SharedDependencies.Localization;
-using IBusinessLogic.WebData.HelpMenu;
-using BusinessLogic.WebData.HelpMenu;
 using FenleNex.Win.SharedDependencies.Utilities;
 using FenleNex.Win.SharedDependencies.Utilities.Collection;
-using BusinessLogic.Categories.MenuCategories;
-using BusinessLogic.Categories.MenuCategories.BottomMenus;
 using System.Windows.Threading;
-using OTPUpdating;
-using FenleNex.Win.SharedDependencies.EnvironmentData;
-using FenleNex.Win.SharedDependencies.HttpClientCollection;
-using FenleNex.Win.SharedDependencies.Drawing;
 using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Diagnostics.Eventing.Reader;
-using BusinessLogic.GUIObjects.Destinations;
-using FenleNex.Win.SharedDependencies.UpdateController;
-using FenleNex.HermesController;
-using IBusinessLogic.Entities.NetworkRequest;
 using System.Windows.Controls;
 using FenleNex.Win.SharedDependencies.Utilities.Browser;
-using IBusinessLogic.WebData;
-using BusinessLogic.Extensions;
-using BusinessLogic.ProService.OpenSource;
-using BusinessLogic.Service.Message;
-using BusinessLogic.GUIObjects.Main.PageInfo;
-using BusinessLogic.TranferStatusAndEvent;
-using System.Windows.Input.StylusPointer;
 
 namespace BusinessLogic.Engine
 {
@@ -274,11 +223,11 @@ namespace BusinessLogic.Engine
             // position cannot shift the result.
             switch (CascadeTo.Location)
             {
-                case NodeLocation.Sources:
+                case NodeLocation.SOURCES:
                     Unused.Remove(CascadeTo);
-                    CascadeTo.Location = NodeLocation.Destinations;
+                    CascadeTo.Location = NodeLocation.DESTINATIONS;
                     break;
-                case NodeLocation.Destinations:
+                case NodeLocation.DESTINATIONS:
                     Destinations.Remove(CascadeTo);
                     break;
             }

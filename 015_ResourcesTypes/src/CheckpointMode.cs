@@ -11,5 +11,8 @@ namespace Resources.Types
         BACKUP,
         [Description("Source & Destination")]
         ARCHIVE,
+        // named so by the engine's jobs (022/023)
+        Checksum,
+        Medium
     }
 }

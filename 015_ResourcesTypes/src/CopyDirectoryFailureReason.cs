@@ -7,6 +7,8 @@ namespace Resources.Types
     {
         INDEXINGFAILED,
         OTHER,
-        FILTERED
+        FILTERED,
+        // named so by the engine's jobs (022/023)
+        FailedMHL
     }
 }

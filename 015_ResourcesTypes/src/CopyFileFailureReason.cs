@@ -48,6 +48,24 @@ namespace Resources.Types
         [Description("destination file exists")]
         DESTINATIONFILE_EXISTS,
         [Description("destination file equals source")]
-        DESTINATIONFILE_EQUALS
+        DESTINATIONFILE_EQUALS,
+        // named so by the engine's jobs (022/023)
+        AccessDeniedFatal,
+        AccessUnknown,
+        DiskWriteError,
+        DriveReadOnly,
+        ExceededMaximumPathLength,
+        FailedMHLLocation,
+        FailedOnConfiguration,
+        FailedOnSource,
+        FunctionFailed,
+        InconsistentFileSize,
+        InsufficientMemory,
+        InvalidSyntax,
+        MediaMissing,
+        NetworkDisconnect,
+        ProcessLock,
+        StorageError,
+        UnhandledException
     }
 }

@@ -10,6 +10,8 @@ namespace Resources.Types
         [Description("Do not copy files")]
         EXCLUDE,
         [Description("Copy only files")]
-        INCLUDE
+        INCLUDE,
+        // named so by the engine's jobs (022/023)
+        NoFileFilter
     }
 }

@@ -32,6 +32,27 @@ namespace Resources.Types
 		[Description("contains")]       
         CONTAINS,
 		[Description("!contains")]      
-        NOT_CONTAINS
+        NOT_CONTAINS,
+        // named so by the engine's jobs (022/023)
+        DoesFileContain,
+        DoesFileEnd,
+        DoesFileNotContain,
+        DoesFileNotEnd,
+        DoesFileRootNotStarts,
+        DoesFileRootStarts,
+        DoesFolderContain,
+        DoesFolderEnd,
+        DoesFolderNotContain,
+        DoesFolderNotEnd,
+        DoesFolderRootNotStarts,
+        DoesFolderRootStarts,
+        EXCEPT,
+        INCLUDE,
+        IsHidden,
+        IsInWhiteListFileNameExtension,
+        IsInWhiteListFileNameWildCard,
+        IsNotHidden,
+        IsNotInBlackListFileNameExtension,
+        IsNotInBlackListFileNameWildCard
 	}
 }

@@ -17,6 +17,29 @@ namespace Resources.Types
 		SUCCEEDED,
 		COMPLETED_WITH_WARNINGS,
 		LIMITED,
-		STOPPED
+		STOPPED,
+		// named so by the engine's jobs (022/023)
+		None,
+		Waiting,
+		Copy,
+		Verification,
+		Rolling_Back,
+		Rolled_Back,
+		Rolled_Back_Others_Failed,
+		Failed_Rolling_Back,
+		Completed,
+		Aborted,
+		Skipped,
+		CREATED,
+		EXECUTING,
+		FINISHED,
+		ActiveTransfer,
+		Idle,
+		Warning,
+		INITIAL,
+		NEW,
+		RUNNING,
+		DISCARDED,
+		COMPLETED_WITH_ERRORS
 	}
 }

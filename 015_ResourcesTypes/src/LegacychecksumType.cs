@@ -14,6 +14,9 @@ namespace Resources.Types
         [Description("C4")]     
         C4, 
         [Description("All")]    
-        All
+        All,
+        // named so by the engine's jobs (022/023)
+        XXH64,
+        XXH128
     }
 }

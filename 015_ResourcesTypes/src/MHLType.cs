@@ -12,6 +12,8 @@ namespace Resources.Types
         [Description("ASC MHLs")]
         ASC_MHL,
         [Description("MHL seeds")]
-        MHLSeed
+        MHLSeed,
+        // named so by the engine's jobs (022/023)
+        None
     }
 }

@@ -16,6 +16,12 @@ namespace Resources.Types
         [EnumMember(Value = "session")]
         SESSION,
         [EnumMember(Value = "none")]
-        NONE
+        NONE,
+        // named so by the engine's jobs (022/023)
+        Global,
+        Hedge,
+        Preset,
+        Request,
+        Today
     }
 }

@@ -24,6 +24,14 @@ namespace Resources.Types
         [EnumMember(Value = "hidden")]
         HIDDEN,
         [EnumMember(Value = "number")]
-        NUMBER
+        NUMBER,
+        // named so by the engine's jobs (022/023)
+        AutoIncrement,
+        AutoIncremental,
+        Boolean,
+        ComboBox,
+        Integer,
+        Selection,
+        String
     }
 }

@@ -17,6 +17,17 @@ namespace Resources.Types
 		IOERROR,
 		INDEXINGERROR,
 		WRITE_PROTECTED,
-		OTHER
+		OTHER,
+		// named so by the engine's jobs (022/023)
+		DestinationDiskFull,
+		DestinationStorageWriteFailure,
+		DestinationStructureCreationFailed,
+		DestinationWriteError,
+		FatalException,
+		FileStructureCreationFailed,
+		FunctionFailure,
+		MhlTransferFailure,
+		PathLengthProblems,
+		SourceStorageError
 	}
 }

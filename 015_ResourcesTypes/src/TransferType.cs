@@ -8,6 +8,10 @@ namespace Resources.Types
         FASTLANE,
         BACKUP,
         ARCHIVE,
-        MOVE
+        MOVE,
+        // named so by the engine's jobs (022/023)
+        Copy,
+        Verify,
+        FullVerify
     }
 }

@@ -13,6 +13,26 @@ namespace Resources.Types
 		DEVICENOTREADY,
 		IOERROR,
 		CORRUPTED,
-		OTHER
+		OTHER,
+		// named so by the engine's jobs (022/023)
+		CONSTRAINT_CHANGED,
+		ChecksumError,
+		DIdNOT_MODIFIED,
+		Different,
+		Empty,
+		FileMissing,
+		HASH_MISMATCH,
+		Missing,
+		NO_FILE_FOUND,
+		NetworkDisconnect,
+		NotVerified,
+		NotifyFile,
+		OS,
+		ProcessLock,
+		ReadError,
+		ResourceFork,
+		SiblingMHLIncomplete,
+		UnSupportedHashType,
+		UnhandledException
 	}
 }

@@ -13,6 +13,9 @@ namespace Resources.Types
 		[Description("Source")]
 		BACKUP, // continuously verify source, when job is complete verify destination(s)
 		[Description("Source & Destination")]
-		ARCHIVE // after transfer finished, verify both source and destination
+		ARCHIVE, // after transfer finished, verify both source and destination
+		// named so by the engine's jobs (022/023)
+		ChecksumVerificationEnabled,
+		MHLVerificationEnabled
 	}
 }

@@ -1,4 +1,3 @@
-using IBusinessLogic.Entities.Devices;
 using Resources.Types;
 
 namespace IBusinessLogic.Exceptions;

@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using Resources.Types;
-using FenleNex.MHLController;
 using FenleNex.Win.SharedDependencies.HermesController;
 using FenleNex.Win.SharedDependencies.HermesController.DirectoryParser;
 using System;
@@ -278,7 +277,7 @@ namespace ExecutionLogic.Job
                             ExpectedTimeRemaining = TimeSpan.FromTicks(this._stopWatch.Elapsed.Ticks / processedClipCount * (clipCountToProcess - processedClipCount));
                         }
 
-                        Status = errorDuringProcessing ? JobStatus.COMPLETED_WITH_ERRORS : JobStatus.COMPLETED;
+                        Status = errorDuringProcessing ? JobStatus.COMPLETED_WITH_ERRORS : JobStatus.Completed;
                     }
                 }
                 catch (OperationCanceledException )
@@ -365,7 +364,7 @@ namespace ExecutionLogic.Job
 
         public void Pauze()
         {
-            this.Status = JobStatus.PAUZED;
+            this.Status = JobStatus.PAUSED;
             this.StartStopDurationMeasurement(start: false);
             this._tokenSource.Cancel();
             this.InvokeExecutionEvent();

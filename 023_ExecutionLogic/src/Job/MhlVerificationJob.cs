@@ -228,11 +228,11 @@ namespace ExecutionLogic.Job
         {
             MhlFilePath = mhlDetails.Item1;
             SourceFolder = mhlDetails.Item2;
-            MHLType = mhlDetails.Item3 ? MHLType.ASC : MHLType.Legacy;
+            MHLType = mhlDetails.Item3 ? MHLType.ASC_MHL : MHLType.LEGACY_MHL;
             CreationTime = DateTime.UtcNow;
             SourceNode = new SourceNode(node);
             Identifier = Guid.NewGuid();
-            Status = JobStatus.Created;
+            Status = JobStatus.CREATED;
             TotalFilesToProcess = 0;
             TotalBytesToProcess = 0;
             ReadProgress = 0;
@@ -248,7 +248,7 @@ namespace ExecutionLogic.Job
             _fileVerificationParameters = IOLogic.GetCurrentIOParameters();
             // There is no job-wide hash type. Each ProcessVerify carries the type picked from its
             // own manifest entry.
-            _fileVerificationParameters.HashType = HashTypeEnum.None;
+            _fileVerificationParameters.HashType = HashTypeEnum.NONE;
             _processQueue = new Queue<IProcess>();
 
             _resultQueue = new NotifyingConcurrentQueue<Tuple<IProcess, IThreadProcessResult[]>>();
@@ -263,7 +263,7 @@ namespace ExecutionLogic.Job
             {
                 // Only the first call on a Created job succeeds. Later calls return false and do
                 // not restart the execution log.
-                if (Status == JobStatus.Created)
+                if (Status == JobStatus.CREATED)
                 {
                     Status = JobStatus.Idle;
                     _startedAt = DateTime.Now;
@@ -287,7 +287,7 @@ namespace ExecutionLogic.Job
             {
                 if (Status == JobStatus.Idle)
                 {
-                    Status = JobStatus.Executing;
+                    Status = JobStatus.EXECUTING;
                     executing = true;
                 }
             }
@@ -295,7 +295,7 @@ namespace ExecutionLogic.Job
             {
                 _logger.Debug($"Executing MhlVerification {Identifier} with {_processQueue.Count} processes");
                 _tokenSource = new CancellationTokenSource();
-                if (MHLType == MHLType.ASC)
+                if (MHLType == MHLType.ASC_MHL)
                 {
                     await IndexSourceFolder();
                 }
@@ -325,7 +325,7 @@ namespace ExecutionLogic.Job
             // Status is set before cancelling. Any later FinishMhlVerificationJob call then sees
             // Cancelled and does nothing, so that path writes no verification log for a paused
             // job.
-            Status = JobStatus.Cancelled;
+            Status = JobStatus.CANCELED;
             _tokenSource.Cancel();
             InvokeExecutionEvent();
         }
@@ -376,7 +376,7 @@ namespace ExecutionLogic.Job
                 }
             }
 
-            if (MHLType == MHLType.ASC)
+            if (MHLType == MHLType.ASC_MHL)
             {
                 // Files found on disk but listed in no manifest are queued with no expected hash,
                 // and they finish as added results. The full path match is ordinal and
@@ -413,7 +413,7 @@ namespace ExecutionLogic.Job
         {
             // Indexed files are always hashed with xxh64. They can therefore pair as moved only
             // with missing entries whose chosen type is also xxh64.
-            var processVerify = new ProcessVerify(index, processFile.FileInformation.FullPath, processFile.FileInformation.Extension, processFile.FileInformation.Size, processFile.FileInformation.LastWriteTimeUtc, expectedHash: null, HashTypeEnum.xxh64);
+            var processVerify = new ProcessVerify(index, processFile.FileInformation.FullPath, processFile.FileInformation.Extension, processFile.FileInformation.Size, processFile.FileInformation.LastWriteTimeUtc, expectedHash: null, HashTypeEnum.XXH64);
 
             _processQueue.Enqueue(processVerify);
             TotalBytesToProcess += processFile.FileInformation.Size;
@@ -435,11 +435,11 @@ namespace ExecutionLogic.Job
             {
                 // This cancels only when every item lacks a usable hash type. One supported entry
                 // is enough to proceed.
-                if (_processQueue.OfType<ProcessVerify>().All(process => process.HashType is HashTypeEnum.None))
+                if (_processQueue.OfType<ProcessVerify>().All(process => process.HashType is HashTypeEnum.NONE))
                 {
                     // Early exits force progress to 100 so it reads as complete.
                     VerificationProgress = 100;
-                    FinishMhlVerificationJob(JobStatus.Cancelled, Localized.MhlVerificationCanceledReasonHashTypeNotSupported);
+                    FinishMhlVerificationJob(JobStatus.CANCELED, Localized.MhlVerificationCanceledReasonHashTypeNotSupported);
                     return;
                 }
 
@@ -447,7 +447,7 @@ namespace ExecutionLogic.Job
                 if (SettingProvider.Instance.IsOneGBMode && TotalBytesToProcess > 1_073_741_824)
                 {
                     VerificationProgress = 100;
-                    FinishMhlVerificationJob(JobStatus.Cancelled);
+                    FinishMhlVerificationJob(JobStatus.CANCELED);
                     OpenVerificationLimitedDialog(MHLType);
                     return;
                 }
@@ -466,7 +466,7 @@ namespace ExecutionLogic.Job
                     ResultQueue_ItemEnqueued(this);
                 }
 
-                FinishMhlVerificationJob(_tokenSource.IsCancellationRequested ? JobStatus.Cancelled : JobStatus.Finished);
+                FinishMhlVerificationJob(_tokenSource.IsCancellationRequested ? JobStatus.CANCELED : JobStatus.FINISHED);
             }
         }
 
@@ -481,10 +481,10 @@ namespace ExecutionLogic.Job
             Tuple<string, bool, Action, bool>[] buttonActions = new[]
             {
                 new Tuple<string, bool, Action, bool>(Localized.AlertOk, true, null, true),
-                new Tuple<string, bool, Action, bool>(mHLType==MHLType.ASC?Localized.AlertBuyPro:Localized.AlertBuyLicense, true, handleBuyProButton, true),
+                new Tuple<string, bool, Action, bool>(mHLType==MHLType.ASC_MHL?Localized.AlertBuyPro:Localized.AlertBuyLicense, true, handleBuyProButton, true),
             };
-            string title = mHLType == MHLType.ASC ? Localized.AscMhlVerificationLimitedAlertTitle : Localized.LegacyMhlVerificationLimitedAlertTitle;
-            string description = mHLType == MHLType.ASC ? Localized.AscMhlVerificationLimitedAlertDescription : Localized.LegacyMhlVerificationLimitedAlertDescription;
+            string title = mHLType == MHLType.ASC_MHL ? Localized.AscMhlVerificationLimitedAlertTitle : Localized.LegacyMhlVerificationLimitedAlertTitle;
+            string description = mHLType == MHLType.ASC_MHL ? Localized.AscMhlVerificationLimitedAlertDescription : Localized.LegacyMhlVerificationLimitedAlertDescription;
             LANRINIAAlertProvider.Instance.ShowAlertDialog(this, title, description, buttonActions, -1, null);
         }
 
@@ -512,12 +512,12 @@ namespace ExecutionLogic.Job
             {
                 // This is skipped once Status is Cancelled, whether from Pauze or from an earlier
                 // cancelled finish, so a cancelled job is not finished twice.
-                if (Status != JobStatus.Cancelled)
+                if (Status != JobStatus.CANCELED)
                 {
                     var movedOrRenamedFiles = GetMovedOrRenamedFiles(_processResults, SourceFolder);
 
 
-                    if (status == JobStatus.Cancelled)
+                    if (status == JobStatus.CANCELED)
                     {
                         // Only a cancelled finish stores the reason, and that reason is what
                         // GetErrorDescription returns.
@@ -534,7 +534,7 @@ namespace ExecutionLogic.Job
 
                     // No log is written when there are no results, or when the first result is a
                     // NotVerified failure. An empty queue therefore completes without a log file.
-                    CreateMhlVerificationLogAndEvent(movedOrRenamedFiles, canceled: Status == JobStatus.Cancelled, createLog: _processResults.Count > 0 && !(_processResults.FirstOrDefault() is VerificationResultFailure fail && fail.Reason == VerificationFailureReason.NotVerified));
+                    CreateMhlVerificationLogAndEvent(movedOrRenamedFiles, canceled: Status == JobStatus.CANCELED, createLog: _processResults.Count > 0 && !(_processResults.FirstOrDefault() is VerificationResultFailure fail && fail.Reason == VerificationFailureReason.NotVerified));
 
                     _logger.Info($"Finished executing MHL Verification of '{MhlFilePath}' in {((DateTime.Now - _startedAt)).ToFormattedString()} (total size was {TotalBytesToProcess.FormatAsExplorerFileSize()})");
 
@@ -640,7 +640,7 @@ namespace ExecutionLogic.Job
                     }
                 }
 
-                if (Status != JobStatus.Finished)
+                if (Status != JobStatus.FINISHED)
                 {
                     // Warning and Cancelled runs both list the items that never got a result.
                     foreach (ProcessVerify unprocessedProcess in UnprocessedItems)
@@ -720,7 +720,7 @@ namespace ExecutionLogic.Job
             _mhlController = new MhlController(_tokenSource, _fileExists, _getStream, null, null);
             _mhlController.ProgressChanged += MhlController_ProgressChanged;
 
-            if (MHLType == MHLType.ASC)
+            if (MHLType == MHLType.ASC_MHL)
             {
                 _mhlController.ProcessMhlHistory(filePath);
             }
@@ -748,7 +748,7 @@ namespace ExecutionLogic.Job
 
                     _logger.Warn($"MHL '{Manifest}' not found");
 
-                    FinishMhlVerificationJob(JobStatus.Cancelled, Localized.MhlVerificationCanceledReasonMHLNotFound);
+                    FinishMhlVerificationJob(JobStatus.CANCELED, Localized.MhlVerificationCanceledReasonMHLNotFound);
                 }
                 else if (Error.Equals("MHL c4 hash mismatch.", StringComparison.OrdinalIgnoreCase))
                 {
@@ -756,7 +756,7 @@ namespace ExecutionLogic.Job
                     VerificationProgress = 100;
 
                     _logger.Warn($"MHL c4 hash mismatch for '{Manifest}'");
-                    FinishMhlVerificationJob(JobStatus.Cancelled, Localized.MhlVerificationCanceledReasonMHLHashMismatch);
+                    FinishMhlVerificationJob(JobStatus.CANCELED, Localized.MhlVerificationCanceledReasonMHLHashMismatch);
                 }
             }
 
@@ -769,19 +769,19 @@ namespace ExecutionLogic.Job
                 case Hash legacyHash:
                     // The preference order is xxh64 (either byte order), then md5, sha1 and c4.
                     // None is returned when the entry has none of them.
-                    return legacyHash.Xx64HashBE != null || legacyHash.Xx64Hash != null ? HashTypeEnum.xxh64
-                        : legacyHash.Md5Hash != null ? HashTypeEnum.md5
-                        : legacyHash.Sha1Hash != null ? HashTypeEnum.sha1
-                        : legacyHash.C4Hash != null ? HashTypeEnum.c4
-                        : HashTypeEnum.None;
+                    return legacyHash.Xx64HashBE != null || legacyHash.Xx64Hash != null ? HashTypeEnum.XXH64
+                        : legacyHash.Md5Hash != null ? HashTypeEnum.MD5
+                        : legacyHash.Sha1Hash != null ? HashTypeEnum.SHA1
+                        : legacyHash.C4Hash != null ? HashTypeEnum.C4
+                        : HashTypeEnum.NONE;
                 case FenleNex.Win.SharedDependencies.MHL.HashType ascHash:
-                    return ascHash.xxh64 != null ? HashTypeEnum.xxh64
-                        : ascHash.md5 != null ? HashTypeEnum.md5
-                        : ascHash.sha1 != null ? HashTypeEnum.sha1
-                        : ascHash.c4 != null ? HashTypeEnum.c4
-                        : HashTypeEnum.None;
+                    return ascHash.xxh64 != null ? HashTypeEnum.XXH64
+                        : ascHash.md5 != null ? HashTypeEnum.MD5
+                        : ascHash.sha1 != null ? HashTypeEnum.SHA1
+                        : ascHash.c4 != null ? HashTypeEnum.C4
+                        : HashTypeEnum.NONE;
                 default:
-                    return HashTypeEnum.None;
+                    return HashTypeEnum.NONE;
             }
         }
 
@@ -795,21 +795,21 @@ namespace ExecutionLogic.Job
                     // string.
                     return hashTypeToUse switch
                     {
-                        HashTypeEnum.xxh64 => string.IsNullOrWhiteSpace(legacyHash.Xx64HashBE)
+                        HashTypeEnum.XXH64 => string.IsNullOrWhiteSpace(legacyHash.Xx64HashBE)
                             ? HashFormatting.ConvertEndianess(legacyHash.Xx64Hash) ?? string.Empty
                             : legacyHash.Xx64HashBE,
-                        HashTypeEnum.md5 => legacyHash.Md5Hash ?? string.Empty,
-                        HashTypeEnum.sha1 => legacyHash.Sha1Hash ?? string.Empty,
-                        HashTypeEnum.c4 => legacyHash.C4Hash ?? string.Empty,
+                        HashTypeEnum.MD5 => legacyHash.Md5Hash ?? string.Empty,
+                        HashTypeEnum.SHA1 => legacyHash.Sha1Hash ?? string.Empty,
+                        HashTypeEnum.C4 => legacyHash.C4Hash ?? string.Empty,
                         _ => string.Empty,
                     };
                 case FenleNex.Win.SharedDependencies.MHL.HashType ascHash:
                     return hashTypeToUse switch
                     {
-                        HashTypeEnum.xxh64 => ascHash.xxh64?.Value ?? string.Empty,
-                        HashTypeEnum.md5 => ascHash.md5?.Value ?? string.Empty,
-                        HashTypeEnum.sha1 => ascHash.sha1?.Value ?? string.Empty,
-                        HashTypeEnum.c4 => ascHash.c4?.Value ?? string.Empty,
+                        HashTypeEnum.XXH64 => ascHash.xxh64?.Value ?? string.Empty,
+                        HashTypeEnum.MD5 => ascHash.md5?.Value ?? string.Empty,
+                        HashTypeEnum.SHA1 => ascHash.sha1?.Value ?? string.Empty,
+                        HashTypeEnum.C4 => ascHash.c4?.Value ?? string.Empty,
                         _ => string.Empty,
                     };
                 default:

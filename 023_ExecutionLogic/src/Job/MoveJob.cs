@@ -6,14 +6,11 @@ using Parallel = System.Threading.Tasks.Parallel;
 using IBusinessLogic.Exceptions; 
 using IBusinessLogic.Entities.Process; 
 using log4net; 
-using OffShootSettings.Interfaces; 
-using OffShootSettings.Logic; 
 using Resources.Types; 
 using ExecutionLogic.DataModels; 
 using ExecutionLogic.Process; 
 using FenleNex.Win.SharedDependencies.Utilities.Formatting; 
 using FenleNex.Win.SharedDependencies.Utilities.ExtendedClasses; 
-using HashingProcess = ExecutionLogic.Process.HashingProcess; 
 using ExecutionLogic.Logic; 
 using System.IO.MemoryMappedFiles;
 using Resources; 
@@ -60,7 +57,7 @@ namespace ExecutionLogic.Job
 
             // Any transfer still WAITING after this pass sends the job through another full pass,
             // which repeats until none is left waiting.
-            if (Transfers.Any(transfer => transfer.Status == JobStatus.WAITING))
+            if (Transfers.Any(transfer => transfer.Status == JobStatus.Waiting))
             {
                 Start();
                 Execute(null);

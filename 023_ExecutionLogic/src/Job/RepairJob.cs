@@ -10,7 +10,6 @@ using Resources.Types;
 using System.Collections.Concurrent; 
 using FenleNex.Win.SharedDependencies.Utilities.Formatting;
 using FenleNex.Win.SharedDependencies.Utilities.ExtendedClasses; 
-using HashingProcess = ExecutionLogic.Process.HashingProcess; 
 
 namespace ExecutionLogic.Job;
 
@@ -87,7 +86,7 @@ public class RepairJob : IRepairJob, IJob
             Status = JobStatus.DISCARDED;
         }
 
-        if (Status == JobStatus.WAITING || Status == JobStatus.RUNNING || Status == JobStatus.CANCELED)
+        if (Status == JobStatus.Waiting || Status == JobStatus.RUNNING || Status == JobStatus.CANCELED)
         {
             Status = JobStatus.CANCELED;
             StartStopDurationMeasurement(false);
@@ -101,7 +100,7 @@ public class RepairJob : IRepairJob, IJob
         {
             if (Status == JobStatus.NEW)
             {
-                Status = JobStatus.WAITING;
+                Status = JobStatus.Waiting;
                 return true;
             }
             else

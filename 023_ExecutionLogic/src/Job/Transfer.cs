@@ -9,20 +9,14 @@ using OffShootSettings;
 using Resources;
 using Resources.Logic;
 using Resources.Types;
-using Resources.Types.Event;
-using FenleNex.LicenseController;
-using FenleNex.MHLController;
-using FenleNex.StorageBrowserComponent.FileSystemInfo;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using IBusinessLogic.Entities.FileSystem;
 using IBusinessLogic.Alert;
 using IBusinessLogic.Entities.Node;
-using IBusinessLogic.Entities.Node.Labels;
 using IBusinessLogic.Entities.Nodes;
 using IBusinessLogic.Entities.Process;
 using IBusinessLogic.Entities.Progress;
-using IBusinessLogic.Entities.Settings;
 using IBusinessLogic.Entities.Speed;
 using IBusinessLogic.Entities.WorkFlow;
 using IBusinessLogic.Entities.Job;
@@ -257,7 +251,7 @@ namespace ExecutionLogic.Job
             {
                 case JobStatus.None:
                 case JobStatus.Waiting:
-                case JobStatus.Paused:
+                case JobStatus.PAUSED:
                     return TransferStatus.Waiting;
                 case JobStatus.Copy:
                     return TransferStatus.Copy;
@@ -272,11 +266,11 @@ namespace ExecutionLogic.Job
                 case JobStatus.Failed_Rolling_Back:
                     return TransferStatus.FailedRollingBack;
                 case JobStatus.Completed:
-                case JobStatus.Completed_with_warnings:
+                case JobStatus.COMPLETED_WITH_WARNINGS:
                     return TransferStatus.Completed;
                 case JobStatus.Aborted:
                     return TransferStatus.Aborted;
-                case JobStatus.Failed:
+                case JobStatus.FAILED:
                 case JobStatus.Skipped:
                     return TransferStatus.Failed;
             }
@@ -380,14 +374,14 @@ namespace ExecutionLogic.Job
 
         public void Pauze()
         {
-            this.Status = JobStatus.Paused;
+            this.Status = JobStatus.PAUSED;
         }
 
         public bool Start()
         {
             // Only new or paused jobs go back to waiting. The group is asked to start in every
             // case.
-            if (this.Status.In(JobStatus.None, JobStatus.Paused))
+            if (this.Status.In(JobStatus.None, JobStatus.PAUSED))
                 this.Status = JobStatus.Waiting;
 
             return TransferGroup.Start();
@@ -539,15 +533,15 @@ namespace ExecutionLogic.Job
         {
             switch (status)
             {
-                case JobStatus.Failed:
-                    SourceNode.StateToNotify = NodeNotifyingState.Warning;
+                case JobStatus.FAILED:
+                    SourceNode.StateToNotify = NodeNotifyingState.WARNINGS;
                     break;
                 case JobStatus.Completed:
-                case JobStatus.Completed_with_warnings:
-                    SourceNode.StateToNotify = NodeNotifyingState.Completed;
+                case JobStatus.COMPLETED_WITH_WARNINGS:
+                    SourceNode.StateToNotify = NodeNotifyingState.COMPLETED;
                     break;
                 case JobStatus.Aborted:
-                    SourceNode.StateToNotify = NodeNotifyingState.Aborted;
+                    SourceNode.StateToNotify = NodeNotifyingState.FAILED;
                     break;
             }
         }
@@ -614,10 +608,10 @@ namespace ExecutionLogic.Job
                         // configuration, unknown and syntax errors. In FullVerify without MHL,
                         // hash failures are deleted too.
                         if (copyFileResultFailure.Reason == CopyFileFailureReason.FailedOnConfiguration
-                            || copyFileResultFailure.Reason == CopyFileFailureReason.UnknownError
+                            || copyFileResultFailure.Reason == CopyFileFailureReason.OTHER
                             || copyFileResultFailure.Reason == CopyFileFailureReason.InvalidSyntax
                             || (TransferType == TransferType.FullVerify
-                                && (copyFileResultFailure.Reason == CopyFileFailureReason.VerificationFailOnHashMedia || copyFileResultFailure.Reason == CopyFileFailureReason.VerificationFailOnHashSource)
+                                && (copyFileResultFailure.Reason == CopyFileFailureReason.VERIFICATIONFAILED || copyFileResultFailure.Reason == CopyFileFailureReason.CHECKPOINTFAILED_HW)
                                 && SourceNode.WorkFlow.MHLType == MHLType.None
                                )
                            )
@@ -832,7 +826,7 @@ namespace ExecutionLogic.Job
                             lock (_processResultsLock)
                             {
                                 _processResults.Add(new CopyFileResultFailure(
-                                        (sourceIndex[idx] as ProcessFilteredFile).FileInformation, string.Empty, 0, CopyFileFailureReason.FilteredByLANRINIA, true, "")
+                                        (sourceIndex[idx] as ProcessFilteredFile).FileInformation, string.Empty, 0, CopyFileFailureReason.FILTERED, true, "")
                                     );
                             }
                         }
@@ -841,7 +835,7 @@ namespace ExecutionLogic.Job
                             lock (_processResultsLock)
                             {
                                 _processResults.Add(new CopyDirectoryResultFailure(
-                                    (sourceIndex[idx] as ProcessFilteredFolder).DirectoryInformation, string.Empty, CopyDirectoryFailureReason.FilteredByLANRINIA, "")
+                                    (sourceIndex[idx] as ProcessFilteredFolder).DirectoryInformation, string.Empty, CopyDirectoryFailureReason.FILTERED, "")
                                     );
                             }
                         }
@@ -854,7 +848,7 @@ namespace ExecutionLogic.Job
                                 _processResults.Add(new CopyDirectoryResultFailure(
                                     null, 
                                     string.Empty, 
-                                    CopyDirectoryFailureReason.UnknownError, 
+                                    CopyDirectoryFailureReason.OTHER, 
                                     processInvalidFolder.ErrorMessage)
                                     {
                                         Source = processInvalidFolder.Path
@@ -938,7 +932,7 @@ namespace ExecutionLogic.Job
                             lock (_processResultsLock)
                             {
                                 _processResults.Add(new CopyFileResultFailure(
-                                        (sourceIndex[idx] as ProcessFilteredFile).FileInformation, string.Empty, 0, CopyFileFailureReason.FilteredByLANRINIA, true, "")
+                                        (sourceIndex[idx] as ProcessFilteredFile).FileInformation, string.Empty, 0, CopyFileFailureReason.FILTERED, true, "")
                                     );
                             }
                         }
@@ -947,7 +941,7 @@ namespace ExecutionLogic.Job
                             lock (_processResultsLock)
                             {
                                 _processResults.Add(new CopyDirectoryResultFailure(
-                                    (sourceIndex[idx] as ProcessFilteredFolder).DirectoryInformation, string.Empty, CopyDirectoryFailureReason.FilteredByLANRINIA, "")
+                                    (sourceIndex[idx] as ProcessFilteredFolder).DirectoryInformation, string.Empty, CopyDirectoryFailureReason.FILTERED, "")
                                     );
                             }
                         }
@@ -960,7 +954,7 @@ namespace ExecutionLogic.Job
                                 _processResults.Add(new CopyDirectoryResultFailure(
                                     null,
                                     string.Empty,
-                                    CopyDirectoryFailureReason.UnknownError,
+                                    CopyDirectoryFailureReason.OTHER,
                                     processInvalidFolder.ErrorMessage)
                                     {
                                         Source = processInvalidFolder.Path
@@ -1055,7 +1049,7 @@ namespace ExecutionLogic.Job
                         lock (_processResultsLock)
                         {
                             _processResults.Add(new CopyFileResultFailure(
-                                    (sourceIndex[idx] as ProcessFilteredFile).FileInformation, string.Empty, 0, CopyFileFailureReason.FilteredByLANRINIA, true, "")
+                                    (sourceIndex[idx] as ProcessFilteredFile).FileInformation, string.Empty, 0, CopyFileFailureReason.FILTERED, true, "")
                                 );
                         }
                     }
@@ -1064,7 +1058,7 @@ namespace ExecutionLogic.Job
                         lock (_processResultsLock)
                         {
                             _processResults.Add(new CopyDirectoryResultFailure(
-                                (sourceIndex[idx] as ProcessFilteredFolder).DirectoryInformation, string.Empty, CopyDirectoryFailureReason.FilteredByLANRINIA, "")
+                                (sourceIndex[idx] as ProcessFilteredFolder).DirectoryInformation, string.Empty, CopyDirectoryFailureReason.FILTERED, "")
                                 );
                         }
                     }
@@ -1077,7 +1071,7 @@ namespace ExecutionLogic.Job
                             _processResults.Add(new CopyDirectoryResultFailure(
                                 null,
                                 string.Empty,
-                                CopyDirectoryFailureReason.UnknownError,
+                                CopyDirectoryFailureReason.OTHER,
                                 processInvalidFolder.ErrorMessage)
                                 {
                                     Source = processInvalidFolder.Path
@@ -1165,7 +1159,7 @@ namespace ExecutionLogic.Job
                         var cfrf = cfrb as CopyFileResultFailure;
                         switch (cfrf.Reason)
                         {
-                            case CopyFileFailureReason.UnknownError:
+                            case CopyFileFailureReason.OTHER:
                             case CopyFileFailureReason.FunctionFailed:
                             case CopyFileFailureReason.InsufficientMemory:
                             case CopyFileFailureReason.InvalidSyntax:
@@ -1188,15 +1182,15 @@ namespace ExecutionLogic.Job
                                 _fileCopyInformation.ProcessingFailure(cfrf.ErrorNumber, cfrf.FailedOnSource, true, cfrf.Message);
 
                                 break;
-                            case CopyFileFailureReason.FilteredByLANRINIA:
+                            case CopyFileFailureReason.FILTERED:
                                 _iExecutionLog.LogFilteredFile(
                                     cfrf.Source,
                                     cfrf.FileInformation.Size,
                                     cfrb.FileInformation.Hidden                                    
                                     );
                                 break;
-                            case CopyFileFailureReason.VerificationFailOnHashMedia:
-                            case CopyFileFailureReason.VerificationFailOnHashSource:
+                            case CopyFileFailureReason.VERIFICATIONFAILED:
+                            case CopyFileFailureReason.CHECKPOINTFAILED_HW:
                             case CopyFileFailureReason.InconsistentFileSize:
                                 if (TransferType == TransferType.Verify && cfrf.FailedOnSource)
                                 {
@@ -1262,7 +1256,7 @@ namespace ExecutionLogic.Job
                 // next the not transferred directories
                 foreach (CopyDirectoryResultFailure cdrf in _processResults.Where((pr) => { return (pr is CopyDirectoryResultFailure); }))
                 {
-                    if (cdrf.Reason == CopyDirectoryFailureReason.FilteredByLANRINIA)
+                    if (cdrf.Reason == CopyDirectoryFailureReason.FILTERED)
                     {
                         _iExecutionLog.LogFilteredFolder(cdrf.Source);
                     }
@@ -1318,7 +1312,7 @@ namespace ExecutionLogic.Job
             EventLogsProvider.Instance.FileCopyCompleted(_fileCopyInformation);
 
             // Changed-file warnings are not shown for failed jobs.
-            if (Status != JobStatus.Failed)
+            if (Status != JobStatus.FAILED)
                 GetWarningLogAndShowAlert();
 
             // For rolled-back jobs the execution event is raised, so listeners are told the job
@@ -1383,7 +1377,7 @@ namespace ExecutionLogic.Job
                 {
                     this.FailureReason = TransferJobFailureReason.FatalException;
                     this._errorDescription = exception.Message;
-                    this.Status = JobStatus.Failed;
+                    this.Status = JobStatus.FAILED;
                 }
                 else
                 {
@@ -1400,12 +1394,12 @@ namespace ExecutionLogic.Job
                         }
                         else if (_processResults.Where((result) => { return (result is CopyFileResultFailure); }).Any((result) => { return (result as CopyFileResultFailure).Reason == CopyFileFailureReason.MediaMissing; }))
                         {
-                            this.Status = JobStatus.Completed_with_warnings;
+                            this.Status = JobStatus.COMPLETED_WITH_WARNINGS;
                         }
                         else
                         {                            
                             SetErrorDescriptionAndFailureReason();
-                            this.Status = JobStatus.Failed;                            
+                            this.Status = JobStatus.FAILED;                            
                         }
                     }
                     else if (_processResults.All((result) => { return (result is IProcessSucces); }))
@@ -1414,14 +1408,14 @@ namespace ExecutionLogic.Job
                     }
                     else if (_processResults.Where((result) => { return (result is CopyFileResultFailure); }).Any((result) => { return (result as CopyFileResultFailure).Reason == CopyFileFailureReason.MediaMissing; }))
                     {
-                        this.Status = JobStatus.Completed_with_warnings;
+                        this.Status = JobStatus.COMPLETED_WITH_WARNINGS;
                     }
                     else if (_processResults.Any((result) => { return (result is CopyDirectoryResultFailure && (result as CopyDirectoryResultFailure).Reason == CopyDirectoryFailureReason.FailedMHL); }))
                     {
                         SetErrorDescriptionAndFailureReason();
-                        this.Status = JobStatus.Failed;
+                        this.Status = JobStatus.FAILED;
                     }
-                    else if (_processResults.Where((result) => { return (result is CopyFileResultFailure); }).Any((result) => { return (result as CopyFileResultFailure).Reason == CopyFileFailureReason.VerificationFailOnHashMedia || (result as CopyFileResultFailure).Reason == CopyFileFailureReason.VerificationFailOnHashSource; }))
+                    else if (_processResults.Where((result) => { return (result is CopyFileResultFailure); }).Any((result) => { return (result as CopyFileResultFailure).Reason == CopyFileFailureReason.VERIFICATIONFAILED || (result as CopyFileResultFailure).Reason == CopyFileFailureReason.CHECKPOINTFAILED_HW; }))
                     {
                         // In FullVerify, a hash mismatch aborts the job instead of failing it.
                         if (TransferType == TransferType.FullVerify)
@@ -1431,19 +1425,19 @@ namespace ExecutionLogic.Job
                         else
                         {
                             SetErrorDescriptionAndFailureReason();
-                            this.Status = JobStatus.Failed;
+                            this.Status = JobStatus.FAILED;
                         }
                     }
                     else if (_processResults.Where((result) => { return (result is CopyFileResultFailure); }).Any((result) => { return (result as CopyFileResultFailure).Reason == CopyFileFailureReason.InvalidSyntax; }))
                     {
                         SetErrorDescriptionAndFailureReason();
-                        this.Status = JobStatus.Failed;
+                        this.Status = JobStatus.FAILED;
                     }
-                    else if (_processResults.Where((result) => { return (result is CopyFileResultFailure); }).Any((result) => { return (result as CopyFileResultFailure).Reason == CopyFileFailureReason.UnknownError && (result as CopyFileResultFailure).FailedOnSource == true; }))
+                    else if (_processResults.Where((result) => { return (result is CopyFileResultFailure); }).Any((result) => { return (result as CopyFileResultFailure).Reason == CopyFileFailureReason.OTHER && (result as CopyFileResultFailure).FailedOnSource == true; }))
                     {
                         this.Status = JobStatus.Aborted;
                     }
-                    else if (_processResults.Where((result) => { return (result is IProcessFailure); }).Count() == _processResults.Where((result) => { return (result is CopyFileResultFailure && (result as CopyFileResultFailure).Reason == CopyFileFailureReason.FilteredByLANRINIA || result is CopyDirectoryResultFailure && (result as CopyDirectoryResultFailure).Reason == CopyDirectoryFailureReason.FilteredByLANRINIA); }).Count())
+                    else if (_processResults.Where((result) => { return (result is IProcessFailure); }).Count() == _processResults.Where((result) => { return (result is CopyFileResultFailure && (result as CopyFileResultFailure).Reason == CopyFileFailureReason.FILTERED || result is CopyDirectoryResultFailure && (result as CopyDirectoryResultFailure).Reason == CopyDirectoryFailureReason.FILTERED); }).Count())
                     {
                         this.Status = JobStatus.Completed;
                     }
@@ -1457,21 +1451,21 @@ namespace ExecutionLogic.Job
 
         private void SetErrorDescriptionAndFailureReason()
         {
-            this.FailureReason = TransferJobFailureReason.UnknownError;
+            this.FailureReason = TransferJobFailureReason.OTHER;
 
             // Failure reasons are searched by priority. Hash mismatches are checked first, and the
             // first result of the first matching kind supplies the error description.
-            IProcessResult processResult = _processResults.FirstOrDefault(pr => pr is CopyFileResultFailure && ((CopyFileResultFailure)pr).Reason == CopyFileFailureReason.VerificationFailOnHashMedia);
+            IProcessResult processResult = _processResults.FirstOrDefault(pr => pr is CopyFileResultFailure && ((CopyFileResultFailure)pr).Reason == CopyFileFailureReason.VERIFICATIONFAILED);
             if (processResult != null)
             {
-                this.FailureReason = TransferJobFailureReason.DestinationVerificationFailed;
+                this.FailureReason = TransferJobFailureReason.VERIFICATIONFAILED;
             }
             else
             {
-                processResult = _processResults.FirstOrDefault(pr => pr is CopyFileResultFailure && ((CopyFileResultFailure)pr).Reason == CopyFileFailureReason.VerificationFailOnHashSource);
+                processResult = _processResults.FirstOrDefault(pr => pr is CopyFileResultFailure && ((CopyFileResultFailure)pr).Reason == CopyFileFailureReason.CHECKPOINTFAILED_HW);
                 if (processResult != null)
                 {
-                    this.FailureReason = TransferJobFailureReason.TransferFileVerificationFailed;
+                    this.FailureReason = TransferJobFailureReason.CHECKPOINTFAILED_HW;
                 }
                 else
                 {
@@ -1534,7 +1528,7 @@ namespace ExecutionLogic.Job
                                             }
                                             else
                                             {
-                                                processResult = _processResults.FirstOrDefault(pr => pr is CopyFileResultFailure && ((CopyFileResultFailure)pr).Reason == CopyFileFailureReason.UnknownError);
+                                                processResult = _processResults.FirstOrDefault(pr => pr is CopyFileResultFailure && ((CopyFileResultFailure)pr).Reason == CopyFileFailureReason.OTHER);
                                                 if (processResult != null)
                                                 {
                                                     var copyFileResultFailure = processResult as CopyFileResultFailure;
@@ -1577,7 +1571,7 @@ namespace ExecutionLogic.Job
             if (Status == JobStatus.Waiting)
                 Status = JobStatus.Verification;
 
-            TransferProcessState = TransferProcessState.Copy;
+            TransferProcessState = TransferProcessState.TRANSFER;
 
             CurrentFile = byteProgress.FileName;
             CurrentBytesTransferred = byteProgress.BytesProcessed;
@@ -1606,7 +1600,7 @@ namespace ExecutionLogic.Job
 
         private void HandleVerificationProgressUpdates(ByteProgress byteProgress)
         {
-            TransferProcessState = TransferProcessState.Verification;
+            TransferProcessState = TransferProcessState.VERIFICATION;
 
             CurrentFile = byteProgress.FileName;
             CurrentBytesVerified = byteProgress.BytesProcessed;
@@ -1688,7 +1682,7 @@ namespace ExecutionLogic.Job
                     {
                         CreateSidecars(processResult);
                     }
-                    else if (processResult is CopyFileResultFailure && (processResult as CopyFileResultFailure).Reason.In(CopyFileFailureReason.VerificationFailOnHashMedia, CopyFileFailureReason.VerificationFailOnHashSource))
+                    else if (processResult is CopyFileResultFailure && (processResult as CopyFileResultFailure).Reason.In(CopyFileFailureReason.VERIFICATIONFAILED, CopyFileFailureReason.CHECKPOINTFAILED_HW))
                     {
                         EventLogsProvider.Instance.CheckpointIssue(processResult.Source);
                     }

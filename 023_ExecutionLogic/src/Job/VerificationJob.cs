@@ -110,17 +110,17 @@ namespace ExecutionLogic.Job
 		public void Cancel(string? reason = null)
 		{
 			// A job that never ran or is paused has no worker, so it is finished here at once.
-			if (Status == JobStatus.CREATED || Status == JobStatus.PAUZED)
+			if (Status == JobStatus.CREATED || Status == JobStatus.PAUSED)
 			{
-				Status = JobStatus.CANCELLED;
-				FinishVerificationJob(JobStatus.CANCELLED);
+				Status = JobStatus.CANCELED;
+				FinishVerificationJob(JobStatus.CANCELED);
 			}
 
 			// CANCELLING is included so a second Cancel still cancels the token; the running
 			// ExecuteProcessQueue then finishes the job.
-			if (Status == JobStatus.STARTED || Status == JobStatus.EXECUTING || Status == JobStatus.CANCELLING)
+			if (Status == JobStatus.STARTED || Status == JobStatus.EXECUTING || Status == JobStatus.CANCELING)
 			{
-				Status = JobStatus.CANCELLING;
+				Status = JobStatus.CANCELING;
 
 				StartStopDurationMeasurement(false);
 				_tokenSource.Cancel();
@@ -133,7 +133,7 @@ namespace ExecutionLogic.Job
 			{
 				// Start also resumes a paused job; it returns false for any other state so a job
 				// is not queued twice.
-				if (Status == JobStatus.CREATED || Status == JobStatus.PAUZED)
+				if (Status == JobStatus.CREATED || Status == JobStatus.PAUSED)
 				{
 					Status = JobStatus.STARTED;
 					return true;
@@ -176,7 +176,7 @@ namespace ExecutionLogic.Job
 		{
 			// Status is set before the token is cancelled so ExecuteProcessQueue sees PAUZED and
 			// keeps the job open rather than finishing it.
-			Status = JobStatus.PAUZED;
+			Status = JobStatus.PAUSED;
 			StartStopDurationMeasurement(false);
 			_tokenSource.Cancel();
 			InvokeExecutionEvent();
@@ -207,7 +207,7 @@ namespace ExecutionLogic.Job
 
 			if (_tokenSource.IsCancellationRequested)
 			{
-				if (Status == JobStatus.PAUZED)
+				if (Status == JobStatus.PAUSED)
 				{
 					StartStopDurationMeasurement(false);
 
@@ -220,12 +220,12 @@ namespace ExecutionLogic.Job
 				}
 				else
 				{
-					FinishVerificationJob(JobStatus.CANCELLED);
+					FinishVerificationJob(JobStatus.CANCELED);
 				}
 			}
 			else
 			{
-				FinishVerificationJob(JobStatus.COMPLETED);
+				FinishVerificationJob(JobStatus.Completed);
 			}
 		}
 
@@ -326,7 +326,7 @@ namespace ExecutionLogic.Job
 					case VerificationFailureReason.CONSTRAINT_CHANGED:
 						// An interruption counts as unchecked only when cancelling; during a pause
 						// the file is checked again on resume.
-						if (Status == JobStatus.CANCELLING || Status == JobStatus.CANCELLED)
+						if (Status == JobStatus.CANCELING || Status == JobStatus.CANCELED)
 						{
 							VerificationAndRepairInformation.AddUncheckedFile();
 						}

@@ -1,6 +1,5 @@
 using IBusinessLogic.Entities.Process;
 using IBusinessLogic.Entities.Progress;
-using IBusinessLogic.Entities.Session;
 using System;
 
 namespace ExecutionLogic.Logic

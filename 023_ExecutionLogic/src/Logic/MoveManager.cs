@@ -4,14 +4,10 @@ using ExecutionLogic.DataModels;
 using IBusinessLogic.Entities.Process;
 using System.Diagnostics;
 using log4net;
-using IBusinessLogic.Interfaces;
 using System.Reflection;
 using Resources;
 using IBusinessLogic.Entities.Progress;
-using FenleNex.CommonInterfaces;
 using FenleNex.Win.SharedDependencies.Utilities.ExtendedClasses;
-using FenleNex.Utilities;
-using ExecutionLogging.Logging.Logging;
 
 namespace ExecutionLogic.Logic
 {

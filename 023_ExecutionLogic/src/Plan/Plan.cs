@@ -169,7 +169,7 @@ namespace ExecutionLogic.Plan
 					tree.Item1.WorkFlow.DestinationLogAndMhlEnabled = generateDestinationLogAndMhl;
 
 					// Assign MHL Type
-					tree.Item1.WorkFlow.MHLType = SettingProvider.Instance.AllowProOption && checkpointEnabled == true && checkpointType != CheckpointMode.Checksum ? SettingProvider.Instance.GetValue<MHLType>("MHL") : MHLType.NoMHL;
+					tree.Item1.WorkFlow.MHLType = SettingProvider.Instance.AllowProOption && checkpointEnabled == true && checkpointType != CheckpointMode.Checksum ? SettingProvider.Instance.GetValue<MHLType>("MHL") : MHLType.None;
 
 					bool moveEnabled = SettingProvider.Instance.GetValue<bool>("MoveEnabled");
 
@@ -361,7 +361,7 @@ namespace ExecutionLogic.Plan
 						}
 					case LegacychecksumType.XXH64:
 						{
-							hashTypes.Add(HashTypeEnum.XXHash64);
+							hashTypes.Add(HashTypeEnum.XXH64);
 							break;
 						}
 					case LegacychecksumType.XXH128:
@@ -372,7 +372,7 @@ namespace ExecutionLogic.Plan
 					case LegacychecksumType.All:
 						{
 							hashTypes.Add(HashTypeEnum.MD5);
-							hashTypes.Add(HashTypeEnum.XXHash64);
+							hashTypes.Add(HashTypeEnum.XXH64);
 							hashTypes.Add(HashTypeEnum.XXH128);
 							break;
 						}

@@ -22,13 +22,11 @@ namespace ExecutionLogic.Process
     using FenleNex.Win.SharedDependencies.MHL;
     using FenleNex.Win.SharedDependencies.MHL.Interfaces;
     using FenleNex.Win.SharedDependencies.MHL.Legacy;
-    using FenleNex.Win.SharedDependencies.S3Controller.Exceptions;
     using FenleNex.Win.SharedDependencies.StorageBrowser.FileSystemInfo;
-    using Types;
     using Hash = IBusinessLogic.Entities.Hash;
     using Legacy = FenleNex.Win.SharedDependencies.MHL.Legacy;
 
-    public static class IOLogic
+    public static partial class IOLogic
     {
         private const string _trialPrefix = "TRIAL-";
 
@@ -479,7 +477,7 @@ namespace ExecutionLogic.Process
                                         destinationHash_CopyFile = hpR1.Hash;
                                     }
 
-                                    result[resultCounter] = new CopyFileResultFailure(((ProcessFile)processWithResults.Item1).FileInformation, destination, fpS.BytesProcessed, CopyFileFailureReason.ChecksumIOError, true, "Failed verification - Inconsistent Source read detected. (MHL checksum mismatch)", numError)
+                                    result[resultCounter] = new CopyFileResultFailure(((ProcessFile)processWithResults.Item1).FileInformation, destination, fpS.BytesProcessed, CopyFileFailureReason.CHECKPOINTFAILED_MHL, true, "Failed verification - Inconsistent Source read detected. (MHL checksum mismatch)", numError)
                                     {
                                         // The copy-source hash is passed as null because this
                                         // failure is decided before any per-destination comparison
@@ -519,7 +517,7 @@ namespace ExecutionLogic.Process
                                             destinationHash_CopyFile = hpR1.Hash;
                                         }
 
-                                        result[resultCounter] = new CopyFileResultFailure(((ProcessFile)processWithResults.Item1).FileInformation, destination, fpS.BytesProcessed, CopyFileFailureReason.ChecksumMismatch, true, "Failed verification - Inconsistent Source reads detected.", numError)
+                                        result[resultCounter] = new CopyFileResultFailure(((ProcessFile)processWithResults.Item1).FileInformation, destination, fpS.BytesProcessed, CopyFileFailureReason.CHECKPOINTFAILED_HW, true, "Failed verification - Inconsistent Source reads detected.", numError)
                                         {
                                             HashValues = new Hash.HashValues(hashType, sourceHashMismatch, sourceReadHash, null, destinationHash_VerificationSource, destinationHash_CopyFile),
                                         };
@@ -566,7 +564,7 @@ namespace ExecutionLogic.Process
                                         destinationHash_CopyFile = hpR1.Hash;
                                     }
 
-                                    result[resultCounter] = new CopyFileResultFailure(((ProcessFile)processWithResults.Item1).FileInformation, destination, fpS.BytesProcessed, CopyFileFailureReason.ChecksumMismatch, true, "Failed verification - Inconsistent Source read detected.", numError)
+                                    result[resultCounter] = new CopyFileResultFailure(((ProcessFile)processWithResults.Item1).FileInformation, destination, fpS.BytesProcessed, CopyFileFailureReason.CHECKPOINTFAILED_HW, true, "Failed verification - Inconsistent Source read detected.", numError)
                                     {
                                         HashValues = new Hash.HashValues(hashType, sourceHashMismatch, sourceReadHash, null, destinationHash_VerificationSource, destinationHash_CopyFile),
                                     };
@@ -664,7 +662,7 @@ namespace ExecutionLogic.Process
                                         {
                                             // Example: 100 source bytes and 60 destination bytes
                                             // report 60 bytes processed.
-                                            result[resultCounter] = new CopyFileResultFailure(((ProcessFile)processWithResults.Item1).FileInformation, fpS1.Target, Math.Min(fpS.BytesProcessed, fpS1.BytesProcessed), CopyFileFailureReason.VerificationError, false, "Verification Failed - Inconsistent file size detected on destination", -1)
+                                            result[resultCounter] = new CopyFileResultFailure(((ProcessFile)processWithResults.Item1).FileInformation, fpS1.Target, Math.Min(fpS.BytesProcessed, fpS1.BytesProcessed), CopyFileFailureReason.VERIFICATIONFAILED, false, "Verification Failed - Inconsistent file size detected on destination", -1)
                                             {
                                                 HashValues = hashResult,
                                             };
@@ -680,14 +678,14 @@ namespace ExecutionLogic.Process
                                         {
                                             if (hpF2.Exception != null)
                                             {
-                                                result[resultCounter] = new CopyFileResultFailure(((ProcessFile)processWithResults.Item1).FileInformation, fpS1.Target, fpS.BytesProcessed, CopyFileFailureReason.VerificationError, false, hpF2.Message, -1)
+                                                result[resultCounter] = new CopyFileResultFailure(((ProcessFile)processWithResults.Item1).FileInformation, fpS1.Target, fpS.BytesProcessed, CopyFileFailureReason.VERIFICATIONFAILED, false, hpF2.Message, -1)
                                                 {
                                                     HashValues = hashResult,
                                                 };
                                             }
                                             else
                                             {
-                                                result[resultCounter] = new CopyFileResultFailure(((ProcessFile)processWithResults.Item1).FileInformation, fpS1.Target, fpS.BytesProcessed, CopyFileFailureReason.VerificationError, false, "", -1)
+                                                result[resultCounter] = new CopyFileResultFailure(((ProcessFile)processWithResults.Item1).FileInformation, fpS1.Target, fpS.BytesProcessed, CopyFileFailureReason.VERIFICATIONFAILED, false, "", -1)
                                                 {
                                                     HashValues = hashResult,
                                                 };                                            
@@ -702,7 +700,7 @@ namespace ExecutionLogic.Process
                                         }
                                         else
                                         {
-                                            result[resultCounter] = new CopyFileResultFailure(((ProcessFile)processWithResults.Item1).FileInformation, fpS1.Target, fpS.BytesProcessed, CopyFileFailureReason.VerificationError, false, "Verification Failed - Inconsistent Destination checksum detected", -1)
+                                            result[resultCounter] = new CopyFileResultFailure(((ProcessFile)processWithResults.Item1).FileInformation, fpS1.Target, fpS.BytesProcessed, CopyFileFailureReason.VERIFICATIONFAILED, false, "Verification Failed - Inconsistent Destination checksum detected", -1)
                                             {
                                                 HashValues = hashResult,
                                             };
@@ -744,7 +742,7 @@ namespace ExecutionLogic.Process
                             }
                             else if (processWithResults.Item2[i] is FolderProcessFailure fpFF)
                             {
-                                result[resultCounter] = new CopyDirectoryResultFailure(((ProcessFolder)processWithResults.Item1).DirectoryInformation, fpFF.Target, CopyDirectoryFailureReason.General, fpFF.Exception.Message, fpFF.Exception.HResult);
+                                result[resultCounter] = new CopyDirectoryResultFailure(((ProcessFolder)processWithResults.Item1).DirectoryInformation, fpFF.Target, CopyDirectoryFailureReason.OTHER, fpFF.Exception.Message, fpFF.Exception.HResult);
                             }
                             resultCounter++;
                         }
@@ -752,7 +750,7 @@ namespace ExecutionLogic.Process
                 }
                 else if (processWithResults.Item2[0] is FolderProcessFailure ff)
                 {
-                    result[resultCounter] = new CopyDirectoryResultFailure(((ProcessFolder)processWithResults.Item1).DirectoryInformation, ff.Target, CopyDirectoryFailureReason.General, ff.Exception.Message, ff.Exception.HResult);
+                    result[resultCounter] = new CopyDirectoryResultFailure(((ProcessFolder)processWithResults.Item1).DirectoryInformation, ff.Target, CopyDirectoryFailureReason.OTHER, ff.Exception.Message, ff.Exception.HResult);
                     return result;
                 }
             }
@@ -801,14 +799,14 @@ namespace ExecutionLogic.Process
             if(clonedTree is TransferLimitException)
             {
                 message = clonedTree.Message;
-                return CopyFileFailureReason.TransferLimitExceeded;
+                return CopyFileFailureReason.LIMITED;
             }
             else if (clonedTree is OperationCanceledException)
             {
                 message = clonedTree.Message;
                 errorNumber = clonedTree.HResult;
 
-                return CopyFileFailureReason.Cancelled;
+                return CopyFileFailureReason.CANCELED;
             }
             else if (clonedTree is ArgumentException)
             {
@@ -830,10 +828,10 @@ namespace ExecutionLogic.Process
                         return CopyFileFailureReason.NetworkDisconnect;
                     }
 
-                    return CopyFileFailureReason.FileNotFound;
+                    return CopyFileFailureReason.FILENOTFOUND;
                 }
                 
-                return CopyFileFailureReason.FileNotFound;
+                return CopyFileFailureReason.FILENOTFOUND;
             }
             else if (clonedTree is S3Exception)
             {
@@ -860,7 +858,7 @@ namespace ExecutionLogic.Process
                     // treated as a lost connection.
                     if (onSource)
                     {
-                        return CopyFileFailureReason.FileNotFound;
+                        return CopyFileFailureReason.FILENOTFOUND;
                     }
                     else
                     {
@@ -884,7 +882,7 @@ namespace ExecutionLogic.Process
                             return CopyFileFailureReason.NetworkDisconnect;
                         }
 
-                        return CopyFileFailureReason.FileNotFound;
+                        return CopyFileFailureReason.FILENOTFOUND;
                     }
 
                     // With no path to check, these codes are assumed to be a disconnect.
@@ -892,7 +890,7 @@ namespace ExecutionLogic.Process
                 }
                 else
                 {
-                    return CopyFileFailureReason.Unknown;
+                    return CopyFileFailureReason.OTHER;
                 }
             }
 
@@ -905,7 +903,7 @@ namespace ExecutionLogic.Process
         {
             switch (hashType)
             {
-                case HashTypeEnum.None:
+                case HashTypeEnum.NONE:
                     return null;
                 case HashTypeEnum.MD5:
                     return MD5.Create();
@@ -913,7 +911,7 @@ namespace ExecutionLogic.Process
                     return SHA1.Create();
                 case HashTypeEnum.XXH64:
                     return Logic.XXH64.Create();
-                case HashTypeEnum.SHA512:
+                case HashTypeEnum.C4:
                     return SHA512.Create();
                 case HashTypeEnum.XXH3:
                     return Logic.XXH3.Create();
@@ -953,12 +951,12 @@ namespace ExecutionLogic.Process
                 case HashTypeEnum.XXH3:
                 case HashTypeEnum.XXH128:
                     return BitConverter.ToString(algoritm.Hash).Replace("-", string.Empty).ToLower();
-                case HashTypeEnum.SHA512:
+                case HashTypeEnum.C4:
                     // The SHA-512 digest is Base58 encoded and left-padded with '1' to 88
                     // characters, then "c4" is added in front. The other hash types use lowercase
                     // hex.
-                    return "c4" + NokitaKaze.Base58Check.Base58CheckEncoding.EncodePlain(algoritm.Hash).PadLeft(88, '1');
-                case HashTypeEnum.None:
+                    return "c4" + SimpleBase.Base58.Bitcoin.Encode(algoritm.Hash).PadLeft(88, '1');
+                case HashTypeEnum.NONE:
                 default:
                     return string.Empty;
             }
@@ -1076,7 +1074,7 @@ namespace ExecutionLogic.Process
                     }
                     else
                     {
-                        result = new VerificationResultFailure(VerificationFailureReason.Unknown, ff.Message)
+                        result = new VerificationResultFailure(VerificationFailureReason.OTHER, ff.Message)
                         {
                             Source = ff.Target,
                             Extension = ((ProcessVerify)processWithResults.Item1).Extension,
@@ -1094,7 +1092,7 @@ namespace ExecutionLogic.Process
                     // failure is cast to HashProcessSucces.
                     if (processWithResults.Item2[1] is HashProcessFailure hpF)
                     {
-                        result = new VerificationResultFailure(VerificationFailureReason.Unknown, hpF.Message)
+                        result = new VerificationResultFailure(VerificationFailureReason.OTHER, hpF.Message)
                         {
                             Source = s.Target,
                             Extension = ((ProcessVerify)processWithResults.Item1).Extension,
@@ -1164,7 +1162,7 @@ namespace ExecutionLogic.Process
                             }
                             else if (source.BytesProcessed != fpS.BytesProcessed)
                             {
-                                result[0] = new CopyFileResultFailure(((ProcessFile)processWithResults.Item1).FileInformation, fpS.Target, Math.Min(source.BytesProcessed, fpS.BytesProcessed), CopyFileFailureReason.VerificationError, false, "Verification Failed - Inconsistent file size detected on destination", -1);
+                                result[0] = new CopyFileResultFailure(((ProcessFile)processWithResults.Item1).FileInformation, fpS.Target, Math.Min(source.BytesProcessed, fpS.BytesProcessed), CopyFileFailureReason.VERIFICATIONFAILED, false, "Verification Failed - Inconsistent file size detected on destination", -1);
                             }
                             else
                             {
@@ -1197,7 +1195,7 @@ namespace ExecutionLogic.Process
             if (clonedTree is OperationCanceledException)
             {
                 message = clonedTree.Message;
-                return VerificationFailureReason.Cancelled;
+                return VerificationFailureReason.CANCELED;
             }
             else if (clonedTree is FileNotFoundException)
             {

@@ -1,5 +1,4 @@
 using IBusinessLogic.Entities.Hash;
-using IBusinessLogic.Entities.Process.Targets;
 using Resources.Types ;
 using FenleNex.Win.SharedDependencies.StorageBrowser.FileSystemInfo;
 using System ;

@@ -1,10 +1,8 @@
 using System;
 using System.IO;
-using IBusinessLogic.Extensions;
 using log4net;
 using Newtonsoft.Json;
 using Resources.Types;
-using FenleNex.Win.SharedDependencies.Logger;
 using FenleNex.Win.SharedDependencies.StorageBrowser.FileSystemInfo;
 
 namespace IBusinessLogic.Entities.Filter

@@ -6,8 +6,6 @@ using Resources.Types;
 using System.IO;
 using FenleNex.Win.SharedDependencies.Utilities.StringExtensions;
 using FenleNex.Win.SharedDependencies.StorageBrowser.FileSystemInfo;
-using IBusinessLogic.Extensions;
-using FenleNex.Win.SharedDependencies.Logger;
 
 namespace IBusinessLogic.Entities.Filter
 {

@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using IBusinessLogic.Extensions;
 using log4net;
 using Newtonsoft.Json;
 using Resources.Types;
-using FenleNex.Win.SharedDependencies.Logger;
 using FenleNex.Win.SharedDependencies.StorageBrowser.FileSystemInfo;
 using FenleNex.Win.SharedDependencies.Utilities.Enums;
 using FenleNex.Win.SharedDependencies.Utilities.Formatting;
@@ -281,7 +279,7 @@ namespace IBusinessLogic.Entities.Filter
                 {
                     if (filterRuleFileName.ComparisonType == FilterRuleComparisonType.IsInWhiteListFileNameWildCard)
                     {
-                        return FileFilterType.WhitelistFilter;
+                        return FileFilterType.INCLUDE;
                     }
                     return FileFilterType.NoFileFilter;
                 }

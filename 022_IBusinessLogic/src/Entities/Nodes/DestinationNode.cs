@@ -1,9 +1,7 @@
 using IBusinessLogic.Entities.Node;
 using IBusinessLogic.Entities.Storage;
-using FenleNex.Win.HermesController.Models;
 using FenleNex.Win.SharedDependencies.StorageBrowser.Constants;
 using FenleNex.Win.SharedDependencies.StorageBrowser.Indexing;
-using FenleNex.Win.SharedDependencies.StorageBrowser.Utilities.Common;
 using FenleNex.Win.SharedDependencies.StorageBrowserDialog;
 using FenleNex.Win.SharedDependencies.StorageBrowserDialog.ViewModels;
 using FenleNex.Win.SharedDependencies.Utilities.FileSystem;

@@ -4,7 +4,8 @@ namespace IBusinessLogic.Entities.Nodes
     {
         UNUSED,
         SOURCES,
-        DESTINATIONS
+        DESTINATIONS,
+        TransferReview
     }
 
     /// <summary>

@@ -2,7 +2,6 @@ using IBusinessLogic.Entities.Node;
 using IBusinessLogic.Entities.Storage;
 using IBusinessLogic.Entities.WorkFlow;
 using log4net;
-using FenleNex.Utilities;
 using FenleNex.Win.SharedDependencies.Utilities.Collection;
 using FenleNex.Win.SharedDependencies.Utilities.Notification;
 using System;

@@ -217,11 +217,11 @@ namespace IBusinessLogic.Entities.Preset
                         }
                         else if (CollectionHelper.In(srp.DefaultValue.ToLowerInvariant(), "true", "false"))
                         {
-                            preset.SourceReviewElements[i].Type = ReviewElementType.CheckBox;
+                            preset.SourceReviewElements[i].Type = ReviewElementType.CHECKBOX;
                         }
                         else if (srp.DefaultValue.ToLowerInvariant() == "{date}")
                         {
-                            preset.SourceReviewElements[i].Type = ReviewElementType.Date;
+                            preset.SourceReviewElements[i].Type = ReviewElementType.DATE;
                         }
                         else if (srp.OptionLabels != null && srp.OptionLabels.Length > 0)
                         {

@@ -17,7 +17,6 @@ using OffShootSettings;
 using FenleNex.Win.SharedDependencies.Utilities.StringExtensions;
 using FenleNex.Win.SharedDependencies.Utilities.Hardware;
 using FenleNex.Win.SharedDependencies.S3Controller.Client;
-using FenleNex.Win.SharedDependencies.S3Controller.Indexing;
 using FenleNex.Win.SharedDependencies.StorageBrowser.FileSystemInfo;
 using FenleNex.Win.SharedDependencies.StorageBrowser.Indexing;
 

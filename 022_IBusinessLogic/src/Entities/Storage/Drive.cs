@@ -890,7 +890,7 @@ namespace IBusinessLogic.Entities.Storage
 
             // Ejecting is allowed only while idle, finished or verifying. Any other processing
             // state forces IsEjectable to false.
-            if (ProcessingState != StorageProcessingState.NONE && ProcessingState != StorageProcessingState.FINISHED && ProcessingState != StorageProcessingState.VERIFICATION)
+            if (ProcessingState != StorageProcessingState.IDLE && ProcessingState != StorageProcessingState.FINISHED && ProcessingState != StorageProcessingState.VERIFICATION)
             {
                 IsEjectable = false;
                 return;

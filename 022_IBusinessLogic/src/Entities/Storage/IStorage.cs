@@ -77,7 +77,9 @@ namespace IBusinessLogic.Entities.Storage
         INTERNAL,
         EXTERNAL,
         NETWORK,
-        S3
+        S3,
+        MHL,
+        Tape
     }
 
     public enum StorageProcessingState

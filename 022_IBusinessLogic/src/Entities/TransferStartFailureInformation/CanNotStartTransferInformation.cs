@@ -47,7 +47,7 @@ namespace IBusinessLogic.Entities.TransferStartFailureInformation
 
             // For a missing source only the first source is named, which requires at least one
             // source.
-            if (this.Reason == TransferStartFailureInformation.BlockingType.NOT_AVAILABLE)
+            if (this.Reason == TransferStartFailureInformation.BlockingType.SOURCE_NOT_AVAILABLE)
             {
                 message = new StringBuilder(string.Format(Localized.InvalidSourceNotAvailable, this.Sources[0].DisplayLabel));
             }

@@ -1,5 +1,4 @@
 using IBusinessLogic.Entities.Review;
-using IBusinessLogic.Entities.Source;
 using Localization;
 using OffShootSettings;
 using Resources;
@@ -16,17 +15,14 @@ using System.Threading;
 using System.Windows.Threading;
 using FenleNex;
 
-using OperationsMgr.Operation;
 using FenleNex.Win.SharedDependencies.Utilities.StringExtensions;
 using FenleNex.Win.SharedDependencies.Utilities.ExtendedClasses;
 using FenleNex.Win.SharedDependencies.Utilities.Collection;
 using log4net;
 using FenleNex.Win.SharedDependencies.Utilities.OS;
 using IBusinessLogic.Entities.Nodes;
-using IBusinessLogic.Entities.Device;
 using IBusinessLogic.Entities.Preset;
 using FenleNex.Win.SharedDependencies.Utilities;
-using IBusinessLogic.Dialogs;
 namespace IBusinessLogic.Entities.WorkFlow
 {
     /// <summary>
@@ -340,9 +336,9 @@ namespace IBusinessLogic.Entities.WorkFlow
                                 (srf as ReviewFieldSelection).SelectedKey = (oldFieldHavingSessionPersistency as ReviewFieldSelection).SelectedKey;
                             }
 
-                            if (oldFieldHavingSessionPersistency?.Persistent == PersistenceType.Session)
+                            if (oldFieldHavingSessionPersistency?.Persistent == PersistenceType.SESSION)
                             {
-                                srf.Persistent = PersistenceType.Session;
+                                srf.Persistent = PersistenceType.SESSION;
 
                                 if (oldFieldHavingSessionPersistency is ReviewFieldString && srf is ReviewFieldString)
                                 {

@@ -1055,10 +1055,10 @@ public static class WorkFlowHelper
             {
                 preset.Name = workFlow.Name;
                 preset.Description = workFlow.Description;
-                preset.DoNotCopyFiles = workFlow.FileFilterType == FileFilterType.Blacklisted
+                preset.DoNotCopyFiles = workFlow.FileFilterType == FileFilterType.EXCLUDE
                                             ? FilterRuleHelper.ToWildCardsArray(workFlow.FilterRules)
                                             : null;
-                preset.CopyOnlyFiles = workFlow.FileFilterType == FileFilterType.Whitelisted
+                preset.CopyOnlyFiles = workFlow.FileFilterType == FileFilterType.INCLUDE
                                            ? FilterRuleHelper.ToWildCardsArray(workFlow.FilterRules)
                                            : null;
                 // Default patterns are stored as empty strings. MapToWorkflows and
@@ -1075,8 +1075,8 @@ public static class WorkFlowHelper
                 preset.SanatizePatterns = workFlow.SanatizePatterns;
                 preset.SourceCounter = workFlow.Incrementer;
 
-                preset.FlattenFolders = workFlow.IgnoreFoldersType == IgnoreFoldersType.Flatten;
-                preset.IgnoreEmptyFolders = workFlow.IgnoreFoldersType == IgnoreFoldersType.IgnoreEmpty;
+                preset.FlattenFolders = workFlow.IgnoreFoldersType == IgnoreFoldersType.FLATTEN;
+                preset.IgnoreEmptyFolders = workFlow.IgnoreFoldersType == IgnoreFoldersType.IGNORE_EMPTY;
                 preset.IconikSidecarElements = workFlow.IconikParameters;
                 preset.IconikSidecarExtensions = workFlow.IconikSidecarExtensions;
                 preset.IconikSidecarDestinations = workFlow.IconikSidecarDestinations;
@@ -1104,10 +1104,10 @@ public static class WorkFlowHelper
             workflow.SanatizePatterns = preset.SanatizePatterns;
             workflow.Incrementer = preset.SourceCounter;
             workflow.IgnoreFoldersType = preset.FlattenFolders
-                                             ? IgnoreFoldersType.Flatten
+                                             ? IgnoreFoldersType.FLATTEN
                                              : preset.IgnoreEmptyFolders
-                                                 ? IgnoreFoldersType.IgnoreEmpty
-                                                 : IgnoreFoldersType.DoNothing;
+                                                 ? IgnoreFoldersType.IGNORE_EMPTY
+                                                 : IgnoreFoldersType.OFF;
 
             // Iconik parameters
             workflow.IconikParameters = new string[0];
@@ -1132,21 +1132,21 @@ public static class WorkFlowHelper
             }
 
             // Filter
-            workflow.FileFilterType = preset.CopyOnlyFiles != null ? FileFilterType.Whitelisted : FileFilterType.Blacklisted;
+            workflow.FileFilterType = preset.CopyOnlyFiles != null ? FileFilterType.INCLUDE : FileFilterType.EXCLUDE;
 
             var filterRules = new List<IFilterRule>();
 
             if(preset.DoNotCopyFiles?.Length > 0)
             {
                 var wildcardFilterString = string.Join("; ", preset.DoNotCopyFiles);
-                filterRules.AddRange(wildcardFilterString.ToFilterRulesFileNameWildCard(FileFilterType.Blacklisted)?
+                filterRules.AddRange(wildcardFilterString.ToFilterRulesFileNameWildCard(FileFilterType.EXCLUDE)?
                     .ToList());
             }
 
             if(preset.CopyOnlyFiles?.Length > 0)
             {
                 var wildcardFilterString = string.Join("; ", preset.CopyOnlyFiles);
-                filterRules.AddRange(wildcardFilterString.ToFilterRulesFileNameWildCard(FileFilterType.Whitelisted)?
+                filterRules.AddRange(wildcardFilterString.ToFilterRulesFileNameWildCard(FileFilterType.INCLUDE)?
                     .ToList());
             }
 
@@ -1211,7 +1211,7 @@ public static class WorkFlowHelper
                             Value = string.IsNullOrEmpty(reviewParameter.Value) ? Convert.ToBoolean(reviewParameter.DefaultValue) : Convert.ToBoolean(reviewParameter.Value)
                         };
             }
-            else if(reviewParameter.Type.Equals(ReviewElementType.Date) ||
+            else if(reviewParameter.Type.Equals(ReviewElementType.DATE) ||
                     ((reviewParameter.DefaultValue != null) &&
                      reviewParameter.DefaultValue.ToLowerInvariant() == @"{date}"))
             {
@@ -1230,7 +1230,7 @@ public static class WorkFlowHelper
                         DateTime.ParseExact(reviewParameter.Value, "yyyy-MM-dd", CultureInfo.InvariantCulture);
                 }
             }
-            else if(reviewParameter.Type.Equals(ReviewElementType.Hidden))
+            else if(reviewParameter.Type.Equals(ReviewElementType.HIDDEN))
             {
                 // Hidden fields always start from their default, and a saved value is ignored.
                 field = new ReviewFieldHidden
@@ -1493,7 +1493,7 @@ public static class WorkFlowHelper
     {
         return string.IsNullOrEmpty(workFlow.FilterRules.ToWildCardsString()) && string.IsNullOrEmpty(workFlow.RenamePattern) &&
                string.IsNullOrEmpty(workFlow.FolderFormat) && string.IsNullOrEmpty(workFlow.LabelPattern) &&
-               workFlow.IgnoreFoldersType == IgnoreFoldersType.DoNothing;
+               workFlow.IgnoreFoldersType == IgnoreFoldersType.OFF;
     }
 
     /// <summary>
@@ -1540,7 +1540,7 @@ public static class WorkFlowHelper
         workFlowCopy.LabelPattern = string.Empty;
         workFlowCopy.Incrementer = "001";
         workFlowCopy.FilterRules = new IFilterRule[0];
-        workFlowCopy.IgnoreFoldersType = IgnoreFoldersType.DoNothing;
+        workFlowCopy.IgnoreFoldersType = IgnoreFoldersType.OFF;
 
         return workFlowCopy;
     }
@@ -1715,9 +1715,9 @@ public static class WorkFlowHelper
                            : reviewField is ReviewFieldBoolean
                                ? ReviewElementType.Boolean
                                : reviewField is ReviewFieldDateTime
-                                   ? ReviewElementType.Date
+                                   ? ReviewElementType.DATE
                                    : reviewField is ReviewFieldHidden
-                                       ? ReviewElementType.Hidden
+                                       ? ReviewElementType.HIDDEN
                                        : null;
     }
 

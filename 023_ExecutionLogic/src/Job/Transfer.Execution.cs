@@ -1,0 +1,87 @@
+using System;
+using IBusinessLogic.Entities.Job;
+using IBusinessLogic.Entities.Nodes;
+using Resources.Types;
+using FenleNex.Win.SharedDependencies.Utilities.Collection;
+
+namespace ExecutionLogic.Job
+{
+    public partial class Transfer
+    {
+        #region execution
+
+        /// <summary>
+        /// The transfer runs as part of its group, which copies the source once for all its
+        /// transfers.
+        /// </summary>
+        public void Execute(object stateInfo)
+        {
+            TransferGroup.Execute(stateInfo);
+        }
+
+        /// <summary>
+        /// A transfer that has not started yet ends at once; a running one is stopped by its group
+        /// and then finishes as canceled. The reason, when given, becomes the error description.
+        /// </summary>
+        public void Cancel(string reason = null)
+        {
+            if (EndTime != null)
+            {
+                return;
+            }
+
+            _canceledByUser = true;
+            if (reason != null)
+            {
+                _errorDescription = reason;
+            }
+
+            if (this.Status.In(JobStatus.None, JobStatus.Waiting, JobStatus.PAUSED))
+            {
+                this.Finish(null);
+            }
+            else
+            {
+                TransferGroup.Cancel(Index);
+            }
+        }
+
+        /// <summary>
+        /// Ends the transfer once: checks what landed on the destination, judges the results (or
+        /// the exception), writes the logs and tells the listeners.
+        /// </summary>
+        public void Finish(Exception exception)
+        {
+            lock (_lock)
+            {
+                if (EndTime != null)
+                {
+                    return;
+                }
+
+                EndTime = DateTime.Now;
+            }
+
+            ValidateTransferOnDestination();
+
+            if (_canceledByUser)
+            {
+                this.Status = JobStatus.CANCELED;
+            }
+            else
+            {
+                SetJobStatus(exception);
+            }
+
+            this.DestinationNode.ReservedNumberOfBytesOnTheStorage -= TotalBytesToProcess;
+            SetSourceNodeStateToNotify(Status);
+
+            CreateTransferLogAndEvent(_canceledByUser);
+            FirePostTransferIntegrations();
+
+            InvokeExecutionEvent();
+        }
+
+        #endregion
+    }
+}
