@@ -12,7 +12,6 @@ using IBusinessLogic.Entities.Storage;
 using IBusinessLogic.Entities.WorkFlow;
 using Newtonsoft.Json;
 using OffShootSettings;
-using FenleNex.Win.SharedDependencies.Utilities.Log;
 using FenleNex.Win.SharedDependencies.Utilities.ExtendedClasses;
 using System;
 using System.Collections.Generic;

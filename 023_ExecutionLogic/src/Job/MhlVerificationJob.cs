@@ -2,6 +2,7 @@ using ExecutionLogging.Interfaces;
 using ExecutionLogic.DataModels;
 using ExecutionLogic.Logic;
 using ExecutionLogic.Process;
+using ExecutionLogging;
 using IBusinessLogic.Alert;
 using IBusinessLogic.Entities.Job;
 using IBusinessLogic.Entities.Nodes;
@@ -21,7 +22,6 @@ using FenleNex.Win.SharedDependencies.Utilities.Browser;
 using FenleNex.Win.SharedDependencies.Utilities.ExtendedClasses;
 using FenleNex.Win.SharedDependencies.Utilities.FileSystem;
 using FenleNex.Win.SharedDependencies.Utilities.Formatting;
-using FenleNex.Win.SharedDependencies.Utilities.Http;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -330,6 +330,16 @@ namespace ExecutionLogic.Job
             InvokeExecutionEvent();
         }
 
+        /// <summary>
+        /// Stops the verification as a pause does; the reason, when given, becomes the error
+        /// description.
+        /// </summary>
+        public void Cancel(string reason = null)
+        {
+            _errorDescription = reason ?? _errorDescription;
+            Pauze();
+        }
+
         public string GetErrorDescription()
         {
             return _errorDescription;
@@ -456,7 +466,7 @@ namespace ExecutionLogic.Job
                 var sourceReadInformation = new SourceReadInformation(_processQueue, TotalBytesToProcess, SourceNode.Storage, null, ReadByteProgress);
 
                 // Dest
-                _verificationManager = new VerificationManager(false, sourceReadInformation, _tokenSource, _fileVerificationParameters, IOLogic.GetBufferSizeRules(), ref _resultQueue, VerificationByteProgress);
+                _verificationManager = new VerificationManager(false, sourceReadInformation, _tokenSource, _fileVerificationParameters, IOLogic.GetBufferSizeRules(false), ref _resultQueue, VerificationByteProgress);
                 _verificationManager.Execute();
 
                 // Results still waiting when Execute returns are drained here, so the final status

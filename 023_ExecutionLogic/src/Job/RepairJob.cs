@@ -2,6 +2,7 @@ using EventLogging.Interfaces;
 using IBusinessLogic.Entities.Job; 
 using IBusinessLogic.Entities.Nodes; 
 using IBusinessLogic.Entities.Process; 
+using IBusinessLogic.Entities.Storage;
 using log4net; 
 using ExecutionLogic.DataModels; 
 using ExecutionLogic.Logic; 
@@ -173,7 +174,7 @@ public class RepairJob : IRepairJob, IJob
 
             // The read size is taken from the first queued process, which must be a ProcessRepair.
             var sourceReadInformation = new SourceReadInformation(_processQueue, (_processQueue.Peek() as ProcessRepair).FileInformation.Size, SourceNode.Storage); 
-            var destinationTransferInformation = new DestinationTransferInformation(destinations, _totalBytesToProcess, -1, DestinationNode.Storage); 
+            var destinationTransferInformation = new DestinationTransferInformation(destinations, _totalBytesToProcess, -1, DestinationNode.Storage, null, null); 
             _copyManager = new CopyManager(sourceReadInformation, destinationTransferInformation, _tokenSource, _fileCopyParameters, IOLogic.GetBufferSizeRules(true), ref _resultQueue);
             _copyManager.Execute();
 
@@ -284,6 +285,24 @@ public class RepairJob : IRepairJob, IJob
         else if (processResult is RepairResultFailure)
         {
             _verificationAndRepairInformation.AddRepairFailure();
+        }
+    }
+
+    /// <summary>
+    /// Takes the first possible source whose storage is connected and that still holds the file:
+    /// the file is queued (as item 0, the key of the write-back path) to be copied back.
+    /// </summary>
+    public void DetermineSourceToRepairFrom(List<IStorage> connectedStorage)
+    {
+        _processQueue = new Queue<IProcess>();
+        foreach (var (possibleSource, file) in PossibleSources)
+        {
+            if (connectedStorage.Any(storage => storage.Identifier == possibleSource.Storage.Identifier) && possibleSource.Storage.IsFile(file))
+            {
+                SourceNode = possibleSource;
+                _processQueue.Enqueue(new ProcessRepair(0, file, false, possibleSource.Storage.GetFileInformation));
+                return;
+            }
         }
     }
 

@@ -1,6 +1,7 @@
 using ExecutionLogging.Interfaces;
 using ExecutionLogic.Process;
 using ExecutionLogic.Logic;
+using ExecutionLogic.Sidecar;
 using EventLogging;
 using EventLogging.Interfaces;
 using log4net;
@@ -20,17 +21,14 @@ using IBusinessLogic.Entities.Progress;
 using IBusinessLogic.Entities.Speed;
 using IBusinessLogic.Entities.WorkFlow;
 using IBusinessLogic.Entities.Job;
+using JobEventArgs = IBusinessLogic.Entities.Job.JobEventArgs;
 using IBusinessLogic.Entities.Storage;
 using FenleNex.Win.SharedDependencies.Connect;
-using FenleNex.Win.SharedDependencies.Connect.Control;
 using FenleNex.Win.SharedDependencies.StorageBrowser.FileSystemInfo;
 using FenleNex.Win.SharedDependencies.Utilities.Collection;
-using FenleNex.Win.SharedDependencies.Utilities.Customer;
 using FenleNex.Win.SharedDependencies.Utilities.FileSystem;
 using FenleNex.Win.SharedDependencies.Utilities.Json;
 using FenleNex.Win.SharedDependencies.Utilities.ProcessHelper;
-using FenleNex.Win.SharedDependencies.Utilities.Services;
-using FenleNex.Win.SharedDependencies.Utilities.Time;
 using TransferJobFailureReason = Resources.Types.TransferJobFailureReason;
 using TransferProcessState = Resources.Types.TransferProcessState;
 using System.Reflection;
@@ -643,7 +641,7 @@ namespace ExecutionLogic.Job
                             "Verification Failed - Inconsistent File Size detected"
                         )
                     );
-                    _processResults[idx].HashValues = singleFailure.HashValues;
+                    ((CopyFileResultBase)_processResults[idx]).HashValues = singleFailure.HashValues;
                 }
             }
         }
@@ -666,7 +664,7 @@ namespace ExecutionLogic.Job
             {
                 // An empty source is recorded as a single source failure before anything is
                 // queued.
-                AddProcessResult(new CopyFileResultFailure(null, string.Empty, 0, CopyFileFailureReason.FailedOnSource, false, "Content of the source {" + SourceNode.Name + "} does not contain any valid files.", -1));
+                AddProcessResult(new CopyFileResultFailure(null, string.Empty, 0, CopyFileFailureReason.FailedOnSource, false, "Content of the source {" + SourceNode.DisplayLabel + "} does not contain any valid files.", -1));
                 return;
             }
 
@@ -1277,7 +1275,7 @@ namespace ExecutionLogic.Job
                             && !_processResults.Where((pr)=> { return (pr as CopyFileResultBase)?.FileInformation != null;}).Any((cfrb) => { return (cfrb as CopyFileResultBase).FileInformation.FullPath == processFile.FileInformation.FullPath; })); 
                     }))
                     {
-                        _iExecutionLog.LogNotTransferred(unHandledProcess.FileInformation.FullPath, unHandledProcess.FileInformation.Size, unHandledProcess.FileInformation.Hidden, Path.Combine(this.FinalDestinationRoot, unHandledProcess.RenamedRelativePath.TrimStart('\\')));
+                        _iExecutionLog.LogNotTransferred(unHandledProcess.FileInformation.FullPath, unHandledProcess.FileInformation.Size, unHandledProcess.FileInformation.Hidden, Path.Combine(this.FinalDestinationRoot, unHandledProcess.RenamedRelativePath.TrimStart(Path.DirectorySeparatorChar)));
                     }
                 }
             }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
-using EventLogging;
+using EventLogging.Interfaces;
 using ExecutionLogging;
 using ExecutionLogic.DataModels;
 using ExecutionLogic.Logic;

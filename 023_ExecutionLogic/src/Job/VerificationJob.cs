@@ -3,6 +3,7 @@ using ExecutionLogic.Logic;
 using ExecutionLogic.Process;
 using EventLogging.Interfaces;
 using IBusinessLogic.Entities.Job;
+using JobEventArgs = IBusinessLogic.Entities.Job.JobEventArgs;
 using IBusinessLogic.Entities.Nodes;
 using IBusinessLogic.Entities.Process;
 using log4net;

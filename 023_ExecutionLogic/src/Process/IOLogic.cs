@@ -173,8 +173,8 @@ namespace ExecutionLogic.Process
             var bufferSize = OffShootSettings.SettingProvider.Instance.GetValue<int>("IOParametersBufferSize");
             var hashType = OffShootSettings.SettingProvider.Instance.GetValue<HashTypeEnum>("HashingHashType");
             return new FileIOParameters(asyncIORead, asyncIOWrite, bufferCacheRead, bufferCacheWrite, flushImmediately, bufferSize, readHashing, writeHashing, hashType, 
-                WriteFiles: OffShootSettings.SettingProvider.Instance.WriteFiles,
-                WriteFileAttributes: OffShootSettings.SettingProvider.Instance.WriteFileAttributes);
+                writeFiles: OffShootSettings.SettingProvider.Instance.WriteFiles,
+                writeFileAttributes: OffShootSettings.SettingProvider.Instance.WriteFileAttributes);
         }
 
         public static string GetDestinationRootFolder(string destination, SourceNode sourceNode)
@@ -196,11 +196,10 @@ namespace ExecutionLogic.Process
             int duplicateNumber = 2;
             bool duplicateFileName = false;
             // duplicateFileName is never set, so the loop runs until fileExists returns false.
-            // Example: "a.mov" leads to "a (2).mov" and then "a (3).mov". The '\\' separator is
-            // hard-coded.
+            // Example: "a.mov" leads to "a (2).mov" and then "a (3).mov".
             while(!duplicateFileName && fileExists(auxDestinationPath))
             {
-                auxDestinationPath = $"{(Path.GetDirectoryName(fileName)!).TrimEnd('\\')}\\{Path.GetFileNameWithoutExtension(fileName)} ({duplicateNumber++}){Path.GetExtension(fileName)}";
+                auxDestinationPath = Path.Combine(Path.GetDirectoryName(fileName)!, $"{Path.GetFileNameWithoutExtension(fileName)} ({duplicateNumber++}){Path.GetExtension(fileName)}");
             }
 
             return auxDestinationPath;
@@ -955,7 +954,7 @@ namespace ExecutionLogic.Process
                     // The SHA-512 digest is Base58 encoded and left-padded with '1' to 88
                     // characters, then "c4" is added in front. The other hash types use lowercase
                     // hex.
-                    return "c4" + SimpleBase.Base58.Bitcoin.Encode(algoritm.Hash).PadLeft(88, '1');
+                    return "c4" + NokitaKaze.Base58Check.Base58CheckEncoding.EncodePlain(algoritm.Hash).PadLeft(88, '1');
                 case HashTypeEnum.NONE:
                 default:
                     return string.Empty;

@@ -99,7 +99,7 @@ namespace ExecutionLogic.Process
                 // The leading backslash is trimmed because a root backslash is added back when
                 // RelativePath is built. Any token left unmatched stays in the path as literal
                 // text.
-                sortIntoFoldersFormat = sortIntoFoldersFormat.TrimStart('\\').Replace(SettingProvider.Instance.VAR_FILENAME, Path.GetFileNameWithoutExtension(FileName))
+                sortIntoFoldersFormat = sortIntoFoldersFormat.TrimStart(Path.DirectorySeparatorChar).Replace(SettingProvider.Instance.VAR_FILENAME, Path.GetFileNameWithoutExtension(FileName))
                     .Replace(SettingProvider.Instance.VAR_FILECOUNTER, fileCounter.ToString("D" + 6.ToString()))
                     .Replace(SettingProvider.Instance.VAR_FILE_EXTENSION, fileExtension)
                     .Replace(SettingProvider.Instance.VAR_FILE_YEAR4, FileInformation.CreationTimeUtc.ToLocalTime().ToString("yyyy"))
@@ -111,13 +111,13 @@ namespace ExecutionLogic.Process
                     .Replace(SettingProvider.Instance.VAR_FILE_SECOND, FileInformation.CreationTimeUtc.ToLocalTime().ToString("ss"));
                 // The original file name is appended here; renaming is applied later to the last
                 // path segment only.
-                RelativePath = @"\" + sortIntoFoldersFormat + @"\" + Path.GetFileName(file);
+                RelativePath = Path.DirectorySeparatorChar + sortIntoFoldersFormat + Path.DirectorySeparatorChar + Path.GetFileName(file);
             }
             else
             {
                 // When folders are not flattened, the root prefix is removed by string Replace,
                 // which also removes any later occurrence of the same text inside the path.
-                RelativePath = flattenFolders ? @"\" + Path.GetFileName(file) : file.Replace(root.TrimEnd('\\'), string.Empty);
+                RelativePath = flattenFolders ? Path.DirectorySeparatorChar + Path.GetFileName(file) : file.Replace(root.TrimEnd(Path.DirectorySeparatorChar), string.Empty);
             }
             // A null renamePattern leaves the name unchanged. An empty pattern still runs this
             // branch and produces the extension alone.

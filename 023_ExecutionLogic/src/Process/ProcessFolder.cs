@@ -46,7 +46,7 @@ namespace ExecutionLogic.Process
             // The trailing backslash is trimmed from both folder and root before the root is
             // removed. For root C:\src\ and folder C:\src\a\, this gives \a. The folder equal to
             // the root gives an empty string.
-            RelativePath = folder.TrimEnd('\\').Replace(root.TrimEnd('\\'), string.Empty);
+            RelativePath = folder.TrimEnd(Path.DirectorySeparatorChar).Replace(root.TrimEnd(Path.DirectorySeparatorChar), string.Empty);
         }
 
         /// <summary>

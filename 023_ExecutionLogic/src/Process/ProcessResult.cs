@@ -8,7 +8,7 @@ namespace ExecutionLogic.Process
     /// <summary>
     /// Common base for results, holding the source path and an optional message.
     /// </summary>
-    public abstract class ProcessResultBase
+    public abstract class ProcessResultBase : IBusinessLogic.Entities.Process.IProcessResult
     {
         public string ? Source { get; set; }
 

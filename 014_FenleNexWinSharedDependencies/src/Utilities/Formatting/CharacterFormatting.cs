@@ -22,5 +22,53 @@ namespace FenleNex.Win.SharedDependencies.Utilities.Formatting
 
             return trim ? value.Trim() : value;
         }
+
+        /// <summary>
+        /// Characters a file name may not hold.
+        /// </summary>
+        public static readonly string[] ForbiddenFileCharacters = { "\\", "/", ":", "*", "?", "\"", "<", ">", "|" };
+
+        /// <summary>
+        /// Removes the characters a file name may not hold; with trim the result is also trimmed.
+        /// </summary>
+        public static string RemoveForbiddenFileCharacters(this string value, bool trim = false)
+        {
+            if (value == null)
+                return null;
+
+            foreach (var forbidden in ForbiddenFileCharacters)
+                value = value.Replace(forbidden, string.Empty);
+
+            return trim ? value.Trim() : value;
+        }
+
+        /// <summary>
+        /// As <see cref="RemoveForbiddenFileCharacters"/>, but keeps the wildcards * and ?.
+        /// </summary>
+        public static string RemoveForbiddenFileCharactersExceptWildCard(this string value, bool trim = false)
+        {
+            if (value == null)
+                return null;
+
+            foreach (var forbidden in ForbiddenFileCharacters.Where(forbidden => forbidden != "*" && forbidden != "?"))
+                value = value.Replace(forbidden, string.Empty);
+
+            return trim ? value.Trim() : value;
+        }
+
+        /// <summary>
+        /// Turns every run of path separators into one, e.g. "a//b" gives "a/b".
+        /// </summary>
+        public static string RemoveDoublePathSeparators(string path)
+        {
+            if (path == null)
+                return null;
+
+            foreach (var separator in new[] { System.IO.Path.DirectorySeparatorChar.ToString(), System.IO.Path.AltDirectorySeparatorChar.ToString(), "\\" })
+                while (path.Contains(separator + separator))
+                    path = path.Replace(separator + separator, separator);
+
+            return path;
+        }
     }
 }

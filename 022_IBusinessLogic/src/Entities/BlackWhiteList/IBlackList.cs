@@ -3,7 +3,7 @@ namespace IBusinessLogic.Entities.BlackWhiteList
     /// <summary>
     /// Marks entries allowed in a blacklist.
     /// </summary>
-    public interface IBlackList
+    public interface IBlackList : IBlackWhiteList
     {
         string Value { get; }
     }

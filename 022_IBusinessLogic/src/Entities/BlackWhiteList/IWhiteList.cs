@@ -3,7 +3,7 @@ namespace IBusinessLogic.Entities.BlackWhiteList
     /// <summary>
     /// Marks entries allowed in a whitelist.
     /// </summary>
-    public interface IWhiteList
+    public interface IWhiteList : IBlackWhiteList
     {
         string Value { get; }
     }

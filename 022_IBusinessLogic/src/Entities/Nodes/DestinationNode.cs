@@ -33,7 +33,13 @@ namespace IBusinessLogic.Entities.Nodes
         public List<string> FailedFiles { get; set; }
         public List<Guid> CascadingNodeIds { get; set; }
 
-        public DestinationNode(Node.Node node, int index)
+        /// <summary>
+        /// Limits what is checked against the destination before a transfer; null or empty checks
+        /// every folder and file.
+        /// </summary>
+        public string SearchPattern { get; set; }
+
+        public DestinationNode(Node node, int index)
         {
             Index = index;
             // Every node must have storage, since paths, labels and reserved bytes all read from

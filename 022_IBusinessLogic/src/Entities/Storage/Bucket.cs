@@ -79,7 +79,7 @@ public class Bucket : IStorage
     /// current concurrency and part-size settings.
     /// </summary>
     public IStreamProvider StreamProvider => new S3StreamProvider(_url, Name, _accessKey, _secretKey, _usePathStyle, _region, SettingProvider.Instance.GetValue<int>("CloudIntegrationConcurrency"), SettingProvider.Instance.GetValue<int>("CloudIntegrationPartSize"));
-    public RalleLorFeatures RalleLorFeatures => new RalleLorFeatures(false, false, RalleLorMediaType.NonRalleLorMedia);
+    public RalleLorFeatures RalleLorFeatures => new RalleLorFeatures(false, false, RalleLorMediaType.UKNOWN);
     public IXDEFENFeatures IXDEFENFeatures => new IXDEFENFeatures(null);
     
     /// <summary>

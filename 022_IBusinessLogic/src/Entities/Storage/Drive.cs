@@ -22,7 +22,7 @@ using FenleNex.Win.SharedDependencies.Utilities.Volumes;
 
 namespace IBusinessLogic.Entities.Storage
 {
-    public class Drive : IStorage
+    public class Drive : IStorage, IStreamProvider
     {
         private static readonly ILog _logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType); // Logger instance for logging messages related to the `Drive` class.
 
@@ -234,7 +234,7 @@ namespace IBusinessLogic.Entities.Storage
         /// Until real features are loaded the drive reports no RalleLor support, so Eject falls
         /// through to the other paths.
         /// </summary>
-        private RalleLorFeatures _ralleLorFeatures = new(supported: false, canSanitize: false, mediaType: RalleLorMediaType.Undefined);
+        private RalleLorFeatures _ralleLorFeatures = new(false, false, RalleLorMediaType.UKNOWN);
 
         /// <summary>
         /// Gets or sets the RalleLor features of the drive."
@@ -335,9 +335,9 @@ namespace IBusinessLogic.Entities.Storage
 
             HedgeEnabled = HedgeEnabledProvider.GetHedgeEnabledModel(RootPath);
 
-            RalleLorFeatures = ServiceProvider.Instance.RalleLorManager.GetFeatures(RootPath);
+            RalleLorFeatures = (RalleLorFeatures)ServiceProvider.Instance.RalleLorManager.GetFeatures(RootPath);
 
-            IXDEFENFeatures = ServiceProvider.Instance.IXDEFENManager.GetFeatures(RootPath);
+            IXDEFENFeatures = (IXDEFENFeatures)ServiceProvider.Instance.IXDEFENManager.GetFeatures(RootPath);
         }
 
         public async Task InitializeDriveVendorFeatures(bool reloadExtendedInfo)
@@ -353,9 +353,9 @@ namespace IBusinessLogic.Entities.Storage
                 });
             }
 
-            RalleLorFeatures = ServiceProvider.Instance.RalleLorManager.GetFeatures(RootPath);
+            RalleLorFeatures = (RalleLorFeatures)ServiceProvider.Instance.RalleLorManager.GetFeatures(RootPath);
 
-            IXDEFENFeatures = ServiceProvider.Instance.IXDEFENManager.GetFeatures(RootPath);
+            IXDEFENFeatures = (IXDEFENFeatures)ServiceProvider.Instance.IXDEFENManager.GetFeatures(RootPath);
         }
 
         /// <summary>
@@ -541,12 +541,12 @@ namespace IBusinessLogic.Entities.Storage
                     }
                     else
                     {
-                        destinationPath = $@"{Path.GetDirectoryName(fileName).TrimEnd('\\')}\{Path.GetFileNameWithoutExtension(fileName)} ({x++}){Path.GetExtension(fileName)}";
+                        destinationPath = Path.Combine(Path.GetDirectoryName(fileName), $"{Path.GetFileNameWithoutExtension(fileName)} ({x++}){Path.GetExtension(fileName)}");
                     }
                 }
                 catch
                 {
-                    destinationPath = $@"{Path.GetDirectoryName(fileName).TrimEnd('\\')}\{Path.GetFileNameWithoutExtension(fileName)} ({x++}){Path.GetExtension(fileName)}";
+                    destinationPath = Path.Combine(Path.GetDirectoryName(fileName), $"{Path.GetFileNameWithoutExtension(fileName)} ({x++}){Path.GetExtension(fileName)}");
                 }
             }
             fileName = destinationPath;
@@ -780,7 +780,7 @@ namespace IBusinessLogic.Entities.Storage
             // unchanged.
             if (path.StartsWith(Name, StringComparison.InvariantCultureIgnoreCase))
             {
-                return path.Substring(Name.Length).TrimStart('\\');
+                return path.Substring(Name.Length).TrimStart(Path.DirectorySeparatorChar);
             }
 
             return path;
@@ -944,7 +944,7 @@ namespace IBusinessLogic.Entities.Storage
                 }
 
                 // Check if the drive is the main Windows system drive.
-                if (Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System)).Equals(Name))
+                if (string.Equals(Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System)), Name))
                 {
                     StorageType = StorageType.WINDRIVE;
                 }

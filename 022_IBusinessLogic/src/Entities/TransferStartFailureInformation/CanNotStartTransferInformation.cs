@@ -20,7 +20,7 @@ namespace IBusinessLogic.Entities.TransferStartFailureInformation
         /// <summary>
         /// totalRequiredAmount is taken but not stored.
         /// </summary>
-        public CanNotStartTransferInformation(List<Node> sources, long totalRequiredAmount)
+        public CanNotStartTransferInformation(List<Nodes.Node> sources, long totalRequiredAmount)
         {
             if (sources == null)
                 throw new ArgumentNullException("The source list is null");
@@ -30,13 +30,13 @@ namespace IBusinessLogic.Entities.TransferStartFailureInformation
         }
 
         public List<InvalidDestination> InvalidDestinations { get; private set; }
-        public List<Node> Sources { get; private set; }
+        public List<Nodes.Node> Sources { get; private set; }
 
-        public void AddDestinationWithFalseDestinationFolder(Node destination) {
+        public void AddDestinationWithFalseDestinationFolder(Nodes.Node destination) {
             this.InvalidDestinations.Add(new InvalidDestination(destination, BlockingType.DESTINATION_NOT_AVAILABLE));
             this.Reason = BlockingType.DESTINATION_NOT_AVAILABLE;
         }
-        public void AddDestinationWithWriteProtection(Node destination) {
+        public void AddDestinationWithWriteProtection(Nodes.Node destination) {
             this.InvalidDestinations.Add(new InvalidDestination(destination, BlockingType.WRITEPROTECTED));
             this.Reason = BlockingType.WRITEPROTECTED;
         }

@@ -8,12 +8,12 @@ namespace IBusinessLogic.Entities.TransferStartFailureInformation
     /// </summary>
     public class InvalidDestination
     {
-        public InvalidDestination(Node destinationNode, BlockingType reason)
+        public InvalidDestination(Nodes.Node destinationNode, BlockingType reason)
         {
             this.DestinationNode = destinationNode ?? throw new ArgumentNullException("destination drive is null");
             this.BlockReason = reason;
         }
         public BlockingType BlockReason { get; private set; }
-        public Node DestinationNode { get; private set; }
+        public Nodes.Node DestinationNode { get; private set; }
     }
 }

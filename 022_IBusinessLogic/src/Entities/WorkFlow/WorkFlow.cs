@@ -19,7 +19,6 @@ using FenleNex.Win.SharedDependencies.Utilities.StringExtensions;
 using FenleNex.Win.SharedDependencies.Utilities.ExtendedClasses;
 using FenleNex.Win.SharedDependencies.Utilities.Collection;
 using log4net;
-using FenleNex.Win.SharedDependencies.Utilities.OS;
 using IBusinessLogic.Entities.Nodes;
 using IBusinessLogic.Entities.Preset;
 using FenleNex.Win.SharedDependencies.Utilities;

@@ -715,7 +715,7 @@ public static class WorkFlowHelper
         // label. The leading backslash is trimmed so the result stays relative.
         return CharacterFormatting.RemoveDoublePathSeparators(folderFormat.ReplaceFixedVariablesInValue(dateTime, label, indexer,
                 variables).ReplaceForbiddenFolderCharacters())
-            .SanatizePattern(workFlow.SanatizePatterns).TrimStart('\\');
+            .SanatizePattern(workFlow.SanatizePatterns).TrimStart(Path.DirectorySeparatorChar);
     }
 
     /// <summary>
@@ -919,14 +919,14 @@ public static class WorkFlowHelper
             pattern = pattern.Replace(SettingProvider.Instance.VAR_CONTENT_SECOND, SettingProvider.Instance.VAR_CONTENT_SECOND, StringComparison.InvariantCultureIgnoreCase);
 
 
-            // Presets store '/' separators (see MapToPreset). Internally only backslashes are
+            // Presets store '/' separators (see MapToPreset). Internally only the path separator is
             // used, without doubles or leading and trailing separators.
-            pattern = pattern.Replace(@"/", @"\", StringComparison.InvariantCultureIgnoreCase);
+            pattern = pattern.Replace(@"/", Path.DirectorySeparatorChar.ToString(), StringComparison.InvariantCultureIgnoreCase);
 
             //remove multiple backslashes
-            pattern = pattern.RemoveDoubleCharacters(@"\");
+            pattern = pattern.RemoveDoubleCharacters(Path.DirectorySeparatorChar.ToString());
             //remove leading and trailing backslashes
-            pattern = pattern.TrimStart('\\').TrimEnd('\\');
+            pattern = pattern.TrimStart(Path.DirectorySeparatorChar).TrimEnd(Path.DirectorySeparatorChar);
         }
 
         return pattern;
@@ -937,7 +937,7 @@ public static class WorkFlowHelper
     /// </summary>
     public static string UntilSortIntoFoldersVariables(this string pattern)
     {
-        // The split relies on the platform separator being the backslash that CleanupPattern
+        // The split relies on the platform separator, which CleanupPattern
         // produces.
         var variables = pattern.Split(Path.DirectorySeparatorChar);
         var cumulativeVariable = string.Empty;
@@ -953,10 +953,10 @@ public static class WorkFlowHelper
                 break;
             }
 
-            cumulativeVariable += variable + "\\";
+            cumulativeVariable += variable + Path.DirectorySeparatorChar;
         }
 
-        return cumulativeVariable.TrimEnd('\\');
+        return cumulativeVariable.TrimEnd(Path.DirectorySeparatorChar);
     }
 
     /// <summary>
@@ -981,11 +981,11 @@ public static class WorkFlowHelper
 
             if(valueFound)
             {
-                cumulativeVariable += variable + "\\";
+                cumulativeVariable += variable + Path.DirectorySeparatorChar;
             }
         }
 
-        return cumulativeVariable.TrimEnd('\\');
+        return cumulativeVariable.TrimEnd(Path.DirectorySeparatorChar);
     }
 
     private static string SetCasingForVariable(string pattern, string variable)
