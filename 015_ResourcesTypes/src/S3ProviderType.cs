@@ -13,6 +13,9 @@ namespace Resources.Types
 		SEAGATE,
 		STORJ,
 		AMOVE,
-		SYMPLY
+		SYMPLY,
+		// named so by the engine's storage (022)
+		StorageGRID,
+		MinIO
 	}
 }

@@ -7,7 +7,6 @@ using FenleNex.Win.SharedDependencies.Utilities.Enums;
 using FenleNex.Win.SharedDependencies.Utilities.FileSystem;
 using FenleNex.Win.SharedDependencies.Utilities.Logging;
 using FenleNex.Win.SharedDependencies.Utilities.Logging.Interfaces;
-using FenleNex.Win.SharedDependencies.Utilities.String.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -4,12 +4,12 @@ using FenleNex.Win.SharedDependencies.HermesController.Metadata;
 namespace FenleNex.Win.SharedDependencies.HermesController;
 
 /// <summary>
-/// Pairs a parsed clip with results produced for it later; only ParsedClip is required at
-/// construction.
+/// Pairs a parsed clip with results produced for it later; results extracted by file path have
+/// no parsed clip.
 /// </summary>
 public class HermesProcessedClip
 {
-    public required HermesParsedClip ParsedClip { get; init; }
+    public HermesParsedClip ParsedClip { get; init; }
     
     public List<string> Stills { get; set; } = [];
     

@@ -1,6 +1,5 @@
 using FenleNex.Win.SharedDependencies.HermesController.Metadata;
 using FenleNex.Win.SharedDependencies.HermesController.DirectoryParser;
-using FenleNex.Win.SharedDependencies.WriteAll.Core.Interfaces.HermesController;
 using FenleNex.Win.SharedDependencies.Utilities.Logging;
 using FenleNex.Win.SharedDependencies.Utilities.Logging.Interfaces;
 

@@ -1,11 +1,12 @@
 using System;
 using System.IO;
+using Resources.Types;
 
 namespace OffShootSettings
 {
     /// <summary>
     /// What the engine and its transfers read beside the flat keys: the date copies are dated by,
-    /// whether files and their attributes are written at all,
+    /// the transfer limit the licence sets, whether files and their attributes are written at all,
     /// and where the post-transfer tools and the logo shown in notifications are.
     /// </summary>
     public partial class SettingProvider
@@ -20,6 +21,11 @@ namespace OffShootSettings
             get => GetValue<DateTime>("DateCurrent");
             set => SetValue("DateCurrent", value);
         }
+
+        /// <summary>
+        /// Without a licence or trial, transfers are limited to one GB per destination.
+        /// </summary>
+        public OffShootMode offShootMode => IsOneGBMode ? OffShootMode.ONE_GB : OffShootMode.FULL;
 
         /// <summary>
         /// Off only while testing transfers: the data then goes nowhere. Kept for the session.

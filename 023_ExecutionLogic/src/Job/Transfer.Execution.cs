@@ -25,7 +25,7 @@ namespace ExecutionLogic.Job
         /// </summary>
         public void Cancel(string reason = null)
         {
-            if (EndTime != null)
+            if (_finishing)
             {
                 return;
             }
@@ -46,20 +46,23 @@ namespace ExecutionLogic.Job
             }
         }
 
+        private bool _finishing;
+
         /// <summary>
         /// Ends the transfer once: checks what landed on the destination, judges the results (or
-        /// the exception), writes the logs and tells the listeners.
+        /// the exception), writes the logs and tells the listeners. EndTime is set once the logs
+        /// are written.
         /// </summary>
         public void Finish(Exception exception)
         {
             lock (_lock)
             {
-                if (EndTime != null)
+                if (_finishing)
                 {
                     return;
                 }
 
-                EndTime = DateTime.Now;
+                _finishing = true;
             }
 
             ValidateTransferOnDestination();
@@ -79,6 +82,7 @@ namespace ExecutionLogic.Job
             CreateTransferLogAndEvent(_canceledByUser);
             FirePostTransferIntegrations();
 
+            EndTime = DateTime.Now;
             InvokeExecutionEvent();
         }
 

@@ -16,9 +16,9 @@ namespace ExecutionLogic.Process
     public static partial class IOLogic
     {
         /// <summary>
-        /// Indexes the source: every folder (before its content) and file under the source's
-        /// paths, relative to its common path, in the order they are to be processed, numbered from
-        /// 1. Filtered and unreadable items are listed as such. MHL files met on the way are handed
+        /// Indexes the source: its common path, then every folder (before its content) and file
+        /// under the source's paths, relative to that common path, in the order they are to be
+        /// processed, numbered from 1. Filtered and unreadable items are listed as such. MHL files met on the way are handed
         /// to the MHL controller. With verifyOnly the files are taken as they are: no filter, no
         /// renaming and no flattening (a folder verified against its MHLs).
         /// </summary>
@@ -115,6 +115,10 @@ namespace ExecutionLogic.Process
 
                 return containsFiles;
             }
+
+            // The first folder is the source's common path itself: its target is the destination
+            // root folder.
+            processListWithSize.ProcessList.Add(new ProcessFolder(index++, root, root, storage.GetDirectoryInformation));
 
             foreach (var path in sourceNode.Paths)
             {

@@ -22,6 +22,7 @@ namespace ExecutionLogic.Process
     using FenleNex.Win.SharedDependencies.MHL;
     using FenleNex.Win.SharedDependencies.MHL.Interfaces;
     using FenleNex.Win.SharedDependencies.MHL.Legacy;
+    using FenleNex.Win.SharedDependencies.S3Controller.Exceptions;
     using FenleNex.Win.SharedDependencies.StorageBrowser.FileSystemInfo;
     using Hash = IBusinessLogic.Entities.Hash;
     using Legacy = FenleNex.Win.SharedDependencies.MHL.Legacy;

@@ -15,5 +15,15 @@ namespace FenleNex.Win.SharedDependencies.Utilities.Enums
             DescriptionAttribute attribute = field?.GetCustomAttribute<DescriptionAttribute>(false);
             return attribute != null ? attribute.Description : value.ToString();
         }
+
+        /// <summary>
+        /// The value of the member's EnumMember attribute, or the member name when it has none.
+        /// </summary>
+        public static string GetEnumMemberValue(this Enum value)
+        {
+            FieldInfo field = value.GetType().GetField(value.ToString());
+            var attribute = field?.GetCustomAttribute<System.Runtime.Serialization.EnumMemberAttribute>(false);
+            return attribute?.Value ?? value.ToString();
+        }
     }
 }

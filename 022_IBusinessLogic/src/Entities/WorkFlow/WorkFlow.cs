@@ -67,9 +67,22 @@ namespace IBusinessLogic.Entities.WorkFlow
 
 
             // Every time the application window is activated the presets are reloaded from disk,
-            // so edits made outside the tool are picked up.
-            Application.Current.Activated += Current_Activated;
+            // so edits made outside the tool are picked up. Where WPF is not there at all (the
+            // tests off Windows) no window activates.
+            try
+            {
+                SubscribeToApplicationActivated();
+            }
+            catch (FileNotFoundException)
+            {
+            }
 
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void SubscribeToApplicationActivated()
+        {
+            Application.Current.Activated += Current_Activated;
         }
 
         private void Current_Activated(object sender, EventArgs e)
