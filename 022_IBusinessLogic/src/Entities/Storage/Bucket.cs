@@ -17,6 +17,7 @@ using OffShootSettings;
 using FenleNex.Win.SharedDependencies.Utilities.StringExtensions;
 using FenleNex.Win.SharedDependencies.Utilities.Hardware;
 using FenleNex.Win.SharedDependencies.S3Controller.Client;
+using FenleNex.Win.SharedDependencies.S3Controller.Indexing;
 using FenleNex.Win.SharedDependencies.StorageBrowser.FileSystemInfo;
 using FenleNex.Win.SharedDependencies.StorageBrowser.Indexing;
 
@@ -26,7 +27,7 @@ namespace IBusinessLogic.Entities.Storage;
 /// Exposes one S3 bucket as IStorage. Paths may start with the bucket name, and file versus folder
 /// is decided only by whether the path has an extension.
 /// </summary>
-public class Bucket : IStorage
+public class Bucket : IStorage, IStorageContainer
 {
     private string _url;
     private string _accessKey;
