@@ -12,6 +12,7 @@ using IBusinessLogic.Entities.Job;
 using IBusinessLogic.Entities.Job.JobEventArgs;
 using IBusinessLogic.Entities.Nodes;
 using IBusinessLogic.Entities.Process;
+using IBusinessLogic.Entities.Review;
 using IBusinessLogic.Entities.WorkFlow;
 using log4net;
 using Resources.Types;
@@ -121,7 +122,7 @@ namespace ExecutionLogic.Job
                     destination.Storage.ExtendedInformation,
                     new[] { source.WorkFlow?.RenamingIsUsed ?? false, source.WorkFlow?.FolderFormatIsUsed ?? false, source.WorkFlow?.FileFilterIsUsed ?? false, source.WorkFlow?.LabelPatternIsUsed ?? false },
                     source.WorkFlow?.Name,
-                    source.WorkFlow?.SourceReview?.Fields.ToDictionary(field => field.Variable, field => field.ValueToString(null)),
+                    ReviewHelper.ReviewCollectionToDictionary(source.WorkFlow?.SourceReview),
                     source.WorkFlow?.CheckpointEnabled ?? false,
                     source.WorkFlow?.CheckpointMode ?? default);
 
