@@ -34,6 +34,7 @@ namespace BusinessLogic.Engine
         private static readonly object _instanceLock = new object();
         private readonly object _transfersLock = new object();
         private readonly List<IPlan> _plans = new List<IPlan>();
+        private readonly HashSet<ITransferGroup> _notifiedTransferGroups = new HashSet<ITransferGroup>();
         private DriveDetectorThread _driveDetectorThread;
 
         #region Events
@@ -554,6 +555,18 @@ namespace BusinessLogic.Engine
         {
             if (sender is ITransfer finishedTransfer && finishedTransfer.EndTime != null)
             {
+                // The source tells how its copies went once the last of its group has ended.
+                bool groupEnded;
+                lock (_transfersLock)
+                {
+                    groupEnded = finishedTransfer.TransferGroup.Transfers.All(transfer => transfer.EndTime != null)
+                        && _notifiedTransferGroups.Add(finishedTransfer.TransferGroup);
+                }
+                if (groupEnded)
+                {
+                    finishedTransfer.SourceNode.NotifyDone();
+                }
+
                 // Chained transfers start once the destination they copy from is filled.
                 foreach (var cascadingTransfer in Transfers.OfType<ITransfer>().Where(transfer =>
                     transfer.TransferGroup.CascadingId == finishedTransfer.Identifier && transfer.Status == JobStatus.None).ToList())
