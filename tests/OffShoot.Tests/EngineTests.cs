@@ -1,0 +1,366 @@
+using System.IO.Hashing;
+using System.Security.Cryptography;
+using BusinessLogic.Engine;
+using IBusinessLogic.Entities.Job;
+using IBusinessLogic.Entities.Nodes;
+using IBusinessLogic.Entities.Storage;
+using IBusinessLogic.Entities.TransferStartFailureInformation;
+using OffShootSettings;
+using Resources.Types;
+using FenleNex.Win.SharedDependencies.StorageBrowser.FileSystemInfo;
+using Xunit;
+
+namespace OffShoot.Tests;
+
+/// <summary>
+/// The engine's transfer, as the drop zones and the automation drive it. The engine is one
+/// instance, so these tests run one after the other; each empties its lists before and after.
+/// Unlicensed here, so transfers run in one GB mode: every source stays far below the limit.
+/// </summary>
+[Collection("Engine")]
+public class EngineTests : IDisposable
+{
+    private readonly string _root = Path.Combine(Path.GetTempPath(), "offshoot-engine-" + Guid.NewGuid().ToString("N"));
+    private readonly LANRINIAEngineProvider _engine = LANRINIAEngineProvider.Instance;
+
+    public EngineTests()
+    {
+        Directory.CreateDirectory(_root);
+        _engine.ResetNodes();
+    }
+
+    public void Dispose()
+    {
+        _engine.ResetNodes();
+        try { Directory.Delete(_root, true); } catch { }
+    }
+
+    private string Folder(params string[] parts)
+    {
+        var path = Path.Combine(new[] { _root }.Concat(parts).ToArray());
+        Directory.CreateDirectory(path);
+        return path;
+    }
+
+    private static byte[] WriteFile(string path, int size, int seed)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        var data = new byte[size];
+        new Random(seed).NextBytes(data);
+        File.WriteAllBytes(path, data);
+        return data;
+    }
+
+    /// <summary>
+    /// The card: a clip of a few MB and a sound file in a sub folder.
+    /// </summary>
+    private string Card(string name)
+    {
+        var card = Folder(name);
+        WriteFile(Path.Combine(card, "A001.mov"), 3 * 1024 * 1024 + 17, 1);
+        WriteFile(Path.Combine(card, "sub", "A002.wav"), 4096, 2);
+        return card;
+    }
+
+    private List<ITransfer> TransfersOf(Node source) =>
+        _engine.Transfers.OfType<ITransfer>().Where(transfer => transfer.SourceNode.Identifier == source.Identifier).ToList();
+
+    private List<ITransfer> WaitForTransfers(Node source, int count)
+    {
+        var deadline = DateTime.Now.AddSeconds(60);
+        List<ITransfer> transfers;
+        do
+        {
+            Thread.Sleep(50);
+            transfers = TransfersOf(source);
+        }
+        while ((transfers.Count < count || transfers.Any(transfer => transfer.EndTime == null)) && DateTime.Now < deadline);
+
+        Assert.Equal(count, transfers.Count);
+        Assert.All(transfers, transfer => Assert.NotNull(transfer.EndTime));
+        return transfers;
+    }
+
+    private static string Checksum(HashTypeEnum hashType, byte[] data) => Convert.ToHexString(hashType switch
+    {
+        HashTypeEnum.MD5 => MD5.HashData(data),
+        HashTypeEnum.SHA1 => SHA1.HashData(data),
+        HashTypeEnum.XXH3 => XxHash3.Hash(data),
+        HashTypeEnum.XXH128 => XxHash128.Hash(data),
+        _ => XxHash64.Hash(data),
+    }).ToLowerInvariant();
+
+    [Fact]
+    public void DroppedSourceIsCopiedToTwoDestinationsVerifiedAndReported()
+    {
+        var card = Card("CARD_A");
+        var destinations = new[] { Folder("dst1"), Folder("dst2") };
+
+        var source = _engine.HandleDroppedNode(_engine.Sources, null, new[] { card })[0];
+        foreach (var destination in destinations)
+        {
+            _engine.HandleDroppedNode(_engine.Destinations, null, new[] { destination });
+        }
+        Assert.True(_engine.TransferPossible);
+        Assert.Null(_engine.ValidateTransferPossible());
+
+        _engine.Transfer();
+        var transfers = WaitForTransfers(source, 2);
+
+        var clip = File.ReadAllBytes(Path.Combine(card, "A001.mov"));
+        foreach (var transfer in transfers)
+        {
+            Assert.Equal(JobStatus.Completed, transfer.Status);
+            // The default folder format is the source name.
+            var copy = Path.Combine(transfer.DestinationNode.Path, "CARD_A");
+            Assert.Equal(copy, transfer.FinalDestinationRoot);
+            Assert.Equal(clip, File.ReadAllBytes(Path.Combine(copy, "A001.mov")));
+            Assert.Equal(File.ReadAllBytes(Path.Combine(card, "sub", "A002.wav")), File.ReadAllBytes(Path.Combine(copy, "sub", "A002.wav")));
+
+            // The transfer log (beside the app's and on the destination), the JSON log and the
+            // MHL carry the checksums, xxHash64 by default.
+            var checksum = Checksum(HashTypeEnum.XXH64, clip);
+            Assert.Contains(checksum, File.ReadAllText(transfer.TransferLog));
+            Assert.Contains(checksum, File.ReadAllText(transfer.TransferLogJson));
+            var destinationLog = Assert.Single(Directory.GetFiles(Path.Combine(transfer.DestinationNode.Path, "Transfer Logs"), "*.txt"));
+            Assert.Contains(checksum, File.ReadAllText(destinationLog));
+            var mhl = Assert.Single(Directory.GetFiles(Path.Combine(copy, "ascmhl"), "*.mhl"));
+            Assert.Contains(checksum, File.ReadAllText(mhl));
+        }
+
+        // Once copied, the pair gives no new transfer.
+        Assert.False(_engine.TransferPossible);
+    }
+
+    [Theory]
+    [InlineData(HashTypeEnum.MD5)]
+    [InlineData(HashTypeEnum.SHA1)]
+    [InlineData(HashTypeEnum.XXH3)]
+    [InlineData(HashTypeEnum.XXH128)]
+    public void HashingSettingPicksTheChecksum(HashTypeEnum hashType)
+    {
+        var card = Card("CARD_H");
+        var source = _engine.HandleDroppedNode(_engine.Sources, null, new[] { card })[0];
+        _engine.HandleDroppedNode(_engine.Destinations, null, new[] { Folder("dst") });
+
+        SettingProvider.Instance.SetValue("HashingHashType", hashType);
+        try
+        {
+            _engine.Transfer();
+        }
+        finally
+        {
+            SettingProvider.Instance.DeleteValue("HashingHashType");
+        }
+        var transfer = WaitForTransfers(source, 1)[0];
+
+        Assert.Equal(JobStatus.Completed, transfer.Status);
+        Assert.Contains(Checksum(hashType, File.ReadAllBytes(Path.Combine(card, "A001.mov"))), File.ReadAllText(transfer.TransferLog));
+    }
+
+    [Fact]
+    public void WithCheckpointTheSourceIsReadTwiceAndBothReadsAgree()
+    {
+        var card = Card("CARD_K");
+        var source = _engine.HandleDroppedNode(_engine.Sources, null, new[] { card })[0];
+        _engine.HandleDroppedNode(_engine.Destinations, null, new[] { Folder("dst") });
+
+        var checkpointEnabled = SettingProvider.Instance.GetValue<bool>("CheckpointEnabled");
+        SettingProvider.Instance.SetValue("CheckpointEnabled", true);
+        try
+        {
+            _engine.Transfer();
+        }
+        finally
+        {
+            SettingProvider.Instance.SetValue("CheckpointEnabled", checkpointEnabled);
+        }
+        var transfer = WaitForTransfers(source, 1)[0];
+
+        Assert.Equal(JobStatus.Completed, transfer.Status);
+        Assert.Equal(TransferType.Verify, transfer.TransferType);
+        Assert.Equal(File.ReadAllBytes(Path.Combine(card, "A001.mov")), File.ReadAllBytes(Path.Combine(transfer.FinalDestinationRoot, "A001.mov")));
+    }
+
+    [Fact]
+    public void UnreadableSourceFileFailsTheTransferAndIsNamedInItsLog()
+    {
+        var card = Card("CARD_U");
+        var source = _engine.HandleDroppedNode(_engine.Sources, null, new[] { card })[0];
+        _engine.HandleDroppedNode(_engine.Destinations, null, new[] { Folder("dst") });
+
+        // Another program holds the clip open without sharing it, so it can not be read.
+        List<ITransfer> transfers;
+        using (new FileStream(Path.Combine(card, "A001.mov"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+        {
+            _engine.Transfer();
+            transfers = WaitForTransfers(source, 1);
+        }
+
+        var transfer = transfers[0];
+        // The other file was copied, so the transfer ends aborted rather than completed.
+        Assert.Equal(JobStatus.Aborted, transfer.Status);
+        Assert.False(File.Exists(Path.Combine(transfer.FinalDestinationRoot, "A001.mov")));
+        Assert.Equal(File.ReadAllBytes(Path.Combine(card, "sub", "A002.wav")), File.ReadAllBytes(Path.Combine(transfer.FinalDestinationRoot, "sub", "A002.wav")));
+        var log = File.ReadAllText(transfer.TransferLog);
+        Assert.Contains("Could not transfer", log);
+        Assert.Contains("A001.mov", log.Substring(log.IndexOf("Could not transfer")));
+    }
+
+    [Fact]
+    public void CopyThatReadsBackDifferentFailsTheTransferAndIsNamedInItsLog()
+    {
+        var card = Card("CARD_V");
+        var source = _engine.HandleDroppedNode(_engine.Sources, null, new[] { card })[0];
+        var destination = Folder("dst");
+        _engine.HandleDroppedNode(_engine.Destinations, new Node(new CorruptingDrive(destination), new[] { destination }), null);
+
+        _engine.Transfer();
+        var transfer = WaitForTransfers(source, 1)[0];
+
+        Assert.Equal(JobStatus.FAILED, transfer.Status);
+        Assert.Equal(TransferJobFailureReason.VERIFICATIONFAILED, transfer.FailureReason);
+        var log = File.ReadAllText(transfer.TransferLog);
+        Assert.Contains("Failed verification", log);
+        Assert.Contains("A001.mov", log.Substring(log.IndexOf("Failed verification")));
+    }
+
+    [Fact]
+    public void CancelStopsARunningTransferAndLeavesItCanceled()
+    {
+        var card = Card("CARD_C");
+        var source = _engine.HandleDroppedNode(_engine.Sources, null, new[] { card })[0];
+        var destination = Folder("dst");
+        var drive = new GatedDrive(destination);
+        _engine.HandleDroppedNode(_engine.Destinations, new Node(drive, new[] { destination }), null);
+
+        _engine.Transfer();
+        Assert.True(drive.Writing.Wait(TimeSpan.FromSeconds(30)));
+        var running = TransfersOf(source).Single();
+        running.Cancel();
+        drive.Gate.Set();
+
+        var transfer = WaitForTransfers(source, 1)[0];
+        Assert.Equal(JobStatus.CANCELED, transfer.Status);
+        Assert.Contains("CANCELED", File.ReadAllText(transfer.TransferLog), StringComparison.InvariantCultureIgnoreCase);
+    }
+
+    [Fact]
+    public void TransferIsRefusedWithoutSourceOrDestinationAndIntoItsOwnSource()
+    {
+        var card = Card("CARD_R");
+        Assert.Equal(BlockingType.SOURCE_NOT_AVAILABLE, _engine.ValidateTransferPossible().Reason);
+
+        var source = _engine.HandleDroppedNode(_engine.Sources, null, new[] { card })[0];
+        Assert.Equal(BlockingType.DESTINATION_NOT_AVAILABLE, _engine.ValidateTransferPossible().Reason);
+
+        // A destination inside the source would copy its own copy.
+        var inside = _engine.HandleDroppedNode(_engine.Destinations, null, new[] { Path.Combine(card, "sub") })[0];
+        var refusal = _engine.ValidateTransferPossible();
+        Assert.Equal(BlockingType.DESTINATION_NOT_AVAILABLE, refusal.Reason);
+        Assert.Same(inside, Assert.Single(refusal.InvalidDestinations).DestinationNode);
+
+        _engine.ResetNodes("Destinations");
+        var destination = Folder("dst");
+        _engine.HandleDroppedNode(_engine.Destinations, null, new[] { destination });
+        Assert.Null(_engine.ValidateTransferPossible());
+
+        // A destination or source that went away is refused as well.
+        Directory.Delete(destination);
+        Assert.Equal(BlockingType.DESTINATION_NOT_AVAILABLE, _engine.ValidateTransferPossible().Reason);
+        Directory.Delete(card, true);
+        var gone = _engine.ValidateTransferPossible();
+        Assert.Equal(BlockingType.SOURCE_NOT_AVAILABLE, gone.Reason);
+        Assert.Same(source, Assert.Single(gone.Sources));
+    }
+
+    [Fact]
+    public void AutomationTransferCopiesThePathsUnderTheLabel()
+    {
+        var card = Card("CARD_T");
+        var destination = Folder("dst");
+
+        _engine.Transfer(new[] { card }, new[] { destination }, "Day 1");
+
+        var source = _engine.Sources.Single();
+        Assert.Equal("Day 1", source.DisplayLabel);
+        var transfer = WaitForTransfers(source, 1)[0];
+        Assert.Equal(JobStatus.Completed, transfer.Status);
+        Assert.Equal(File.ReadAllBytes(Path.Combine(card, "A001.mov")), File.ReadAllBytes(Path.Combine(destination, "Day 1", "A001.mov")));
+    }
+
+    /// <summary>
+    /// A local disk whose writes come back altered: the first byte of every file written is
+    /// flipped, as a failing card reader or cable would.
+    /// </summary>
+    private sealed class CorruptingDrive : Drive, IStreamProvider
+    {
+        public CorruptingDrive(string path) : base(path) { }
+
+        Stream IStreamProvider.GetOutputStream(string fileName, IFileInformation fileInformation, int bufferSize, bool useCache, bool randomAccess, CancellationToken cancellationToken)
+            => new FlippingStream(GetOutputStream(fileName, fileInformation, bufferSize, useCache, randomAccess, cancellationToken));
+
+        Stream IStreamProvider.GetStream(string fileName, FileMode fileMode, FileAccess fileAccess) => GetStream(fileName, fileMode, fileAccess);
+
+        private sealed class FlippingStream(Stream inner) : WrappingStream(inner)
+        {
+            private bool _flipped;
+
+            public override void Write(byte[] buffer, int offset, int count)
+            {
+                if (!_flipped && count > 0)
+                {
+                    buffer[offset] ^= 0xFF;
+                    _flipped = true;
+                }
+                base.Write(buffer, offset, count);
+            }
+        }
+    }
+
+    /// <summary>
+    /// A local disk whose writes wait at a gate the test opens, so a transfer can be caught
+    /// while it runs.
+    /// </summary>
+    private sealed class GatedDrive : Drive, IStreamProvider
+    {
+        public readonly ManualResetEventSlim Writing = new ManualResetEventSlim();
+        public readonly ManualResetEventSlim Gate = new ManualResetEventSlim();
+
+        public GatedDrive(string path) : base(path) { }
+
+        Stream IStreamProvider.GetOutputStream(string fileName, IFileInformation fileInformation, int bufferSize, bool useCache, bool randomAccess, CancellationToken cancellationToken)
+            => new GatedStream(GetOutputStream(fileName, fileInformation, bufferSize, useCache, randomAccess, cancellationToken), this);
+
+        Stream IStreamProvider.GetStream(string fileName, FileMode fileMode, FileAccess fileAccess) => GetStream(fileName, fileMode, fileAccess);
+
+        private sealed class GatedStream(Stream inner, GatedDrive drive) : WrappingStream(inner)
+        {
+            public override void Write(byte[] buffer, int offset, int count)
+            {
+                drive.Writing.Set();
+                drive.Gate.Wait();
+                base.Write(buffer, offset, count);
+            }
+        }
+    }
+
+    private class WrappingStream(Stream inner) : Stream
+    {
+        public override bool CanRead => false;
+        public override bool CanSeek => false;
+        public override bool CanWrite => true;
+        public override long Length => inner.Length;
+        public override long Position { get => inner.Position; set => inner.Position = value; }
+        public override void Flush() => inner.Flush();
+        public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+        public override void SetLength(long value) => inner.SetLength(value);
+        public override void Write(byte[] buffer, int offset, int count) => inner.Write(buffer, offset, count);
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) inner.Dispose();
+            base.Dispose(disposing);
+        }
+    }
+}
