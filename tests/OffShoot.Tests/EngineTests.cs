@@ -132,6 +132,28 @@ public class EngineTests : IDisposable
         Assert.False(_engine.TransferPossible);
     }
 
+    [Fact]
+    public void DestinationThatAlreadyHoldsTheCopyGetsNothingWrittenAgain()
+    {
+        var card = Card("CARD_S");
+        var destination = Folder("dst");
+        var source = _engine.HandleDroppedNode(_engine.Sources, null, new[] { card })[0];
+        _engine.HandleDroppedNode(_engine.Destinations, null, new[] { destination });
+        _engine.Transfer();
+        Assert.Equal(JobStatus.Completed, WaitForTransfers(source, 1)[0].Status);
+
+        // The same folder dropped again is a new destination; its files have the source's size and
+        // times, so each is skipped and the transfer ends rolled back, with nothing renamed.
+        _engine.ResetNodes("Destinations");
+        _engine.HandleDroppedNode(_engine.Destinations, null, new[] { destination });
+        _engine.Transfer();
+        var again = WaitForTransfers(source, 2).Last();
+
+        Assert.Equal(JobStatus.Rolled_Back, again.Status);
+        Assert.All(again.ProcessList.Keys, index => Assert.True(index < 0));
+        Assert.Equal(new[] { "A001.mov" }, Directory.GetFiles(Path.Combine(destination, "CARD_S")).Select(Path.GetFileName));
+    }
+
     [Theory]
     [InlineData(HashTypeEnum.MD5)]
     [InlineData(HashTypeEnum.SHA1)]
