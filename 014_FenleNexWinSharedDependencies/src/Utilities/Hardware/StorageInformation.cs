@@ -11,7 +11,7 @@ namespace FenleNex.Win.SharedDependencies.Utilities.Hardware
 
         /// <summary>
         /// The extended information of the volume at rootPath, as far as the volume itself tells
-        /// it: read-only for optical media and read-only roots, its file system, and USB for
+        /// it: read-only for optical media, its file system, and USB for
         /// removable media. Null when the volume can not be read.
         /// </summary>
         public static ExtendedStorageInformation GetExtendedDriveInfo(string rootPath, bool reload)
@@ -20,8 +20,7 @@ namespace FenleNex.Win.SharedDependencies.Utilities.Hardware
             {
                 var root = rootPath.EndsWith(Path.DirectorySeparatorChar) ? rootPath : rootPath + Path.DirectorySeparatorChar;
                 var driveInfo = new DriveInfo(root);
-                var readOnly = driveInfo.DriveType == DriveType.CDRom
-                    || (new DirectoryInfo(driveInfo.RootDirectory.FullName).Attributes & FileAttributes.ReadOnly) == FileAttributes.ReadOnly;
+                var readOnly = driveInfo.DriveType == DriveType.CDRom;
 
                 return new ExtendedStorageInformation(
                     readOnly ? AccessType.ReadOnly : AccessType.ReadWrite,
