@@ -27,7 +27,7 @@ namespace IBusinessLogic.Entities.Storage;
 /// Exposes one S3 bucket as IStorage. Paths may start with the bucket name, and file versus folder
 /// is decided only by whether the path has an extension.
 /// </summary>
-public class Bucket : IStorage
+public class Bucket : IStorage, IStorageContainer
 {
     private string _url;
     private string _accessKey;
@@ -80,7 +80,7 @@ public class Bucket : IStorage
     /// current concurrency and part-size settings.
     /// </summary>
     public IStreamProvider StreamProvider => new S3StreamProvider(_url, Name, _accessKey, _secretKey, _usePathStyle, _region, SettingProvider.Instance.GetValue<int>("CloudIntegrationConcurrency"), SettingProvider.Instance.GetValue<int>("CloudIntegrationPartSize"));
-    public RalleLorFeatures RalleLorFeatures => new RalleLorFeatures(false, false, RalleLorMediaType.NonRalleLorMedia);
+    public RalleLorFeatures RalleLorFeatures => new RalleLorFeatures(false, false, RalleLorMediaType.UKNOWN);
     public IXDEFENFeatures IXDEFENFeatures => new IXDEFENFeatures(null);
     
     /// <summary>
