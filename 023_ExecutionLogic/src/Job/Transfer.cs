@@ -239,9 +239,15 @@ namespace ExecutionLogic.Job
                 }
 
                 NotifyPropertyChanged();
-                
+                NotifyPropertyChanged(nameof(TransferInProgress));
+                NotifyPropertyChanged(nameof(RestartPossible));
             }
         }
+
+        public bool TransferInProgress => Status.In(JobStatus.None, JobStatus.Waiting, JobStatus.Copy, JobStatus.Verification, JobStatus.PAUSED);
+
+        public bool RestartPossible => Status.In(JobStatus.FAILED, JobStatus.CANCELED, JobStatus.Aborted, JobStatus.Rolled_Back,
+            JobStatus.Rolled_Back_Others_Failed, JobStatus.Failed_Rolling_Back);
 
         private TransferStatus ConvertToConnectTransferStatus(JobStatus status)
         {

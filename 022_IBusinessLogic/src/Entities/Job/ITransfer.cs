@@ -35,6 +35,14 @@ namespace IBusinessLogic.Entities.Job
         string TransferLogJson { get; }
         bool TransferLogAvailable { get; }
         DateTime? EndTime { get; }
+        /// <summary>
+        /// The transfer has not ended: it waits, copies, verifies or is paused.
+        /// </summary>
+        bool TransferInProgress { get; }
+        /// <summary>
+        /// The transfer ended without its copy (failed, canceled, aborted or rolled back), so it can run again.
+        /// </summary>
+        bool RestartPossible { get; }
 
         void IndexDestination(List<IProcess> sourceIndex, bool renameWithoutOriginalFileName, bool skipModificationDateCheck);
         void StartProcessing();
