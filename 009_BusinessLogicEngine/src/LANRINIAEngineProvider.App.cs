@@ -6,16 +6,32 @@ using System.Threading.Tasks;
 using ExecutionLogic.Job;
 using IBusinessLogic.Entities.Job;
 using IBusinessLogic.Entities.Nodes;
+using IBusinessLogic.Entities.Storage;
+using Resources.Types;
+using FenleNex.Win.SharedDependencies.Utilities.Collection;
+using FenleNex.Win.SharedDependencies.Utilities.ExtendedClasses;
 
 namespace BusinessLogic.Engine
 {
     /// <summary>
     /// What the app and its automation ask of the engine besides transfers: MHL verification of
-    /// found or named manifests, and running an ended transfer again.
+    /// found or named manifests, running an ended transfer again, hiding storage and the media
+    /// engine's installer.
     /// </summary>
     public partial class LANRINIAEngineProvider
     {
         private const string ASC_MHL_FOLDER = "ascmhl";
+
+        /// <summary>
+        /// How the app installs the media engine, handed over at start.
+        /// </summary>
+        public Action InstallMediaEngineDelegate { get; set; }
+
+        /// <summary>
+        /// The metadata and thumbnail jobs that have not ended; a report waits for them.
+        /// </summary>
+        public int MetadatAndThumbnailJobsInProgressCount => Transfers.OfType<IMetadataAndThumbnailJob>()
+            .Count(job => job.Status.In(JobStatus.INITIAL, JobStatus.STARTED, JobStatus.EXECUTING, JobStatus.PAUSED, JobStatus.CANCELING));
 
         #region MHL verification
 
@@ -130,6 +146,44 @@ namespace BusinessLogic.Engine
 
             Transfer(new List<Guid> { identifier });
             return Transfers.OfType<ITransfer>().Any(job => job.Identifier == identifier);
+        }
+
+        #endregion
+
+        #region Hidden storage
+
+        /// <summary>
+        /// The storage the user hid from the unused disks, for this session.
+        /// </summary>
+        public AsyncObservableCollection<IStorage> HiddenStorage { get; } = new AsyncObservableCollection<IStorage>();
+
+        /// <summary>
+        /// Takes the storage's node off the unused disks until it is shown again.
+        /// </summary>
+        public void HideStorage(IStorage storage)
+        {
+            if (storage == null || HiddenStorage.Contains(storage))
+                return;
+
+            HiddenStorage.Add(storage);
+            foreach (var node in Unused.Where(node => node.Storage == storage).ToList())
+            {
+                RemoveNodeFromLists(node);
+            }
+        }
+
+        /// <summary>
+        /// Puts a hidden storage back among the unused disks.
+        /// </summary>
+        public void ShowStorage(IStorage storage)
+        {
+            if (storage == null || !HiddenStorage.Remove(storage))
+                return;
+
+            if (ConnectedStorage.Contains(storage))
+            {
+                AddNodeToList(Unused, new Node(storage, new[] { storage.Name }));
+            }
         }
 
         #endregion

@@ -565,6 +565,10 @@ namespace BusinessLogic.Engine
                 if (groupEnded)
                 {
                     finishedTransfer.SourceNode.NotifyDone();
+                    // The source's tile stops offering its label for change.
+                    var sourceNode = Sources.FirstOrDefault(source => source.Identifier == finishedTransfer.SourceNode.Identifier);
+                    if (sourceNode != null)
+                        sourceNode.Transferred = true;
                 }
 
                 // Chained transfers start once the destination they copy from is filled.

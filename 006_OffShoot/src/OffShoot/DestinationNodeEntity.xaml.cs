@@ -43,12 +43,12 @@ namespace OffShoot
                         NodeContentInfo = System.IO.Path.GetFileName(Node.Paths[0]);
                     }
                 }
-                else if (Node.Storage.StorageType == StorageType.FTP)
+                else if (Node.Storage.StorageType == StorageType.NETWORK)
                 {
                     if (Node.Paths == null ||
                         Node.Paths.Length == 0)
                     {
-                        // FTP storage has no free-space figure to show, so with no paths the text
+                        // Network storage has no free-space figure to show, so with no paths the text
                         // is left empty.
                         NodeContentInfo = string.Empty;
                     }

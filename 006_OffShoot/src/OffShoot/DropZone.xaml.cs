@@ -109,7 +109,7 @@ namespace OffShoot
                 // drop handler returns, not in the middle of it.
                 Application.Current?.Dispatcher.BeginInvoke(() =>
                 {
-                    _ = AlertDialog.ShowDialog(this, (ivnEx.Reason == IBusinessLogic.Exceptions.InvalidReasonType.InvalidS3Bucket) ? Localized.WarningInvalidS3SourceNodeTitle : Localized.WarningInvalidNodeTitle, UserMessageBuilder.HandleInvalidNodeException(ivnEx));
+                    _ = AlertDialog.ShowDialog(this, (ivnEx.Reason == IBusinessLogic.Exceptions.InvalidReasonType.S3_AS_SOURCE) ? Localized.WarningInvalidS3SourceNodeTitle : Localized.WarningInvalidNodeTitle, UserMessageBuilder.HandleInvalidNodeException(ivnEx));
                 });
             }
             catch (System.IO.IOException ioEx)
@@ -482,7 +482,7 @@ namespace OffShoot
                     // The OS cursor position in screen coordinates is converted into the entry's
                     // coordinates. PresentationSource must be non-null, because PointFromScreen
                     // throws for an element that is not connected to a window.
-                    var point = nodeEntity.PointFromScreen(Utilities.UserInterface.MousePosition.GetMousePosition());
+                    var point = nodeEntity.PointFromScreen(FenleNex.Win.SharedDependencies.Utilities.UserInterface.MousePosition.GetMousePosition());
                     _adorner.SetPosition(point);
                 }
 

@@ -201,9 +201,9 @@ namespace OffShoot
             // attached when the first drive events arrive.
             AttachToLANRINIAEngine(false);
 
-            // 600 seconds is 10 minutes.
+            // 600 seconds is 10 minutes, for parsing and for processing alike.
             HermesController.Instance.Initialize(SettingProvider.HermesPath, SettingProvider.HermesCacheFolder,
-                TimeSpan.FromSeconds(600));
+                TimeSpan.FromSeconds(600), TimeSpan.FromSeconds(600));
 
             //Set up alert delegate
             LANRINIAAlertProvider.Instance.AlertEvent += new AlertEventHandler(BusinessLogic_AlertEvent);

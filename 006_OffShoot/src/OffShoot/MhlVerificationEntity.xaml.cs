@@ -11,6 +11,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using FenleNex.Win.SharedDependencies.Utilities.FileSystem;
+using FenleNex.Win.SharedDependencies.Utilities.Formatting;
 using FenleNex.Win.SharedDependencies.Utilities.ProcessHelper;
 
 namespace OffShoot
@@ -44,8 +45,8 @@ namespace OffShoot
             get
             {
                 IMhlVerificationJob mhlVerificationJob = (DataContext as IMhlVerificationJob)!;
-                // Custom folder: shorten path to last 2 folders + file
-                if (mhlVerificationJob.MHLType == MHLType.CustomFolder)
+                // ASC MHL: shorten path to last 2 folders + file
+                if (mhlVerificationJob.MHLType == MHLType.ASC_MHL)
                 {
                     // Both separator kinds are split on, but the join below always uses the
                     // primary separator. For example "D:\Cards\A001\Day1\a.mhl" becomes
@@ -150,58 +151,59 @@ namespace OffShoot
 
         private void SetVerificationInfo()
         {
-            // Only the transitional states (PreparingMs, CancelingMS, Finishing) show the animated
-            // ellipsis; plain Preparing does not.
+            // Only the transitional states (EXECUTING, CANCELING, FINISHING) show the animated
+            // ellipsis; plain Idle does not.
             bool showEllipsis = false;
 
             string status = string.Empty;
 
             switch (Job.Status)
             {
-                case JobStatus.New:
+                case JobStatus.CREATED:
                     status = Localized.MhlVerificationStatusWaitingToStart;
                     break;
 
-                case JobStatus.PreparingMs:
+                case JobStatus.EXECUTING:
                     status = Localized.MhlVerificationStatusPreparing;
                     showEllipsis = true;
                     break;
 
-                case JobStatus.Preparing:
+                case JobStatus.Idle:
                     status = Localized.MhlVerificationStatusPreparing;
                     break;
 
-                case JobStatus.Processing:
+                case JobStatus.ActiveTransfer:
                     // While processing, the status line is the current file name, which is why
                     // CurrentFile changes re-run this method.
                     status = Job.CurrentFile;
                     break;
 
-                case JobStatus.CancelingMS:
+                case JobStatus.CANCELING:
                     status = Localized.MhlVerificationStatusCanceling;
                     showEllipsis = true;
                     break;
 
-                case JobStatus.Canceled:
+                case JobStatus.CANCELED:
                     // The error text is appended after " - " only when it is not blank, so a plain
                     // cancel shows just the translated word.
                     status = string.IsNullOrWhiteSpace(Job.GetErrorDescription()) ? Localized.MhlVerificationStatusCanceled : Localized.MhlVerificationStatusCanceled + " - " + Job.GetErrorDescription();
                     break;
 
-                case JobStatus.Finishing:
+                case JobStatus.FINISHING:
                     status = Localized.MhlVerificationStatusFinishing;
                     showEllipsis = true;
                     break;
 
-                case JobStatus.CompletedWithWarnings:
+                case JobStatus.Warning:
                     status = Localized.MhlVerificationStatusCompletedWithWarnings;
                     break;
 
-                case JobStatus.Error:
+                case JobStatus.FAILED:
                     status = Localized.MhlVerificationStatusError;
                     break;
 
-                case JobStatus.Complete:
+                case JobStatus.FINISHED:
+                case JobStatus.Completed:
                     status = Localized.MhlVerificationStatusCompleted;
                     break;
 
@@ -255,6 +257,17 @@ namespace OffShoot
                     NotifyPropertyChanged(e.PropertyName);
                     break;
             }
+        }
+
+        /// <summary>
+        /// The time left is shown while the manifest's files are verified and the speed gives an
+        /// estimate; a negative estimate means none yet.
+        /// </summary>
+        private void SetETA()
+        {
+            VerificationETA = Job is { Status: JobStatus.ActiveTransfer } && Job.ExpectedTimeRemaining >= TimeSpan.Zero
+                ? Job.ExpectedTimeRemaining.ToFormattedString()
+                : string.Empty;
         }
 
         private void ButtonCancelClick(object sender, RoutedEventArgs e)

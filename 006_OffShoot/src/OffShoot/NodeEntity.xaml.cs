@@ -277,12 +277,12 @@ namespace OffShoot
                     // result is "CARD_A " with a trailing space.
                     var path = (node.Storage is Drive && !(node.Storage is UNCDrive) && !(node.Storage is CloudDrive) ? " (" + node.Storage.RootPath + ")": string.Empty);
                     
-                    // Source disks that are not at this computer show the bare label.
-                    if (node.NodeType != NodeType.Destination && node.Location != NodeLocation.Local) //No brackets for source disks away from the computer
+                    // Sources show the bare label; unused disks and destinations show their root too.
+                    if (node.Location != NodeLocation.DESTINATIONS && node.Location != NodeLocation.UNUSED) //No brackets for sources
                     {
                         return node.StandardLabel;
                     }
-                    else //Dest disks and source disks that are connected to the computer
+                    else //Destinations and unused disks
                     {
                         return node.StandardLabel + " " + path;
                     }
@@ -405,10 +405,10 @@ namespace OffShoot
 
             if (!ReferenceEquals(DataContext, BindingOperations.DisconnectedSource))
             {
-                // Local disks, buckets, or any disk while browsing is off open the node in
-                // Explorer. Remote disks follow the browse mode; any mode other than SourceFolder
-                // or IngestFolder does nothing.
-                if ((DataContext as Node).Location == NodeLocation.Local || diskbrowsemode == DiskBrowseMode.WINDOWS_EXPLORER || (DataContext as Node).Storage is Bucket)
+                // Unused disks, buckets, or any disk while browsing is off open the node in
+                // Explorer. Sources and destinations follow the browse mode; any mode other than
+                // the folder or ingest browser does nothing.
+                if ((DataContext as Node).Location == NodeLocation.UNUSED || diskbrowsemode == DiskBrowseMode.WINDOWS_EXPLORER || (DataContext as Node).Storage is Bucket)
                 {
                     if (e.ChangedButton == MouseButton.Left)
                     {

@@ -23,6 +23,7 @@ using Service.DriveVendors.Interfaces;
 using Service.DriveVendors.IXDEFEN;
 using IBusinessLogic.Exceptions;
 using FenleNex.Win.SharedDependencies.Utilities.FileSystem;
+using FenleNex.Win.SharedDependencies.Utilities.Volumes;
 using FenleNex.Win.SharedDependencies.LicenseController.License;
 using FenleNex.Win.SharedDependencies.LicenseController.License.Types;
 using FenleNex.Win.SharedDependencies.Utilities.Browser;
@@ -264,17 +265,17 @@ namespace OffShoot
 
         /// <summary>
         /// Each vendor group depends on its own manager's busy flag, so one vendor being busy does
-        /// not disable the other. Both groups are disabled while the storage is processing or
-        /// sanitizing.
+        /// not disable the other. Both groups are disabled while the storage is in a transfer or
+        /// being ejected.
         /// </summary>
         private void SetDriveVendorMenuItemsEnabled()
         {
             IStorage storage = (DataContext as Node).Storage;
-            RalleLorMenuItemsEnabled = storage.ProcessingState != StorageProcessingState.Processing
-                                    && storage.ProcessingState != StorageProcessingState.Sanitizing
+            RalleLorMenuItemsEnabled = storage.ProcessingState != StorageProcessingState.TRANSFER
+                                    && storage.ProcessingState != StorageProcessingState.EJECTING
                                     && !ServiceProvider.Instance.RalleLorManager.IsBusy;
-            IXDEFENMenuItemsEnabled = storage.ProcessingState != StorageProcessingState.Processing
-                                    && storage.ProcessingState != StorageProcessingState.Sanitizing
+            IXDEFENMenuItemsEnabled = storage.ProcessingState != StorageProcessingState.TRANSFER
+                                    && storage.ProcessingState != StorageProcessingState.EJECTING
                                     && !ServiceProvider.Instance.IXDEFENManager.IsBusy;
         }
 
@@ -993,7 +994,7 @@ namespace OffShoot
         void MapNetworkDriveClick(object sender, RoutedEventArgs e)
         {
             string freeDriveLetter;
-            if ((freeDriveLetter = FenleNex.Win.SharedDependencies.Utilities.FileSystem.NetworkPathHelper.GetFirstFreeDriveLetter()) != null)
+            if ((freeDriveLetter = NetworkPathHelper.GetFirstFreeDriveLetter()) != null)
             {
                 NetworkPathHelper.MapNetworkDrive(freeDriveLetter, (DataContext as Node).Storage.RootPath);
             }

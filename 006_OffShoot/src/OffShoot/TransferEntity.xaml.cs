@@ -39,7 +39,7 @@ namespace OffShoot
         /// True only when the job is Canceled and its error text equals the localized "already
         /// transferred" reason exactly, so a change to that resource string changes the result.
         /// </summary>
-        private bool _alreadyTransferred => (DataContext as ITransfer)?.Status == JobStatus.Canceled && (DataContext as ITransfer)?.GetErrorDescription() == Localized.TransferCanceledReasonAlreadyTransferred;
+        private bool _alreadyTransferred => (DataContext as ITransfer)?.Status == JobStatus.CANCELED && (DataContext as ITransfer)?.GetErrorDescription() == Localized.TransferCanceledReasonAlreadyTransferred;
         public bool CascadingTransfer => (DataContext as ITransfer)?.TransferGroup.CascadingId != Guid.Empty;
 
         private string? _finalDestinationPath;
@@ -118,56 +118,57 @@ namespace OffShoot
             // the job's own events.
             switch (Job!.Status)
             {
-                case JobStatus.Initializing:
+                case JobStatus.None:
                     transferInfo = Localized.CopyStatusPreparing;
                     alsoSetEllipsis = true;
                     break;
-                case JobStatus.Queued:
+                case JobStatus.Waiting:
                     // A group with a non-empty CascadingId waits for the cascade instead of for a
                     // normal start.
                     transferInfo = Job.TransferGroup.CascadingId == Guid.Empty ?
                         transferInfo = Localized.CopyStatusWaitingToStart :
                         transferInfo = Localized.CopyStatusWaitingForCascade;
                     break;
-                case JobStatus.Started:
+                case JobStatus.STARTED:
                     transferInfo = Localized.CopyStatusPreparing;
                     alsoSetEllipsis = true;
                     break;
-                case JobStatus.Transferring:
+                case JobStatus.Verification:
                     // The status line shows the file being copied. This is why CurrentFile changes
                     // re-run this method.
                     transferInfo = Job.CurrentFile;
                     break;
-                case JobStatus.Paused:
+                case JobStatus.PAUSED:
                     transferInfo = Localized.CopyStatusPaused;
                     break;
-                case JobStatus.Canceling:
+                case JobStatus.CANCELING:
                     transferInfo = Localized.CopyStatusCanceling;
                     break;
-                case JobStatus.Canceled:
+                case JobStatus.CANCELED:
                     // A cancel reason is appended after " - ", e.g. "Canceled - <reason>". A blank
                     // or whitespace reason shows the bare status.
                     transferInfo = string.IsNullOrWhiteSpace(Job.GetErrorDescription()) ?
                         Localized.CopyStatusCanceled :
                         Localized.CopyStatusCanceled + " - " + Job.GetErrorDescription();
                     break;
-                case JobStatus.Finishing:
+                case JobStatus.FINISHING:
                     transferInfo = Localized.CopyStatusFinishing;
                     alsoSetEllipsis = true;
                     break;
-                case JobStatus.Failure:
+                case JobStatus.FAILED:
                     transferInfo = Localized.CopyStatusError + " - " + GetFailureDescription(Job.FailureReason);
                     break;
-                case JobStatus.Success:
+                case JobStatus.Rolled_Back:
+                case JobStatus.Completed:
                     transferInfo = Localized.CopyStatusCompleted;
                     break;
-                case JobStatus.Partial:
+                case JobStatus.COMPLETED_WITH_WARNINGS:
                     transferInfo = Localized.CopystatusCompletedWithWarnings;
                     break;
-                case JobStatus.Limited:
+                case JobStatus.LIMITED:
                     transferInfo = Localized.CopyStatusCompletedLimited;
                     break;
-                case JobStatus.TimedOut:
+                case JobStatus.Aborted:
                     transferInfo = Localized.CopyStatusStopped;
                     break;
                 // An unlisted status logs an error and leaves the status line empty.
@@ -176,7 +177,7 @@ namespace OffShoot
                     break;
             }
 
-            // Only Initializing, Started and Finishing show the ellipsis. Every other status
+            // Only None, STARTED and FINISHING show the ellipsis. Every other status
             // clears it.
             EllipsisVisible = alsoSetEllipsis;
             TransferInfo = transferInfo;
@@ -200,43 +201,43 @@ namespace OffShoot
             string result = string.Empty;
             switch (failureReason)
             {
-                case TransferJobFailureReason.DirectoryError:
+                case TransferJobFailureReason.DIRECTORYERROR:
                     result = string.Format(Localized.TransferFailure_DirectoryError, Job!.GetErrorDescription());
                     break;
-                case TransferJobFailureReason.FileNotFound:
+                case TransferJobFailureReason.FILENOTFOUND:
                     result = Localized.TransferFailure_FileNotFound;
                     break;
-                case TransferJobFailureReason.CheckpointFailed_HW:
+                case TransferJobFailureReason.CHECKPOINTFAILED_HW:
                     result = Localized.TransferFailure_CheckpointFailed_HW;
                     break;
-                case TransferJobFailureReason.CheckpointFailed_MHL:
+                case TransferJobFailureReason.CHECKPOINTFAILED_MHL:
                     result = Localized.TransferFailure_CheckpointFailed_MHL;
                     break;
-                case TransferJobFailureReason.VerificationFailed:
+                case TransferJobFailureReason.VERIFICATIONFAILED:
                     result = Localized.TransferFailure_VerificationFailed;
                     break;
-                case TransferJobFailureReason.PermissionDenied:
+                case TransferJobFailureReason.PERMISSIONDENIED:
                     result = Localized.TransferFailure_PermissionDenied;
                     break;
-                case TransferJobFailureReason.Canceled:
+                case TransferJobFailureReason.CANCELED:
                     result = Localized.TransferFailure_Canceled;
                     break;
-                case TransferJobFailureReason.DeviceNotReady:
+                case TransferJobFailureReason.DEVICENOTREADY:
                     result = Localized.TransferFailure_DeviceNotReady;
                     break;
-                case TransferJobFailureReason.IOError:
+                case TransferJobFailureReason.IOERROR:
                     result = string.Format(Localized.TransferFailure_IOError, Job!.GetErrorDescription());
                     break;
-                case TransferJobFailureReason.IndexingError:
+                case TransferJobFailureReason.INDEXINGERROR:
                     result = string.Format(Localized.TransferFailure_IndexingError, Job!.GetErrorDescription());
                     break;
-                case TransferJobFailureReason.UploadPushError:
+                case TransferJobFailureReason.OTHER:
                     result = string.Format(Localized.TransferFailure_OtherError, Job!.GetErrorDescription());
                     break;
-                case TransferJobFailureReason.Timeout:
+                case TransferJobFailureReason.TIMEOUT:
                     result = string.Format(Localized.TransferFailure_Timeout, Job!.GetErrorDescription());
                     break;
-                case TransferJobFailureReason.WriteProtected:
+                case TransferJobFailureReason.WRITE_PROTECTED:
                     result = Localized.TransferFailure_WriteProtected;
                     break;
             }
@@ -291,6 +292,13 @@ namespace OffShoot
             Job!.Cancel();
         }
 
+        private void ButtonRedoClick(object sender, RoutedEventArgs e)
+        {
+            // The ended transfer runs again between the same source and destination; the
+            // button shows only while RestartPossible.
+            BusinessLogic.Engine.LANRINIAEngineProvider.Instance.RestartTransfer(Job!.Identifier);
+        }
+
         private void TextStatus_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             Job?.OpenTransferLog();
@@ -315,7 +323,7 @@ namespace OffShoot
             // showing the destination node itself.
             if (FileFolderHelper.FileOrFolderExists(Job!.FinalDestinationRoot))
             {
-                FileFolderHelper.ShowItemsInNativeFileBrowser(Job.FinalDestinationRoot);
+                FileFolderHelper.ShowItemsInNativeFileBrowser(new[] { Job.FinalDestinationRoot });
             }
             else
             {

@@ -12,6 +12,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using FenleNex.Win.SharedDependencies.Utilities.Comparers;
+using FenleNex.Win.SharedDependencies.Utilities.UserInterface;
 
 namespace OffShoot
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 
 namespace FenleNex.Win.SharedDependencies.Utilities.Volumes
 {
@@ -37,11 +38,44 @@ namespace FenleNex.Win.SharedDependencies.Utilities.Volumes
         /// <summary>
         /// Disconnects the mapped network drive ("net use X: /delete"); force also drops open files.
         /// </summary>
-        public static bool DisconnectNetworkDrive(string rootPath, bool force)
+        public static bool DisconnectNetworkDrive(string rootPath, bool force = false)
         {
             try
             {
                 Run("net", $"use {rootPath.TrimEnd(Path.DirectorySeparatorChar)} /delete{(force ? " /y" : string.Empty)}");
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// The first drive letter from D: on that no drive uses, e.g. "G:"; null when all are taken.
+        /// </summary>
+        public static string GetFirstFreeDriveLetter()
+        {
+            var usedLetters = DriveInfo.GetDrives().Select(drive => char.ToUpperInvariant(drive.Name[0])).ToHashSet();
+            for (var letter = 'D'; letter <= 'Z'; letter++)
+            {
+                if (!usedLetters.Contains(letter))
+                {
+                    return letter + ":";
+                }
+            }
+
+            return null;
+        }
+
+        /// <summary>
+        /// Maps the network share (UNC path) to the drive letter ("net use X: \\server\share").
+        /// </summary>
+        public static bool MapNetworkDrive(string driveLetter, string uncPath)
+        {
+            try
+            {
+                Run("net", $"use {driveLetter} \"{uncPath.TrimEnd(Path.DirectorySeparatorChar)}\"");
                 return true;
             }
             catch (Exception)

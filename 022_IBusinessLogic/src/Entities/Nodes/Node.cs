@@ -16,7 +16,7 @@ namespace IBusinessLogic.Entities.Nodes
     /// destination lists: a storage plus the selected paths on it, with its labels. Copies are made
     /// from <see cref="SourceNode"/> and <see cref="DestinationNode"/>, which are built from it.
     /// </summary>
-    public class Node : INode, INotifyPropertyChanged
+    public partial class Node : INode, INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler PropertyChanged;
 
