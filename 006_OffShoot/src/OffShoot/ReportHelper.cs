@@ -85,20 +85,19 @@ internal static class ReportHelper
                     string[] subfolders = Directory.GetDirectories(paths.First());
                     // Directory.GetDirectories gives no guaranteed order, so "first" and "last"
                     // follow what the file system returns.
-                    string firstFolder = subfolders.FirstOrDefault().Split("\\").Last();
+                    string firstFolder = subfolders.FirstOrDefault().Split(Path.DirectorySeparatorChar).Last();
                     reportFileName += firstFolder;
 
                     if (subfolders?.Length > 1)
                     {
-                        string lastFolder = subfolders.LastOrDefault().Split("\\").Last();
+                        string lastFolder = subfolders.LastOrDefault().Split(Path.DirectorySeparatorChar).Last();
                         reportFileName += $" - {lastFolder}";
                     }
                 }
                 else
                 {
-                    // Folder names are taken from the last backslash segment, so these paths are
-                    // expected to use Windows separators.
-                    string label = paths.First().Split("\\").Last();
+                    // Folder names are taken from the last path segment.
+                    string label = paths.First().Split(Path.DirectorySeparatorChar).Last();
 
                     // A single folder gets its own confirmation text and its name as the suffix.
                     // Several folders get "first - last" in selection order.
@@ -109,7 +108,7 @@ internal static class ReportHelper
                     }
                     else
                     {
-                        string lastFolderWithinList = paths.Last().Split("\\").Last();
+                        string lastFolderWithinList = paths.Last().Split(Path.DirectorySeparatorChar).Last();
                         reportFileName += $"{label} - {lastFolderWithinList}";
                     }
                 }
@@ -168,7 +167,7 @@ internal static class ReportHelper
                 // loop.
                 AlertDialog alertProgress = new(owner, Localization.Localized.GenerateReportTitle, "",
                     [
-                        new(Localization.Localized.AlertCancel, false, () => { reportGenerationCanceled = true; })
+                        new Tuple<string, bool, Action>(Localization.Localized.AlertCancel, false, () => { reportGenerationCanceled = true; })
                     ]);
 
                 int result = AlertDialog.ShowCustomDialog(owner, Localization.Localized.CreateReportTitle, reportDescription, [new(Localization.Localized.AlertCreate, true, 0), new(Localization.Localized.AlertCancel, false, 1)]);
@@ -185,7 +184,7 @@ internal static class ReportHelper
                     // folder named with today's yyyy-MM-dd date.
                     bool includesToday = paths.First().Equals(ExecutionLog.TransferLogFolder, StringComparison.InvariantCultureIgnoreCase)
                         ? Directory.GetDirectories(paths.First()).Any(d => Path.GetFileName(d).Equals(todayFolder, StringComparison.OrdinalIgnoreCase))
-                        : paths.Any(p => p.Split("\\").Last().Equals(todayFolder, StringComparison.OrdinalIgnoreCase));
+                        : paths.Any(p => p.Split(Path.DirectorySeparatorChar).Last().Equals(todayFolder, StringComparison.OrdinalIgnoreCase));
 
                     if (includesToday)
                     {
@@ -267,7 +266,7 @@ internal static class ReportHelper
         bool saveDialogIsBeingHandled = false;
         while (!saveDialogIsBeingHandled && FileFolderHelper.FileOrFolderExists(uniqueFileName))
         {
-            uniqueFileName = $"{Path.GetDirectoryName(fileName).TrimEnd('\\')}\\{Path.GetFileNameWithoutExtension(fileName)} ({counter++}){Path.GetExtension(fileName)}";
+            uniqueFileName = Path.Combine(Path.GetDirectoryName(fileName), $"{Path.GetFileNameWithoutExtension(fileName)} ({counter++}){Path.GetExtension(fileName)}");
         }
 
         return uniqueFileName;
