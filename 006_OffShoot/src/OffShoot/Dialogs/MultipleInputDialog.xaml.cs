@@ -182,6 +182,19 @@ namespace OffShoot.Dialogs
 			return this;
         }
 
+        /// <summary>
+        /// The kind of field AddInput(InputType, …) adds: a TEXTBOX is a single-line input field.
+        /// </summary>
+        public enum InputType
+        {
+            TEXTBOX
+        }
+
+        public MultipleInputDialog AddInput(InputType inputType, string cueBanner = "", string defaultValue = "", ValidationRule validationRule = null, string validationHelpText = "", bool mandatory = true)
+        {
+            return AddInput(1, cueBanner, defaultValue, validationRule, validationHelpText, mandatory);
+        }
+
 		public MultipleInputDialog AddCheckbox(string header, bool defaultValue = false)
 		{
 			_checkBoxes.Add(new InputCheckbox(header, defaultValue));

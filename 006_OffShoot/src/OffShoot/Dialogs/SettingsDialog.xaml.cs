@@ -19,6 +19,8 @@ namespace OffShoot.Dialogs
     using System.Windows.Input;
     using System.Windows.Media.Animation;
     using System.Windows.Threading;
+    // Inside this namespace "Localization" would otherwise bind to System.Windows.Localization (using System.Windows).
+    using Localization = global::Localization;
     using IBusinessLogic.Entities.Filter;
     using IBusinessLogic.Entities.Preset;
     using IBusinessLogic.Entities.Review;
@@ -46,8 +48,6 @@ namespace OffShoot.Dialogs
     using Resources;
     using Resources.Types;
     using Service;
-    using Service.Entities;
-    using Service.WCF;
     using FenleNex.Win.SharedDependencies.LicenseController.License;
     using FenleNex.Win.SharedDependencies.LicenseController.License.Types;
     using FenleNex.Win.SharedDependencies.UpdateController.Types;
@@ -1847,6 +1847,32 @@ namespace OffShoot.Dialogs
             }
         }
 
+        /// <summary>
+        /// Fills the License tab from the licence controller's licence information. Dates are shown in local time;
+        /// a licence without an expiry or updates end date hides that line.
+        /// </summary>
+        private void SetLicenseInformation()
+        {
+            var licenseInformation = BuyLicense.Instance.LicenseInformation;
+
+            this.FirstName = licenseInformation.FirstName;
+            this.LastName = licenseInformation.LastName;
+            this.Email = licenseInformation.Email;
+            this.UserName = $"{licenseInformation.FirstName} {licenseInformation.LastName}".Trim();
+            this.LicenseType = SettingProvider.Instance.InTrial
+                ? Localization.Localized.SettingsLicenseTrialHeader
+                : licenseInformation.Pro ? SettingProvider.Instance.AppNamePro : SettingProvider.Instance.AppName;
+            this.DaysInTrial = SettingProvider.Instance.TrialDaysLeft;
+
+            this.LicenseExpires = licenseInformation.ExpirationDate.HasValue;
+            this.ExpirationDate = licenseInformation.ExpirationDate?.ToLocalTime().ToShortDateString() ?? string.Empty;
+            this.DaysUntilExpired = licenseInformation.DaysLeft;
+
+            this.ShowUpdateLimit = licenseInformation.UpdatesUntil.HasValue;
+            this.UpdatesUntil = licenseInformation.UpdatesUntil?.ToLocalTime().ToShortDateString() ?? string.Empty;
+            this.DaysWithUpdates = licenseInformation.UpdatesDaysLeft;
+        }
+
         private void RequestTrialMailButton_Click(object sender, RoutedEventArgs e)
         {
             Onboarding.OnboardingLogic.ShowOnboardingTrialRequest(this);
@@ -1895,9 +1921,9 @@ namespace OffShoot.Dialogs
         /// <param name="email">The email.</param>
         public async void RequestTrialLicense(string email)
         {
-            this.LimeProcessState =  LicenseProcessState.ActivatingTrial;
+            this.LimeProcessState =  LicenseProcessState.REQUEST_TRIAL;
             await BuyLicense.Instance.ActivateTrial(email, true, true);
-            this.LimeProcessState = LicenseProcessState.Standby;
+            this.LimeProcessState = LicenseProcessState.NONE;
             this.SetLicenseInformation();
             this.ShowActivationErrorIfNeeded();
         }
@@ -1927,7 +1953,7 @@ namespace OffShoot.Dialogs
 
             if (!string.IsNullOrEmpty(key))
             {
-                this.LimeProcessState =  LicenseProcessState.ActivatingLicense;
+                this.LimeProcessState =  LicenseProcessState.ACTIVATING;
 
                 activationSucceeded = await BuyLicense.Instance.ActivateLicense(key, true);
 
@@ -1995,7 +2021,7 @@ namespace OffShoot.Dialogs
                 // The state always returns to Standby and the display is refreshed, even after a
                 // failure. The key is passed on so the error handler can build activation URLs
                 // from it.
-                this.LimeProcessState =  LicenseProcessState.Standby;
+                this.LimeProcessState =  LicenseProcessState.NONE;
                 this.SetLicenseInformation();
                 this.ShowActivationErrorIfNeeded(key);
             }
@@ -2034,12 +2060,12 @@ namespace OffShoot.Dialogs
         
         private async Task<bool> processDeactivation(bool deactivationSucceeded)
         {
-            this.LimeProcessState =  LicenseProcessState.Deactivating;
+            this.LimeProcessState =  LicenseProcessState.DEACTIVATING;
 
             // The incoming value is replaced by the actual result of the deactivation.
             deactivationSucceeded = await BuyLicense.Instance.DeactivateLicense(true, true);
 
-            this.LimeProcessState =  LicenseProcessState.Standby;
+            this.LimeProcessState =  LicenseProcessState.NONE;
 
             this.SetLicenseInformation();
             this.ShowActivationErrorIfNeeded();
@@ -2050,65 +2076,65 @@ namespace OffShoot.Dialogs
         {
             // Dialogs are posted through the dispatcher, so they open after the calling flow has
             // refreshed the license display.
-            if (BuyLicense.Instance.LicenseInformation.Error != LicenseError.None)
+            if (BuyLicense.Instance.LicenseInformation.Error != LicenseError.NONE)
             {
                 string title = string.Empty;
                 string description = string.Empty;
 
                 switch (BuyLicense.Instance.LicenseInformation.Error)
                 {
-                    case LicenseError.TrialNotEligible:
+                    case LicenseError.TRIAL_NOT_ELIGIBLE:
                         title = Localization.Localized.LicenseTrialActivationError;
                         description = Localization.Localized.LicenseErrorNotEligible;
                         break;
-                    case LicenseError.InvalidKey:
+                    case LicenseError.INVALID_KEY:
                         title = Localization.Localized.LicenseInvalidKey;
                         description = Localization.Localized.LicenseErrorInvalidKey;
                         break;
-                    case LicenseError.InvalidProduct:
+                    case LicenseError.KEY_NOT_FOUND:
                         title = Localization.Localized.LicenseInvalidKey;
                         description = Localization.Localized.LicenseErrorInvalidKey;
                         break;
-                    case LicenseError.LicenseBlocked:
+                    case LicenseError.BLOCKED:
                         title = Localization.Localized.LicenseActivationError;
                         description = Localization.Localized.LicenseErrorBlocked;
                         break;
-                    case LicenseError.ActivationSoftForProductExists:
+                    case LicenseError.ALREADY_ACTIVATED:
                         title = Localization.Localized.LicenseActivationError;
                         description = Localization.Localized.LicenseErrorAlreadyActivated;
                         break;
-                    case LicenseError.NoActivationsLeft:
+                    case LicenseError.NO_ACTIVATIONS_LEFT:
                         title = Localization.Localized.LicenseNoActivationLeftError;
                         description = Localization.Localized.LicenseErrorNoActivationsLeft;
                         break;
-                    case LicenseError.ActivateProjectLicenseFailed:
+                    case LicenseError.ACTIVATE_PROJECT_LICENSE_FAILED:
                         title = Localization.Localized.LicenseActivationError;
                         description = Localization.Localized.LicenseErrorActivateProjectLicenseFailed;
                         break;
-                    case LicenseError.UnknownActivationError:
+                    case LicenseError.GENERAL:
                         title = Localization.Localized.LicenseGeneralError;
                         description = Localization.Localized.LicenseErrorGeneral;
                         break;
                     // These two errors show the description supplied with the error instead of a
                     // fixed text.
-                    case LicenseError.ActivationError:
-                    case LicenseError.Other:
+                    case LicenseError.LIME_ERROR:
+                    case LicenseError.SERVER_ERROR:
                         title = Localization.Localized.LicenseActivationError;
                         description = BuyLicense.Instance.LicenseInformation.ErrorDescription;
                         break;
-                    case LicenseError.Offline:
+                    case LicenseError.OFFLINE:
                         title = Localization.Localized.LicenseOfflineError;
                         description = Localization.Localized.LicenseErrorOffline;
                         break;
-                    case LicenseError.TimeTampered:
+                    case LicenseError.DATETIME_TAMPERED:
                         title = Localization.Localized.LicenseErrorDateTimeTamperedTitle;
                         description = Localization.Localized.LicenseErrorDateTimeTamperedDescription;
                         break;
-                    case LicenseError.None:
+                    case LicenseError.NONE:
                         break;
                 }
 
-                if (BuyLicense.Instance.LicenseInformation.Error == LicenseError.Offline)
+                if (BuyLicense.Instance.LicenseInformation.Error == LicenseError.OFFLINE)
                 {
                     Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
                     {
@@ -2126,14 +2152,14 @@ namespace OffShoot.Dialogs
                         }
                     }), DispatcherPriority.Normal);
                 }
-                else if (BuyLicense.Instance.LicenseInformation.Error == LicenseError.NoActivationsLeft)
+                else if (BuyLicense.Instance.LicenseInformation.Error == LicenseError.NO_ACTIVATIONS_LEFT)
                 {
                     string addActivationsUrl = VanityRedirectHelper.Instance.AddActivationsUrl(key, "dialog-activation-error-no-activations-add-activations-btn");
                     string manageLicensesUrl = VanityRedirectHelper.Instance.ManageLicensesUrl(key);
 
                     // The process state shows activation while the license is looked up. The
                     // posted action resets it to Standby at its end.
-                    this.LimeProcessState =  LicenseProcessState.ActivatingLicense;
+                    this.LimeProcessState =  LicenseProcessState.ACTIVATING;
                     Application.Current?.Dispatcher.BeginInvoke(new Action(async () =>
                         {
                             if (await BuyLicense.Instance.RetrieveHLMLicense(false)
@@ -2203,7 +2229,7 @@ namespace OffShoot.Dialogs
                                 }
                             }
 
-                            this.LimeProcessState = LicenseProcessState.Standby;
+                            this.LimeProcessState = LicenseProcessState.NONE;
                         }), DispatcherPriority.Normal);
                 }
                 else

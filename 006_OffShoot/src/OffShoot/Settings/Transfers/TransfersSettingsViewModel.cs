@@ -37,14 +37,14 @@ namespace OffShoot.Settings.Transfers
             VerificationRadioButtonCommand = new CommunityToolkit.Mvvm.Input.RelayCommand<string>(ChangeVerification);
             CheckpointLearnClick = new CommunityToolkit.Mvvm.Input.RelayCommand(OpenLearnMoreCheckpoint);
 
-            // The Basic button passes MODERATE only to fill the parameter; with checkpoint off,
+            // The Basic button passes ARCHIVE only to fill the parameter; with checkpoint off,
             // SetcheckpointMode never reads the mode, so the stored mode is left as it was.
-            CheckpointBasicMouseDown = new CommunityToolkit.Mvvm.Input.RelayCommand(() => SetcheckpointMode(false, CheckpointMode.ENUM_CHECKPOINT_MODE_MODERATE));
-            CheckpointSubstantialMouseDown = new CommunityToolkit.Mvvm.Input.RelayCommand(() => SetcheckpointMode(true, CheckpointMode.ENUM_CHECKPOINT_MODE_SUBSTANTIAL));
-            // Extensive maps to ENUM_CHECKPOINT_MODE_MODERATE, the same pairing as
+            CheckpointBasicMouseDown = new CommunityToolkit.Mvvm.Input.RelayCommand(() => SetcheckpointMode(false, CheckpointMode.ARCHIVE));
+            CheckpointSubstantialMouseDown = new CommunityToolkit.Mvvm.Input.RelayCommand(() => SetcheckpointMode(true, CheckpointMode.BACKUP));
+            // Extensive maps to ARCHIVE (source and destination verified), the same pairing as
             // ChangeVerification and AscMhlTypeEnabled; changing it in one place alone would split
             // the radio buttons from the MHL rules.
-            CheckpointExtensiveMouseDown = new CommunityToolkit.Mvvm.Input.RelayCommand(() => SetcheckpointMode(true, CheckpointMode.ENUM_CHECKPOINT_MODE_MODERATE));
+            CheckpointExtensiveMouseDown = new CommunityToolkit.Mvvm.Input.RelayCommand(() => SetcheckpointMode(true, CheckpointMode.ARCHIVE));
 
             TransfersQueuingTypes = Enum.GetValues(typeof(QueuingType));
             VerificationModes = Enum.GetValues(typeof(VerificationMode));
@@ -98,13 +98,13 @@ namespace OffShoot.Settings.Transfers
             {
                 switch (SelectedQueuingType)
                 {
-                    case QueuingType.ENUM_QUEUING_TYPE_ALL_SOURCES:
+                    case QueuingType.ALLSOURCES:
                         return Localization.Localized.SettingsQueuingDescriptionAllSources;
-                    case QueuingType.ENUM_QUEUING_TYPE_SINGLE_SOURCE:
+                    case QueuingType.SINGLESOURCE:
                         return Localization.Localized.SettingsQueuingDescriptionSingleSource;
-                    case QueuingType.ENUM_QUEUING_TYPE_SINGLE_DESTINATION:
+                    case QueuingType.SINGLEDESTINATION:
                         return Localization.Localized.SettingsQueuingDescriptionSingleDestination;
-                    case QueuingType.ENUM_QUEUING_TYPE_SINGLE_TRANSFER:
+                    case QueuingType.SINGLETRANSFER:
                         return Localization.Localized.SettingsQueuingDescriptionSingleTransfer;
                     default:
                         Debug.Assert(false);
@@ -206,10 +206,10 @@ namespace OffShoot.Settings.Transfers
             switch (VerificationMode)
             {
                 case "Extensive":
-                    SetcheckpointMode(true, CheckpointMode.ENUM_CHECKPOINT_MODE_MODERATE);
+                    SetcheckpointMode(true, CheckpointMode.ARCHIVE);
                     break;
                 case "Substantial":
-                    SetcheckpointMode(true, CheckpointMode.ENUM_CHECKPOINT_MODE_SUBSTANTIAL);
+                    SetcheckpointMode(true, CheckpointMode.BACKUP);
                     break;
                 case "Basic":
                     SetcheckpointMode(false);
@@ -222,10 +222,10 @@ namespace OffShoot.Settings.Transfers
 
         /// <summary>
         /// Order matters: Checkpoint is written first because the branch reads it back from the
-        /// settings. Exactly one of the three flags ends true; any mode other than MODERATE counts
+        /// settings. Exactly one of the three flags ends true; any mode other than ARCHIVE counts
         /// as Substantial.
         /// </summary>
-        void SetcheckpointMode(bool checkPointEnabled, CheckpointMode mode = CheckpointMode.ENUM_CHECKPOINT_MODE_MODERATE)
+        void SetcheckpointMode(bool checkPointEnabled, CheckpointMode mode = CheckpointMode.ARCHIVE)
         {
             Checkpoint = checkPointEnabled;
 
@@ -233,7 +233,7 @@ namespace OffShoot.Settings.Transfers
             {
                 CheckpointMode = mode;
 
-                if (CheckpointMode == CheckpointMode.ENUM_CHECKPOINT_MODE_MODERATE)
+                if (CheckpointMode == CheckpointMode.ARCHIVE)
                 {
                     ExtensiveChecked = true;
                     ModerateChecked = false;
@@ -347,15 +347,15 @@ namespace OffShoot.Settings.Transfers
         // Asc MHL only supported if checkpoint enabled and mode is extensive anbd if Pro license is actived
         public bool AscMhlTypeEnabled
         {
-            // MODERATE here means the Extensive level, as mapped by the checkpoint commands.
-            get { return Checkpoint && CheckpointMode == CheckpointMode.ENUM_CHECKPOINT_MODE_MODERATE && AllowProOption; }
+            // ARCHIVE here means the Extensive level, as mapped by the checkpoint commands.
+            get { return Checkpoint && CheckpointMode == CheckpointMode.ARCHIVE && AllowProOption; }
         }
 
         public bool ProLogoEnabled
         {
-            // True without Pro, or with Pro only when Checkpoint is on at the Extensive (MODERATE)
+            // True without Pro, or with Pro only when Checkpoint is on at the Extensive (ARCHIVE)
             // level.
-            get { return !AllowProOption || (AllowProOption && Checkpoint && CheckpointMode == CheckpointMode.ENUM_CHECKPOINT_MODE_MODERATE); }
+            get { return !AllowProOption || (AllowProOption && Checkpoint && CheckpointMode == CheckpointMode.ARCHIVE); }
         }
         public String AscMhlTypeEnabledContent
         {
@@ -366,14 +366,14 @@ namespace OffShoot.Settings.Transfers
             }
         }
         /// <summary>
-        /// Reads as 0 unless checkpoint is on at the Extensive (MODERATE) level; otherwise it is
+        /// Reads as 0 unless checkpoint is on at the Extensive (ARCHIVE) level; otherwise it is
         /// the MHLType cast to int, so the list order must follow the enum values.
         /// </summary>
         public int SelectedMHLTypeIndex
         {
             get
             {
-                if (!Checkpoint || CheckpointMode == CheckpointMode.ENUM_CHECKPOINT_MODE_SUBSTANTIAL)
+                if (!Checkpoint || CheckpointMode == CheckpointMode.BACKUP)
                     return 0;
 
                 return (int)this.MHLType;
@@ -382,7 +382,7 @@ namespace OffShoot.Settings.Transfers
             {
                 // Writes are dropped unless at the Extensive level, but the change is still raised
                 // so the view reads back the forced 0.
-                if (Checkpoint && CheckpointMode == CheckpointMode.ENUM_CHECKPOINT_MODE_MODERATE)
+                if (Checkpoint && CheckpointMode == CheckpointMode.ARCHIVE)
                     this.MHLType = (MHLType)value;
 
                 this.OnPropertyChanged("SelectedMHLTypeIndex");

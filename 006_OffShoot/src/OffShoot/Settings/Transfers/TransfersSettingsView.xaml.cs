@@ -1,10 +1,11 @@
 using System;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Utilities.Formatting;
-using Utilities.StringExtensions;
+using FenleNex.Win.SharedDependencies.Utilities.Formatting;
+using FenleNex.Win.SharedDependencies.Utilities.StringExtensions;
+using FenleNex.Win.SharedDependencies.Utilities.UserInterface;
 
-namespace RalvaRel.Settings.Transfers
+namespace OffShoot.Settings.Transfers
 {
     /// <summary>
     /// Interaction logic for TransfersSettingsView.xaml
@@ -34,7 +35,7 @@ namespace RalvaRel.Settings.Transfers
 
         private void ClearKeyboardFocus()
         {
-            RalvaRel.UiUtils.UIHelper.SetFocusToParent(this);
+            UIHelper.SetFocusToParent(this);
         }
 
         /// <summary>
