@@ -12,7 +12,6 @@ using log4net.Core;
 using log4net.Layout;
 using log4net.Repository;
 using log4net.Repository.Hierarchy;
-using FenleNex.Win.SharedDependencies.Utilities.Logging.CustomAppenders;
 using Hierarchy = log4net.Repository.Hierarchy.Hierarchy;
 using FenleNex.Win.SharedDependencies.Utilities.SentryHelper;
 using System.Windows.Markup;

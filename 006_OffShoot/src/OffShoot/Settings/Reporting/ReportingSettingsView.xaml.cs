@@ -1,5 +1,4 @@
 using OffShoot.Controls;
-using FenleNex.Win.SharedDependencies.Utilities.Logging;
 using System;
 using System.Windows.Controls;
 

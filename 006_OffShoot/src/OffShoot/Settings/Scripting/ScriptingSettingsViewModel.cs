@@ -2,7 +2,6 @@ using EventLogging;
 using EventLogging.Interfaces;
 using Localization;
 using Microsoft.WindowsAPICodePack.Dialogs;
-using OffShoot.Resources;
 using OffShootSettings;
 using FenleNex.Win.SharedDependencies.Utilities.Browser;
 using FenleNex.Win.SharedDependencies.Utilities.Python;
