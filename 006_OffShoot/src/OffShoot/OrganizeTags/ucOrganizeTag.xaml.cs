@@ -4,11 +4,10 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using HedgeSettings;
+using OffShootSettings;
 using Localization;
-using Resources.Interfaces;
 
-namespace RalvaRel.OrganizeTags
+namespace OffShoot.OrganizeTags
 {
     /// <summary>
     /// Interaction logic for ucOrganizeTag.xaml
@@ -103,6 +102,14 @@ namespace RalvaRel.OrganizeTags
                 Header = ((CustomOrganizeTag)DataContext).Variable.TrimStart('{').TrimEnd('}');
             }
 
+            // Customizable tags offer their forms in the menu; the header follows the chosen form.
+            if (DataContext is DefaultCustomizableOrganizeTag customizableTag)
+            {
+                MenuVisible = true;
+                CustomizeMenuItem.ItemsSource = customizableTag.MenuItems;
+            }
+            CustomizeMenuItem.Visibility = DataContext is DefaultCustomizableOrganizeTag ? Visibility.Visible : Visibility.Collapsed;
+
             if (DataContext != null
                 && DataContext is DefaultOrganizeTag)
             {
@@ -112,85 +119,127 @@ namespace RalvaRel.OrganizeTags
                 // unrecognised variables. The comparison is ordinal and case-sensitive.
                 if (variable == SettingProvider.Instance.VAR_YEAR4)
                 {
-                    Header = Hedge.OrganizeElementYear4;
+                    Header = Localized.OrganizeElementYear4;
                     return;
                 }
 
                 if (variable == SettingProvider.Instance.VAR_YEAR2)
                 {
-                    Header = Hedge.OrganizeElementYear2;
+                    Header = Localized.OrganizeElementYear2;
                     return;
                 }
 
                 if (variable == SettingProvider.Instance.VAR_MONTH)
                 {
-                    Header = Hedge.OrganizeElementMonth;
+                    Header = Localized.OrganizeElementMonth;
                     return;
                 }
 
                 if (variable == SettingProvider.Instance.VAR_DAY)
                 {
-                    Header = Hedge.OrganizeElementDay;
+                    Header = Localized.OrganizeElementDay;
                     return;
                 }
 
                 if (variable == SettingProvider.Instance.VAR_HOUR)
                 {
-                    Header = Hedge.OrganizeElementHour;
+                    Header = Localized.OrganizeElementHour;
                     return;
                 }
 
                 if (variable == SettingProvider.Instance.VAR_MINUTE)
                 {
-                    Header = Hedge.OrganizeElementMinute;
+                    Header = Localized.OrganizeElementMinute;
                     return;
                 }
 
                 if (variable == SettingProvider.Instance.VAR_SECOND)
                 {
-                    Header = Hedge.OrganizeElementSecond;
+                    Header = Localized.OrganizeElementSecond;
                     return;
                 }
 
                 if (variable == SettingProvider.Instance.VAR_FILE_YEAR4)
                 {
-                    Header = Hedge.OrganizeElementFileYear4;
+                    Header = Localized.OrganizeElementFileYear4;
                     return;
                 }
 
                 if (variable == SettingProvider.Instance.VAR_FILE_YEAR2)
                 {
-                    Header = Hedge.OrganizeElementFileYear2;
+                    Header = Localized.OrganizeElementFileYear2;
                     return;
                 }
 
                 if (variable == SettingProvider.Instance.VAR_FILE_MONTH)
                 {
-                    Header = Hedge.OrganizeElementFileMonth;
+                    Header = Localized.OrganizeElementFileMonth;
                     return;
                 }
 
                 if (variable == SettingProvider.Instance.VAR_FILE_DAY)
                 {
-                    Header = Hedge.OrganizeElementFileDay;
+                    Header = Localized.OrganizeElementFileDay;
                     return;
                 }
 
                 if (variable == SettingProvider.Instance.VAR_FILE_HOUR)
                 {
-                    Header = Hedge.OrganizeElementFileHour;
+                    Header = Localized.OrganizeElementFileHour;
                     return;
                 }
 
                 if (variable == SettingProvider.Instance.VAR_FILE_MINUTE)
                 {
-                    Header = Hedge.OrganizeElementFileMinute;
+                    Header = Localized.OrganizeElementFileMinute;
                     return;
                 }
 
                 if (variable == SettingProvider.Instance.VAR_FILE_SECOND)
                 {
-                    Header = Hedge.OrganizeElementFileSecond;
+                    Header = Localized.OrganizeElementFileSecond;
+                    return;
+                }
+
+                if (variable == SettingProvider.Instance.VAR_CONTENT_YEAR4)
+                {
+                    Header = Localized.OrganizeElementContentYear4;
+                    return;
+                }
+
+                if (variable == SettingProvider.Instance.VAR_CONTENT_YEAR2)
+                {
+                    Header = Localized.OrganizeElementContentYear2;
+                    return;
+                }
+
+                if (variable == SettingProvider.Instance.VAR_CONTENT_MONTH)
+                {
+                    Header = Localized.OrganizeElementContentMonth;
+                    return;
+                }
+
+                if (variable == SettingProvider.Instance.VAR_CONTENT_DAY)
+                {
+                    Header = Localized.OrganizeElementContentDay;
+                    return;
+                }
+
+                if (variable == SettingProvider.Instance.VAR_CONTENT_HOUR)
+                {
+                    Header = Localized.OrganizeElementContentHour;
+                    return;
+                }
+
+                if (variable == SettingProvider.Instance.VAR_CONTENT_MINUTE)
+                {
+                    Header = Localized.OrganizeElementContentMinute;
+                    return;
+                }
+
+                if (variable == SettingProvider.Instance.VAR_CONTENT_SECOND)
+                {
+                    Header = Localized.OrganizeElementContentSecond;
                     return;
                 }
 
@@ -208,6 +257,16 @@ namespace RalvaRel.OrganizeTags
                 // Raised only for custom tags, so handlers never get null here. Removing the tag
                 // is left to subscribers.
                 DeletionEvent?.Invoke(this, DataContext as CustomOrganizeTag);
+            }
+        }
+
+        private void CustomMenuItem_Click(object sender, RoutedEventArgs e)
+        {
+            if (DataContext is DefaultCustomizableOrganizeTag customizableTag
+                && (e.OriginalSource as MenuItem)?.DataContext is CustomMenuItem menuItem)
+            {
+                customizableTag.Select(menuItem);
+                OrganizeTag_DataContextChanged(this, new DependencyPropertyChangedEventArgs());
             }
         }
 
