@@ -1,9 +1,9 @@
-using IBusinessLogic.Entities.Storage;
+using Resources.Types;
 using Localization;
 using System.Windows;
 using System.Windows.Media.Imaging;
 
-namespace RalvaRel.Settings.Cloud.Generic
+namespace OffShoot.Settings.Cloud.Generic
 {
     /// <summary>
     /// Settings tab for generic S3-compatible buckets. Its buckets are stored under the "Generic"
@@ -16,16 +16,16 @@ namespace RalvaRel.Settings.Cloud.Generic
 
         }
 
-        public override S3ProviderType S3Provider { get { return S3ProviderType.Generic; } }
+        public override S3ProviderType S3Provider { get { return S3ProviderType.GENERIC; } }
 
         public override BitmapImage IconS3 { get { return UIDefines.DiskImageGenericS3; } }
 
         public override BitmapImage DiskImage { get { return UIDefines.DiskImageGenericS3Small; } }
 
-        protected override string AddBucketDialogTitle { get { return Hedge.SettingsCloudDialogTitleGeneric; } }
+        protected override string AddBucketDialogTitle { get { return Localized.SettingsCloudDialogTitleGeneric; } }
 
-        protected override string AddBucketDialogDescription { get { return Hedge.SettingsCloudDialogDescriptionGeneric; } }
+        protected override string AddBucketDialogDescription { get { return Localized.SettingsCloudDialogDescriptionGeneric; } }
 
-        protected override string AddBucketDialogAddressCueBanner { get { return Hedge.SettingsCloudDialogAddressCueBannerGeneric; } }
+        protected override string AddBucketDialogAddressCueBanner { get { return Localized.SettingsCloudDialogAddressCueBannerGeneric; } }
     }
 }

@@ -1,19 +1,20 @@
 using BusinessLogic.Engine;
 using HedgeDialogComponent;
-using HedgeSettings;
+using OffShootSettings;
+using Resources.Types;
 using IBusinessLogic.Entities.Storage;
 using Localization;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Input;
 using Newtonsoft.Json;
 using FenleNex.Win.SharedDependencies.S3Controller.Client;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media.Imaging;
-using Utilities.Browser;
-using Utilities.Credentials;
+using FenleNex.Win.SharedDependencies.Utilities.Browser;
+using FenleNex.Win.SharedDependencies.Utilities.Credentials;
 
-namespace RalvaRel.Settings.Cloud
+namespace OffShoot.Settings.Cloud
 {
     /// <summary>
     /// Shared settings tab for one S3 provider. Subclasses supply the provider type, icons and
@@ -32,6 +33,7 @@ namespace RalvaRel.Settings.Cloud
 
         public S3SettingsBaseViewModel(Window owner) : base()
         {
+            Owner = owner;
             LearnMoreClick = new RelayCommand(OpenInfo);
             AddLocationClick = new RelayCommand(AddLocation);
             EditLocationClick = new RelayCommand(EditLocation);
@@ -105,19 +107,19 @@ namespace RalvaRel.Settings.Cloud
         /// </summary>
         async private void GetS3Buckets()
         {
-            var cloudLocations = JsonConvert.DeserializeObject<List<LocalS3BucketViewModel>>(SettingProvider.Instance.GetSetting("CloudIntegration").GetValue<string>(this.IntegrationName));
+            var cloudLocations = JsonConvert.DeserializeObject<List<LocalS3BucketViewModel>>(SettingProvider.Instance.GetValue<string>("CloudIntegration" + this.IntegrationName));
             if (cloudLocations != null)
             {
                 CloudLocations = cloudLocations;
                 // The checks run on pool threads and are not awaited, so this method returns
                 // before any result arrives. Each bucket's error marker is hidden first and shown
-                // again only if the check does not return Connected.
+                // again only if the check does not return OK.
                 Parallel.ForEach(cloudLocations, async bucket =>
                 {
                     _ = Task.Run(async () =>
                     {
                         bucket.ConnectionError = Visibility.Collapsed;
-                        if (await ConnectBucket(bucket) != ConnectionStatus.Connected)
+                        if (await ConnectBucket(bucket) != ConnectionStatus.OK)
                         {
                             bucket.ConnectionError = Visibility.Visible;
                         }
@@ -179,10 +181,10 @@ namespace RalvaRel.Settings.Cloud
         /// that fails to parse is treated as an empty list, so the save then overwrites it with
         /// this one bucket.
         /// </summary>
-        private void SaveS3Bucket(IBusinessLogic.Entities.Storage.LocalS3Bucket bucketToSave, IBusinessLogic.Entities.Storage.S3ProviderType s3Provider)
+        private void SaveS3Bucket(IBusinessLogic.Entities.Storage.LocalS3Bucket bucketToSave, S3ProviderType s3Provider)
         {
             bucketToSave.S3Provider = this.S3Provider;
-            string bucketsJson = SettingProvider.Instance.GetSetting("CloudIntegration").GetValue<string>(this.IntegrationName);
+            string bucketsJson = SettingProvider.Instance.GetValue<string>("CloudIntegration" + this.IntegrationName);
             List<IBusinessLogic.Entities.Storage.LocalS3Bucket> runningS3Buckets = new List<IBusinessLogic.Entities.Storage.LocalS3Bucket>();
             try
             {
@@ -200,7 +202,7 @@ namespace RalvaRel.Settings.Cloud
                 runningS3Buckets[index] = bucketToSave;
             }
 
-            SettingProvider.Instance.GetSetting("CloudIntegration").SetValue(JsonConvert.SerializeObject(runningS3Buckets), this.IntegrationName);
+            SettingProvider.Instance.SetValue("CloudIntegration" + this.IntegrationName, JsonConvert.SerializeObject(runningS3Buckets));
             // Credentials go to the credential store keyed by Id, which is where ConnectBucket
             // reads them back.
             CredentialsHelper.SetCredentials(bucketToSave.Id, bucketToSave.AccessKey, bucketToSave.Secret, false);
@@ -247,7 +249,7 @@ namespace RalvaRel.Settings.Cloud
         async private void RemoveLocation()
         {
             CloudLocations.Remove(_selectedBucket);
-            SettingProvider.Instance.GetSetting("CloudIntegration").SetValue(JsonConvert.SerializeObject(CloudLocations), this.IntegrationName);
+            SettingProvider.Instance.SetValue("CloudIntegration" + this.IntegrationName, JsonConvert.SerializeObject(CloudLocations));
             CredentialsHelper.RemoveCredentials(_selectedBucket.Id);
             SelectedBucket = null;
             // This must come after clearing SelectedBucket, since that setter makes the button
@@ -263,7 +265,7 @@ namespace RalvaRel.Settings.Cloud
         /// </summary>
         async private void ReconnectLocation()
         {
-            if (await ConnectBucket(_selectedBucket) == ConnectionStatus.Connected)
+            if (await ConnectBucket(_selectedBucket) == ConnectionStatus.OK)
             {
                 _selectedBucket.ConnectionError = Visibility.Collapsed;
             }
@@ -276,7 +278,7 @@ namespace RalvaRel.Settings.Cloud
         async private Task<ConnectionStatus> ConnectBucket(LocalS3BucketViewModel localBucket)
         {
             CredentialsHelper.GetCredentials(localBucket.Id, out string accessKey, out string secret);
-            var connectionStatus = S3ClientProvider.GetS3Client(localBucket.Address, localBucket.Location, accessKey, secret).CheckConnection();
+            var connectionStatus = S3ClientProvider.GetS3Client(localBucket.Address, localBucket.Location, accessKey, secret, localBucket.UsePathStyle, localBucket.Region).CheckConnection();
             return connectionStatus;
         }
 

@@ -2,15 +2,16 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Media.Imaging;
-using IBusinessLogic.Entities;
+using IBusinessLogic.Entities.Storage;
+using Resources.Types;
 
-namespace RalvaRel.Settings.Cloud
+namespace OffShoot.Settings.Cloud
 {
     /// <summary>
     /// A stored bucket with change notification, so list rows can show a per-bucket connection
     /// error.
     /// </summary>
-    public class LocalS3BucketViewModel: Storage.LocalS3Bucket, INotifyPropertyChanged 
+    public class LocalS3BucketViewModel: LocalS3Bucket, INotifyPropertyChanged 
     {
         public event PropertyChangedEventHandler PropertyChanged;
         private Visibility _connectionError;
@@ -50,7 +51,7 @@ namespace RalvaRel.Settings.Cloud
                 // image.
                 switch (S3Provider)
                 {
-                    case Storage.S3ProviderType.AWS:
+                    case S3ProviderType.AWS:
                         return UIDefines.DiskImageAWS;
                     default:
                         return UIDefines.DiskImageGenericS3;

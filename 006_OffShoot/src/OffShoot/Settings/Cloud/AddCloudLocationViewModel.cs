@@ -5,11 +5,11 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using HedgeDialogComponent;
-using IBusinessLogic.Entities;
-using Microsoft.Toolkit.Mvvm.Input;
+using IBusinessLogic.Entities.Storage;
+using CommunityToolkit.Mvvm.Input;
 using FenleNex.Win.SharedDependencies.S3Controller.Client;
 
-namespace RalvaRel.Settings.Cloud
+namespace OffShoot.Settings.Cloud
 {
     /// <summary>
     /// View model for the add/edit bucket dialog. The dialog closes with a result only after a live
@@ -43,7 +43,7 @@ namespace RalvaRel.Settings.Cloud
         /// checkValidForm does not run and ValidForm stays false until a field is edited. The
         /// existing Id is carried through to the saved bucket.
         /// </summary>
-        public AddCloudLocationViewModel(Storage.LocalS3Bucket bucket, BitmapImage logo, string title, string description, string addressCueBanner, DialogServiceComponent dialogService) : this(logo, title, description, addressCueBanner, dialogService)
+        public AddCloudLocationViewModel(LocalS3Bucket bucket, BitmapImage logo, string title, string description, string addressCueBanner, DialogServiceComponent dialogService) : this(logo, title, description, addressCueBanner, dialogService)
         {
             _id = bucket.Id;
             _address = bucket.Address;
@@ -162,7 +162,7 @@ namespace RalvaRel.Settings.Cloud
         }
 
         /// <summary>
-        /// Returns true only for ConnectionStatus.Success. Every other outcome sets a localized
+        /// Returns true only for ConnectionStatus.OK. Every other outcome sets a localized
         /// ConnectionErrorMessage.
         /// </summary>
         private bool ConnectBucket()
@@ -179,39 +179,39 @@ namespace RalvaRel.Settings.Cloud
 
                 switch (result)
                 {
-                    case ConnectionStatus.Success:
+                    case ConnectionStatus.OK:
                         connectionSuccess = true;
                         break;
-                    case ConnectionStatus.AddressNotKnown:
-                        ConnectionErrorMessage = Localization.Hedge.SettingsCloudAddErrorAddressNotKnown;
+                    case ConnectionStatus.TIMEOUT:
+                        ConnectionErrorMessage = Localization.Localized.SettingsCloudAddErrorAddressNotKnown;
                         break;
-                    case ConnectionStatus.NoSuchBucket:
-                        ConnectionErrorMessage = Localization.Hedge.SettingsCloudAddErrorBucketNotExist;
+                    case ConnectionStatus.BUCKET_DOES_NOT_EXIST:
+                        ConnectionErrorMessage = Localization.Localized.SettingsCloudAddErrorBucketNotExist;
                         break;
-                    case ConnectionStatus.WrongAccessKey:
-                        ConnectionErrorMessage = Localization.Hedge.SettingsCloudAddErrorWrongAccessKey;
+                    case ConnectionStatus.WRONG_ACCESSKEY:
+                        ConnectionErrorMessage = Localization.Localized.SettingsCloudAddErrorWrongAccessKey;
                         break;
-                    case ConnectionStatus.WrongSecretKey:
-                        ConnectionErrorMessage = Localization.Hedge.SettingsCloudAddErrorWrongSecretKey;
+                    case ConnectionStatus.WRONG_SECRETKEY:
+                        ConnectionErrorMessage = Localization.Localized.SettingsCloudAddErrorWrongSecretKey;
                         break;
-                    case ConnectionStatus.NoReadPermission:
-                        ConnectionErrorMessage = Localization.Hedge.SettingsCloudAddErrorNoReadPermission;
+                    case ConnectionStatus.NO_READ_PERMISSION:
+                        ConnectionErrorMessage = Localization.Localized.SettingsCloudAddErrorNoReadPermission;
                         break;
-                    case ConnectionStatus.NoWritePermission:
-                        ConnectionErrorMessage = Localization.Hedge.SettingsCloudAddErrorNoWritePermission;
+                    case ConnectionStatus.NO_WRITE_PERMISSION:
+                        ConnectionErrorMessage = Localization.Localized.SettingsCloudAddErrorNoWritePermission;
                         break;
-                    case ConnectionStatus.NoReadWritePermission:
-                        ConnectionErrorMessage = Localization.Hedge.SettingsCloudAddErrorNoReadWritePermission;
+                    case ConnectionStatus.NO_READ_WRITE_PERMISSION:
+                        ConnectionErrorMessage = Localization.Localized.SettingsCloudAddErrorNoReadWritePermission;
                         break;
                     // Any status not listed above maps to the generic unknown error.
                     default:
-                        ConnectionErrorMessage = Localization.Hedge.SettingsCloudAddErrorUnknown;
+                        ConnectionErrorMessage = Localization.Localized.SettingsCloudAddErrorUnknown;
                         break;
                 }
 
                 return connectionSuccess;
             }
-            ConnectionErrorMessage = Localization.Hedge.SettingsCloudAddErrorInvalidURL;
+            ConnectionErrorMessage = Localization.Localized.SettingsCloudAddErrorInvalidURL;
             ValidForm = true;
             return false;
         }
@@ -237,7 +237,7 @@ namespace RalvaRel.Settings.Cloud
 
                 // Values are trimmed only here. OptionalPath and Label may be null, hence the
                 // ?.Trim().
-                _dialogService.DialogCallbackResult = new Storage.LocalS3Bucket(_id, Address.Trim(), Location.Trim(), OptionalPath?.Trim(), Label?.Trim(), AccessKey.Trim(), Secret.Trim());
+                _dialogService.DialogCallbackResult = new LocalS3Bucket(_id, Address.Trim(), Location.Trim(), OptionalPath?.Trim(), Label?.Trim(), AccessKey.Trim(), Secret.Trim());
                 // The callback result is set before DialogResult so it is already in place when
                 // the dialog reports its outcome.
                 _dialogService.Dialog.DialogResult = true;

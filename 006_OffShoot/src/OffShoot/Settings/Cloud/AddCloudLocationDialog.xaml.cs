@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 
-namespace RalvaRel.Settings.Cloud
+namespace OffShoot.Settings.Cloud
 {
     /// <summary>
     /// Interaction logic for AddCloudLocationDialog.xaml

@@ -1,4 +1,4 @@
-namespace RalvaRel.Settings.Cloud
+namespace OffShoot.Settings.Cloud
 {
     public class CloudSettingsViewModel:SettingsTabBaseViewModel
     {

@@ -1,4 +1,4 @@
-namespace RalvaRel.Settings.Cloud
+namespace OffShoot.Settings.Cloud
 {
     /// <summary>
     /// Interaction logic for CloudSettingsView.xaml

@@ -1,9 +1,9 @@
-using IBusinessLogic.Entities.Storage;
+using Resources.Types;
 using Localization;
 using System.Windows;
 using System.Windows.Media.Imaging;
 
-namespace RalvaRel.Settings.Cloud.AWS
+namespace OffShoot.Settings.Cloud.AWS
 {
     /// <summary>
     /// Settings tab for AWS buckets. Its buckets are stored under the "AWS" key of the cloud
@@ -22,10 +22,10 @@ namespace RalvaRel.Settings.Cloud.AWS
 
         public override BitmapImage DiskImage { get { return UIDefines.DiskImageAWSSmall; } }
 
-        protected override string AddBucketDialogTitle { get { return Hedge.SettingsCloudDialogTitleAWS; } }
+        protected override string AddBucketDialogTitle { get { return Localized.SettingsCloudDialogTitleAWS; } }
 
-        protected override string AddBucketDialogDescription { get { return Hedge.SettingsCloudDialogDescriptionAWS; } }
+        protected override string AddBucketDialogDescription { get { return Localized.SettingsCloudDialogDescriptionAWS; } }
 
-        protected override string AddBucketDialogAddressCueBanner { get { return Hedge.SettingsCloudDialogAddressCueBannerAWS; } }
+        protected override string AddBucketDialogAddressCueBanner { get { return Localized.SettingsCloudDialogAddressCueBannerAWS; } }
     }
 }
