@@ -127,7 +127,7 @@ internal static class ReportHelper
                 // JSON with logo path, title and note. Settings that are missing or blank are sent
                 // as null.
                 string customReportFileInformation = GetCustomReportSettings();
-                string generatedBy = $"{(SettingProvider.Instance.IsProLicence ? SettingProvider.Instance.AppNamePro : SettingProvider.Instance.AppName)} {FenleNex.Win.SharedDependencies.Utilities.Formatting.VersionFormatting.ToFriendlyString(SettingProvider.Instance.ApplicationVersion, withWord: false)} - on {FenleNex.Win.SharedDependencies.Utilities.Enums.EnumHelper.GetEnumDescription(SettingProvider.Instance.OSVersion)}";
+                string generatedBy = $"{(SettingProvider.Instance.IsProLicence ? SettingProvider.Instance.AppNamePro : SettingProvider.Instance.AppName)} {FenleNex.Win.SharedDependencies.Utilities.Formatting.VersionFormatting.ToFriendlyString(SettingProvider.Instance.ApplicationVersion, false)} - on {FenleNex.Win.SharedDependencies.Utilities.Enums.EnumHelper.GetEnumDescription(SettingProvider.Instance.OSVersion)}";
 
                 var reportProcess = new Process();
                 // The CLI is expected next to the entry assembly.

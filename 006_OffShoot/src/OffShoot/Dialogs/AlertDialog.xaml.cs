@@ -357,7 +357,7 @@ namespace OffShoot.Dialogs
         /// Dispatcher.Invoke runs the dialog on the UI thread, so this can be called from a worker
         /// thread. The call blocks until the dialog closes.
         /// </summary>
-        public static MessageBoxResult ShowDialog(DependencyObject? owner, string title, string description, MessageBoxButton buttons, Tuple<bool, Action>? alertOptOut = null)
+        public static MessageBoxResult ShowDialog(DependencyObject? owner, string title, string description, MessageBoxButton buttons = MessageBoxButton.OK, Tuple<bool, Action>? alertOptOut = null)
         {
             if (Application.Current != null)
             {
@@ -377,14 +377,14 @@ namespace OffShoot.Dialogs
         /// <summary>
         /// Returns the int paired with the clicked button, or -1 when no Application exists.
         /// </summary>
-        public static int ShowCustomDialog(DependencyObject? owner, string title, string description, Tuple<string, bool, int>[] buttons, Tuple<bool, Action>? alertOptOut = null)
+        public static int ShowCustomDialog(DependencyObject? owner, string title, string description, Tuple<string, bool, int>[] buttons, Tuple<bool, Action>? optOut = null)
         {
             if (Application.Current != null)
             {
                 return Application.Current.Dispatcher.Invoke(() =>
                 {
                     Window? mainWindow = owner != null ? Window.GetWindow(owner) : Application.Current?.MainWindow;
-                    _alertDialog = new AlertDialog(mainWindow, title, description, buttons, alertOptOut);
+                    _alertDialog = new AlertDialog(mainWindow, title, description, buttons, optOut);
                     _alertDialog.ShowDialog();
                     return _result;
                 });
@@ -443,12 +443,12 @@ namespace OffShoot.Dialogs
             });
         }
 
-        public static void Show(DependencyObject? owner, string title, string description, Tuple<string, bool, Action>[] buttons = null, Tuple<bool, Action>? alertOptOut = null, bool animatedSpinner = false)
+        public static void Show(DependencyObject? owner, string title, string description, Tuple<string, bool, Action>[] buttons = null, Tuple<bool, Action>? optOut = null, bool animatedSpinner = false)
         {
             Application.Current?.Dispatcher.BeginInvoke(() =>
             {
                 Window? mainWindow = owner != null ? Window.GetWindow(owner) : Application.Current?.MainWindow;
-                _alertDialog = new AlertDialog(mainWindow, title, description, buttons, alertOptOut, animatedSpinner);
+                _alertDialog = new AlertDialog(mainWindow, title, description, buttons, optOut, animatedSpinner);
                 _alertDialog.ShowDialog();
             });
         }

@@ -175,13 +175,13 @@ namespace OffShoot.Dialogs
         #region SettingProvider events
         private void SettingProvider_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            // When the Pro option is withdrawn, a PRO disk browse mode falls back to DEFAULT,
-            // because that combo entry becomes disabled.
+            // When the Pro option is withdrawn, the ingest browser (Pro) falls back to Windows
+            // Explorer, because that combo entry becomes disabled.
             if (e.PropertyName == nameof(SettingProvider.AllowProOption))
             {
-                if (!SettingProvider.Instance.AllowProOption && this.SelectedDiskBrowseMode == (int)DiskBrowseMode.PRO)
+                if (!SettingProvider.Instance.AllowProOption && this.SelectedDiskBrowseMode == (int)DiskBrowseMode.INGEST_BROWSER)
                 {
-                    this.SelectedDiskBrowseMode = (int)DiskBrowseMode.DEFAULT;
+                    this.SelectedDiskBrowseMode = (int)DiskBrowseMode.WINDOWS_EXPLORER;
                 }
 
                 this.NotifyPropertyChanged(nameof(this.IngestBrowserEnabled));
@@ -665,13 +665,13 @@ namespace OffShoot.Dialogs
             get
             {
                 // Default means no filter wildcards, no label, rename or folder pattern, and
-                // IGNORE_NO_FOLDERS. The file filter type and the counter are not part of this
+                // IgnoreFoldersType OFF. The file filter type and the counter are not part of this
                 // check.
                 return string.IsNullOrEmpty(this.ExtensionsFilter) &&
                        string.IsNullOrEmpty(this.RenamePattern) &&
                        string.IsNullOrEmpty(this.FolderFormat) &&
                        string.IsNullOrEmpty(this.LabelPattern) &&
-                       this.IgnoreFoldersType == IgnoreFoldersType.IGNORE_NO_FOLDERS;
+                       this.IgnoreFoldersType == IgnoreFoldersType.OFF;
             }
         }
 
@@ -696,7 +696,7 @@ namespace OffShoot.Dialogs
         {
             get
             {
-                // Stored rules that can't be read fall back to IGNORE_NO_FILES. The error is
+                // Stored rules that can't be read fall back to NoFileFilter. The error is
                 // logged rather than thrown into the binding.
                 try
                 {
@@ -707,7 +707,7 @@ namespace OffShoot.Dialogs
                 catch (Exception e)
                 {
                     _logger.Error("Exception getting FileFilterType: " + e.Message);
-                    return FileFilterType.IGNORE_NO_FILES;
+                    return FileFilterType.NoFileFilter;
                 }
             }
 

@@ -44,7 +44,7 @@ namespace OffShoot.Settings.Transfers
         /// </summary>
         private void Setting_CheckpointAutoEnableSourceNames_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
-            if (StringHelper.ContainsAny(e.Text, StringComparison.InvariantCultureIgnoreCase, CharacterFormatting.ForbiddenFolderCharactersExceptWildCard))
+            if (e.Text.ContainsAny(StringComparison.InvariantCultureIgnoreCase, CharacterFormatting.ForbiddenFolderCharactersExceptWildCard))
             {
                 e.Handled = true;
             }
