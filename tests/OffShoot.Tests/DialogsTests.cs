@@ -1,5 +1,8 @@
 using System.Diagnostics;
 using Newtonsoft.Json;
+using OffShoot.Settings.Transfers;
+using OffShootSettings;
+using Resources.Types;
 using Xunit;
 
 namespace OffShoot.Tests;
@@ -7,8 +10,96 @@ namespace OffShoot.Tests;
 /// <summary>
 /// What lies under the app's dialogs: the settings tabs' values, the report generator, the help menu's log archive.
 /// </summary>
+[Collection("LicenseController")]
 public class DialogsTests
 {
+    /// <summary>
+    /// Runs a test on the settings of the Transfers tab and puts back what it changed.
+    /// </summary>
+    private static void WithTransfersSettingsRestored(Action test)
+    {
+        var checkpoint = SettingProvider.Instance.GetValue<bool>("CheckpointEnabled");
+        var mode = SettingProvider.Instance.GetValue<CheckpointMode>("CheckpointMode");
+        var mhl = SettingProvider.Instance.GetValue<MHLType>("MHL");
+        var queuing = SettingProvider.Instance.GetValue<QueuingType>("Queuing");
+        try
+        {
+            test();
+        }
+        finally
+        {
+            SettingProvider.Instance.SetValue("CheckpointEnabled", checkpoint);
+            SettingProvider.Instance.SetValue("CheckpointMode", mode);
+            SettingProvider.Instance.SetValue("MHL", mhl);
+            SettingProvider.Instance.SetValue("Queuing", queuing);
+        }
+    }
+
+    [Fact]
+    public void TransfersTabVerificationChoiceIsStoredAsTheCheckpointSettingsTheTransferPlanReads()
+    {
+        WithTransfersSettingsRestored(() =>
+        {
+            var tab = new TransfersSettingsViewModel();
+
+            tab.VerificationRadioButtonCommand.Execute("Extensive");
+            Assert.True(SettingProvider.Instance.GetValue<bool>("CheckpointEnabled"));
+            Assert.Equal(CheckpointMode.ARCHIVE, SettingProvider.Instance.GetValue<CheckpointMode>("CheckpointMode"));
+            Assert.True(tab.ExtensiveChecked);
+
+            tab.VerificationRadioButtonCommand.Execute("Substantial");
+            Assert.Equal(CheckpointMode.BACKUP, SettingProvider.Instance.GetValue<CheckpointMode>("CheckpointMode"));
+            Assert.True(tab.ModerateChecked);
+            Assert.False(tab.ExtensiveChecked);
+
+            // Basic turns checkpointing off and keeps the last mode; a tab opened afterwards shows Basic.
+            tab.VerificationRadioButtonCommand.Execute("Basic");
+            Assert.False(SettingProvider.Instance.GetValue<bool>("CheckpointEnabled"));
+            Assert.Equal(CheckpointMode.BACKUP, SettingProvider.Instance.GetValue<CheckpointMode>("CheckpointMode"));
+            Assert.True(new TransfersSettingsViewModel().BasicChecked);
+
+            tab.SelectedQueuingType = QueuingType.SINGLEDESTINATION;
+            Assert.Equal(QueuingType.SINGLEDESTINATION, SettingProvider.Instance.GetValue<QueuingType>("Queuing"));
+            Assert.Equal(Localization.Localized.SettingsQueuingDescriptionSingleDestination, tab.QueuingTypeDescription);
+        });
+    }
+
+    [Fact]
+    public void TransfersTabStoresTheMhlChoiceOnlyWhenSourceAndDestinationAreVerified()
+    {
+        WithTransfersSettingsRestored(() =>
+        {
+            var tab = new TransfersSettingsViewModel();
+            tab.VerificationRadioButtonCommand.Execute("Extensive");
+            tab.SelectedMHLTypeIndex = (int)MHLType.ASC_MHL;
+            Assert.Equal(MHLType.ASC_MHL, SettingProvider.Instance.GetValue<MHLType>("MHL"));
+            Assert.Equal((int)MHLType.ASC_MHL, tab.SelectedMHLTypeIndex);
+
+            // At Substantial the list shows the first entry and a choice made there is not stored.
+            tab.VerificationRadioButtonCommand.Execute("Substantial");
+            Assert.Equal(0, tab.SelectedMHLTypeIndex);
+            tab.SelectedMHLTypeIndex = (int)MHLType.LEGACY_MHL;
+            Assert.Equal(MHLType.ASC_MHL, SettingProvider.Instance.GetValue<MHLType>("MHL"));
+        });
+    }
+
+    [Fact]
+    public void TransfersTabOffersAscMhlOnlyWithTheProOptionWhichTheRefusingLicenceDoesNotGive()
+    {
+        WithTransfersSettingsRestored(() =>
+        {
+            SettingProvider.Instance.SetupLicenseController();
+            var tab = new TransfersSettingsViewModel();
+            tab.VerificationRadioButtonCommand.Execute("Extensive");
+
+            Assert.False(SettingProvider.Instance.AllowProOption);
+            Assert.False(tab.AscMhlTypeEnabled);
+            // Without the Pro option the ASC entry keeps its plain text and the Pro badge is shown.
+            Assert.Equal(Localization.Localized.MHLTypeASCEnabled, tab.AscMhlTypeEnabledContent);
+            Assert.True(tab.ProLogoEnabled);
+        });
+    }
+
     private static string RepositoryRoot()
     {
         var folder = new DirectoryInfo(AppContext.BaseDirectory);
