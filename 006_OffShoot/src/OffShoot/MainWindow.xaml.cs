@@ -1619,12 +1619,12 @@ namespace OffShoot
             {
                 var latestTransferFolders = logDirectory.GetDirectories("*", SearchOption.TopDirectoryOnly)
                     .OrderByDescending(d => d.Name).Take(numberOfLogDays);
-                // Names ending in a backslash create explicit directory entries, so an empty log
+                // Names ending in a separator create explicit directory entries, so an empty log
                 // folder still appears in the zip.
-                archive.CreateEntry(logDirectory.Name + "\\");
+                archive.CreateEntry(logDirectory.Name + Path.DirectorySeparatorChar);
                 foreach (var subDirectory in latestTransferFolders)
                 {
-                    archive.CreateEntry(Path.Combine(logDirectory.Name, subDirectory.Name) + "\\");
+                    archive.CreateEntry(Path.Combine(logDirectory.Name, subDirectory.Name) + Path.DirectorySeparatorChar);
                     foreach (var file in subDirectory.GetFiles())
                     {
                         try
@@ -1657,7 +1657,7 @@ namespace OffShoot
                     {
                         // This one file is archived from a temporary copy in the same folder. The
                         // copy is deleted afterwards, and the zip entry keeps the original name.
-                        var tempFile = file.CopyTo(logLocation + @"\temp_refreshprodll_copy.log");
+                        var tempFile = file.CopyTo(Path.Combine(logLocation, "temp_refreshprodll_copy.log"));
                         archive.CreateEntryFromFile(tempFile.FullName, file.Name);
                         tempFile.Delete();
                     }
@@ -1684,7 +1684,7 @@ namespace OffShoot
                 {
                     string sessionLogName = $@"OffShoot_SessionLog_{DateTime.Now:yyyyMMdd}.log";
                     string sessionLogPath =
-                        SettingProvider.OffShootApplicationDataFolder + @"\" + sessionLogName;
+                        Path.Combine(SettingProvider.OffShootApplicationDataFolder, sessionLogName);
                     var events = memoryAppender.GetEvents();
                     // If sessionLogFile already exists, it will be overwritten
                     using (FileStream stream = new FileStream(sessionLogPath, FileMode.Create))
