@@ -59,7 +59,6 @@ namespace OffShoot.Dialogs
     using FenleNex.Win.SharedDependencies.Utilities.Formatting;
     using FenleNex.Win.SharedDependencies.Utilities.Hardware;
     using FenleNex.Win.SharedDependencies.Utilities.Http;
-    using FenleNex.Win.SharedDependencies.Utilities.Log;
     using FenleNex.Win.SharedDependencies.Utilities.Numbers;
     using FenleNex.Win.SharedDependencies.Utilities.ProcessHelper;
     using FenleNex.Win.SharedDependencies.Utilities.StringExtensions;

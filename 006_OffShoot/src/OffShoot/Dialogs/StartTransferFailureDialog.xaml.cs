@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using IBusinessLogic.Entities;
 using IBusinessLogic.Entities.TransferStartFailureInformation;
 using log4net;
-using FenleNex.Win.SharedDependencies.Localization;
 using FenleNex.Win.SharedDependencies.Utilities.Browser;
 
 namespace OffShoot.Dialogs
