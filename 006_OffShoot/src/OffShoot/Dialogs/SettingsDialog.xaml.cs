@@ -163,6 +163,10 @@ namespace OffShoot.Dialogs
 
             this.ReportingSettingsPanel.DataContext = new ReportingSettingsViewModel(this); 
 
+            // Disks tab: the hidden disks, and the connected ones offered for hiding.
+            this.HiddenStorageList.ItemsSource = BusinessLogic.Engine.LANRINIAEngineProvider.Instance.HiddenStorage;
+            this.AddDisksToHiddenListMenu.VisibleStorageMenuItems.ItemsSource = BusinessLogic.Engine.LANRINIAEngineProvider.Instance.ConnectedStorage;
+
             // _workFlowCopy must be set before PopulatePresetOptions. The PresetOptions setter
             // raises OrganizeValuesAreDefault, which reads it in preset mode, and the selection
             // handler may duplicate from it.
