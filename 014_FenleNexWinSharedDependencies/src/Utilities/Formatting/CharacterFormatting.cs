@@ -70,5 +70,27 @@ namespace FenleNex.Win.SharedDependencies.Utilities.Formatting
 
             return path;
         }
+    
+
+        /// <summary>
+        /// Characters a folder name may not hold, the wildcards included; the backslash that separates sub folders
+        /// in a pattern stays allowed.
+        /// </summary>
+        public static readonly string[] ForbiddenFolderCharacters = { "/", ":", "*", "?", "\"", "<", ">", "|" };
+
+        /// <summary>
+        /// Removes the characters a folder name may not hold, e.g. "Day*1|A" gives "Day1A"; with trim the result
+        /// is also trimmed.
+        /// </summary>
+        public static string RemoveForbiddenFolderCharacters(this string value, bool trim = false)
+        {
+            if (value == null)
+                return null;
+
+            foreach (var forbidden in ForbiddenFolderCharacters)
+                value = value.Replace(forbidden, string.Empty);
+
+            return trim ? value.Trim() : value;
+        }
     }
 }
