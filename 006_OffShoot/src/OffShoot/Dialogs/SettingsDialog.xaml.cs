@@ -488,7 +488,7 @@ namespace OffShoot.Dialogs
                     // follows the calendar again and DateIsCustom turns false.
                     if (value.Date == DateTime.Today)
                     {
-                        SettingProvider.Instance.DeleteValue("CurrentDate");
+                        SettingProvider.Instance.DeleteValue("DateCurrent");
                     }
                     else
                     {
