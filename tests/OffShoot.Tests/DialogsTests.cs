@@ -84,6 +84,31 @@ public class DialogsTests
     }
 
     [Fact]
+    public void ScriptingTabStoresTheScriptOfEachListedEventWhereItsEventHandlerReadsIt()
+    {
+        // The Scripting tab lists the events EventLogsProvider supports and stores a chosen script through
+        // SetEventScriptPath; the event's handler in 012 reads the setting "EventScript<Setting>".
+        foreach (var scriptEvent in EventLogging.EventLogsProvider.Instance.GetSupportedEvents())
+        {
+            var before = SettingProvider.Instance.GetEventScriptPath(scriptEvent.Setting);
+            var script = Path.Combine(Path.GetTempPath(), $"on_{scriptEvent.Setting}.py");
+            try
+            {
+                SettingProvider.Instance.SetEventScriptPath(scriptEvent.Setting, script);
+                Assert.Equal(script, SettingProvider.Instance.GetValue<string>("EventScript" + scriptEvent.Setting));
+
+                // Clearing stores an empty path, which the tab and the handlers take as no script.
+                SettingProvider.Instance.SetEventScriptPath(scriptEvent.Setting, string.Empty);
+                Assert.Equal(string.Empty, SettingProvider.Instance.GetValue<string>("EventScript" + scriptEvent.Setting));
+            }
+            finally
+            {
+                SettingProvider.Instance.SetEventScriptPath(scriptEvent.Setting, before);
+            }
+        }
+    }
+
+    [Fact]
     public void TransfersTabOffersAscMhlOnlyWithTheProOptionWhichTheRefusingLicenceDoesNotGive()
     {
         WithTransfersSettingsRestored(() =>

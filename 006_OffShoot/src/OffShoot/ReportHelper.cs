@@ -234,7 +234,7 @@ internal static class ReportHelper
 
                             if (reportResult == 0)
                             {
-                                FileFolderHelper.ShowFileInWindowsDefaultBrowser(uniqueReportOutputPath);
+                                FileFolderHelper.ShowFileInWindowsDefaultApplication(uniqueReportOutputPath);
                             }
                             else if (reportResult == 1)
                             {

@@ -10,6 +10,36 @@ namespace FenleNex.Win.SharedDependencies.Utilities.Python
         private static string PythonExecutable => OperatingSystem.IsWindows() ? "py" : "python3";
 
         /// <summary>
+        /// True when the Python launcher (python3 elsewhere) starts and answers its version, which running event
+        /// scripts needs (Scripting settings tab).
+        /// </summary>
+        public static bool isPyLauncherInstalled()
+        {
+            try
+            {
+                var startInfo = new ProcessStartInfo
+                {
+                    FileName = PythonExecutable,
+                    Arguments = "--version",
+                    UseShellExecute = false,
+                    RedirectStandardOutput = true,
+                    RedirectStandardError = true,
+                    CreateNoWindow = true
+                };
+
+                using (var process = Process.Start(startInfo))
+                {
+                    return process.WaitForExit(5000) && process.ExitCode == 0;
+                }
+            }
+            catch (Exception)
+            {
+                // Not installed: the launcher cannot be started.
+                return false;
+            }
+        }
+
+        /// <summary>
         /// Runs the script with each argument passed in double quotes, waits for it to end and
         /// returns what it wrote to standard output. A non-zero exit code raises an exception carrying
         /// what the script wrote to standard error.
