@@ -125,6 +125,21 @@ public class DialogsTests
         });
     }
 
+
+}
+
+/// <summary>
+/// Runs outside the parallel test collections: it starts a process (reports-cli), which the service tests' pipe
+/// timing does not stand while they run.
+/// </summary>
+[CollectionDefinition("Outside processes", DisableParallelization = true)]
+public class OutsideProcessesCollection
+{
+}
+
+[Collection("Outside processes")]
+public class ReportTests
+{
     private static string RepositoryRoot()
     {
         var folder = new DirectoryInfo(AppContext.BaseDirectory);
