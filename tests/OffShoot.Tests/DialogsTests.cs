@@ -8,7 +8,7 @@ using Xunit;
 namespace OffShoot.Tests;
 
 /// <summary>
-/// What lies under the app's dialogs: the settings tabs' values, the report generator, the help menu's log archive.
+/// What lies under the app's settings dialog: the tabs' values as SettingProvider keeps them.
 /// </summary>
 [Collection("LicenseController")]
 public class DialogsTests
