@@ -70,7 +70,6 @@ namespace FenleNex.Win.SharedDependencies.Utilities.Formatting
 
             return path;
         }
-    
 
         /// <summary>
         /// Characters a folder name may not hold, the wildcards included; the backslash that separates sub folders
