@@ -4,8 +4,8 @@ using System;
 namespace OffShootSettings.Setting
 {
   /// <summary>
-  /// The checksum a transfer makes (xxHash64 unless set), the legacy checksums made beside it, and
-  /// whether the read and the written streams are hashed.
+  /// The checksum a transfer makes (xxHash64 unless set), the legacy checksums made beside it,
+  /// whether the read and the written streams are hashed, and whether copies are verified.
   /// </summary>
   internal class Hashing : SpecificSettingBase
   {
@@ -33,6 +33,10 @@ namespace OffShootSettings.Setting
         case "WRITEHASHING":
           ValidateIsBoolean<T>();
           return GetRegistryValueSpecialization<T>((T)Convert.ChangeType(true, typeof(T)), "WriteHashing");
+        case "VERIFICATION":
+          // The Advanced tab's verification switch; on unless turned off.
+          ValidateIsBoolean<T>();
+          return GetRegistryValueSpecialization<T>((T)Convert.ChangeType(true, typeof(T)), "Verification");
       }
 
       ThrowArgumentException("Setting Detail: " + settingDetail + " does not exists");
@@ -64,6 +68,10 @@ namespace OffShootSettings.Setting
         case "WRITEHASHING":
           ValidateIsBoolean<T>();
           SetRegistryKeyValue(newValue, "WriteHashing");
+          return;
+        case "VERIFICATION":
+          ValidateIsBoolean<T>();
+          SetRegistryKeyValue(newValue, "Verification");
           return;
       }
 

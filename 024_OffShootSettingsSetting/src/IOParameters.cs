@@ -3,8 +3,8 @@ using System;
 namespace OffShootSettings.Setting
 {
   /// <summary>
-  /// How files are read and written: asynchronous IO, the system cache, flushing, and the buffer
-  /// size (0 lets the buffer size rules pick it per file).
+  /// How files are read and written: asynchronous IO, the system cache, flushing, the buffer
+  /// size (0 lets the buffer size rules pick it per file) and the thread concurrency (0: automatic).
   /// </summary>
   internal class IOParameters : SpecificSettingBase
   {
@@ -26,6 +26,10 @@ namespace OffShootSettings.Setting
         case "BUFFERSIZE":
           ValidateIsOfType<T>(typeof(int));
           return GetRegistryValueSpecialization<T>((T)Convert.ChangeType(0, typeof(T)), "BufferSize");
+        case "THREADCONCURRENCY":
+          // 0: as many threads as the transfer picks.
+          ValidateIsOfType<T>(typeof(int));
+          return GetRegistryValueSpecialization<T>((T)Convert.ChangeType(0, typeof(T)), "ThreadConcurrency");
       }
 
       ThrowArgumentException("Setting Detail: " + settingDetail + " does not exists");
@@ -49,6 +53,10 @@ namespace OffShootSettings.Setting
         case "BUFFERSIZE":
           ValidateIsOfType<T>(typeof(int));
           SetRegistryKeyValue(newValue, "BufferSize");
+          return;
+        case "THREADCONCURRENCY":
+          ValidateIsOfType<T>(typeof(int));
+          SetRegistryKeyValue(newValue, "ThreadConcurrency");
           return;
       }
 
