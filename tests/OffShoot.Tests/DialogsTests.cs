@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using BusinessLogic.Engine;
+using IBusinessLogic.Entities.Job;
 using Newtonsoft.Json;
 using OffShoot.Settings.Transfers;
 using OffShootSettings;
@@ -22,6 +24,8 @@ public class DialogsTests
         var mode = SettingProvider.Instance.GetValue<CheckpointMode>("CheckpointMode");
         var mhl = SettingProvider.Instance.GetValue<MHLType>("MHL");
         var queuing = SettingProvider.Instance.GetValue<QueuingType>("Queuing");
+        var legacyEnabled = SettingProvider.Instance.GetValue<bool>("HashingLegacyEnabled");
+        var legacyType = SettingProvider.Instance.GetValue<LegacychecksumType>("HashingLegacyType");
         try
         {
             test();
@@ -32,6 +36,8 @@ public class DialogsTests
             SettingProvider.Instance.SetValue("CheckpointMode", mode);
             SettingProvider.Instance.SetValue("MHL", mhl);
             SettingProvider.Instance.SetValue("Queuing", queuing);
+            SettingProvider.Instance.SetValue("HashingLegacyEnabled", legacyEnabled);
+            SettingProvider.Instance.SetValue("HashingLegacyType", legacyType);
         }
     }
 
@@ -61,6 +67,22 @@ public class DialogsTests
             tab.SelectedQueuingType = QueuingType.SINGLEDESTINATION;
             Assert.Equal(QueuingType.SINGLEDESTINATION, SettingProvider.Instance.GetValue<QueuingType>("Queuing"));
             Assert.Equal(Localization.Localized.SettingsQueuingDescriptionSingleDestination, tab.QueuingTypeDescription);
+        });
+    }
+
+    [Fact]
+    public void TransfersTabLegacyChecksumChoiceIsStoredAsTheHashingSettingsTheTransferPlanReads()
+    {
+        WithTransfersSettingsRestored(() =>
+        {
+            var tab = new TransfersSettingsViewModel();
+
+            tab.LegacyChecksumsEnabled = true;
+            tab.LegacyChecksumType = LegacychecksumType.SHA1;
+
+            Assert.True(SettingProvider.Instance.GetValue<bool>("HashingLegacyEnabled"));
+            Assert.Equal(LegacychecksumType.SHA1, SettingProvider.Instance.GetValue<LegacychecksumType>("HashingLegacyType"));
+            Assert.Equal(LegacychecksumType.SHA1, new TransfersSettingsViewModel().LegacyChecksumType);
         });
     }
 
@@ -138,8 +160,22 @@ public class OutsideProcessesCollection
 }
 
 [Collection("Outside processes")]
-public class ReportTests
+public class ReportTests : IDisposable
 {
+    private readonly string _root = Directory.CreateTempSubdirectory("offshoot-report-").FullName;
+    private readonly LANRINIAEngineProvider _engine = LANRINIAEngineProvider.Instance;
+
+    public ReportTests()
+    {
+        _engine.ResetNodes();
+    }
+
+    public void Dispose()
+    {
+        _engine.ResetNodes();
+        try { Directory.Delete(_root, true); } catch { }
+    }
+
     private static string RepositoryRoot()
     {
         var folder = new DirectoryInfo(AppContext.BaseDirectory);
@@ -149,92 +185,61 @@ public class ReportTests
     }
 
     /// <summary>
-    /// A transfer log as 018's JsonLogBuilder writes it (CreatePrunedReport, indented): one clip file, one verified
-    /// file and one that failed verification.
+    /// A card copied by the engine to one destination; returns the finished transfer.
     /// </summary>
-    private static string TransferLog(string sourceLabel) => JsonConvert.SerializeObject(new
+    private ITransfer CopyCard()
     {
-        schemaVersion = "1.1",
-        appVersion = "OffShoot 1.0.0 (0)",
-        transferGroupId = Guid.NewGuid().ToString(),
-        transferSessionId = Guid.NewGuid().ToString(),
-        startTime = new DateTime(2026, 12, 14, 9, 5, 3),
-        endTime = new DateTime(2026, 12, 14, 9, 7, 41),
-        verificationMode = "source_destination",
-        verifiedChecksums = new[] { "XXH64BE" },
-        result = "warnings",
-        failureReason = "Checksum mismatch",
-        source = new { label = sourceLabel, paths = new[] { "/media/A001" } },
-        destination = new { volumeName = "Backup", path = "/mnt/Backup/Project" },
-        preset = new { name = "Daily", metadataFields = new[] { new { name = "Camera", value = "A" } } },
-        clips = new[]
-        {
-            new
-            {
-                id = "clip-1",
-                name = "A001C003",
-                assets = new[] { FileEntry("A001C003.mxf", 7340032, "verified", null) },
-                thumbnailLocation = "",
-                jsonLocation = ""
-            }
-        },
-        files = new[]
-        {
-            FileEntry("A001C001.mxf", 104857600, "verified", null),
-            FileEntry("A001C002.mxf", 52428800, "failed_verification", "Checksum mismatch")
-        }
-    }, Formatting.Indented);
+        var card = Path.Combine(_root, "CARD_R");
+        Directory.CreateDirectory(Path.Combine(card, "sub"));
+        File.WriteAllBytes(Path.Combine(card, "R001.mov"), new byte[256 * 1024 + 3]);
+        File.WriteAllBytes(Path.Combine(card, "sub", "R002.wav"), new byte[4096]);
+        var destination = Directory.CreateDirectory(Path.Combine(_root, "dst")).FullName;
 
-    private static object FileEntry(string name, long fileSize, string result, string failureReason) => new
-    {
-        source = new { name, path = "/media/A001/CLIPS/" + name },
-        destination = new { name, path = "/mnt/Backup/Project/A001/CLIPS/" + name },
-        fileSize,
-        hidden = false,
-        checksums = new Dictionary<string, string> { { "XXH64BE", "a1b2c3d4e5f60718" } },
-        result,
-        failureReason,
-        copiedAt = "2026-12-14T09:06:00.0000000+00:00",
-        verifiedAt = "2026-12-14T09:07:00.0000000+00:00"
-    };
+        var source = _engine.HandleDroppedNode(_engine.Sources, null, new[] { card })[0];
+        _engine.HandleDroppedNode(_engine.Destinations, null, new[] { destination });
+        _engine.Transfer();
+
+        var deadline = DateTime.Now.AddSeconds(60);
+        ITransfer transfer;
+        do
+        {
+            Thread.Sleep(50);
+            transfer = _engine.Transfers.OfType<ITransfer>().FirstOrDefault(t => t.SourceNode.Identifier == source.Identifier);
+        }
+        while ((transfer?.EndTime == null) && DateTime.Now < deadline);
+
+        Assert.NotNull(transfer?.EndTime);
+        return transfer;
+    }
 
     [Fact]
-    public void ReportsCliTurnsTransferLogsIntoOneHtmlReport()
+    public void ReportsCliTurnsATransfersJsonLogIntoAnHtmlReport()
     {
-        var work = Directory.CreateTempSubdirectory("offshoot-report-");
-        try
-        {
-            var dayFolder = Directory.CreateDirectory(Path.Combine(work.FullName, "Transfer Logs", "2026-12-14"));
-            File.WriteAllText(Path.Combine(dayFolder.FullName, "OffShoot Log - 2026-12-14 at 9.05.03 - A001 - Backup.json"), TransferLog("A001"));
-            var report = Path.Combine(work.FullName, "Reports", "OffShoot Report 2026-12-14.html");
+        var transfer = CopyCard();
+        var logFolder = Directory.CreateDirectory(Path.Combine(_root, "Transfer Logs", "2026-12-14")).FullName;
+        File.Copy(transfer.TransferLogJson, Path.Combine(logFolder, Path.GetFileName(transfer.TransferLogJson)));
+        var report = Path.Combine(_root, "Reports", "OffShoot Report 2026-12-14.html");
 
-            // The arguments ReportHelper.GenerateReport passes.
-            var cli = new ProcessStartInfo(Path.Combine(RepositoryRoot(), "stubs", "reports-cli", "reports-cli.exe"))
-            {
-                RedirectStandardError = true,
-                UseShellExecute = false
-            };
-            foreach (var argument in new[] { "generate", "-d", dayFolder.FullName, "-o", report, "--generated-by", "OffShoot 1.0.0 - on Unknown",
-                         "--settings", JsonConvert.SerializeObject(new { LogoPathAbsolute = (string)null, Title = "Shoot Day 1", Note = (string)null }) })
-                cli.ArgumentList.Add(argument);
-            using var process = Process.Start(cli);
-            var error = process.StandardError.ReadToEnd();
-            process.WaitForExit();
-
-            Assert.True(process.ExitCode == 0, error);
-            var html = File.ReadAllText(report);
-            Assert.Contains("<h1>Shoot Day 1</h1>", html);
-            Assert.Contains("Generated by OffShoot 1.0.0 - on Unknown", html);
-            Assert.Contains("A001 &rarr; Backup", html);
-            Assert.Contains("A001C002.mxf", html);
-            Assert.Contains("Failed verification", html);
-            // The clip's file is listed with the others.
-            Assert.Contains("A001C003.mxf", html);
-            Assert.Contains("3 (157.00 MB)", html);
-        }
-        finally
+        // The arguments ReportHelper.GenerateReport passes.
+        var cli = new ProcessStartInfo(Path.Combine(RepositoryRoot(), "stubs", "reports-cli", "reports-cli.exe"))
         {
-            work.Delete(true);
-        }
+            RedirectStandardError = true,
+            UseShellExecute = false
+        };
+        foreach (var argument in new[] { "generate", "-d", logFolder, "-o", report, "--generated-by", "OffShoot 1.0.0 - on Unknown",
+                     "--settings", JsonConvert.SerializeObject(new { LogoPathAbsolute = (string)null, Title = "Shoot Day 1", Note = (string)null }) })
+            cli.ArgumentList.Add(argument);
+        using var process = Process.Start(cli);
+        var error = process.StandardError.ReadToEnd();
+        process.WaitForExit();
+
+        Assert.True(process.ExitCode == 0, error);
+        var html = File.ReadAllText(report);
+        Assert.Contains("<h1>Shoot Day 1</h1>", html);
+        Assert.Contains("Generated by OffShoot 1.0.0 - on Unknown", html);
+        Assert.Contains("CARD_R &rarr; ", html);
+        Assert.Contains("R001.mov", html);
+        Assert.Contains("R002.wav", html);
+        Assert.Contains("2 (260.00 KB): 2 verified", html);
     }
 }
