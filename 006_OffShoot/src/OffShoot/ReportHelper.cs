@@ -6,7 +6,7 @@ using OffShoot.Dialogs;
 using OffShootSettings;
 using FenleNex.Win.SharedDependencies.StorageBrowser;
 using FenleNex.Win.SharedDependencies.StorageBrowserDialog.ViewModels;
-using FenleNex.Win.SharedDependencies.StorageBrowserEntity.Controls;
+using Constants = FenleNex.Win.SharedDependencies.StorageBrowser.Constants;
 using FenleNex.Win.SharedDependencies.Utilities.FileSystem;
 using FenleNex.Win.SharedDependencies.Utilities.PDF;
 using FenleNex.Win.SharedDependencies.Utilities.ProcessHelper;

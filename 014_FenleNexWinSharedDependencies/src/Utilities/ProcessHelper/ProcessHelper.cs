@@ -13,7 +13,7 @@ namespace FenleNex.Win.SharedDependencies.Utilities.ProcessHelper
         /// Starts a program, or opens a file or link (e.g. "foolcat://…") with the program the system
         /// has for it.
         /// </summary>
-        public static Process StartProcess(string fileName, string arguments)
+        public static Process StartProcess(string fileName, string arguments = null)
         {
             try
             {
