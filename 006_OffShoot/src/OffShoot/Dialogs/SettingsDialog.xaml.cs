@@ -19,6 +19,8 @@ namespace OffShoot.Dialogs
     using System.Windows.Input;
     using System.Windows.Media.Animation;
     using System.Windows.Threading;
+    // Inside this namespace "Localization" would otherwise bind to System.Windows.Localization (using System.Windows).
+    using Localization = global::Localization;
     using IBusinessLogic.Entities.Filter;
     using IBusinessLogic.Entities.Preset;
     using IBusinessLogic.Entities.Review;
@@ -46,8 +48,6 @@ namespace OffShoot.Dialogs
     using Resources;
     using Resources.Types;
     using Service;
-    using Service.Entities;
-    using Service.WCF;
     using FenleNex.Win.SharedDependencies.LicenseController.License;
     using FenleNex.Win.SharedDependencies.LicenseController.License.Types;
     using FenleNex.Win.SharedDependencies.UpdateController.Types;
@@ -59,7 +59,6 @@ namespace OffShoot.Dialogs
     using FenleNex.Win.SharedDependencies.Utilities.Formatting;
     using FenleNex.Win.SharedDependencies.Utilities.Hardware;
     using FenleNex.Win.SharedDependencies.Utilities.Http;
-    using FenleNex.Win.SharedDependencies.Utilities.Log;
     using FenleNex.Win.SharedDependencies.Utilities.Numbers;
     using FenleNex.Win.SharedDependencies.Utilities.ProcessHelper;
     using FenleNex.Win.SharedDependencies.Utilities.StringExtensions;
@@ -164,6 +163,10 @@ namespace OffShoot.Dialogs
 
             this.ReportingSettingsPanel.DataContext = new ReportingSettingsViewModel(this); 
 
+            // Disks tab: the hidden disks, and the connected ones offered for hiding.
+            this.HiddenStorageList.ItemsSource = BusinessLogic.Engine.LANRINIAEngineProvider.Instance.HiddenStorage;
+            this.AddDisksToHiddenListMenu.VisibleStorageMenuItems.ItemsSource = BusinessLogic.Engine.LANRINIAEngineProvider.Instance.ConnectedStorage;
+
             // _workFlowCopy must be set before PopulatePresetOptions. The PresetOptions setter
             // raises OrganizeValuesAreDefault, which reads it in preset mode, and the selection
             // handler may duplicate from it.
@@ -175,13 +178,13 @@ namespace OffShoot.Dialogs
         #region SettingProvider events
         private void SettingProvider_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            // When the Pro option is withdrawn, a PRO disk browse mode falls back to DEFAULT,
-            // because that combo entry becomes disabled.
+            // When the Pro option is withdrawn, the ingest browser (Pro) falls back to Windows
+            // Explorer, because that combo entry becomes disabled.
             if (e.PropertyName == nameof(SettingProvider.AllowProOption))
             {
-                if (!SettingProvider.Instance.AllowProOption && this.SelectedDiskBrowseMode == (int)DiskBrowseMode.PRO)
+                if (!SettingProvider.Instance.AllowProOption && this.SelectedDiskBrowseMode == (int)DiskBrowseMode.INGEST_BROWSER)
                 {
-                    this.SelectedDiskBrowseMode = (int)DiskBrowseMode.DEFAULT;
+                    this.SelectedDiskBrowseMode = (int)DiskBrowseMode.WINDOWS_EXPLORER;
                 }
 
                 this.NotifyPropertyChanged(nameof(this.IngestBrowserEnabled));
@@ -485,7 +488,7 @@ namespace OffShoot.Dialogs
                     // follows the calendar again and DateIsCustom turns false.
                     if (value.Date == DateTime.Today)
                     {
-                        SettingProvider.Instance.DeleteValue("CurrentDate");
+                        SettingProvider.Instance.DeleteValue("DateCurrent");
                     }
                     else
                     {
@@ -665,13 +668,13 @@ namespace OffShoot.Dialogs
             get
             {
                 // Default means no filter wildcards, no label, rename or folder pattern, and
-                // IGNORE_NO_FOLDERS. The file filter type and the counter are not part of this
+                // IgnoreFoldersType OFF. The file filter type and the counter are not part of this
                 // check.
                 return string.IsNullOrEmpty(this.ExtensionsFilter) &&
                        string.IsNullOrEmpty(this.RenamePattern) &&
                        string.IsNullOrEmpty(this.FolderFormat) &&
                        string.IsNullOrEmpty(this.LabelPattern) &&
-                       this.IgnoreFoldersType == IgnoreFoldersType.IGNORE_NO_FOLDERS;
+                       this.IgnoreFoldersType == IgnoreFoldersType.OFF;
             }
         }
 
@@ -696,7 +699,7 @@ namespace OffShoot.Dialogs
         {
             get
             {
-                // Stored rules that can't be read fall back to IGNORE_NO_FILES. The error is
+                // Stored rules that can't be read fall back to NoFileFilter. The error is
                 // logged rather than thrown into the binding.
                 try
                 {
@@ -707,7 +710,7 @@ namespace OffShoot.Dialogs
                 catch (Exception e)
                 {
                     _logger.Error("Exception getting FileFilterType: " + e.Message);
-                    return FileFilterType.IGNORE_NO_FILES;
+                    return FileFilterType.NoFileFilter;
                 }
             }
 
@@ -1847,6 +1850,32 @@ namespace OffShoot.Dialogs
             }
         }
 
+        /// <summary>
+        /// Fills the License tab from the licence controller's licence information. Dates are shown in local time;
+        /// a licence without an expiry or updates end date hides that line.
+        /// </summary>
+        private void SetLicenseInformation()
+        {
+            var licenseInformation = BuyLicense.Instance.LicenseInformation;
+
+            this.FirstName = licenseInformation.FirstName;
+            this.LastName = licenseInformation.LastName;
+            this.Email = licenseInformation.Email;
+            this.UserName = $"{licenseInformation.FirstName} {licenseInformation.LastName}".Trim();
+            this.LicenseType = SettingProvider.Instance.InTrial
+                ? Localization.Localized.SettingsLicenseTrialHeader
+                : licenseInformation.Pro ? SettingProvider.Instance.AppNamePro : SettingProvider.Instance.AppName;
+            this.DaysInTrial = SettingProvider.Instance.TrialDaysLeft;
+
+            this.LicenseExpires = licenseInformation.ExpirationDate.HasValue;
+            this.ExpirationDate = licenseInformation.ExpirationDate?.ToLocalTime().ToShortDateString() ?? string.Empty;
+            this.DaysUntilExpired = licenseInformation.DaysLeft;
+
+            this.ShowUpdateLimit = licenseInformation.UpdatesUntil.HasValue;
+            this.UpdatesUntil = licenseInformation.UpdatesUntil?.ToLocalTime().ToShortDateString() ?? string.Empty;
+            this.DaysWithUpdates = licenseInformation.UpdatesDaysLeft;
+        }
+
         private void RequestTrialMailButton_Click(object sender, RoutedEventArgs e)
         {
             Onboarding.OnboardingLogic.ShowOnboardingTrialRequest(this);
@@ -1895,9 +1924,9 @@ namespace OffShoot.Dialogs
         /// <param name="email">The email.</param>
         public async void RequestTrialLicense(string email)
         {
-            this.LimeProcessState =  LicenseProcessState.ActivatingTrial;
+            this.LimeProcessState =  LicenseProcessState.REQUEST_TRIAL;
             await BuyLicense.Instance.ActivateTrial(email, true, true);
-            this.LimeProcessState = LicenseProcessState.Standby;
+            this.LimeProcessState = LicenseProcessState.NONE;
             this.SetLicenseInformation();
             this.ShowActivationErrorIfNeeded();
         }
@@ -1927,7 +1956,7 @@ namespace OffShoot.Dialogs
 
             if (!string.IsNullOrEmpty(key))
             {
-                this.LimeProcessState =  LicenseProcessState.ActivatingLicense;
+                this.LimeProcessState =  LicenseProcessState.ACTIVATING;
 
                 activationSucceeded = await BuyLicense.Instance.ActivateLicense(key, true);
 
@@ -1995,7 +2024,7 @@ namespace OffShoot.Dialogs
                 // The state always returns to Standby and the display is refreshed, even after a
                 // failure. The key is passed on so the error handler can build activation URLs
                 // from it.
-                this.LimeProcessState =  LicenseProcessState.Standby;
+                this.LimeProcessState =  LicenseProcessState.NONE;
                 this.SetLicenseInformation();
                 this.ShowActivationErrorIfNeeded(key);
             }
@@ -2034,12 +2063,12 @@ namespace OffShoot.Dialogs
         
         private async Task<bool> processDeactivation(bool deactivationSucceeded)
         {
-            this.LimeProcessState =  LicenseProcessState.Deactivating;
+            this.LimeProcessState =  LicenseProcessState.DEACTIVATING;
 
             // The incoming value is replaced by the actual result of the deactivation.
             deactivationSucceeded = await BuyLicense.Instance.DeactivateLicense(true, true);
 
-            this.LimeProcessState =  LicenseProcessState.Standby;
+            this.LimeProcessState =  LicenseProcessState.NONE;
 
             this.SetLicenseInformation();
             this.ShowActivationErrorIfNeeded();
@@ -2050,65 +2079,65 @@ namespace OffShoot.Dialogs
         {
             // Dialogs are posted through the dispatcher, so they open after the calling flow has
             // refreshed the license display.
-            if (BuyLicense.Instance.LicenseInformation.Error != LicenseError.None)
+            if (BuyLicense.Instance.LicenseInformation.Error != LicenseError.NONE)
             {
                 string title = string.Empty;
                 string description = string.Empty;
 
                 switch (BuyLicense.Instance.LicenseInformation.Error)
                 {
-                    case LicenseError.TrialNotEligible:
+                    case LicenseError.TRIAL_NOT_ELIGIBLE:
                         title = Localization.Localized.LicenseTrialActivationError;
                         description = Localization.Localized.LicenseErrorNotEligible;
                         break;
-                    case LicenseError.InvalidKey:
+                    case LicenseError.INVALID_KEY:
                         title = Localization.Localized.LicenseInvalidKey;
                         description = Localization.Localized.LicenseErrorInvalidKey;
                         break;
-                    case LicenseError.InvalidProduct:
+                    case LicenseError.KEY_NOT_FOUND:
                         title = Localization.Localized.LicenseInvalidKey;
                         description = Localization.Localized.LicenseErrorInvalidKey;
                         break;
-                    case LicenseError.LicenseBlocked:
+                    case LicenseError.BLOCKED:
                         title = Localization.Localized.LicenseActivationError;
                         description = Localization.Localized.LicenseErrorBlocked;
                         break;
-                    case LicenseError.ActivationSoftForProductExists:
+                    case LicenseError.ALREADY_ACTIVATED:
                         title = Localization.Localized.LicenseActivationError;
                         description = Localization.Localized.LicenseErrorAlreadyActivated;
                         break;
-                    case LicenseError.NoActivationsLeft:
+                    case LicenseError.NO_ACTIVATIONS_LEFT:
                         title = Localization.Localized.LicenseNoActivationLeftError;
                         description = Localization.Localized.LicenseErrorNoActivationsLeft;
                         break;
-                    case LicenseError.ActivateProjectLicenseFailed:
+                    case LicenseError.ACTIVATE_PROJECT_LICENSE_FAILED:
                         title = Localization.Localized.LicenseActivationError;
                         description = Localization.Localized.LicenseErrorActivateProjectLicenseFailed;
                         break;
-                    case LicenseError.UnknownActivationError:
+                    case LicenseError.GENERAL:
                         title = Localization.Localized.LicenseGeneralError;
                         description = Localization.Localized.LicenseErrorGeneral;
                         break;
                     // These two errors show the description supplied with the error instead of a
                     // fixed text.
-                    case LicenseError.ActivationError:
-                    case LicenseError.Other:
+                    case LicenseError.LIME_ERROR:
+                    case LicenseError.SERVER_ERROR:
                         title = Localization.Localized.LicenseActivationError;
                         description = BuyLicense.Instance.LicenseInformation.ErrorDescription;
                         break;
-                    case LicenseError.Offline:
+                    case LicenseError.OFFLINE:
                         title = Localization.Localized.LicenseOfflineError;
                         description = Localization.Localized.LicenseErrorOffline;
                         break;
-                    case LicenseError.TimeTampered:
+                    case LicenseError.DATETIME_TAMPERED:
                         title = Localization.Localized.LicenseErrorDateTimeTamperedTitle;
                         description = Localization.Localized.LicenseErrorDateTimeTamperedDescription;
                         break;
-                    case LicenseError.None:
+                    case LicenseError.NONE:
                         break;
                 }
 
-                if (BuyLicense.Instance.LicenseInformation.Error == LicenseError.Offline)
+                if (BuyLicense.Instance.LicenseInformation.Error == LicenseError.OFFLINE)
                 {
                     Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
                     {
@@ -2126,14 +2155,14 @@ namespace OffShoot.Dialogs
                         }
                     }), DispatcherPriority.Normal);
                 }
-                else if (BuyLicense.Instance.LicenseInformation.Error == LicenseError.NoActivationsLeft)
+                else if (BuyLicense.Instance.LicenseInformation.Error == LicenseError.NO_ACTIVATIONS_LEFT)
                 {
                     string addActivationsUrl = VanityRedirectHelper.Instance.AddActivationsUrl(key, "dialog-activation-error-no-activations-add-activations-btn");
                     string manageLicensesUrl = VanityRedirectHelper.Instance.ManageLicensesUrl(key);
 
                     // The process state shows activation while the license is looked up. The
                     // posted action resets it to Standby at its end.
-                    this.LimeProcessState =  LicenseProcessState.ActivatingLicense;
+                    this.LimeProcessState =  LicenseProcessState.ACTIVATING;
                     Application.Current?.Dispatcher.BeginInvoke(new Action(async () =>
                         {
                             if (await BuyLicense.Instance.RetrieveHLMLicense(false)
@@ -2203,7 +2232,7 @@ namespace OffShoot.Dialogs
                                 }
                             }
 
-                            this.LimeProcessState = LicenseProcessState.Standby;
+                            this.LimeProcessState = LicenseProcessState.NONE;
                         }), DispatcherPriority.Normal);
                 }
                 else
