@@ -1971,8 +1971,8 @@ namespace OffShoot.Dialogs
 
                         while (details == null && 
                                BuyLicense.Instance.LicenseInformation.LicenseState.In(
-                                   LicenseState.TrialEmailInstanceMaxReached, 
-                                   LicenseState.TrialEmailMaxReached))
+                                   LicenseState.TRIALEMAILINSTANCEMAXREACHED, 
+                                   LicenseState.TRIALEMAILMAXREACHED))
                         {
                             details = new MultipleInputDialog()
                                          .AddInput(

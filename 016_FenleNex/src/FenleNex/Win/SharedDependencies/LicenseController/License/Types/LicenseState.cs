@@ -65,6 +65,14 @@ namespace FenleNex.Win.SharedDependencies.LicenseController.License.Types
         /// invalid. The other members count from 1 in declaration order, so reordering changes any
         /// stored number.
         /// </summary>
-        OUT_OF_GRACE_PERIOD
+        OUT_OF_GRACE_PERIOD,
+        /// <summary>
+        /// The trials of this email on this machine are used up (read by the settings dialog).
+        /// </summary>
+        TRIALEMAILINSTANCEMAXREACHED,
+        /// <summary>
+        /// The trials of this email are used up (read by the settings dialog).
+        /// </summary>
+        TRIALEMAILMAXREACHED
     }
 }
