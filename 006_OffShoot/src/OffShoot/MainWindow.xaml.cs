@@ -1564,7 +1564,7 @@ namespace OffShoot
             await Task.Run(() =>
             {
                 report = MediaEngine.ClipIndexing.BuildMediaQueue(new string[] { "G:\\Videos\\Aerials" },
-                    wfc.BlackListFilter, wfc.FilterRules, new CancellationTokenSource().Token);
+                    wfc.BlackListFilter, wfc.FilterRules, new CancellationTokenSource().Token, -1);
             });
         }
 
