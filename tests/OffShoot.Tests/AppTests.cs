@@ -162,8 +162,9 @@ public class AppTests
 }
 
 /// <summary>
-/// The redo of an ended transfer (TransferEntity's redo button and the restartTransfer command), on the engine
-/// instance the engine tests share, so in their collection.
+/// The engine calls of the app's menus and buttons: the redo of an ended transfer (TransferEntity's redo button and
+/// the restartTransfer command) and hiding a disk (node menu, settings' Disks tab), on the engine instance the
+/// engine tests share, so in their collection.
 /// </summary>
 [Collection("Engine")]
 public class AppTransferRestartTests : IDisposable
@@ -229,5 +230,24 @@ public class AppTransferRestartTests : IDisposable
         Assert.False(rerun.RestartPossible);
         Assert.False(_engine.RestartTransfer(rerun.Identifier));
         Assert.False(_engine.RestartTransfer(Guid.NewGuid()));
+    }
+
+    [Fact]
+    public void AHiddenStorageLeavesTheUnusedDisksUntilItIsShownAgain()
+    {
+        var folder = Path.Combine(_root, "CARD_H");
+        Directory.CreateDirectory(folder);
+        var node = _engine.HandleDroppedNode(_engine.Unused, null, new[] { folder })[0];
+        var storage = node.Storage;
+
+        _engine.HideStorage(storage);
+
+        Assert.DoesNotContain(_engine.Unused, unused => unused.Storage == storage);
+        Assert.Contains(storage, _engine.HiddenStorage);
+
+        _engine.ShowStorage(storage);
+
+        Assert.DoesNotContain(storage, _engine.HiddenStorage);
+        Assert.Contains(_engine.Unused, unused => unused.Storage == storage && unused.Paths.SequenceEqual(new[] { storage.Name }));
     }
 }
