@@ -663,6 +663,7 @@ namespace BusinessLogic.Engine
             {
                 AddDrive(driveInfo.RootDirectory.FullName, false);
             }
+            LoadUNCDrives();
 
             StartDriveDetectorThread();
             DrivesLoaded = true;
@@ -670,7 +671,7 @@ namespace BusinessLogic.Engine
 
         private void AddDrive(string rootPath, bool isNew)
         {
-            if (ConnectedStorage.Any(storage => storage.Name.Equals(rootPath, StringComparison.OrdinalIgnoreCase)))
+            if (ConnectedStorage.Any(storage => storage is Drive && storage.RootPath.TrimEnd(Path.DirectorySeparatorChar).Equals(rootPath.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase)))
             {
                 return;
             }
@@ -679,7 +680,10 @@ namespace BusinessLogic.Engine
             {
                 var drive = new Drive(rootPath, isNew);
                 ConnectedStorage.Add(drive);
-                AddNodeToList(Unused, new Node(drive, new[] { drive.Name }));
+                if (!IsStorageHidden(drive))
+                {
+                    AddNodeToList(Unused, new Node(drive, new[] { drive.Name }));
+                }
                 NotifyPropertyChanged(nameof(HasNewDrives));
             }
             catch (Exception exception)

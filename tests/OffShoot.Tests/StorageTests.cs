@@ -4,6 +4,12 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using Amazon.Runtime;
 using Amazon.S3;
+using BusinessLogic.Engine;
+using IBusinessLogic.Entities.Job;
+using IBusinessLogic.Entities.Nodes;
+using IBusinessLogic.Entities.Storage;
+using OffShootSettings;
+using Resources.Types;
 using FenleNex.Win.SharedDependencies.S3Controller.Client;
 using FenleNex.Win.SharedDependencies.S3Controller.Exceptions;
 using FenleNex.Win.SharedDependencies.S3Controller.Indexing;
@@ -316,5 +322,125 @@ public class S3StorageTests : IClassFixture<MotoServerFixture>
         var noBucket = Client("offshoot-not-there");
         Assert.Throws<S3Exception>(() => Upload(noBucket, "clip.mov", [1, 2, 3]));
         Assert.Throws<S3Exception>(() => Upload(noBucket, "clip.mov", new byte[6 * 1024 * 1024]));
+    }
+}
+
+/// <summary>
+/// The engine's drives and buckets. The engine is one instance, so these run in the engine's
+/// collection, one after the other with its other tests. The volume unplugged and plugged in is
+/// the machine's /dev/shm, through the WMI watcher stand-in's unplugged-disks.conf.
+/// </summary>
+[Collection("Engine")]
+public class EngineStorageTests : IClassFixture<MotoServerFixture>, IDisposable
+{
+    private const string Volume = "/dev/shm";
+    private static readonly string UnpluggedFile = Path.Combine(AppContext.BaseDirectory, "unplugged-disks.conf");
+    private readonly LANRINIAEngineProvider _engine = LANRINIAEngineProvider.Instance;
+    private readonly string _hiddenBefore = SettingProvider.Instance.GetValue<string>("HideDisks");
+    private readonly MotoServerFixture _moto;
+    private readonly string _root = Directory.CreateTempSubdirectory("offshoot-engine-storage-").FullName;
+
+    public EngineStorageTests(MotoServerFixture moto)
+    {
+        _moto = moto;
+        _engine.ResetNodes();
+    }
+
+    public void Dispose()
+    {
+        File.Delete(UnpluggedFile);
+        SettingProvider.Instance.SetValue("HideDisks", _hiddenBefore);
+        _engine.ResetNodes();
+        Directory.Delete(_root, true);
+    }
+
+    private Node UnusedNodeOf(string volume) => _engine.Unused.SingleOrDefault(node => node.Storage is Drive && node.Storage.RootPath == volume);
+
+    private static void WaitFor(Func<bool> condition)
+    {
+        var deadline = DateTime.Now.AddSeconds(20);
+        while (!condition() && DateTime.Now < deadline)
+        {
+            Thread.Sleep(100);
+        }
+        Assert.True(condition());
+    }
+
+    [Fact]
+    public void LoadedVolumesAreUnusedNodesAndADriveThatGoesOrComesLeavesOrJoinsTheLists()
+    {
+        _engine.LoadDrives(true);
+
+        var volumes = DriveInfo.GetDrives().Where(drive => drive.IsReady).Select(drive => drive.Name).Distinct().Order();
+        Assert.Equal(volumes, _engine.Unused.Where(node => node.Storage is Drive).Select(node => node.Storage.RootPath).Order());
+        Assert.True(_engine.DrivesLoaded);
+
+        var source = _engine.HandleDroppedNode(_engine.Sources, UnusedNodeOf(Volume), null)[0];
+        Assert.Contains(source, _engine.Sources);
+
+        File.WriteAllText(UnpluggedFile, Volume + Environment.NewLine);
+        WaitFor(() => !_engine.ConnectedStorage.Any(storage => storage.RootPath == Volume));
+        Assert.DoesNotContain(source, _engine.Sources);
+        Assert.Null(UnusedNodeOf(Volume));
+
+        File.Delete(UnpluggedFile);
+        WaitFor(() => UnusedNodeOf(Volume) != null);
+        Assert.True(UnusedNodeOf(Volume).Storage.IsNew);
+        Assert.True(_engine.HasNewDrives);
+    }
+
+    [Fact]
+    public void HiddenStorageStaysOutOfTheListsAfterAReloadUntilItIsShownAgain()
+    {
+        _engine.LoadDrives(true);
+        var volume = UnusedNodeOf(Volume).Storage;
+
+        _engine.HideStorage(volume);
+        Assert.Null(UnusedNodeOf(Volume));
+        Assert.Contains(volume.Identifier, SettingProvider.Instance.GetValue<string>("HideDisks").Split(';'));
+
+        _engine.LoadDrives(true);
+        Assert.Null(UnusedNodeOf(Volume));
+        var reloaded = _engine.ConnectedStorage.Single(storage => storage.RootPath == Volume);
+
+        _engine.ShowStorage(reloaded);
+        Assert.NotNull(UnusedNodeOf(Volume));
+        Assert.DoesNotContain(volume.Identifier, SettingProvider.Instance.GetValue<string>("HideDisks").Split(';'));
+    }
+
+    [Fact]
+    public void BucketAsDestinationGetsTheSourceUploadedAndReadBackWithMatchingChecksums()
+    {
+        var bucketName = "offshoot-" + Guid.NewGuid().ToString("N")[..12];
+        _moto.CreateBucket(bucketName);
+        var bucket = new Bucket("S3Bucket_" + bucketName, S3ProviderType.MinIO, _moto.Endpoint, bucketName, true, null, "Cloud",
+            MotoServerFixture.AccessKey, MotoServerFixture.SecretKey, null);
+
+        var card = Path.Combine(_root, "CARD_S3");
+        Directory.CreateDirectory(Path.Combine(card, "sub"));
+        var clip = RandomNumberGenerator.GetBytes(7 * 1024 * 1024 + 11);
+        var sound = RandomNumberGenerator.GetBytes(4096);
+        File.WriteAllBytes(Path.Combine(card, "A001.mov"), clip);
+        File.WriteAllBytes(Path.Combine(card, "sub", "A002.wav"), sound);
+
+        var source = _engine.HandleDroppedNode(_engine.Sources, null, new[] { card })[0];
+        _engine.HandleDroppedNode(_engine.Destinations, new Node(bucket, new[] { bucket.Name }), null);
+        _engine.Transfer();
+
+        ITransfer transfer = null;
+        WaitFor(() => (transfer = _engine.Transfers.OfType<ITransfer>().SingleOrDefault(t => t.SourceNode.Identifier == source.Identifier))?.EndTime != null);
+        Assert.Equal(JobStatus.Completed, transfer.Status);
+
+        var client = S3ClientProvider.GetS3Client(_moto.Endpoint, bucketName, MotoServerFixture.AccessKey, MotoServerFixture.SecretKey, usePathStyle: true);
+        Assert.Equal(SHA256.HashData(clip), SHA256.HashData(Download(client, Path.Combine("CARD_S3", "A001.mov"))));
+        Assert.Equal(SHA256.HashData(sound), SHA256.HashData(Download(client, Path.Combine("CARD_S3", "sub", "A002.wav"))));
+    }
+
+    private static byte[] Download(IS3Client client, string key)
+    {
+        using var download = client.GetInputStream(key);
+        using var copy = new MemoryStream();
+        download.CopyTo(copy);
+        return copy.ToArray();
     }
 }

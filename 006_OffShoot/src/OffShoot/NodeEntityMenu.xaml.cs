@@ -24,6 +24,7 @@ using Service.DriveVendors.IXDEFEN;
 using IBusinessLogic.Exceptions;
 using FenleNex.Win.SharedDependencies.Utilities.Extensions;
 using FenleNex.Win.SharedDependencies.Utilities.FileSystem;
+using FenleNex.Win.SharedDependencies.Utilities.Volumes;
 using FenleNex.Win.SharedDependencies.LicenseController.License;
 using FenleNex.Win.SharedDependencies.LicenseController.License.Types;
 using FenleNex.Win.SharedDependencies.Utilities.Browser;
@@ -992,7 +993,7 @@ namespace OffShoot
         void MapNetworkDriveClick(object sender, RoutedEventArgs e)
         {
             string freeDriveLetter;
-            if ((freeDriveLetter = FenleNex.Win.SharedDependencies.Utilities.FileSystem.NetworkPathHelper.GetFirstFreeDriveLetter()) != null)
+            if ((freeDriveLetter = FenleNex.Win.SharedDependencies.Utilities.Volumes.NetworkPathHelper.GetFirstFreeDriveLetter()) != null)
             {
                 NetworkPathHelper.MapNetworkDrive(freeDriveLetter, (DataContext as Node).Storage.RootPath);
             }

@@ -253,7 +253,7 @@ namespace ExecutionLogic.Logic
             // Same read loop as the source's read. Here the file is the one just written, and it
             // becomes the producer for the verification consumers.
             IThreadProcessResult returnResult = null;
-            FileStream fileStreamRead = null;
+            Stream fileStreamRead = null;
             var totalRead = 0L;
 
             try
@@ -272,7 +272,10 @@ namespace ExecutionLogic.Logic
 
                 var readSize = _readBuffer.Length;
                 var bytesRead = readSize;
-                fileStreamRead = StreamHelper.GetInputStream(
+                // A bucket is read back through its own streams, a drive through the file system.
+                fileStreamRead = _storage.StorageType == StorageType.S3
+                    ? _storage.StreamProvider.GetStream(fileName, FileMode.Open, FileAccess.Read)
+                    : StreamHelper.GetInputStream(
                         fileName,
                         false,
                         true,

@@ -33,13 +33,19 @@ namespace FenleNex.Win.SharedDependencies.Utilities.FileSystem
         }
 
         /// <summary>
-        /// True when the path is the root of its volume (e.g. "E:\" or "/").
+        /// True when the path is the root of its volume (e.g. "E:\" or "/"; off Windows also a mount
+        /// point such as "/media/card").
         /// </summary>
         public static bool IsDiskRoot(string path)
         {
             if (string.IsNullOrEmpty(path))
             {
                 return false;
+            }
+
+            if (!OperatingSystem.IsWindows() && DriveInfo.GetDrives().Any(drive => drive.Name == Path.TrimEndingDirectorySeparator(path)))
+            {
+                return true;
             }
 
             var root = Path.GetPathRoot(path);

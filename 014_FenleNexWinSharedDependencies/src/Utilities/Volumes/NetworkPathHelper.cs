@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 
 namespace FenleNex.Win.SharedDependencies.Utilities.Volumes
 {
@@ -37,7 +38,7 @@ namespace FenleNex.Win.SharedDependencies.Utilities.Volumes
         /// <summary>
         /// Disconnects the mapped network drive ("net use X: /delete"); force also drops open files.
         /// </summary>
-        public static bool DisconnectNetworkDrive(string rootPath, bool force)
+        public static bool DisconnectNetworkDrive(string rootPath, bool force = false)
         {
             try
             {
@@ -48,6 +49,39 @@ namespace FenleNex.Win.SharedDependencies.Utilities.Volumes
             {
                 return false;
             }
+        }
+
+        /// <summary>
+        /// Maps the network path to the drive letter ("net use X: \\server\share").
+        /// </summary>
+        public static bool MapNetworkDrive(string driveLetter, string networkPath)
+        {
+            try
+            {
+                Run("net", $"use {driveLetter.TrimEnd(Path.DirectorySeparatorChar)} \"{networkPath}\" /persistent:yes");
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// The first drive letter from D: to Z: that no volume uses ("X:"); null when all are taken.
+        /// </summary>
+        public static string GetFirstFreeDriveLetter()
+        {
+            var used = DriveInfo.GetDrives().Select(drive => drive.Name.TrimEnd(Path.DirectorySeparatorChar).ToUpperInvariant()).ToHashSet();
+            for (var letter = 'D'; letter <= 'Z'; letter++)
+            {
+                if (!used.Contains($"{letter}:"))
+                {
+                    return $"{letter}:";
+                }
+            }
+
+            return null;
         }
 
         private static string Run(string fileName, string arguments)

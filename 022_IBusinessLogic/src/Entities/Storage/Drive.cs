@@ -296,8 +296,27 @@ namespace IBusinessLogic.Entities.Storage
         }
 
         // Constructor to initialize the Drive object for either a drive or a directory path.
-        public Drive(string path, bool isNew = false, bool reloadExtendedInfo = true) : this(new DriveInfo(Path.GetPathRoot(path)), isNew, reloadExtendedInfo)
+        public Drive(string path, bool isNew = false, bool reloadExtendedInfo = true) : this(new DriveInfo(GetVolumeRoot(path)), isNew, reloadExtendedInfo)
         {
+        }
+
+        /// <summary>
+        /// The root of the volume the path lies on: its drive on Windows ("E:\"), elsewhere the
+        /// deepest mount point that holds it ("/media/card" for "/media/card/DCIM").
+        /// </summary>
+        private static string GetVolumeRoot(string path)
+        {
+            if (OperatingSystem.IsWindows())
+            {
+                return Path.GetPathRoot(path);
+            }
+
+            var fullPath = Path.GetFullPath(path);
+            return DriveInfo.GetDrives()
+                .Select(drive => drive.Name)
+                .Where(root => fullPath == root || fullPath.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar))
+                .OrderByDescending(root => root.Length)
+                .FirstOrDefault() ?? Path.GetPathRoot(path);
         }
 
         // Constructor to initialize the Drive object for either a drive or a directory path.

@@ -1,0 +1,78 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using IBusinessLogic.Entities.Nodes;
+using IBusinessLogic.Entities.Storage;
+using OffShootSettings;
+
+namespace BusinessLogic.Engine
+{
+    /// <summary>
+    /// Hiding storage: a hidden storage stays connected but has no node in the lists, also after the
+    /// drives are loaded again; the "HideDisks" setting keeps the identifiers of the hidden ones.
+    /// </summary>
+    public partial class LANRINIAEngineProvider
+    {
+        #region Network shares
+
+        /// <summary>
+        /// Adds an unused node for each network share stored by its UNC path that is not connected yet.
+        /// </summary>
+        private void LoadUNCDrives()
+        {
+            foreach (var uncPath in SettingProvider.Instance.UNCPathList.Where(path => !ConnectedStorage.Any(storage => storage is UNCDrive && storage.RootPath == path)))
+            {
+                var share = new UNCDrive(uncPath);
+                ConnectedStorage.Add(share);
+                AddNodeToList(Unused, new Node(share, new[] { share.RootPath }));
+            }
+        }
+
+        #endregion
+
+        #region Hidden storage
+
+        /// <summary>
+        /// Takes the storage's nodes out of every list and keeps it hidden.
+        /// </summary>
+        public void HideStorage(IStorage storage)
+        {
+            var hidden = HiddenStorageIdentifiers;
+            if (!hidden.Contains(storage.Identifier))
+            {
+                hidden.Add(storage.Identifier);
+                SettingProvider.Instance.SetValue("HideDisks", string.Join(";", hidden));
+            }
+
+            foreach (var node in Unused.Concat(Sources).Concat(Destinations).Where(node => node.Storage == storage).Distinct().ToList())
+            {
+                RemoveNodeFromLists(node);
+            }
+
+            SetTransferPossibleAndNewTransfersCount();
+        }
+
+        /// <summary>
+        /// Shows the hidden storage again, as an unused node.
+        /// </summary>
+        public void ShowStorage(IStorage storage)
+        {
+            SettingProvider.Instance.SetValue("HideDisks", string.Join(";", HiddenStorageIdentifiers.Where(identifier => identifier != storage.Identifier)));
+
+            if (!Unused.Any(node => node.Storage == storage))
+            {
+                AddNodeToList(Unused, new Node(storage, new[] { storage.Name }));
+            }
+        }
+
+        private bool IsStorageHidden(IStorage storage)
+        {
+            return HiddenStorageIdentifiers.Contains(storage.Identifier);
+        }
+
+        private static List<string> HiddenStorageIdentifiers =>
+            (SettingProvider.Instance.GetValue<string>("HideDisks") ?? string.Empty).Split(';', StringSplitOptions.RemoveEmptyEntries).ToList();
+
+        #endregion
+    }
+}
