@@ -3,13 +3,15 @@ using System.Collections.Generic;
 using System.Linq;
 using IBusinessLogic.Entities.Nodes;
 using IBusinessLogic.Entities.Storage;
+using FenleNex.Win.SharedDependencies.Utilities.ExtendedClasses;
 using OffShootSettings;
 
 namespace BusinessLogic.Engine
 {
     /// <summary>
-    /// Hiding storage: a hidden storage stays connected but has no node in the lists, also after the
-    /// drives are loaded again; the "HideDisks" setting keeps the identifiers of the hidden ones.
+    /// Network shares stored by their UNC path, and hiding storage: a hidden storage stays connected
+    /// but has no node in the lists, also after the drives are loaded again; the "HideDisks" setting
+    /// keeps the identifiers of the hidden ones.
     /// </summary>
     public partial class LANRINIAEngineProvider
     {
@@ -32,6 +34,26 @@ namespace BusinessLogic.Engine
 
         #region Hidden storage
 
+        private AsyncObservableCollection<IStorage> _hiddenStorage;
+
+        /// <summary>
+        /// The connected storages that are hidden, kept up to date as storages come, go, are hidden
+        /// or shown.
+        /// </summary>
+        public AsyncObservableCollection<IStorage> HiddenStorage
+        {
+            get
+            {
+                if (_hiddenStorage == null)
+                {
+                    _hiddenStorage = new AsyncObservableCollection<IStorage>();
+                    ConnectedStorage.CollectionChanged += (sender, e) => UpdateHiddenStorage();
+                    UpdateHiddenStorage();
+                }
+                return _hiddenStorage;
+            }
+        }
+
         /// <summary>
         /// Takes the storage's nodes out of every list and keeps it hidden.
         /// </summary>
@@ -50,6 +72,7 @@ namespace BusinessLogic.Engine
             }
 
             SetTransferPossibleAndNewTransfersCount();
+            UpdateHiddenStorage();
         }
 
         /// <summary>
@@ -62,6 +85,22 @@ namespace BusinessLogic.Engine
             if (!Unused.Any(node => node.Storage == storage))
             {
                 AddNodeToList(Unused, new Node(storage, new[] { storage.Name }));
+            }
+            UpdateHiddenStorage();
+        }
+
+        private void UpdateHiddenStorage()
+        {
+            if (_hiddenStorage == null)
+            {
+                return;
+            }
+
+            var hidden = ConnectedStorage.Where(IsStorageHidden).ToList();
+            _hiddenStorage.RemoveWhere(storage => !hidden.Contains(storage));
+            foreach (var storage in hidden.Where(storage => !_hiddenStorage.Contains(storage)))
+            {
+                _hiddenStorage.Add(storage);
             }
         }
 

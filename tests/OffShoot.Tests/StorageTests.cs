@@ -397,14 +397,17 @@ public class EngineStorageTests : IClassFixture<MotoServerFixture>, IDisposable
 
         _engine.HideStorage(volume);
         Assert.Null(UnusedNodeOf(Volume));
+        Assert.Contains(volume, _engine.HiddenStorage);
         Assert.Contains(volume.Identifier, SettingProvider.Instance.GetValue<string>("HideDisks").Split(';'));
 
         _engine.LoadDrives(true);
         Assert.Null(UnusedNodeOf(Volume));
         var reloaded = _engine.ConnectedStorage.Single(storage => storage.RootPath == Volume);
+        Assert.Equal(new[] { reloaded }, _engine.HiddenStorage.Where(storage => storage.RootPath == Volume));
 
         _engine.ShowStorage(reloaded);
         Assert.NotNull(UnusedNodeOf(Volume));
+        Assert.DoesNotContain(reloaded, _engine.HiddenStorage);
         Assert.DoesNotContain(volume.Identifier, SettingProvider.Instance.GetValue<string>("HideDisks").Split(';'));
     }
 
