@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Resources.Types;
+using FenleNex.Win.SharedDependencies.Utilities.Credentials;
 using IBusinessLogic.Entities.Nodes;
 using IBusinessLogic.Entities.Storage;
 using FenleNex.Win.SharedDependencies.Utilities.ExtendedClasses;
@@ -9,12 +13,60 @@ using OffShootSettings;
 namespace BusinessLogic.Engine
 {
     /// <summary>
-    /// Network shares stored by their UNC path, and hiding storage: a hidden storage stays connected
+    /// The stored S3 buckets, network shares stored by their UNC path, and hiding storage: a hidden storage stays connected
     /// but has no node in the lists, also after the drives are loaded again; the "HideDisks" setting
     /// keeps the identifiers of the hidden ones.
     /// </summary>
     public partial class LANRINIAEngineProvider
     {
+        #region Buckets
+
+        /// <summary>
+        /// Brings the connected buckets in line with the stored ones: the CloudIntegration setting
+        /// keeps a JSON list of buckets per provider, the credential store their keys under each
+        /// bucket's id. A new bucket is connected and gets an unused node, a known one is updated,
+        /// one no longer stored leaves with its nodes.
+        /// </summary>
+        public Task UpdateS3Buckets()
+        {
+            var localS3Buckets = new List<LocalS3Bucket>();
+            foreach (var provider in Enum.GetValues<S3ProviderType>())
+            {
+                var buckets = JsonConvert.DeserializeObject<List<LocalS3Bucket>>(SettingProvider.Instance.GetSetting("CloudIntegration").GetValue<string>(provider.ToString())) ?? new List<LocalS3Bucket>();
+                foreach (var bucket in buckets)
+                {
+                    bucket.S3Provider = provider;
+                    CredentialsHelper.GetCredentials(bucket.Id, out var accessKey, out var secret);
+                    bucket.AccessKey = accessKey;
+                    bucket.Secret = secret;
+                }
+                localS3Buckets.AddRange(buckets);
+            }
+
+            RemoveBuckets(localS3Buckets);
+            foreach (var localS3Bucket in localS3Buckets)
+            {
+                if (ConnectedStorage.Any(storage => storage.Identifier == localS3Bucket.Id))
+                {
+                    UpdateBucket(localS3Bucket);
+                }
+                else
+                {
+                    var bucket = new Bucket(localS3Bucket.Id, localS3Bucket.S3Provider, localS3Bucket.Address, localS3Bucket.Location, localS3Bucket.UsePathStyle,
+                        localS3Bucket.OptionalPath, localS3Bucket.Label, localS3Bucket.AccessKey, localS3Bucket.Secret, localS3Bucket.Region);
+                    ConnectedStorage.Add(bucket);
+                    if (!IsStorageHidden(bucket))
+                    {
+                        AddNodeToList(Unused, new Node(bucket, new[] { bucket.Name }));
+                    }
+                }
+            }
+
+            return Task.CompletedTask;
+        }
+
+        #endregion
+
         #region Network shares
 
         /// <summary>

@@ -773,16 +773,6 @@ namespace BusinessLogic.Engine
         }
 
         /// <summary>
-        /// Brings the connected buckets in line with the stored ones. No store of buckets is part
-        /// of this code, so only the connected buckets are kept as they are.
-        /// </summary>
-        public Task UpdateS3Buckets()
-        {
-            _logger.Info($"S3 buckets connected: {ConnectedStorage.Count(storage => storage is Bucket)}");
-            return Task.CompletedTask;
-        }
-
-        /// <summary>
         /// Stops the drive detection and every job before the program closes.
         /// </summary>
         public void Exit()

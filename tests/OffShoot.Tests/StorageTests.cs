@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using Amazon.Runtime;
 using Amazon.S3;
+using Newtonsoft.Json;
 using BusinessLogic.Engine;
 using IBusinessLogic.Entities.Job;
 using IBusinessLogic.Entities.Nodes;
@@ -13,6 +14,7 @@ using Resources.Types;
 using FenleNex.Win.SharedDependencies.S3Controller.Client;
 using FenleNex.Win.SharedDependencies.S3Controller.Exceptions;
 using FenleNex.Win.SharedDependencies.S3Controller.Indexing;
+using FenleNex.Win.SharedDependencies.Utilities.Credentials;
 using FenleNex.Win.SharedDependencies.StorageBrowser.Constants;
 using FenleNex.Win.SharedDependencies.StorageBrowser.Entities;
 using FenleNex.Win.SharedDependencies.StorageBrowser.FileSystemInfo;
@@ -340,6 +342,13 @@ public class EngineStorageTests : IClassFixture<MotoServerFixture>, IDisposable
     private readonly MotoServerFixture _moto;
     private readonly string _root = Directory.CreateTempSubdirectory("offshoot-engine-storage-").FullName;
 
+    static EngineStorageTests()
+    {
+        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("OFFSHOOT_CREDENTIALS_FILE")))
+            Environment.SetEnvironmentVariable("OFFSHOOT_CREDENTIALS_FILE",
+                Path.Combine(Path.GetTempPath(), $"offshoot-tests-{Environment.ProcessId}", "credentials.json"));
+    }
+
     public EngineStorageTests(MotoServerFixture moto)
     {
         _moto = moto;
@@ -412,31 +421,48 @@ public class EngineStorageTests : IClassFixture<MotoServerFixture>, IDisposable
     }
 
     [Fact]
-    public void BucketAsDestinationGetsTheSourceUploadedAndReadBackWithMatchingChecksums()
+    public async Task StoredBucketJoinsTheListsAndAsDestinationGetsTheSourceUploadedAndReadBackWithMatchingChecksums()
     {
         var bucketName = "offshoot-" + Guid.NewGuid().ToString("N")[..12];
         _moto.CreateBucket(bucketName);
-        var bucket = new Bucket("S3Bucket_" + bucketName, S3ProviderType.MinIO, _moto.Endpoint, bucketName, true, null, "Cloud",
-            MotoServerFixture.AccessKey, MotoServerFixture.SecretKey, null);
+        // As the Cloud settings store a bucket: the list of the provider, the keys in the credential store.
+        var id = "S3Bucket_" + bucketName;
+        var cloud = SettingProvider.Instance.GetSetting("CloudIntegration");
+        var minioBefore = cloud.GetValue<string>("MinIO");
+        cloud.SetValue(JsonConvert.SerializeObject(new[] { new LocalS3Bucket(id, _moto.Endpoint, bucketName, null, "Cloud", null, null) }), "MinIO");
+        CredentialsHelper.SetCredentials(id, MotoServerFixture.AccessKey, MotoServerFixture.SecretKey, false);
+        try
+        {
+            await _engine.UpdateS3Buckets();
+            var bucketNode = _engine.Unused.Single(node => node.Storage.Identifier == id);
+            Assert.IsType<Bucket>(bucketNode.Storage);
 
-        var card = Path.Combine(_root, "CARD_S3");
-        Directory.CreateDirectory(Path.Combine(card, "sub"));
-        var clip = RandomNumberGenerator.GetBytes(7 * 1024 * 1024 + 11);
-        var sound = RandomNumberGenerator.GetBytes(4096);
-        File.WriteAllBytes(Path.Combine(card, "A001.mov"), clip);
-        File.WriteAllBytes(Path.Combine(card, "sub", "A002.wav"), sound);
+            var card = Path.Combine(_root, "CARD_S3");
+            Directory.CreateDirectory(Path.Combine(card, "sub"));
+            var clip = RandomNumberGenerator.GetBytes(7 * 1024 * 1024 + 11);
+            var sound = RandomNumberGenerator.GetBytes(4096);
+            File.WriteAllBytes(Path.Combine(card, "A001.mov"), clip);
+            File.WriteAllBytes(Path.Combine(card, "sub", "A002.wav"), sound);
 
-        var source = _engine.HandleDroppedNode(_engine.Sources, null, new[] { card })[0];
-        _engine.HandleDroppedNode(_engine.Destinations, new Node(bucket, new[] { bucket.Name }), null);
-        _engine.Transfer();
+            var source = _engine.HandleDroppedNode(_engine.Sources, null, new[] { card })[0];
+            _engine.HandleDroppedNode(_engine.Destinations, bucketNode, null);
+            _engine.Transfer();
 
-        ITransfer transfer = null;
-        WaitFor(() => (transfer = _engine.Transfers.OfType<ITransfer>().SingleOrDefault(t => t.SourceNode.Identifier == source.Identifier))?.EndTime != null);
-        Assert.Equal(JobStatus.Completed, transfer.Status);
+            ITransfer transfer = null;
+            WaitFor(() => (transfer = _engine.Transfers.OfType<ITransfer>().SingleOrDefault(t => t.SourceNode.Identifier == source.Identifier))?.EndTime != null);
+            Assert.Equal(JobStatus.Completed, transfer.Status);
 
-        var client = S3ClientProvider.GetS3Client(_moto.Endpoint, bucketName, MotoServerFixture.AccessKey, MotoServerFixture.SecretKey, usePathStyle: true);
-        Assert.Equal(SHA256.HashData(clip), SHA256.HashData(Download(client, Path.Combine("CARD_S3", "A001.mov"))));
-        Assert.Equal(SHA256.HashData(sound), SHA256.HashData(Download(client, Path.Combine("CARD_S3", "sub", "A002.wav"))));
+            var client = S3ClientProvider.GetS3Client(_moto.Endpoint, bucketName, MotoServerFixture.AccessKey, MotoServerFixture.SecretKey, usePathStyle: true);
+            Assert.Equal(SHA256.HashData(clip), SHA256.HashData(Download(client, Path.Combine("CARD_S3", "A001.mov"))));
+            Assert.Equal(SHA256.HashData(sound), SHA256.HashData(Download(client, Path.Combine("CARD_S3", "sub", "A002.wav"))));
+        }
+        finally
+        {
+            cloud.SetValue(minioBefore, "MinIO");
+            CredentialsHelper.RemoveCredentials(id);
+            await _engine.UpdateS3Buckets();
+        }
+        Assert.DoesNotContain(_engine.ConnectedStorage, storage => storage.Identifier == id);
     }
 
     private static byte[] Download(IS3Client client, string key)
