@@ -59,7 +59,7 @@ namespace FenleNex.Win.SharedDependencies.Utilities.FileSystem
         {
             if (Directory.Exists(path))
             {
-                return false;
+                return true;
             }
 
             Directory.CreateDirectory(path);

@@ -173,6 +173,8 @@ namespace IBusinessLogic.Entities.Nodes
             set
             {
                 _workFlow = value;
+                // The auto label is the workflow's label pattern, filled in for this node.
+                AutoLabel = value != null && value.LabelPatternIsUsed ? value.GetLabelPattern(LocationSet ?? new CustomDateTime(), StandardLabel, 0) : null;
                 NotifyPropertyChanged();
             }
         }

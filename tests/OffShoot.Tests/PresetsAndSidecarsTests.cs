@@ -1,0 +1,109 @@
+using BusinessLogic.Engine;
+using IBusinessLogic.Entities.Job;
+using IBusinessLogic.Entities.Nodes;
+using IBusinessLogic.Entities.Preset;
+using IBusinessLogic.Entities.WorkFlow;
+using OffShootSettings;
+using Resources.Types;
+using Xunit;
+
+namespace OffShoot.Tests;
+
+/// <summary>
+/// Presets and workflows, the sidecars a transfer writes, and the metadata and thumbnail job,
+/// each through the engine as the program joins them. The engine and the workflow provider are
+/// one instance each: these tests run in the engine's collection and leave no preset selected.
+/// </summary>
+[Collection("Engine")]
+public class PresetsAndSidecarsTests : IDisposable
+{
+    private readonly string _root = Path.Combine(Path.GetTempPath(), "offshoot-presets-" + Guid.NewGuid().ToString("N"));
+    private readonly LANRINIAEngineProvider _engine = LANRINIAEngineProvider.Instance;
+
+    public PresetsAndSidecarsTests()
+    {
+        Directory.CreateDirectory(_root);
+        _engine.ResetNodes();
+    }
+
+    public void Dispose()
+    {
+        _engine.ResetNodes();
+        // Back to no presets: the provider then selects the default workflow from the settings.
+        SettingProvider.Instance.DeleteValue("PresetsLocation");
+        SettingProvider.Instance.SetValue("SidecarMHL", false);
+        WorkFlowProvider.Instance.LoadWorkFlows();
+        try { Directory.Delete(_root, true); } catch { }
+    }
+
+    private string Folder(params string[] parts)
+    {
+        var path = Path.Combine(new[] { _root }.Concat(parts).ToArray());
+        Directory.CreateDirectory(path);
+        return path;
+    }
+
+    private string Card(string name)
+    {
+        var card = Folder(name);
+        File.WriteAllBytes(Path.Combine(card, "A001.mov"), Enumerable.Range(0, 200_000).Select(i => (byte)(i * 7)).ToArray());
+        Directory.CreateDirectory(Path.Combine(card, "sub"));
+        File.WriteAllText(Path.Combine(card, "sub", "A002.wav"), "sound");
+        return card;
+    }
+
+    private ITransfer TransferOne(Node source)
+    {
+        var deadline = DateTime.Now.AddSeconds(60);
+        List<ITransfer> transfers;
+        do
+        {
+            Thread.Sleep(50);
+            transfers = _engine.Transfers.OfType<ITransfer>().Where(transfer => transfer.SourceNode.Identifier == source.Identifier).ToList();
+        }
+        while ((transfers.Count < 1 || transfers.Any(transfer => transfer.EndTime == null)) && DateTime.Now < deadline);
+
+        return Assert.Single(transfers);
+    }
+
+    /// <summary>
+    /// A preset the settings save is a file in the presets folder; loaded back and selected, its
+    /// folder format (date and label variables) names the folder the transfer copies into.
+    /// </summary>
+    [Fact]
+    public void SavedPresetLoadsBackAndItsFolderFormatNamesTheDestinationFolder()
+    {
+        var presets = Folder("presets");
+        SettingProvider.Instance.SetValue("PresetsLocation", presets);
+        var provider = WorkFlowProvider.Instance;
+        provider.LoadWorkFlows();
+        Assert.False(provider.PresetsUsed);
+
+        var workFlow = WorkFlowProvider.GetDefaultWorkFlows().OfType<WorkFlowCopy>().First();
+        workFlow.Name = "Shoot day";
+        workFlow.FolderFormat = "{YYYY}-{MM}-{DD}_{Source Name}";
+        workFlow.LabelPattern = "Day1_{Source Name}";
+        provider.SaveWorkFlow(workFlow);
+
+        var saved = Assert.Single(PresetHelper.LoadPresets(presets));
+        Assert.Equal("Shoot day.hedge", saved.FileName);
+        Assert.Equal("{YYYY}-{MM}-{DD}_{Source Name}", saved.FolderPattern);
+        Assert.True(File.Exists(Path.Combine(presets, "Shoot day.hedge")));
+        Assert.True(provider.PresetsUsed);
+        Assert.Equal("Shoot day", provider.SelectedPreset.Name);
+        Assert.Equal("Day1_{Source Name}", provider.SelectedPreset.LabelPattern);
+
+        var card = Card("CARD_P");
+        var destination = Folder("dst");
+        var source = _engine.HandleDroppedNode(_engine.Sources, null, new[] { card })[0];
+        _engine.HandleDroppedNode(_engine.Destinations, null, new[] { destination });
+        var today = DateTime.Now;
+        _engine.Transfer();
+        var transfer = TransferOne(source);
+
+        Assert.Equal(JobStatus.Completed, transfer.Status);
+        var copy = Path.Combine(destination, $"{today:yyyy-MM-dd}_Day1_CARD_P");
+        Assert.Equal(copy, transfer.FinalDestinationRoot);
+        Assert.Equal(File.ReadAllBytes(Path.Combine(card, "A001.mov")), File.ReadAllBytes(Path.Combine(copy, "A001.mov")));
+    }
+}
