@@ -32,6 +32,10 @@ public class PresetsAndSidecarsTests : IDisposable
         // Back to no presets: the provider then selects the default workflow from the settings.
         SettingProvider.Instance.DeleteValue("PresetsLocation");
         SettingProvider.Instance.SetValue("SidecarMHL", false);
+        foreach (var iconik in new[] { "IconikEnabled", "IconikElements", "IconikExtensions", "IconikDestinations" })
+        {
+            SettingProvider.Instance.DeleteValue(iconik);
+        }
         WorkFlowProvider.Instance.LoadWorkFlows();
         try { Directory.Delete(_root, true); } catch { }
     }
@@ -105,5 +109,42 @@ public class PresetsAndSidecarsTests : IDisposable
         var copy = Path.Combine(destination, $"{today:yyyy-MM-dd}_Day1_CARD_P");
         Assert.Equal(copy, transfer.FinalDestinationRoot);
         Assert.Equal(File.ReadAllBytes(Path.Combine(card, "A001.mov")), File.ReadAllBytes(Path.Combine(copy, "A001.mov")));
+    }
+
+    /// <summary>
+    /// With MHL sidecars and iconik on, each copied file gets "&lt;file&gt;.mhl" with its checksum,
+    /// and each file of an iconik extension "&lt;file&gt;.json" with the iconik elements' values.
+    /// </summary>
+    [Fact]
+    public void TransferWithMhlAndIconikSidecarsWritesThemBesideTheFiles()
+    {
+        SettingProvider.Instance.SetValue("SidecarMHL", true);
+        SettingProvider.Instance.SetValue("IconikEnabled", true);
+        SettingProvider.Instance.SetValue("IconikElements", "{YYYY}{MM}");
+        SettingProvider.Instance.SetValue("IconikExtensions", ".mov");
+        Assert.True(SettingProvider.Instance.GetValue<bool>("LogEnabled"));
+
+        var card = Card("CARD_I");
+        var destination = Folder("dst");
+        var source = _engine.HandleDroppedNode(_engine.Sources, null, new[] { card })[0];
+        _engine.HandleDroppedNode(_engine.Destinations, null, new[] { destination });
+        _engine.Transfer();
+        var transfer = TransferOne(source);
+        Assert.Equal(JobStatus.Completed, transfer.Status);
+
+        var copy = transfer.FinalDestinationRoot;
+        var clip = File.ReadAllBytes(Path.Combine(card, "A001.mov"));
+        var checksum = Convert.ToHexString(System.IO.Hashing.XxHash64.Hash(clip)).ToLowerInvariant();
+        var mhl = File.ReadAllText(Path.Combine(copy, "A001.mov.mhl"));
+        Assert.Contains("<file>A001.mov</file>", mhl);
+        Assert.Contains(checksum, mhl);
+        Assert.Contains("<size>200000</size>", mhl);
+        Assert.True(File.Exists(Path.Combine(copy, "sub", "A002.wav.mhl")));
+
+        var iconik = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Path.Combine(copy, "A001.mov.json")));
+        Assert.Equal(DateTime.Now.ToString("yyyy"), (string)iconik["metadata_values"]["YYYY"]["field_values"][0]["value"]);
+        Assert.Equal(DateTime.Now.ToString("MM"), (string)iconik["metadata_values"]["MM"]["field_values"][0]["value"]);
+        // Only the listed extensions get an iconik sidecar.
+        Assert.False(File.Exists(Path.Combine(copy, "sub", "A002.wav.json")));
     }
 }

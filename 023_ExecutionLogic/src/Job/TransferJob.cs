@@ -16,6 +16,7 @@ using IBusinessLogic.Entities.Review;
 using IBusinessLogic.Entities.WorkFlow;
 using log4net;
 using Resources.Types;
+using ExecutionLogic.Sidecar;
 using FenleNex.Win.SharedDependencies.HermesController.DirectoryParser;
 using FenleNex.Win.SharedDependencies.MHL;
 using FenleNex.Win.SharedDependencies.Utilities.ExtendedClasses;
@@ -135,7 +136,7 @@ namespace ExecutionLogic.Job
                     IOLogic.GetDestinationRootFolder(destination.Path, source),
                     fileCopyInformation,
                     new ExecutionLog(source, destination, isMove, Identifier, originalSourceId),
-                    new List<ISidecarProcessor>());
+                    SidecarProcessors.Create(source, destination));
                 transfer.TransferType = _transferType;
                 Transfers.Add(transfer);
             }
