@@ -567,6 +567,8 @@ namespace BusinessLogic.Engine
                     finishedTransfer.SourceNode.NotifyDone();
                 }
 
+                StartMetadataAndThumbnailJob(finishedTransfer);
+
                 // Chained transfers start once the destination they copy from is filled.
                 foreach (var cascadingTransfer in Transfers.OfType<ITransfer>().Where(transfer =>
                     transfer.TransferGroup.CascadingId == finishedTransfer.Identifier && transfer.Status == JobStatus.None).ToList())

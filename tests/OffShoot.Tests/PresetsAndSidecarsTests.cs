@@ -1,4 +1,6 @@
 using BusinessLogic.Engine;
+using FenleNex.Win.SharedDependencies.HermesController;
+using Newtonsoft.Json.Linq;
 using IBusinessLogic.Entities.Job;
 using IBusinessLogic.Entities.Nodes;
 using IBusinessLogic.Entities.Preset;
@@ -37,6 +39,8 @@ public class PresetsAndSidecarsTests : IDisposable
             SettingProvider.Instance.DeleteValue(iconik);
         }
         WorkFlowProvider.Instance.LoadWorkFlows();
+        // Hermes back to not set up, as the other tests find it.
+        HermesController.Instance.Initialize(null, Path.Combine(_root, "hermes-cache"), TimeSpan.FromSeconds(60), TimeSpan.FromSeconds(60));
         try { Directory.Delete(_root, true); } catch { }
     }
 
@@ -146,5 +150,57 @@ public class PresetsAndSidecarsTests : IDisposable
         Assert.Equal(DateTime.Now.ToString("MM"), (string)iconik["metadata_values"]["MM"]["field_values"][0]["value"]);
         // Only the listed extensions get an iconik sidecar.
         Assert.False(File.Exists(Path.Combine(copy, "sub", "A002.wav.json")));
+    }
+
+    private static JArray WaitForClipData(ITransfer transfer, LANRINIAEngineProvider engine)
+    {
+        var clips = (JArray)JObject.Parse(File.ReadAllText(transfer.TransferLogJson))["clips"];
+        var deadline = DateTime.Now.AddSeconds(60);
+        while ((engine.MetadatAndThumbnailJobsInProgressCount > 0 || clips.Any(clip => !File.Exists((string)clip["jsonLocation"]))) && DateTime.Now < deadline)
+        {
+            Thread.Sleep(50);
+        }
+        return clips;
+    }
+
+    /// <summary>
+    /// With media in the reports, the source's clips are indexed through Hermes; once copied, the
+    /// metadata and thumbnail job writes each clip's metadata JSON and asks Hermes (the stand-in)
+    /// for its still, named by the clip's id where the transfer's JSON log expects it.
+    /// </summary>
+    [Fact]
+    public void MetadataAndThumbnailJobWritesEachClipsMetadataAndAsksForItsThumbnail()
+    {
+        var hermes = Path.Combine(AppContext.BaseDirectory, "hermes.exe");
+        Assert.True(File.Exists(hermes));
+        HermesController.Instance.Initialize(hermes, Path.Combine(_root, "hermes-cache"), TimeSpan.FromSeconds(60), TimeSpan.FromSeconds(60));
+        Assert.True(SettingProvider.Instance.GetValue<bool>("ReportingMedia"));
+
+        var card = Card("CARD_M");
+        var destination = Folder("dst");
+        var source = _engine.HandleDroppedNode(_engine.Sources, null, new[] { card })[0];
+        _engine.HandleDroppedNode(_engine.Destinations, null, new[] { destination });
+        _engine.Transfer();
+        var transfer = TransferOne(source);
+        Assert.Equal(JobStatus.Completed, transfer.Status);
+
+        var clips = WaitForClipData(transfer, _engine);
+        Assert.Equal(0, _engine.MetadatAndThumbnailJobsInProgressCount);
+        Assert.Equal(new[] { "A001", "A002" }, clips.Select(clip => (string)clip["name"]).OrderBy(name => name));
+        foreach (var clip in clips)
+        {
+            var asset = Assert.Single((JArray)clip["assets"]);
+            Assert.Equal("verified", (string)asset["result"]);
+
+            // The metadata is that of the copy on the destination.
+            var metadata = JObject.Parse(File.ReadAllText((string)clip["jsonLocation"]));
+            var copy = Path.Combine(transfer.FinalDestinationRoot, (string)clip["name"] == "A001" ? "A001.mov" : Path.Combine("sub", "A002.wav"));
+            Assert.Equal(copy, (string)metadata["filePath"]);
+            Assert.Equal(new FileInfo(copy).Length, (long)metadata["metaData"]["fileSize"]);
+
+            // The still was asked for under the clip's id, where the log points.
+            Assert.Equal($"{(string)clip["id"]}_0.jpg", Path.GetFileName((string)clip["thumbnailLocation"]));
+            Assert.True(File.Exists((string)clip["thumbnailLocation"]));
+        }
     }
 }

@@ -260,7 +260,7 @@ namespace ExecutionLogic.Job
                                     // ProcessClip reports stills as file URIs. The thumbnail path
                                     // is turned into the same form, and the reported entries are
                                     // unescaped before the case-insensitive comparison.
-                                    var expectedThumbnailUri = $"file:///{clip.Thumbnail.Replace('\\', '/')}";
+                                    var expectedThumbnailUri = $"file:///{clip.Thumbnail.Replace('\\', '/').TrimStart('/')}";
                                     var thumbnailCreated = processed.Stills.Any(s => Uri.UnescapeDataString(s).Equals(expectedThumbnailUri, StringComparison.OrdinalIgnoreCase));
                                     // A missing expected thumbnail marks the job as completed with
                                     // errors. It does not stop the remaining clips.
@@ -299,8 +299,8 @@ namespace ExecutionLogic.Job
         private Dictionary<string, (AssetType Type, ClipFormat Format)> GetClipsFromTransferLogJson(TransferLogJson transferLogJson)
         {
             // Builds a lookup from each source asset path, with everything before its first
-            // backslash dropped, to that asset's type and its clip's format. For example
-            // "D:\Card\A001.mov" becomes the key "\Card\A001.mov". Paths without a backslash are
+            // path separator dropped, to that asset's type and its clip's format. For example
+            // "D:\Card\A001.mov" becomes the key "\Card\A001.mov". Paths without a separator are
             // skipped. Keys ignore case, and when two assets share a key the first one wins.
             return (_parsedClipsOnOriginalSource ?? Enumerable.Empty<HermesParsedClip>())
                 .SelectMany(
@@ -311,8 +311,8 @@ namespace ExecutionLogic.Job
                             Type = pa.Type,
                             Format = pc.Format,
                         }))
-                .Where(x => !string.IsNullOrEmpty(x.Path) && x.Path.Contains('\\'))
-                .GroupBy(x => x.Path.Substring(x.Path.IndexOf('\\')), StringComparer.OrdinalIgnoreCase)
+                .Where(x => !string.IsNullOrEmpty(x.Path) && x.Path.Contains(Path.DirectorySeparatorChar))
+                .GroupBy(x => x.Path.Substring(x.Path.IndexOf(Path.DirectorySeparatorChar)), StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(
                     g => g.Key,
                     g => (g.First().Type, g.First().Format),
@@ -336,7 +336,7 @@ namespace ExecutionLogic.Job
                     parsedAssetLookup.TryGetValue(asset.Source?.Path ?? string.Empty, out var info);
                     return new ClipAsset()
                     {
-                        Path = Path.Combine(this.SourceNode.Storage.RootPath, asset.Destination.Path.TrimStart('\\')),
+                        Path = Path.Combine(this.SourceNode.Storage.RootPath, asset.Destination.Path.TrimStart(Path.DirectorySeparatorChar)),
                         Type = info.Type
                     };
                 }).ToList()
@@ -406,7 +406,9 @@ namespace ExecutionLogic.Job
         {
             public Guid Id { get; set; }
             public string Name { get; set; }
+            [JsonProperty("jsonLocation")]
             public string Metadata { get; set; }
+            [JsonProperty("thumbnailLocation")]
             public string Thumbnail { get; set; }
             public Asset[] Assets { get; set; }
         }
@@ -415,6 +417,7 @@ namespace ExecutionLogic.Job
         {
             public AssetFile Source { get; set; }
             public AssetFile Destination { get; set; }
+            [JsonProperty("result")]
             public string Status { get; set; }
         }
 

@@ -15,8 +15,10 @@ using IBusinessLogic.Entities.Process;
 using IBusinessLogic.Entities.Review;
 using IBusinessLogic.Entities.WorkFlow;
 using log4net;
+using OffShootSettings;
 using Resources.Types;
 using ExecutionLogic.Sidecar;
+using FenleNex.Win.SharedDependencies.HermesController;
 using FenleNex.Win.SharedDependencies.HermesController.DirectoryParser;
 using FenleNex.Win.SharedDependencies.MHL;
 using FenleNex.Win.SharedDependencies.Utilities.ExtendedClasses;
@@ -262,6 +264,13 @@ namespace ExecutionLogic.Job
             // Hashes of files already listed in an MHL on the source save their re-read.
             IOLogic.EnhanceProcessListWithExistingHashTypes(mhlController.FileHashes, ListWithSize.ProcessList, SourceNode.WorkFlow.HashType);
             _ascMhlScopes = mhlController.Scopes;
+
+            // The clips of the source, for the media reports: their metadata and stills are
+            // extracted once the copy is done (a chained group takes those of its feeding group).
+            if (Clips.Count == 0 && SettingProvider.Instance.GetValue<bool>("ReportingMedia"))
+            {
+                Clips = HermesController.Instance.IndexPaths(SourceNode.Paths, cancellationToken: _transferTokenSource.Token).GetAwaiter().GetResult();
+            }
 
             if (ListWithSize.ContentDate.HasValue)
             {
