@@ -203,4 +203,102 @@ public class PresetsAndSidecarsTests : IDisposable
             Assert.True(File.Exists((string)clip["thumbnailLocation"]));
         }
     }
+
+    /// <summary>
+    /// The presets folder as the provider loads it: a preset of the first file format (no
+    /// version) is upgraded and written back, an unreadable file is skipped without stopping the
+    /// others, and an unnamed preset takes its file's name.
+    /// </summary>
+    [Fact]
+    public void PresetsFolderUpgradesOldFilesSkipsUnreadableOnesAndNamesUnnamedPresets()
+    {
+        var presets = Folder("presets");
+        File.WriteAllText(Path.Combine(presets, "Old.hedge"), "[{\"folderPattern\":\"{Source Name}_old\",\"renamePattern\":\"{File Name}\",\"labelPattern\":\"\"}]");
+        File.WriteAllText(Path.Combine(presets, "Broken.hedge"), "this is no preset");
+        File.WriteAllText(Path.Combine(presets, "Two.offshoot"),
+            "[{\"version\":\"1.0\",\"name\":\"Day\",\"folderPattern\":\"{Source Name}\",\"renamePattern\":\"{File Name}\",\"labelPattern\":\"\"}," +
+            "{\"version\":\"1.0\",\"folderPattern\":\"{Source Name}_two\",\"renamePattern\":\"{File Name}\",\"labelPattern\":\"\"}]");
+        SettingProvider.Instance.SetValue("PresetsLocation", presets);
+
+        var provider = WorkFlowProvider.Instance;
+        provider.LoadWorkFlows("Old");
+
+        Assert.Equal(new[] { "Day", "Old", "Two - 0" }, provider.Presets.Select(preset => preset.Name).ToArray());
+        Assert.Equal("Old", provider.SelectedPreset.Name);
+        Assert.Equal("{Source Name}_old", provider.SelectedPreset.FolderFormat);
+        Assert.Equal("{Source Name}_two", provider.Presets.Single(preset => preset.Name == "Two - 0").FolderFormat);
+        // The upgraded file now carries the current format's version.
+        Assert.Equal("1.0", (string)JArray.Parse(File.ReadAllText(Path.Combine(presets, "Old.hedge")))[0]["version"]);
+        Assert.Equal("this is no preset", File.ReadAllText(Path.Combine(presets, "Broken.hedge")));
+    }
+
+    /// <summary>
+    /// Iconik sidecars go only to the destinations the iconik settings name; MHL sidecars need the
+    /// logs on as well.
+    /// </summary>
+    [Fact]
+    public void SidecarsFollowTheIconikDestinationsAndTheLogSetting()
+    {
+        SettingProvider.Instance.SetValue("SidecarMHL", true);
+        SettingProvider.Instance.SetValue("LogEnabled", false);
+        SettingProvider.Instance.SetValue("IconikEnabled", true);
+        SettingProvider.Instance.SetValue("IconikElements", "{YYYY}");
+        SettingProvider.Instance.SetValue("IconikDestinations", "ingest");
+        try
+        {
+            var card = Card("CARD_D");
+            var ingest = Folder("ingest_raid");
+            var backup = Folder("backup");
+            var source = _engine.HandleDroppedNode(_engine.Sources, null, new[] { card })[0];
+            _engine.HandleDroppedNode(_engine.Destinations, null, new[] { ingest });
+            _engine.HandleDroppedNode(_engine.Destinations, null, new[] { backup });
+            _engine.Transfer();
+
+            var deadline = DateTime.Now.AddSeconds(60);
+            List<ITransfer> transfers;
+            do
+            {
+                Thread.Sleep(50);
+                transfers = _engine.Transfers.OfType<ITransfer>().Where(transfer => transfer.SourceNode.Identifier == source.Identifier).ToList();
+            }
+            while ((transfers.Count < 2 || transfers.Any(transfer => transfer.EndTime == null)) && DateTime.Now < deadline);
+            Assert.Equal(2, transfers.Count);
+            Assert.All(transfers, transfer => Assert.Equal(JobStatus.Completed, transfer.Status));
+
+            var ingestCopy = Path.Combine(ingest, "CARD_D");
+            var backupCopy = Path.Combine(backup, "CARD_D");
+            // No extensions named: every file of the named destination gets one.
+            Assert.True(File.Exists(Path.Combine(ingestCopy, "A001.mov.json")));
+            Assert.True(File.Exists(Path.Combine(ingestCopy, "sub", "A002.wav.json")));
+            Assert.Empty(Directory.GetFiles(backupCopy, "*.json", SearchOption.AllDirectories));
+            Assert.Empty(Directory.GetFiles(_root, "*.mhl", SearchOption.AllDirectories));
+        }
+        finally
+        {
+            SettingProvider.Instance.SetValue("LogEnabled", true);
+        }
+    }
+
+    /// <summary>
+    /// Without the Hermes tool the copy goes on: no clips are found, the JSON log lists the files
+    /// alone and no metadata job is started.
+    /// </summary>
+    [Fact]
+    public void WithoutHermesTheTransferCompletesWithoutClipsOrMetadataJob()
+    {
+        HermesController.Instance.Initialize(Path.Combine(_root, "no-hermes.exe"), Path.Combine(_root, "hermes-cache"), TimeSpan.FromSeconds(60), TimeSpan.FromSeconds(60));
+
+        var card = Card("CARD_N");
+        var source = _engine.HandleDroppedNode(_engine.Sources, null, new[] { card })[0];
+        _engine.HandleDroppedNode(_engine.Destinations, null, new[] { Folder("dst") });
+        _engine.Transfer();
+        var transfer = TransferOne(source);
+
+        Assert.Equal(JobStatus.Completed, transfer.Status);
+        var log = JObject.Parse(File.ReadAllText(transfer.TransferLogJson));
+        Assert.Empty((JArray)log["clips"]);
+        Assert.Equal(2, ((JArray)log["files"]).Count);
+        Thread.Sleep(200);
+        Assert.Equal(0, _engine.MetadatAndThumbnailJobsInProgressCount);
+    }
 }
