@@ -44,7 +44,7 @@ namespace MediaEngine
         /// <summary>
         /// Any clipLimit below 0 means no limit. Returns null when cancelled.
         /// </summary>
-        public static IReport BuildMediaQueue(string[] paths, IReadOnlyList<IBlackList> blackListFilters, IFilterRule[] filterRules, CancellationToken token, int clipLimit)
+        public static IReport BuildMediaQueue(string[] paths, IReadOnlyList<IBlackList> blackListFilters, IFilterRule[] filterRules, CancellationToken token, int clipLimit = -1)
         {
             IReport report = new Report();
             try

@@ -45,7 +45,7 @@ namespace MediaEngine
 
 		public bool MediaEngineInstalled
 		{
-			get { return FileFolderHelper.FileOrFolderExists(SettingProvider.ExecutablePath + "\\" + Constants.MEDIAENGINE_LOCATION); }
+			get { return FileFolderHelper.FileOrFolderExists(SettingProvider.ExecutablePath + Path.DirectorySeparatorChar + Constants.MEDIAENGINE_LOCATION); }
 		}
 
 		private InitializationState _initializationState;
@@ -114,7 +114,7 @@ namespace MediaEngine
 			{
 				// The full executable path is compared so that engines with the same process name
 				// from other locations are left running.
-				if (mediaEngine.MainModule != null && mediaEngine.MainModule.FileName.Equals(SettingProvider.ExecutablePath + "\\" + Constants.MEDIAENGINE_LOCATION, StringComparison.InvariantCultureIgnoreCase))
+				if (mediaEngine.MainModule != null && mediaEngine.MainModule.FileName.Equals(SettingProvider.ExecutablePath + Path.DirectorySeparatorChar + Constants.MEDIAENGINE_LOCATION, StringComparison.InvariantCultureIgnoreCase))
 				{
 					QuitProcess(mediaEngine);
 				}
@@ -158,7 +158,7 @@ namespace MediaEngine
 				_statusUrl = string.Format(Constants.MEDIAENGINE_URL_STATUS, _port + attempt);
 
 				_mediaEngineProcess = new Process();
-				_mediaEngineProcess.StartInfo.FileName = SettingProvider.ExecutablePath + "\\" + Constants.MEDIAENGINE_LOCATION;
+				_mediaEngineProcess.StartInfo.FileName = SettingProvider.ExecutablePath + Path.DirectorySeparatorChar + Constants.MEDIAENGINE_LOCATION;
 				var debug = DebugLoggingEnabled || SettingProvider.Instance.GetValue<bool>("DebugLoggingEnabled") ? Constants.MEDIAENGINE_DEBUG : string.Empty;
 				_mediaEngineProcess.StartInfo.Arguments = string.Format(Constants.MEDIAENGINE_ARGUMENTS, debug, _port + attempt, "<MEDIA_ENGINE_LICENSE_KEY>", SettingProvider.OffShootApplicationDataFolder.Replace('\\', '/'));
 				if (SettingProvider.Instance.GetValue<bool>("MediaEngineClearCache"))

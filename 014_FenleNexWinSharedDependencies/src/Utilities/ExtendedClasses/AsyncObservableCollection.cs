@@ -130,6 +130,29 @@ namespace FenleNex.Win.SharedDependencies.Utilities.ExtendedClasses
         }
 
         /// <summary>
+        /// Replaces the items from index on with the given items, one for one; items past the end
+        /// are added.
+        /// </summary>
+        public void ReplaceRange(int index, IEnumerable<T> items)
+        {
+            lock (_lock)
+            {
+                foreach (var item in items.ToList())
+                {
+                    if (index < Count)
+                    {
+                        this[index++] = item;
+                    }
+                    else
+                    {
+                        Add(item);
+                        index++;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
         /// Replaces the whole content with the given items.
         /// </summary>
         public void ReplaceAll(IEnumerable<T> items)

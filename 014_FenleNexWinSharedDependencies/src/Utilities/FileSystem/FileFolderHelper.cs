@@ -55,6 +55,42 @@ namespace FenleNex.Win.SharedDependencies.Utilities.FileSystem
                 StringComparison.OrdinalIgnoreCase);
         }
 
+        /// <summary>
+        /// The path as a file URI, e.g. "file:///D:/Card/A001.mov".
+        /// </summary>
+        public static string ConvertToFileUriString(string path)
+        {
+            return new Uri(Path.GetFullPath(path)).AbsoluteUri;
+        }
+
+        /// <summary>
+        /// Deletes what a folder holds, and the folder itself when asked; a missing folder is left
+        /// as it is.
+        /// </summary>
+        public static void ClearFolder(string path, bool deleteFolder)
+        {
+            if (!Directory.Exists(path))
+            {
+                return;
+            }
+
+            if (deleteFolder)
+            {
+                Directory.Delete(path, true);
+                return;
+            }
+
+            foreach (var file in Directory.GetFiles(path))
+            {
+                File.Delete(file);
+            }
+
+            foreach (var directory in Directory.GetDirectories(path))
+            {
+                Directory.Delete(directory, true);
+            }
+        }
+
         public static bool CreateFolderIfNotExists(string path)
         {
             if (Directory.Exists(path))

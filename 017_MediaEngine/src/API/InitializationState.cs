@@ -1,0 +1,10 @@
+namespace MediaEngine.API
+{
+    public enum InitializationState
+    {
+        IDLE,
+        INITIALIZING,
+        INITIALIZED,
+        ERROR
+    }
+}
