@@ -13,16 +13,16 @@ namespace OffShoot.Tests;
 
 /// <summary>
 /// Presets and workflows, the sidecars a transfer writes, and the metadata and thumbnail job,
-/// each through the engine as the program joins them. The engine and the workflow provider are
-/// one instance each: these tests run in the engine's collection and leave no preset selected.
+/// each through the engine as the program joins them. The engine, the workflow provider and Hermes
+/// are one instance each: the tests run apart from the engine's others and leave no preset
+/// selected and Hermes not set up.
 /// </summary>
-[Collection("Engine")]
-public class PresetsAndSidecarsTests : IDisposable
+public abstract class PresetsAndSidecarsTestsBase : IDisposable
 {
-    private readonly string _root = Path.Combine(Path.GetTempPath(), "offshoot-presets-" + Guid.NewGuid().ToString("N"));
-    private readonly LANRINIAEngineProvider _engine = LANRINIAEngineProvider.Instance;
+    protected readonly string _root = Path.Combine(Path.GetTempPath(), "offshoot-presets-" + Guid.NewGuid().ToString("N"));
+    protected readonly LANRINIAEngineProvider _engine = LANRINIAEngineProvider.Instance;
 
-    public PresetsAndSidecarsTests()
+    protected PresetsAndSidecarsTestsBase()
     {
         Directory.CreateDirectory(_root);
         _engine.ResetNodes();
@@ -34,24 +34,24 @@ public class PresetsAndSidecarsTests : IDisposable
         // Back to no presets: the provider then selects the default workflow from the settings.
         SettingProvider.Instance.DeleteValue("PresetsLocation");
         SettingProvider.Instance.SetValue("SidecarMHL", false);
-        foreach (var iconik in new[] { "IconikEnabled", "IconikElements", "IconikExtensions", "IconikDestinations" })
-        {
-            SettingProvider.Instance.DeleteValue(iconik);
-        }
+        SettingProvider.Instance.SetValue("IconikEnabled", false);
+        SettingProvider.Instance.SetValue("IconikExtensions", string.Empty);
+        SettingProvider.Instance.SetValue("IconikDestinations", string.Empty);
+        SettingProvider.Instance.DeleteValue("IconikElements");
         WorkFlowProvider.Instance.LoadWorkFlows();
         // Hermes back to not set up, as the other tests find it.
         HermesController.Instance.Initialize(null, Path.Combine(_root, "hermes-cache"), TimeSpan.FromSeconds(60), TimeSpan.FromSeconds(60));
         try { Directory.Delete(_root, true); } catch { }
     }
 
-    private string Folder(params string[] parts)
+    protected string Folder(params string[] parts)
     {
         var path = Path.Combine(new[] { _root }.Concat(parts).ToArray());
         Directory.CreateDirectory(path);
         return path;
     }
 
-    private string Card(string name)
+    protected string Card(string name)
     {
         var card = Folder(name);
         File.WriteAllBytes(Path.Combine(card, "A001.mov"), Enumerable.Range(0, 200_000).Select(i => (byte)(i * 7)).ToArray());
@@ -60,7 +60,7 @@ public class PresetsAndSidecarsTests : IDisposable
         return card;
     }
 
-    private ITransfer TransferOne(Node source)
+    protected ITransfer TransferOne(Node source)
     {
         var deadline = DateTime.Now.AddSeconds(60);
         List<ITransfer> transfers;
@@ -73,7 +73,14 @@ public class PresetsAndSidecarsTests : IDisposable
 
         return Assert.Single(transfers);
     }
+}
 
+/// <summary>
+/// Presets and sidecars through the engine, in the engine's collection.
+/// </summary>
+[Collection("Engine")]
+public class PresetsAndSidecarsTests : PresetsAndSidecarsTestsBase
+{
     /// <summary>
     /// A preset the settings save is a file in the presets folder; loaded back and selected, its
     /// folder format (date and label variables) names the folder the transfer copies into.
@@ -152,58 +159,6 @@ public class PresetsAndSidecarsTests : IDisposable
         Assert.False(File.Exists(Path.Combine(copy, "sub", "A002.wav.json")));
     }
 
-    private static JArray WaitForClipData(ITransfer transfer, LANRINIAEngineProvider engine)
-    {
-        var clips = (JArray)JObject.Parse(File.ReadAllText(transfer.TransferLogJson))["clips"];
-        var deadline = DateTime.Now.AddSeconds(60);
-        while ((engine.MetadatAndThumbnailJobsInProgressCount > 0 || clips.Any(clip => !File.Exists((string)clip["jsonLocation"]))) && DateTime.Now < deadline)
-        {
-            Thread.Sleep(50);
-        }
-        return clips;
-    }
-
-    /// <summary>
-    /// With media in the reports, the source's clips are indexed through Hermes; once copied, the
-    /// metadata and thumbnail job writes each clip's metadata JSON and asks Hermes (the stand-in)
-    /// for its still, named by the clip's id where the transfer's JSON log expects it.
-    /// </summary>
-    [Fact]
-    public void MetadataAndThumbnailJobWritesEachClipsMetadataAndAsksForItsThumbnail()
-    {
-        var hermes = Path.Combine(AppContext.BaseDirectory, "hermes.exe");
-        Assert.True(File.Exists(hermes));
-        HermesController.Instance.Initialize(hermes, Path.Combine(_root, "hermes-cache"), TimeSpan.FromSeconds(60), TimeSpan.FromSeconds(60));
-        Assert.True(SettingProvider.Instance.GetValue<bool>("ReportingMedia"));
-
-        var card = Card("CARD_M");
-        var destination = Folder("dst");
-        var source = _engine.HandleDroppedNode(_engine.Sources, null, new[] { card })[0];
-        _engine.HandleDroppedNode(_engine.Destinations, null, new[] { destination });
-        _engine.Transfer();
-        var transfer = TransferOne(source);
-        Assert.Equal(JobStatus.Completed, transfer.Status);
-
-        var clips = WaitForClipData(transfer, _engine);
-        Assert.Equal(0, _engine.MetadatAndThumbnailJobsInProgressCount);
-        Assert.Equal(new[] { "A001", "A002" }, clips.Select(clip => (string)clip["name"]).OrderBy(name => name));
-        foreach (var clip in clips)
-        {
-            var asset = Assert.Single((JArray)clip["assets"]);
-            Assert.Equal("verified", (string)asset["result"]);
-
-            // The metadata is that of the copy on the destination.
-            var metadata = JObject.Parse(File.ReadAllText((string)clip["jsonLocation"]));
-            var copy = Path.Combine(transfer.FinalDestinationRoot, (string)clip["name"] == "A001" ? "A001.mov" : Path.Combine("sub", "A002.wav"));
-            Assert.Equal(copy, (string)metadata["filePath"]);
-            Assert.Equal(new FileInfo(copy).Length, (long)metadata["metaData"]["fileSize"]);
-
-            // The still was asked for under the clip's id, where the log points.
-            Assert.Equal($"{(string)clip["id"]}_0.jpg", Path.GetFileName((string)clip["thumbnailLocation"]));
-            Assert.True(File.Exists((string)clip["thumbnailLocation"]));
-        }
-    }
-
     /// <summary>
     /// The presets folder as the provider loads it: a preset of the first file format (no
     /// version) is upgraded and written back, an unreadable file is skipped without stopping the
@@ -276,6 +231,67 @@ public class PresetsAndSidecarsTests : IDisposable
         finally
         {
             SettingProvider.Instance.SetValue("LogEnabled", true);
+        }
+    }
+}
+
+/// <summary>
+/// The metadata and thumbnail job through the engine. It starts the Hermes stand-in, so it runs
+/// outside the parallel collections (the service tests' pipe timing does not stand processes
+/// started beside it), and so also apart from the engine's collection.
+/// </summary>
+[Collection("Outside processes")]
+public class MetadataAndThumbnailTests : PresetsAndSidecarsTestsBase
+{
+    private static JArray WaitForClipData(ITransfer transfer, LANRINIAEngineProvider engine)
+    {
+        var clips = (JArray)JObject.Parse(File.ReadAllText(transfer.TransferLogJson))["clips"];
+        var deadline = DateTime.Now.AddSeconds(60);
+        while ((engine.MetadatAndThumbnailJobsInProgressCount > 0 || clips.Any(clip => !File.Exists((string)clip["jsonLocation"]))) && DateTime.Now < deadline)
+        {
+            Thread.Sleep(50);
+        }
+        return clips;
+    }
+
+    /// <summary>
+    /// With media in the reports, the source's clips are indexed through Hermes; once copied, the
+    /// metadata and thumbnail job writes each clip's metadata JSON and asks Hermes (the stand-in)
+    /// for its still, named by the clip's id where the transfer's JSON log expects it.
+    /// </summary>
+    [Fact]
+    public void MetadataAndThumbnailJobWritesEachClipsMetadataAndAsksForItsThumbnail()
+    {
+        var hermes = Path.Combine(AppContext.BaseDirectory, "hermes.exe");
+        Assert.True(File.Exists(hermes));
+        HermesController.Instance.Initialize(hermes, Path.Combine(_root, "hermes-cache"), TimeSpan.FromSeconds(60), TimeSpan.FromSeconds(60));
+        Assert.True(SettingProvider.Instance.GetValue<bool>("ReportingMedia"));
+
+        var card = Card("CARD_M");
+        var destination = Folder("dst");
+        var source = _engine.HandleDroppedNode(_engine.Sources, null, new[] { card })[0];
+        _engine.HandleDroppedNode(_engine.Destinations, null, new[] { destination });
+        _engine.Transfer();
+        var transfer = TransferOne(source);
+        Assert.Equal(JobStatus.Completed, transfer.Status);
+
+        var clips = WaitForClipData(transfer, _engine);
+        Assert.Equal(0, _engine.MetadatAndThumbnailJobsInProgressCount);
+        Assert.Equal(new[] { "A001", "A002" }, clips.Select(clip => (string)clip["name"]).OrderBy(name => name));
+        foreach (var clip in clips)
+        {
+            var asset = Assert.Single((JArray)clip["assets"]);
+            Assert.Equal("verified", (string)asset["result"]);
+
+            // The metadata is that of the copy on the destination.
+            var metadata = JObject.Parse(File.ReadAllText((string)clip["jsonLocation"]));
+            var copy = Path.Combine(transfer.FinalDestinationRoot, (string)clip["name"] == "A001" ? "A001.mov" : Path.Combine("sub", "A002.wav"));
+            Assert.Equal(copy, (string)metadata["filePath"]);
+            Assert.Equal(new FileInfo(copy).Length, (long)metadata["metaData"]["fileSize"]);
+
+            // The still was asked for under the clip's id, where the log points.
+            Assert.Equal($"{(string)clip["id"]}_0.jpg", Path.GetFileName((string)clip["thumbnailLocation"]));
+            Assert.True(File.Exists((string)clip["thumbnailLocation"]));
         }
     }
 
