@@ -3,11 +3,11 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 
-namespace RalvaRel.Review;
+namespace OffShoot.Review;
 
 internal static class ReviewHelper
 {
-    public static void FocusFirstReviewField(ItemsControl control)
+    public static void FocusFirstInvalidReviewField(ItemsControl control)
     {
         var focusSet = false;
         EnumerateVisualTreeItemsControl(control, ref focusSet);
