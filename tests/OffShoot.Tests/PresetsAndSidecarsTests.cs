@@ -188,7 +188,7 @@ public class PresetsAndSidecarsTests : PresetsAndSidecarsTestsBase
     }
 
     /// <summary>
-    /// Iconik sidecars go only to the destinations the iconik settings name; MHL sidecars need the
+    /// Iconik sidecars go only to the destinations the iconik settings' patterns match; MHL sidecars need the
     /// logs on as well.
     /// </summary>
     [Fact]
@@ -198,7 +198,7 @@ public class PresetsAndSidecarsTests : PresetsAndSidecarsTestsBase
         SettingProvider.Instance.SetValue("LogEnabled", false);
         SettingProvider.Instance.SetValue("IconikEnabled", true);
         SettingProvider.Instance.SetValue("IconikElements", "{YYYY}");
-        SettingProvider.Instance.SetValue("IconikDestinations", "ingest");
+        SettingProvider.Instance.SetValue("IconikDestinations", "*ingest*");
         try
         {
             var card = Card("CARD_D");

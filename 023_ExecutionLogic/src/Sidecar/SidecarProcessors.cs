@@ -6,13 +6,14 @@ using IBusinessLogic.Entities.Nodes;
 using IBusinessLogic.Entities.Process;
 using IBusinessLogic.Entities.WorkFlow;
 using OffShootSettings;
+using FenleNex.Win.SharedDependencies.Utilities.FileSystem;
 
 namespace ExecutionLogic.Sidecar
 {
     /// <summary>
     /// The sidecar processors of one transfer: the MHL sidecar when the workflow creates them, the
     /// iconik sidecar when the workflow (its preset) or the iconik settings name iconik elements
-    /// and the destination is one of the iconik destinations (all when none are named).
+    /// and the destination matches one of the iconik destination patterns (all when none are named).
     /// </summary>
     public static class SidecarProcessors
     {
@@ -43,9 +44,9 @@ namespace ExecutionLogic.Sidecar
                 var extensions = workFlow.IconikSidecarExtensions?.Length > 0 ? workFlow.IconikSidecarExtensions
                     : iconikEnabled ? Split(SettingProvider.Instance.GetValue<string>("IconikExtensions")) : Array.Empty<string>();
 
-                if (destinations.Length == 0 || destinations.Any(match =>
-                    (destination.Path ?? string.Empty).Contains(match, StringComparison.InvariantCultureIgnoreCase) ||
-                    (destination.DisplayLabel ?? string.Empty).Contains(match, StringComparison.InvariantCultureIgnoreCase)))
+                // The destination matches by its path, storage name or volume name (wildcards, as the
+                // checkpoint's search pattern).
+                if (destinations.Length == 0 || destination.Path.MatchesSearchPattern(destination.Storage.Name, destination.Storage.VolumeName, string.Join(";", destinations)))
                 {
                     var iconikParameters = workFlow.MapToIconikParameters(settingsElements, source.CalculatedLabel, source.CreationTime, workFlow.Incrementer);
                     sidecarProcessors.Add(new IconikSidecarProcessor(iconikParameters, extensions));
