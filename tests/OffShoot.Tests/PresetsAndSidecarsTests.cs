@@ -162,7 +162,8 @@ public class PresetsAndSidecarsTests : PresetsAndSidecarsTestsBase
     /// <summary>
     /// The presets folder as the provider loads it: a preset of the first file format (no
     /// version) is upgraded and written back, an unreadable file is skipped without stopping the
-    /// others, and an unnamed preset takes its file's name.
+    /// others, an unnamed preset takes its file's name, and a preset with a source review (Pro)
+    /// is not offered without the Pro option.
     /// </summary>
     [Fact]
     public void PresetsFolderUpgradesOldFilesSkipsUnreadableOnesAndNamesUnnamedPresets()
@@ -173,7 +174,13 @@ public class PresetsAndSidecarsTests : PresetsAndSidecarsTestsBase
         File.WriteAllText(Path.Combine(presets, "Two.offshoot"),
             "[{\"version\":\"1.0\",\"name\":\"Day\",\"folderPattern\":\"{Source Name}\",\"renamePattern\":\"{File Name}\",\"labelPattern\":\"\"}," +
             "{\"version\":\"1.0\",\"folderPattern\":\"{Source Name}_two\",\"renamePattern\":\"{File Name}\",\"labelPattern\":\"\"}]");
+        // A source review is a Pro option: unlicensed, as here, such a preset is not offered.
+        File.WriteAllText(Path.Combine(presets, "Review.hedge"),
+            "[{\"version\":\"1.0\",\"name\":\"Review\",\"folderPattern\":\"{Camera}\",\"renamePattern\":\"{File Name}\",\"labelPattern\":\"\"," +
+            "\"sourceReviewElements\":[{\"name\":\"{Camera}\",\"type\":\"text\",\"defaultValue\":\"A\"}]}]");
         SettingProvider.Instance.SetValue("PresetsLocation", presets);
+        Assert.False(SettingProvider.Instance.AllowProOption);
+        Assert.Equal(4, PresetHelper.LoadPresets(presets).Count);
 
         var provider = WorkFlowProvider.Instance;
         provider.LoadWorkFlows("Old");
