@@ -571,6 +571,8 @@ namespace BusinessLogic.Engine
                         sourceNode.Transferred = true;
                 }
 
+                StartMetadataAndThumbnailJob(finishedTransfer);
+
                 // Chained transfers start once the destination they copy from is filled.
                 foreach (var cascadingTransfer in Transfers.OfType<ITransfer>().Where(transfer =>
                     transfer.TransferGroup.CascadingId == finishedTransfer.Identifier && transfer.Status == JobStatus.None).ToList())
@@ -667,6 +669,7 @@ namespace BusinessLogic.Engine
             {
                 AddDrive(driveInfo.RootDirectory.FullName, false);
             }
+            LoadUNCDrives();
 
             StartDriveDetectorThread();
             DrivesLoaded = true;
@@ -674,7 +677,7 @@ namespace BusinessLogic.Engine
 
         private void AddDrive(string rootPath, bool isNew)
         {
-            if (ConnectedStorage.Any(storage => storage.Name.Equals(rootPath, StringComparison.OrdinalIgnoreCase)))
+            if (ConnectedStorage.Any(storage => storage is Drive && storage.RootPath.TrimEnd(Path.DirectorySeparatorChar).Equals(rootPath.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase)))
             {
                 return;
             }
@@ -683,7 +686,10 @@ namespace BusinessLogic.Engine
             {
                 var drive = new Drive(rootPath, isNew);
                 ConnectedStorage.Add(drive);
-                AddNodeToList(Unused, new Node(drive, new[] { drive.Name }));
+                if (!IsStorageHidden(drive))
+                {
+                    AddNodeToList(Unused, new Node(drive, new[] { drive.Name }));
+                }
                 NotifyPropertyChanged(nameof(HasNewDrives));
             }
             catch (Exception exception)
@@ -770,16 +776,6 @@ namespace BusinessLogic.Engine
                     }
                 }
             }
-        }
-
-        /// <summary>
-        /// Brings the connected buckets in line with the stored ones. No store of buckets is part
-        /// of this code, so only the connected buckets are kept as they are.
-        /// </summary>
-        public Task UpdateS3Buckets()
-        {
-            _logger.Info($"S3 buckets connected: {ConnectedStorage.Count(storage => storage is Bucket)}");
-            return Task.CompletedTask;
         }
 
         /// <summary>

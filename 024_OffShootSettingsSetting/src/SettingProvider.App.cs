@@ -68,8 +68,8 @@ namespace OffShootSettings
         private const string LEGACY_ROAMING_FOLDER = "Hedge";
 
         /// <summary>
-        /// Recent folders and UNC paths are each kept as one registry string, entries separated by this character
-        /// (which no Windows path holds). The newest recent folder comes first.
+        /// Recent folders are kept as one registry string, entries separated by this character (which no Windows
+        /// path holds). The newest recent folder comes first.
         /// </summary>
         private const char LIST_SEPARATOR = '|';
 
@@ -81,11 +81,6 @@ namespace OffShootSettings
         /// The store, where licences are bought, extended and their activations managed.
         /// </summary>
         public const string STORE_HOME = "https://store.vendor.example";
-
-        /// <summary>
-        /// The Hermes program (clip metadata and thumbnails), shipped beside the executable.
-        /// </summary>
-        public static string HermesPath => Path.Combine(ExecutablePath, "Hermes", OperatingSystem.IsWindows() ? "hermes.exe" : "hermes");
 
         /// <summary>
         /// The automation URL of a command, e.g. "offshoot://quit".
@@ -178,25 +173,6 @@ namespace OffShootSettings
             recent.RemoveAll(entry => entry.Equals(path, StringComparison.OrdinalIgnoreCase));
             recent.Insert(0, path);
             SetValue(key, string.Join(LIST_SEPARATOR, recent.Take(MAX_RECENT_FOLDERS)));
-        }
-
-        #endregion
-
-        #region UNC paths
-
-        /// <summary>
-        /// Forgets a network (UNC) path, so it is no longer offered as a storage.
-        /// </summary>
-        public void RemoveUNCPath(string path)
-        {
-            var paths = ReadList("UNCPaths");
-            if (paths.RemoveAll(entry => entry.Equals(path, StringComparison.OrdinalIgnoreCase)) == 0)
-                return;
-
-            if (paths.Count == 0)
-                DeleteValue("UNCPaths");
-            else
-                SetValue("UNCPaths", string.Join(LIST_SEPARATOR, paths));
         }
 
         #endregion

@@ -994,7 +994,7 @@ namespace OffShoot
         void MapNetworkDriveClick(object sender, RoutedEventArgs e)
         {
             string freeDriveLetter;
-            if ((freeDriveLetter = NetworkPathHelper.GetFirstFreeDriveLetter()) != null)
+            if ((freeDriveLetter = FenleNex.Win.SharedDependencies.Utilities.Volumes.NetworkPathHelper.GetFirstFreeDriveLetter()) != null)
             {
                 NetworkPathHelper.MapNetworkDrive(freeDriveLetter, (DataContext as Node).Storage.RootPath);
             }

@@ -41,13 +41,19 @@ namespace FenleNex.Win.SharedDependencies.Utilities.FileSystem
         }
 
         /// <summary>
-        /// True when the path is the root of its volume (e.g. "E:\" or "/").
+        /// True when the path is the root of its volume (e.g. "E:\" or "/"; off Windows also a mount
+        /// point such as "/media/card").
         /// </summary>
         public static bool IsDiskRoot(string path)
         {
             if (string.IsNullOrEmpty(path))
             {
                 return false;
+            }
+
+            if (!OperatingSystem.IsWindows() && DriveInfo.GetDrives().Any(drive => drive.Name == Path.TrimEndingDirectorySeparator(path)))
+            {
+                return true;
             }
 
             var root = Path.GetPathRoot(path);
@@ -57,11 +63,47 @@ namespace FenleNex.Win.SharedDependencies.Utilities.FileSystem
                 StringComparison.OrdinalIgnoreCase);
         }
 
+        /// <summary>
+        /// The path as a file URI, e.g. "file:///D:/Card/A001.mov".
+        /// </summary>
+        public static string ConvertToFileUriString(string path)
+        {
+            return new Uri(Path.GetFullPath(path)).AbsoluteUri;
+        }
+
+        /// <summary>
+        /// Deletes what a folder holds, and the folder itself when asked; a missing folder is left
+        /// as it is.
+        /// </summary>
+        public static void ClearFolder(string path, bool deleteFolder)
+        {
+            if (!Directory.Exists(path))
+            {
+                return;
+            }
+
+            if (deleteFolder)
+            {
+                Directory.Delete(path, true);
+                return;
+            }
+
+            foreach (var file in Directory.GetFiles(path))
+            {
+                File.Delete(file);
+            }
+
+            foreach (var directory in Directory.GetDirectories(path))
+            {
+                Directory.Delete(directory, true);
+            }
+        }
+
         public static bool CreateFolderIfNotExists(string path)
         {
             if (Directory.Exists(path))
             {
-                return false;
+                return true;
             }
 
             Directory.CreateDirectory(path);

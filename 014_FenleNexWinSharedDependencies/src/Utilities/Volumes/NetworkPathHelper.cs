@@ -52,36 +52,36 @@ namespace FenleNex.Win.SharedDependencies.Utilities.Volumes
         }
 
         /// <summary>
-        /// The first drive letter from D: on that no drive uses, e.g. "G:"; null when all are taken.
+        /// Maps the network path to the drive letter ("net use X: \\server\share").
         /// </summary>
-        public static string GetFirstFreeDriveLetter()
-        {
-            var usedLetters = DriveInfo.GetDrives().Select(drive => char.ToUpperInvariant(drive.Name[0])).ToHashSet();
-            for (var letter = 'D'; letter <= 'Z'; letter++)
-            {
-                if (!usedLetters.Contains(letter))
-                {
-                    return letter + ":";
-                }
-            }
-
-            return null;
-        }
-
-        /// <summary>
-        /// Maps the network share (UNC path) to the drive letter ("net use X: \\server\share").
-        /// </summary>
-        public static bool MapNetworkDrive(string driveLetter, string uncPath)
+        public static bool MapNetworkDrive(string driveLetter, string networkPath)
         {
             try
             {
-                Run("net", $"use {driveLetter} \"{uncPath.TrimEnd(Path.DirectorySeparatorChar)}\"");
+                Run("net", $"use {driveLetter.TrimEnd(Path.DirectorySeparatorChar)} \"{networkPath}\" /persistent:yes");
                 return true;
             }
             catch (Exception)
             {
                 return false;
             }
+        }
+
+        /// <summary>
+        /// The first drive letter from D: to Z: that no volume uses ("X:"); null when all are taken.
+        /// </summary>
+        public static string GetFirstFreeDriveLetter()
+        {
+            var used = DriveInfo.GetDrives().Select(drive => drive.Name.TrimEnd(Path.DirectorySeparatorChar).ToUpperInvariant()).ToHashSet();
+            for (var letter = 'D'; letter <= 'Z'; letter++)
+            {
+                if (!used.Contains($"{letter}:"))
+                {
+                    return $"{letter}:";
+                }
+            }
+
+            return null;
         }
 
         private static string Run(string fileName, string arguments)

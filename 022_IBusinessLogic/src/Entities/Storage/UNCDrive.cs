@@ -1,13 +1,14 @@
-namespace IBusinessLogic.Entities.Storage
+using System.IO;
+
+namespace IBusinessLogic.Entities.Storage;
+
+/// <summary>
+/// A network share the user added by its UNC path ("\\server\share"), not mapped to a drive letter:
+/// a network drive of unknown size, named after the share.
+/// </summary>
+public class UNCDrive : Drive
 {
-    /// <summary>
-    /// A network share reached by its UNC path (\\server\share) rather than a drive letter; the node menu offers to
-    /// map it to a letter or to forget it.
-    /// </summary>
-    public class UNCDrive : Drive
+    public UNCDrive(string uncPath) : base(new DirectoryInfo(uncPath))
     {
-        public UNCDrive(string uncPath) : base(uncPath)
-        {
-        }
     }
 }
