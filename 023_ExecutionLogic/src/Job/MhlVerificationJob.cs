@@ -502,7 +502,7 @@ namespace ExecutionLogic.Job
         {
             // Missing means listed but not found. A success without an expected hash means found
             // but not listed.
-            var missingFiles = processResults.OfType<VerificationResultFailure>().Where(vrf => vrf.Reason == VerificationFailureReason.Missing);
+            var missingFiles = processResults.OfType<VerificationResultFailure>().Where(vrf => vrf.Reason == VerificationFailureReason.FileMissing);
             var addedOrMovedFiles = processResults.OfType<VerificationResultSucces>().Where(vrs => vrs.ExpectedHash == null);
 
             // A missing entry pairs with the first added file whose hash matches
@@ -617,12 +617,12 @@ namespace ExecutionLogic.Job
                                     _iMhlVerificationExecutionLog.LogFileCouldNotBeVerifed(vrf.Source, vrf.HashType, vrf.Hash, vrf.CreationDate, vrf.ModificationDate, vrf.ExpectedHash, vrf.ExpectedFileSize, vrf.Reason, vrf.Message);
                                     break;
                                 }
-                            case VerificationFailureReason.Different:
+                            case VerificationFailureReason.HASH_MISMATCH:
                                 {
                                     _iMhlVerificationExecutionLog.LogFileVerificationFailure(vrf.Source, vrf.HashType, vrf.Hash, vrf.CreationDate, vrf.ModificationDate, vrf.ExpectedHash, vrf.ExpectedFileSize, vrf.Reason, vrf.Message);
                                     break;
                                 }
-                            case VerificationFailureReason.Missing:
+                            case VerificationFailureReason.FileMissing:
                                 {
                                     if (addedOrMovedFiles.Any(pair => pair.Item1 == vrf))
                                     {

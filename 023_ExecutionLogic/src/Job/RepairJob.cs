@@ -176,6 +176,9 @@ public class RepairJob : IRepairJob, IJob
             var sourceReadInformation = new SourceReadInformation(_processQueue, (_processQueue.Peek() as ProcessRepair).FileInformation.Size, SourceNode.Storage); 
             var destinationTransferInformation = new DestinationTransferInformation(destinations, _totalBytesToProcess, -1, DestinationNode.Storage, null, null); 
             _copyManager = new CopyManager(sourceReadInformation, destinationTransferInformation, _tokenSource, _fileCopyParameters, IOLogic.GetBufferSizeRules(true), ref _resultQueue);
+            // The broken copy makes way for the new one, which the destination would otherwise
+            // append to it.
+            DestinationNode.Storage.Delete(_destination);
             _copyManager.Execute();
 
             // Drains results that were enqueued after the last event fired, so the success check

@@ -198,6 +198,8 @@ namespace ExecutionLogic.Job
 			_verificationManager = new VerificationManager(true, verificationReadInformation, _tokenSource, _fileVerificationParameters, IOLogic.GetBufferSizeRules(false), ref _resultQueue);
 
 			_verificationManager.Execute();
+			// What the manager has not processed is what is left to check.
+			_processQueue = _verificationManager.ProcessQueue;
 
 			// Drains results the event handler has not taken yet, so every finished file is
 			// counted before the final state is set.
@@ -212,9 +214,9 @@ namespace ExecutionLogic.Job
 				{
 					StartStopDurationMeasurement(false);
 
-					// A file interrupted by the pause is reported as CONSTRAINT_CHANGED; dropping
-					// that result lets it be checked again on resume.
-					if (_processResults.Count > 0 && _processResults.Last() is VerificationResultFailure && (_processResults.Last() as VerificationResultFailure).Reason == VerificationFailureReason.CONSTRAINT_CHANGED)
+					// A file interrupted by the pause is reported as CANCELED; dropping that result
+					// lets it be checked again on resume.
+					if (_processResults.Count > 0 && _processResults.Last() is VerificationResultFailure && (_processResults.Last() as VerificationResultFailure).Reason == VerificationFailureReason.CANCELED)
 					{
 						_processResults.RemoveAt(_processResults.Count - 1);
 					}
@@ -321,10 +323,10 @@ namespace ExecutionLogic.Job
 					case VerificationFailureReason.DIdNOT_MODIFIED:
 						VerificationAndRepairInformation.AddVerificationFailure(new Tuple<string, long>(verificationResultFailur.Extension, verificationResultFailur.BytesProcessed));
 						break;
-					case VerificationFailureReason.NO_FILE_FOUND:
+					case VerificationFailureReason.FileMissing:
 						VerificationAndRepairInformation.AddMissingFile();
 						break;
-					case VerificationFailureReason.CONSTRAINT_CHANGED:
+					case VerificationFailureReason.CANCELED:
 						// An interruption counts as unchecked only when cancelling; during a pause
 						// the file is checked again on resume.
 						if (Status == JobStatus.CANCELING || Status == JobStatus.CANCELED)

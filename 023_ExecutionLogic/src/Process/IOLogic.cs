@@ -1088,17 +1088,22 @@ namespace ExecutionLogic.Process
                 else
                 {
                     var s = (FileProcessSucces)processWithResults.Item2[0];
-                    // Slot 1 holds the hash of the verification read. Any result that is not a
-                    // failure is cast to HashProcessSucces.
-                    if (processWithResults.Item2[1] is HashProcessFailure hpF)
+                    var hashResult = processWithResults.Item2[1] as HashProcessResult;
+                    // Slot 1 holds the hash of the verification read. A hash that differs from
+                    // the expected one fails the file; a file with no expected hash (listed in no
+                    // manifest) has nothing to differ from. A read that gave no hash fails as
+                    // OTHER, and any other result is cast to HashProcessSucces.
+                    var hashMismatch = !string.IsNullOrEmpty(hashResult?.Hash) && !string.IsNullOrEmpty(((ProcessVerify)processWithResults.Item1).ExpectedHash)
+                        && !string.Equals(hashResult.Hash, ((ProcessVerify)processWithResults.Item1).ExpectedHash, StringComparison.OrdinalIgnoreCase);
+                    if (hashMismatch || processWithResults.Item2[1] is HashProcessFailure)
                     {
-                        result = new VerificationResultFailure(VerificationFailureReason.OTHER, hpF.Message)
+                        result = new VerificationResultFailure(hashMismatch ? VerificationFailureReason.HASH_MISMATCH : VerificationFailureReason.OTHER, (hashResult as HashProcessFailure)?.Message ?? string.Empty)
                         {
                             Source = s.Target,
                             Extension = ((ProcessVerify)processWithResults.Item1).Extension,
                             BytesProcessed = s.BytesProcessed,
                             ExpectedFileSize = ((ProcessVerify)processWithResults.Item1).ExpectedFileSize,
-                            Hash = hpF.Hash,
+                            Hash = hashResult?.Hash,
                             HashType = ((ProcessVerify)processWithResults.Item1).HashType,
                             ExpectedHash = ((ProcessVerify)processWithResults.Item1).ExpectedHash,
                             CreationDate = ((ProcessVerify)processWithResults.Item1).FileInformation.CreationTimeUtc,
@@ -1134,8 +1139,9 @@ namespace ExecutionLogic.Process
                 if (processWithResults.Item2[0] is FileProcessFailure fpF)
                 {
                     var destination = string.Empty;
-                    // In a repair, slot 2 holds the destination result. Slot 1 is not read here.
-                    if (processWithResults.Item2[2] is FileProcessResult fpR)
+                    // In a repair, slot 4 holds the destination result: the copy's four source
+                    // slots come first. Slots 1 to 3 are not read here.
+                    if (processWithResults.Item2[4] is FileProcessResult fpR)
                     {
                         destination = fpR.Target;
                     }
@@ -1146,16 +1152,16 @@ namespace ExecutionLogic.Process
                 else
                 {
                     var source = (FileProcessSucces)processWithResults.Item2[0];
-                    // If slot 2 is null, result[0] stays null.
-                    if (processWithResults.Item2[2] != null)
+                    // If slot 4 is null, result[0] stays null.
+                    if (processWithResults.Item2[4] != null)
                     {
-                        if (processWithResults.Item2[2] is FileProcessFailure fpF2)
+                        if (processWithResults.Item2[4] is FileProcessFailure fpF2)
                         {
                             result[0] = new CopyFileResultFailure(((ProcessFile)processWithResults.Item1).FileInformation, fpF2.Target, source.BytesProcessed, GetFailureReasonByException(fpF2.Exception, false, out message, out numErr, fpF2.Target), false, message, numErr);
                         }
                         else
                         {
-                            var fpS = (FileProcessSucces)processWithResults.Item2[2];
+                            var fpS = (FileProcessSucces)processWithResults.Item2[4];
                             if (fpS.Skipped)
                             {
                                 result[0] = null;

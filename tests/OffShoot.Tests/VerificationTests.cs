@@ -1,0 +1,211 @@
+using BusinessLogic.Engine;
+using EventLogging.Interfaces;
+using ExecutionLogging;
+using ExecutionLogic.Job;
+using ExecutionLogic.Process;
+using IBusinessLogic.Entities.Job;
+using IBusinessLogic.Entities.Nodes;
+using OffShootSettings;
+using Resources.Types;
+using Xunit;
+
+namespace OffShoot.Tests;
+
+/// <summary>
+/// The jobs beside the plain copy: a finished transfer verified again and repaired, a move, and
+/// the verification of MHL files. They run on the one engine, one after the other with the engine
+/// tests; each empties the engine's lists before and after. Sources stay far below the transfer
+/// limit of the unlicensed mode.
+/// </summary>
+[Collection("Engine")]
+public class VerificationTests : IDisposable
+{
+    private readonly string _root = Path.Combine(Path.GetTempPath(), "offshoot-verify-" + Guid.NewGuid().ToString("N"));
+    private readonly LANRINIAEngineProvider _engine = LANRINIAEngineProvider.Instance;
+
+    public VerificationTests()
+    {
+        Directory.CreateDirectory(_root);
+        _engine.ResetNodes();
+    }
+
+    public void Dispose()
+    {
+        _engine.ResetNodes();
+        try { Directory.Delete(_root, true); } catch { }
+    }
+
+    private string Folder(params string[] parts)
+    {
+        var path = Path.Combine(new[] { _root }.Concat(parts).ToArray());
+        Directory.CreateDirectory(path);
+        return path;
+    }
+
+    private static void WriteFile(string path, int size, int seed)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        var data = new byte[size];
+        new Random(seed).NextBytes(data);
+        File.WriteAllBytes(path, data);
+    }
+
+    /// <summary>
+    /// The card: a clip of a few MB and a sound file in a sub folder.
+    /// </summary>
+    private string Card(string name)
+    {
+        var card = Folder(name);
+        WriteFile(Path.Combine(card, "A001.mov"), 3 * 1024 * 1024 + 17, 1);
+        WriteFile(Path.Combine(card, "sub", "A002.wav"), 4096, 2);
+        return card;
+    }
+
+    private static T WaitFor<T>(Func<T> value, Func<T, bool> done)
+    {
+        var deadline = DateTime.Now.AddSeconds(60);
+        var current = value();
+        while (!done(current) && DateTime.Now < deadline)
+        {
+            Thread.Sleep(50);
+            current = value();
+        }
+
+        Assert.True(done(current));
+        return current;
+    }
+
+    private ITransfer CopyToOneDestination(string card, string destination)
+    {
+        var source = _engine.HandleDroppedNode(_engine.Sources, null, new[] { card })[0];
+        _engine.HandleDroppedNode(_engine.Destinations, null, new[] { destination });
+        _engine.Transfer();
+        var transfer = WaitFor(() => _engine.Transfers.OfType<ITransfer>().SingleOrDefault(job => job.SourceNode.Identifier == source.Identifier), job => job?.EndTime != null);
+        Assert.Equal(JobStatus.Completed, transfer.Status);
+        return transfer;
+    }
+
+    /// <summary>
+    /// A destination file altered on disk after the copy (its date left as it was, as a failing
+    /// disk leaves it): the copy's bytes flipped in place.
+    /// </summary>
+    private static void Corrupt(string path)
+    {
+        var lastWrite = File.GetLastWriteTimeUtc(path);
+        using (var stream = new FileStream(path, FileMode.Open, FileAccess.ReadWrite))
+        {
+            stream.Position = 1000;
+            var value = stream.ReadByte();
+            stream.Position = 1000;
+            stream.WriteByte((byte)(value ^ 0xFF));
+        }
+        File.SetLastWriteTimeUtc(path, lastWrite);
+    }
+
+    [Fact]
+    public void FinishedTransferIsVerifiedAgainAndAFileChangedSinceIsRepairedFromTheSource()
+    {
+        var card = Card("CARD_V");
+        var transfer = CopyToOneDestination(card, Folder("dst"));
+        var clip = Path.Combine(transfer.FinalDestinationRoot, "A001.mov");
+
+        var verification = (VerificationJob)_engine.VerifyTransfer(transfer);
+        var information = WaitFor(() => verification.VerificationAndRepairInformation, info => info.FinalState != null);
+        Assert.Equal(JobStatus.Completed, verification.Status);
+        Assert.Equal(2, information.NumberOfVerifiedFiles);
+        Assert.Equal(0, information.NumberOfFailedVerifications);
+        Assert.Equal(2, information.NumberOfFiles);
+
+        Corrupt(clip);
+        var failures = new List<VerificationResultFailure>();
+        verification = (VerificationJob)_engine.VerifyTransfer(transfer);
+        verification.ExecutionEvent += (sender, eventArgs) =>
+        {
+            if (eventArgs is IBusinessLogic.Entities.Job.JobEventArgs.VerificationFailedEventArgs failed)
+            {
+                failures.Add((VerificationResultFailure)failed.VerificationResult);
+            }
+        };
+        information = WaitFor(() => verification.VerificationAndRepairInformation, info => info.FinalState != null);
+
+        Assert.Equal(1, information.NumberOfFailedVerifications);
+        Assert.Equal(1, information.NumberOfRepairedFiles);
+        Assert.Equal(JobStatus.FINISHED.ToString(), information.FinalState);
+        var failure = Assert.Single(failures);
+        Assert.Equal(VerificationFailureReason.HASH_MISMATCH, failure.Reason);
+        Assert.Equal(clip, failure.Source);
+        Assert.Equal(File.ReadAllBytes(Path.Combine(card, "A001.mov")), File.ReadAllBytes(clip));
+    }
+
+    [Fact]
+    public void MoveOnTheSameDriveTakesTheFilesFromTheSource()
+    {
+        var card = Card("CARD_M");
+        var clip = File.ReadAllBytes(Path.Combine(card, "A001.mov"));
+        var destination = Folder("dst");
+
+        var moveEnabled = SettingProvider.Instance.GetValue<bool>("MoveEnabled");
+        SettingProvider.Instance.SetValue("MoveEnabled", true);
+        ITransfer transfer;
+        try
+        {
+            transfer = CopyToOneDestination(card, destination);
+        }
+        finally
+        {
+            SettingProvider.Instance.SetValue("MoveEnabled", moveEnabled);
+        }
+
+        Assert.Equal(TransferType.MOVE, transfer.TransferType);
+        Assert.Equal(clip, File.ReadAllBytes(Path.Combine(destination, "CARD_M", "A001.mov")));
+        Assert.True(File.Exists(Path.Combine(destination, "CARD_M", "sub", "A002.wav")));
+        Assert.Empty(Directory.GetFiles(card, "*", SearchOption.AllDirectories));
+    }
+
+    [Fact]
+    public void MhlOfATransferIsVerifiedAndAFileChangedOrDeletedSinceIsReported()
+    {
+        var card = Card("CARD_H");
+        var transfer = CopyToOneDestination(card, Folder("dst"));
+        var copy = transfer.FinalDestinationRoot;
+
+        var (legacyMhlFiles, ascMhlFiles) = _engine.FindMhlFiles(new[] { copy }).Result;
+        Assert.Empty(legacyMhlFiles);
+        var ascMhlFile = Assert.Single(ascMhlFiles);
+
+        var log = VerifyMhl(legacyMhlFiles, ascMhlFiles);
+        Assert.Equal(JobStatus.FINISHED, log.Job.Status);
+        Assert.Contains("A001.mov", Section(log.Text, "Verification successful"));
+        Assert.Contains("A002.wav", Section(log.Text, "Verification successful"));
+
+        Corrupt(Path.Combine(copy, "A001.mov"));
+        File.Delete(Path.Combine(copy, "sub", "A002.wav"));
+        log = VerifyMhl(legacyMhlFiles, ascMhlFiles);
+        Assert.Equal(JobStatus.Warning, log.Job.Status);
+        Assert.Contains("A001.mov", Section(log.Text, "Verification failed"));
+        Assert.Contains("A002.wav", Section(log.Text, "Missing files"));
+    }
+
+    private (IMhlVerificationJob Job, string Text) VerifyMhl(List<string> legacyMhlFiles, List<string> ascMhlFiles)
+    {
+        var existing = _engine.Transfers.OfType<IMhlVerificationJob>().ToList();
+        _engine.MhlVerification(legacyMhlFiles, ascMhlFiles, _engine.Sources.Single());
+        var job = WaitFor(() => _engine.Transfers.OfType<IMhlVerificationJob>().Except(existing).SingleOrDefault(), candidate => candidate?.MhlVerificationLogAvailable == true);
+        var text = new DirectoryInfo(MhlVerificationExecutionLog.MhlVerificationLogDayFolder).GetFiles()
+            .OrderBy(file => file.LastWriteTimeUtc)
+            .Select(file => File.ReadAllText(file.FullName))
+            .Last(content => content.Contains(job.MhlFilePath));
+        return (job, text);
+    }
+
+    /// <summary>
+    /// The lines of a section of the log, up to the next section.
+    /// </summary>
+    private static string Section(string log, string title)
+    {
+        var start = log.IndexOf($"-- {title} --");
+        Assert.True(start >= 0, $"no section '{title}' in:\n{log}");
+        var end = log.IndexOf("-- ", start + title.Length + 6);
+        return end < 0 ? log.Substring(start) : log.Substring(start, end - start);
+    }
+}
