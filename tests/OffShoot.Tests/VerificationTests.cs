@@ -5,6 +5,7 @@ using ExecutionLogic.Job;
 using ExecutionLogic.Process;
 using IBusinessLogic.Entities.Job;
 using IBusinessLogic.Entities.Nodes;
+using IBusinessLogic.Entities.Storage;
 using OffShootSettings;
 using Resources.Types;
 using Xunit;
@@ -173,23 +174,53 @@ public class VerificationTests : IDisposable
         Assert.Empty(legacyMhlFiles);
         var ascMhlFile = Assert.Single(ascMhlFiles);
 
-        var log = VerifyMhl(legacyMhlFiles, ascMhlFiles);
+        var node = _engine.Sources.Single();
+        var log = VerifyMhl(legacyMhlFiles, ascMhlFiles, node);
         Assert.Equal(JobStatus.FINISHED, log.Job.Status);
         Assert.Contains("A001.mov", Section(log.Text, "Verification successful"));
         Assert.Contains("A002.wav", Section(log.Text, "Verification successful"));
 
         Corrupt(Path.Combine(copy, "A001.mov"));
         File.Delete(Path.Combine(copy, "sub", "A002.wav"));
-        log = VerifyMhl(legacyMhlFiles, ascMhlFiles);
+        log = VerifyMhl(legacyMhlFiles, ascMhlFiles, node);
         Assert.Equal(JobStatus.Warning, log.Job.Status);
         Assert.Contains("A001.mov", Section(log.Text, "Verification failed"));
         Assert.Contains("A002.wav", Section(log.Text, "Missing files"));
     }
 
-    private (IMhlVerificationJob Job, string Text) VerifyMhl(List<string> legacyMhlFiles, List<string> ascMhlFiles)
+    [Fact]
+    public void LegacyMhlIsVerifiedEachFileWithTheHashTypeOfItsEntry()
+    {
+        var card = Card("CARD_L");
+        var clip = File.ReadAllBytes(Path.Combine(card, "A001.mov"));
+        var sound = File.ReadAllBytes(Path.Combine(card, "sub", "A002.wav"));
+        File.WriteAllText(Path.Combine(card, "CARD_L_2026-01-02_130501.mhl"),
+            "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<hashlist version=\"1.1\">\n" +
+            "  <creatorinfo><name>Tester</name><username>tester</username><hostname>testhost</hostname><tool>Other tool 1.0</tool>" +
+            "<startdate>2026-01-02T13:05:01Z</startdate><finishdate>2026-01-02T13:06:01Z</finishdate></creatorinfo>\n" +
+            Entry("A001.mov", clip.Length, $"<xxhash64be>{Convert.ToHexString(System.IO.Hashing.XxHash64.Hash(clip)).ToLowerInvariant()}</xxhash64be>") +
+            Entry("sub/A002.wav", sound.Length, $"<md5>{Convert.ToHexString(System.Security.Cryptography.MD5.HashData(sound)).ToLowerInvariant()}</md5>") +
+            Entry("A003.mov", 10, "<md5>00112233445566778899aabbccddeeff</md5>") +
+            "</hashlist>\n");
+
+        var (legacyMhlFiles, ascMhlFiles) = _engine.FindMhlFiles(new[] { card }).Result;
+        Assert.Single(legacyMhlFiles);
+        Assert.Empty(ascMhlFiles);
+
+        var log = VerifyMhl(legacyMhlFiles, ascMhlFiles, new Node(new Drive(card), new[] { card }));
+        Assert.Equal(JobStatus.Warning, log.Job.Status);
+        Assert.Contains("A001.mov", Section(log.Text, "Verification successful"));
+        Assert.Contains("A002.wav", Section(log.Text, "Verification successful"));
+        Assert.Contains("A003.mov", Section(log.Text, "Missing files"));
+
+        static string Entry(string file, long size, string hash) =>
+            $"  <hash><file>{file}</file><size>{size}</size><lastmodificationdate>2026-01-02T13:00:00Z</lastmodificationdate>{hash}<hashdate>2026-01-02T13:05:30Z</hashdate></hash>\n";
+    }
+
+    private (IMhlVerificationJob Job, string Text) VerifyMhl(List<string> legacyMhlFiles, List<string> ascMhlFiles, Node node)
     {
         var existing = _engine.Transfers.OfType<IMhlVerificationJob>().ToList();
-        _engine.MhlVerification(legacyMhlFiles, ascMhlFiles, _engine.Sources.Single());
+        _engine.MhlVerification(legacyMhlFiles, ascMhlFiles, node);
         var job = WaitFor(() => _engine.Transfers.OfType<IMhlVerificationJob>().Except(existing).SingleOrDefault(), candidate => candidate?.MhlVerificationLogAvailable == true);
         var text = new DirectoryInfo(MhlVerificationExecutionLog.MhlVerificationLogDayFolder).GetFiles()
             .OrderBy(file => file.LastWriteTimeUtc)
