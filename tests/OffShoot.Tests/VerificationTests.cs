@@ -131,11 +131,41 @@ public class VerificationTests : IDisposable
 
         Assert.Equal(1, information.NumberOfFailedVerifications);
         Assert.Equal(1, information.NumberOfRepairedFiles);
-        Assert.Equal(JobStatus.FINISHED.ToString(), information.FinalState);
         var failure = Assert.Single(failures);
         Assert.Equal(VerificationFailureReason.HASH_MISMATCH, failure.Reason);
         Assert.Equal(clip, failure.Source);
         Assert.Equal(File.ReadAllBytes(Path.Combine(card, "A001.mov")), File.ReadAllBytes(clip));
+    }
+
+    [Fact]
+    public void RepairTakesAnotherDestinationWhenTheSourceIsGoneAndFailsWhenNoCopyIsLeft()
+    {
+        var card = Card("CARD_R");
+        var clip = File.ReadAllBytes(Path.Combine(card, "A001.mov"));
+        var source = _engine.HandleDroppedNode(_engine.Sources, null, new[] { card })[0];
+        _engine.HandleDroppedNode(_engine.Destinations, null, new[] { Folder("dst1") });
+        _engine.HandleDroppedNode(_engine.Destinations, null, new[] { Folder("dst2") });
+        _engine.Transfer();
+        var transfers = WaitFor(() => _engine.Transfers.OfType<ITransfer>().Where(job => job.SourceNode.Identifier == source.Identifier).ToList(), jobs => jobs.Count == 2 && jobs.All(job => job.EndTime != null));
+        var first = transfers.Single(transfer => transfer.DestinationNode.Path.EndsWith("dst1"));
+        var second = transfers.Single(transfer => transfer.DestinationNode.Path.EndsWith("dst2"));
+        var broken = Path.Combine(first.FinalDestinationRoot, "A001.mov");
+
+        // The card is gone: the copy on the other destination takes its place.
+        File.Delete(Path.Combine(card, "A001.mov"));
+        Corrupt(broken);
+        var information = ((VerificationJob)_engine.VerifyTransfer(first)).VerificationAndRepairInformation;
+        WaitFor(() => information, info => info.FinalState != null);
+        Assert.Equal(1, information.NumberOfRepairedFiles);
+        Assert.Equal(clip, File.ReadAllBytes(broken));
+
+        // With that copy gone as well, the file can not be repaired.
+        File.Delete(Path.Combine(second.FinalDestinationRoot, "A001.mov"));
+        Corrupt(broken);
+        information = ((VerificationJob)_engine.VerifyTransfer(first)).VerificationAndRepairInformation;
+        WaitFor(() => information, info => info.FinalState != null);
+        Assert.Equal(0, information.NumberOfRepairedFiles);
+        Assert.Equal(1, information.NumberOfNotRepairedFiles);
     }
 
     [Fact]

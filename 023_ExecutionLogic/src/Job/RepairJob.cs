@@ -214,6 +214,8 @@ public class RepairJob : IRepairJob, IJob
         }
         else
         {
+            // The file stays unrepaired, which the verification waits for before its final state.
+            _verificationAndRepairInformation.AddRepairFailure();
             FinishrepairJob(JobStatus.FAILED);
             _logger.Debug($"Finished executing Repair {Identifier} in {_stopWatch.Elapsed.ToFormattedString()}, Status is {Status} (no source to repair from found)");
         }
