@@ -194,6 +194,52 @@ public class VerificationTests : IDisposable
     }
 
     [Fact]
+    public void MoveToTwoDestinationsIsACopyThatKeepsTheSource()
+    {
+        var card = Card("CARD_N");
+        var source = _engine.HandleDroppedNode(_engine.Sources, null, new[] { card })[0];
+        _engine.HandleDroppedNode(_engine.Destinations, null, new[] { Folder("dst1") });
+        _engine.HandleDroppedNode(_engine.Destinations, null, new[] { Folder("dst2") });
+
+        var moveEnabled = SettingProvider.Instance.GetValue<bool>("MoveEnabled");
+        SettingProvider.Instance.SetValue("MoveEnabled", true);
+        try
+        {
+            _engine.Transfer();
+        }
+        finally
+        {
+            SettingProvider.Instance.SetValue("MoveEnabled", moveEnabled);
+        }
+        var transfers = WaitFor(() => _engine.Transfers.OfType<ITransfer>().Where(job => job.SourceNode.Identifier == source.Identifier).ToList(), jobs => jobs.Count == 2 && jobs.All(job => job.EndTime != null));
+
+        Assert.All(transfers, transfer =>
+        {
+            Assert.Equal(JobStatus.Completed, transfer.Status);
+            Assert.NotEqual(TransferType.MOVE, transfer.TransferType);
+            Assert.True(File.Exists(Path.Combine(transfer.FinalDestinationRoot, "A001.mov")));
+        });
+        Assert.True(File.Exists(Path.Combine(card, "A001.mov")));
+    }
+
+    [Fact]
+    public void AscMhlVerificationReportsAFileRenamedSinceAsMovedAndANewFileAsAdded()
+    {
+        var copy = CopyToOneDestination(Card("CARD_A"), Folder("dst")).FinalDestinationRoot;
+        File.Move(Path.Combine(copy, "sub", "A002.wav"), Path.Combine(copy, "sub", "A002_renamed.wav"));
+        WriteFile(Path.Combine(copy, "A003.mov"), 2048, 3);
+
+        var (legacyMhlFiles, ascMhlFiles) = _engine.FindMhlFiles(new[] { copy }).Result;
+        var log = VerifyMhl(legacyMhlFiles, ascMhlFiles, _engine.Sources.Single());
+
+        Assert.Equal(JobStatus.Warning, log.Job.Status);
+        Assert.Contains("A002_renamed.wav", Section(log.Text, "Renamed/Moved files"));
+        Assert.Contains("Missing Files: 0", log.Text);
+        Assert.Contains("A003.mov", Section(log.Text, "Added files"));
+        Assert.Contains("A001.mov", Section(log.Text, "Verification successful"));
+    }
+
+    [Fact]
     public void MhlOfATransferIsVerifiedAndAFileChangedOrDeletedSinceIsReported()
     {
         var card = Card("CARD_H");
