@@ -270,14 +270,10 @@ public class VerificationTests : IDisposable
         var card = Card("CARD_L");
         var clip = File.ReadAllBytes(Path.Combine(card, "A001.mov"));
         var sound = File.ReadAllBytes(Path.Combine(card, "sub", "A002.wav"));
-        File.WriteAllText(Path.Combine(card, "CARD_L_2026-01-02_130501.mhl"),
-            "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<hashlist version=\"1.1\">\n" +
-            "  <creatorinfo><name>Tester</name><username>tester</username><hostname>testhost</hostname><tool>Other tool 1.0</tool>" +
-            "<startdate>2026-01-02T13:05:01Z</startdate><finishdate>2026-01-02T13:06:01Z</finishdate></creatorinfo>\n" +
-            Entry("A001.mov", clip.Length, $"<xxhash64be>{Convert.ToHexString(System.IO.Hashing.XxHash64.Hash(clip)).ToLowerInvariant()}</xxhash64be>") +
-            Entry("sub/A002.wav", sound.Length, $"<md5>{Convert.ToHexString(System.Security.Cryptography.MD5.HashData(sound)).ToLowerInvariant()}</md5>") +
-            Entry("A003.mov", 10, "<md5>00112233445566778899aabbccddeeff</md5>") +
-            "</hashlist>\n");
+        LegacyMhl(Path.Combine(card, "CARD_L_2026-01-02_130501.mhl"),
+            Entry("A001.mov", clip.Length, $"<xxhash64be>{Convert.ToHexString(System.IO.Hashing.XxHash64.Hash(clip)).ToLowerInvariant()}</xxhash64be>"),
+            Entry("sub/A002.wav", sound.Length, $"<md5>{Convert.ToHexString(System.Security.Cryptography.MD5.HashData(sound)).ToLowerInvariant()}</md5>"),
+            Entry("A003.mov", 10, "<md5>00112233445566778899aabbccddeeff</md5>"));
 
         var (legacyMhlFiles, ascMhlFiles) = _engine.FindMhlFiles(new[] { card }).Result;
         Assert.Single(legacyMhlFiles);
@@ -288,9 +284,63 @@ public class VerificationTests : IDisposable
         Assert.Contains("A001.mov", Section(log.Text, "Verification successful"));
         Assert.Contains("A002.wav", Section(log.Text, "Verification successful"));
         Assert.Contains("A003.mov", Section(log.Text, "Missing files"));
+    }
 
-        static string Entry(string file, long size, string hash) =>
-            $"  <hash><file>{file}</file><size>{size}</size><lastmodificationdate>2026-01-02T13:00:00Z</lastmodificationdate>{hash}<hashdate>2026-01-02T13:05:30Z</hashdate></hash>\n";
+    /// <summary>
+    /// A legacy MHL (hashlist 1.1) as another tool writes it.
+    /// </summary>
+    private static void LegacyMhl(string path, params string[] entries)
+    {
+        File.WriteAllText(path,
+            "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<hashlist version=\"1.1\">\n" +
+            "  <creatorinfo><name>Tester</name><username>tester</username><hostname>testhost</hostname><tool>Other tool 1.0</tool>" +
+            "<startdate>2026-01-02T13:05:01Z</startdate><finishdate>2026-01-02T13:06:01Z</finishdate></creatorinfo>\n" +
+            string.Concat(entries) +
+            "</hashlist>\n");
+    }
+
+    private static string Entry(string file, long size, string hash) =>
+        $"  <hash><file>{file}</file><size>{size}</size><lastmodificationdate>2026-01-02T13:00:00Z</lastmodificationdate>{hash}<hashdate>2026-01-02T13:05:30Z</hashdate></hash>\n";
+
+    [Fact]
+    public void MhlOverOneGigabyteIsNotVerifiedUnlicensed()
+    {
+        var card = Card("CARD_G");
+        var mhl = Path.Combine(card, "CARD_G.mhl");
+        LegacyMhl(mhl, Entry("A001.mov", 2L * 1024 * 1024 * 1024, "<md5>00112233445566778899aabbccddeeff</md5>"));
+        var alerts = new List<string>();
+        IBusinessLogic.Engine.UserAlertEventHandler onAlert = (sender, title, description, buttons, optOut) => alerts.Add(title);
+        _engine.UserAlertEvent += onAlert;
+        try
+        {
+            // As the automation asks for it.
+            var details = MhlVerificationJob.GetMhlDetails(mhl);
+            Assert.False(details.isMhlTrial);
+            _engine.MhlVerification((details.nextFileToProcess, details.sourceFolderToProcess, details.isAsc));
+
+            var job = WaitFor(() => _engine.Transfers.OfType<IMhlVerificationJob>().SingleOrDefault(candidate => candidate.MhlFilePath == mhl), candidate => candidate?.Status == JobStatus.CANCELED);
+            WaitFor(() => alerts, titles => titles.Contains(Localization.Localized.LegacyMhlVerificationLimitedAlertTitle));
+            Assert.False(job.MhlVerificationLogAvailable);
+        }
+        finally
+        {
+            _engine.UserAlertEvent -= onAlert;
+        }
+    }
+
+    [Fact]
+    public void AscMhlChangedSinceItWasWrittenCancelsTheVerification()
+    {
+        var copy = CopyToOneDestination(Card("CARD_T"), Folder("dst")).FinalDestinationRoot;
+        var manifest = Directory.GetFiles(Path.Combine(copy, "ascmhl"), "*.mhl").Single();
+        File.AppendAllText(manifest, "<!-- changed -->");
+
+        var (legacyMhlFiles, ascMhlFiles) = _engine.FindMhlFiles(new[] { copy }).Result;
+        _engine.MhlVerification(legacyMhlFiles, ascMhlFiles, _engine.Sources.Single());
+
+        var job = WaitFor(() => _engine.Transfers.OfType<IMhlVerificationJob>().SingleOrDefault(candidate => candidate.SourceNode.CommonPath == copy), candidate => candidate?.Status == JobStatus.CANCELED);
+        Assert.Equal(Localization.Localized.MhlVerificationCanceledReasonMHLHashMismatch, job.GetErrorDescription());
+        Assert.False(job.MhlVerificationLogAvailable);
     }
 
     private (IMhlVerificationJob Job, string Text) VerifyMhl(List<string> legacyMhlFiles, List<string> ascMhlFiles, Node node)
