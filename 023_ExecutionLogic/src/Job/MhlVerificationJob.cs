@@ -59,7 +59,8 @@ namespace ExecutionLogic.Job
         private string _mhlVerificationLogFileName;
         private CancellationTokenSource _tokenSource;
         private MhlController _mhlController;
-        private IEnumerable<ProcessFile> _indexedFiles;
+        // Stays empty when indexing fails or is cancelled: only the manifest entries are then queued.
+        private IEnumerable<ProcessFile> _indexedFiles = Enumerable.Empty<ProcessFile>();
 
         /// <summary>
         /// Progress measurer for IO Reads 
