@@ -169,6 +169,71 @@ public class VerificationTests : IDisposable
     }
 
     [Fact]
+    public void RepairThatCanNotWriteTheDestinationLeavesTheFileNotRepaired()
+    {
+        var card = Card("CARD_W");
+        var source = _engine.HandleDroppedNode(_engine.Sources, null, new[] { card })[0];
+        var destination = Folder("dst");
+        var drive = new WriteFailingDrive(destination);
+        _engine.HandleDroppedNode(_engine.Destinations, new Node(drive, new[] { destination }), null);
+        _engine.Transfer();
+        var transfer = WaitFor(() => _engine.Transfers.OfType<ITransfer>().SingleOrDefault(job => job.SourceNode.Identifier == source.Identifier), job => job?.EndTime != null);
+        Assert.Equal(JobStatus.Completed, transfer.Status);
+
+        Corrupt(Path.Combine(transfer.FinalDestinationRoot, "A001.mov"));
+        drive.Failing = true;
+        var information = ((VerificationJob)_engine.VerifyTransfer(transfer)).VerificationAndRepairInformation;
+        WaitFor(() => information, info => info.FinalState != null);
+
+        Assert.Equal(1, information.NumberOfFailedVerifications);
+        Assert.Equal(0, information.NumberOfRepairedFiles);
+        Assert.Equal(1, information.NumberOfNotRepairedFiles);
+    }
+
+    /// <summary>
+    /// A local disk that, once failing, takes a file's data but fails when the file is closed, as
+    /// a disk that can not flush its cache.
+    /// </summary>
+    private sealed class WriteFailingDrive : Drive, IStreamProvider
+    {
+        public volatile bool Failing;
+
+        public WriteFailingDrive(string path) : base(path) { }
+
+        Stream IStreamProvider.GetOutputStream(string fileName, FenleNex.Win.SharedDependencies.StorageBrowser.FileSystemInfo.IFileInformation fileInformation, int bufferSize, bool useCache, bool randomAccess, CancellationToken cancellationToken)
+        {
+            var stream = GetOutputStream(fileName, fileInformation, bufferSize, useCache, randomAccess, cancellationToken);
+            return Failing ? new FailingOnCloseStream(stream) : stream;
+        }
+
+        Stream IStreamProvider.GetStream(string fileName, FileMode fileMode, FileAccess fileAccess) => GetStream(fileName, fileMode, fileAccess);
+
+        private sealed class FailingOnCloseStream(Stream inner) : Stream
+        {
+            private bool _closed;
+            public override bool CanRead => false;
+            public override bool CanSeek => false;
+            public override bool CanWrite => true;
+            public override long Length => inner.Length;
+            public override long Position { get => inner.Position; set => inner.Position = value; }
+            public override void Flush() => inner.Flush();
+            public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+            public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+            public override void SetLength(long value) => inner.SetLength(value);
+            public override void Write(byte[] buffer, int offset, int count) => inner.Write(buffer, offset, count);
+            protected override void Dispose(bool disposing)
+            {
+                if (disposing && !_closed)
+                {
+                    _closed = true;
+                    inner.Dispose();
+                    throw new IOException("The device is not ready.");
+                }
+            }
+        }
+    }
+
+    [Fact]
     public void MoveOnTheSameDriveTakesTheFilesFromTheSource()
     {
         var card = Card("CARD_M");

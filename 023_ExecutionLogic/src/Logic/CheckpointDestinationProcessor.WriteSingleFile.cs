@@ -159,6 +159,12 @@ namespace ExecutionLogic.Logic
             {
                 lock (_copySynchronization)
                 {
+                    // A write that failed on closing the file has taken its last block already.
+                    if (_copySynchronization.LastBlock && blockIndex == _copySynchronization.BlockIndex)
+                    {
+                        return totalBytes;
+                    }
+
                     while ((_copySynchronization.BlockIndex == 0 || blockIndex == _copySynchronization.BlockIndex) &&
                            !_copySynchronization.ProducerFailed && !_cancelToken.IsCancellationRequested)
                     {
