@@ -28,7 +28,9 @@ namespace BusinessLogic.Engine
                 var legacyMhlFiles = new List<string>();
                 var ascMhlFiles = new List<string>();
 
-                foreach (var mhlFile in paths.Where(Directory.Exists).SelectMany(path => Directory.EnumerateFiles(path, "*.mhl", SearchOption.AllDirectories)).Distinct())
+                // Folders that can not be read (a disk's system folders) are passed over.
+                var options = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.System };
+                foreach (var mhlFile in paths.Where(Directory.Exists).SelectMany(path => Directory.EnumerateFiles(path, "*.mhl", options)).Distinct())
                 {
                     var folder = Path.GetDirectoryName(mhlFile);
                     if (Path.GetFileName(folder) == AscMhlFolderName)
