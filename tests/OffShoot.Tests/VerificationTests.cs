@@ -138,6 +138,26 @@ public class VerificationTests : IDisposable
     }
 
     [Fact]
+    public void VerificationChecksWithTheChecksumOfTheTransferAfterTheHashingSettingChanged()
+    {
+        ITransfer transfer;
+        SettingProvider.Instance.SetValue("HashingHashType", HashTypeEnum.MD5);
+        try
+        {
+            transfer = CopyToOneDestination(Card("CARD_C"), Folder("dst"));
+        }
+        finally
+        {
+            SettingProvider.Instance.DeleteValue("HashingHashType");
+        }
+
+        var information = ((VerificationJob)_engine.VerifyTransfer(transfer)).VerificationAndRepairInformation;
+        WaitFor(() => information, info => info.FinalState != null);
+        Assert.Equal(2, information.NumberOfVerifiedFiles);
+        Assert.Equal(0, information.NumberOfFailedVerifications);
+    }
+
+    [Fact]
     public void RepairTakesAnotherDestinationWhenTheSourceIsGoneAndFailsWhenNoCopyIsLeft()
     {
         var card = Card("CARD_R");

@@ -93,6 +93,9 @@ namespace ExecutionLogic.Job
 			VerificationAndRepairInformation = new VerificationAndRepairInformation();
 
 			_fileVerificationParameters = IOLogic.GetCurrentIOParameters();
+			// The copy's checksums are of the hash type the transfer used, which the setting may
+			// no longer give.
+			_fileVerificationParameters.HashType = transferJob.SourceNode.WorkFlow?.HashType ?? _fileVerificationParameters.HashType;
 			// Must run after the IO parameters are loaded, since the queue is built with their
 			// hash type.
 			FillQueueForVerification(transferJob);
