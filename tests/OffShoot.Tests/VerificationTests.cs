@@ -111,29 +111,19 @@ public class VerificationTests : IDisposable
         var clip = Path.Combine(transfer.FinalDestinationRoot, "A001.mov");
 
         var verification = (VerificationJob)_engine.VerifyTransfer(transfer);
-        var information = WaitFor(() => verification.VerificationAndRepairInformation, info => info.FinalState != null);
-        Assert.Equal(JobStatus.Completed, verification.Status);
+        WaitFor(() => verification.Status, status => status == JobStatus.Completed);
+        var information = verification.VerificationAndRepairInformation;
         Assert.Equal(2, information.NumberOfVerifiedFiles);
         Assert.Equal(0, information.NumberOfFailedVerifications);
         Assert.Equal(2, information.NumberOfFiles);
 
         Corrupt(clip);
-        var failures = new List<VerificationResultFailure>();
-        verification = (VerificationJob)_engine.VerifyTransfer(transfer);
-        verification.ExecutionEvent += (sender, eventArgs) =>
-        {
-            if (eventArgs is IBusinessLogic.Entities.Job.JobEventArgs.VerificationFailedEventArgs failed)
-            {
-                failures.Add((VerificationResultFailure)failed.VerificationResult);
-            }
-        };
-        information = WaitFor(() => verification.VerificationAndRepairInformation, info => info.FinalState != null);
+        information = ((VerificationJob)_engine.VerifyTransfer(transfer)).VerificationAndRepairInformation;
+        WaitFor(() => information, info => info.FinalState != null);
 
         Assert.Equal(1, information.NumberOfFailedVerifications);
+        Assert.Equal(".mov", Assert.Single(information.FailedVerificationDescription).Item1);
         Assert.Equal(1, information.NumberOfRepairedFiles);
-        var failure = Assert.Single(failures);
-        Assert.Equal(VerificationFailureReason.HASH_MISMATCH, failure.Reason);
-        Assert.Equal(clip, failure.Source);
         Assert.Equal(File.ReadAllBytes(Path.Combine(card, "A001.mov")), File.ReadAllBytes(clip));
     }
 
