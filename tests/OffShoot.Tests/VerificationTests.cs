@@ -128,6 +128,18 @@ public class VerificationTests : IDisposable
     }
 
     [Fact]
+    public void VerificationCanceledAsItStartsEndsCanceled()
+    {
+        var transfer = CopyToOneDestination(Card("CARD_X"), Folder("dst"));
+
+        var verification = (VerificationJob)_engine.VerifyTransfer(transfer);
+        verification.Cancel();
+
+        WaitFor(() => verification.Status, status => status == JobStatus.CANCELED);
+        Assert.Equal(JobStatus.CANCELED.ToString(), verification.VerificationAndRepairInformation.FinalState);
+    }
+
+    [Fact]
     public void VerificationChecksWithTheChecksumOfTheTransferAfterTheHashingSettingChanged()
     {
         ITransfer transfer;

@@ -113,8 +113,9 @@ namespace ExecutionLogic.Job
 
 		public void Cancel(string? reason = null)
 		{
-			// A job that never ran or is paused has no worker, so it is finished here at once.
-			if (Status == JobStatus.CREATED || Status == JobStatus.PAUSED)
+			// A job that never ran, still waits for its worker (STARTED) or is paused has no worker
+			// running, so it is finished here at once.
+			if (Status == JobStatus.CREATED || Status == JobStatus.STARTED || Status == JobStatus.PAUSED)
 			{
 				Status = JobStatus.CANCELED;
 				FinishVerificationJob(JobStatus.CANCELED);
