@@ -18,67 +18,10 @@ namespace OffShoot.Tests;
 /// Unlicensed here, so transfers run in one GB mode: every source stays far below the limit.
 /// </summary>
 [Collection("Engine")]
-public class EngineTests : IDisposable
+public class EngineTests : EngineTestBase
 {
-    private readonly string _root = Path.Combine(Path.GetTempPath(), "offshoot-engine-" + Guid.NewGuid().ToString("N"));
-    private readonly LANRINIAEngineProvider _engine = LANRINIAEngineProvider.Instance;
-
-    public EngineTests()
+    public EngineTests() : base("engine")
     {
-        Directory.CreateDirectory(_root);
-        _engine.ResetNodes();
-    }
-
-    public void Dispose()
-    {
-        _engine.ResetNodes();
-        try { Directory.Delete(_root, true); } catch { }
-    }
-
-    private string Folder(params string[] parts)
-    {
-        var path = Path.Combine(new[] { _root }.Concat(parts).ToArray());
-        Directory.CreateDirectory(path);
-        return path;
-    }
-
-    private static byte[] WriteFile(string path, int size, int seed)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(path));
-        var data = new byte[size];
-        new Random(seed).NextBytes(data);
-        File.WriteAllBytes(path, data);
-        return data;
-    }
-
-    /// <summary>
-    /// The card: a clip of a few MB and a sound file in a sub folder.
-    /// </summary>
-    private string Card(string name)
-    {
-        var card = Folder(name);
-        WriteFile(Path.Combine(card, "A001.mov"), 3 * 1024 * 1024 + 17, 1);
-        WriteFile(Path.Combine(card, "sub", "A002.wav"), 4096, 2);
-        return card;
-    }
-
-    private List<ITransfer> TransfersOf(Node source) =>
-        _engine.Transfers.OfType<ITransfer>().Where(transfer => transfer.SourceNode.Identifier == source.Identifier).ToList();
-
-    private List<ITransfer> WaitForTransfers(Node source, int count)
-    {
-        var deadline = DateTime.Now.AddSeconds(60);
-        List<ITransfer> transfers;
-        do
-        {
-            Thread.Sleep(50);
-            transfers = TransfersOf(source);
-        }
-        while ((transfers.Count < count || transfers.Any(transfer => transfer.EndTime == null)) && DateTime.Now < deadline);
-
-        Assert.Equal(count, transfers.Count);
-        Assert.All(transfers, transfer => Assert.NotNull(transfer.EndTime));
-        return transfers;
     }
 
     private static string Checksum(HashTypeEnum hashType, byte[] data) => Convert.ToHexString(hashType switch

@@ -17,20 +17,14 @@ namespace OffShoot.Tests;
 /// are one instance each: the tests run apart from the engine's others and leave no preset
 /// selected and Hermes not set up.
 /// </summary>
-public abstract class PresetsAndSidecarsTestsBase : IDisposable
+public abstract class PresetsAndSidecarsTestsBase : EngineTestBase
 {
-    protected readonly string _root = Path.Combine(Path.GetTempPath(), "offshoot-presets-" + Guid.NewGuid().ToString("N"));
-    protected readonly LANRINIAEngineProvider _engine = LANRINIAEngineProvider.Instance;
-
-    protected PresetsAndSidecarsTestsBase()
+    protected PresetsAndSidecarsTestsBase() : base("presets")
     {
-        Directory.CreateDirectory(_root);
-        _engine.ResetNodes();
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
-        _engine.ResetNodes();
         // Back to no presets: the provider then selects the default workflow from the settings.
         SettingProvider.Instance.DeleteValue("PresetsLocation");
         SettingProvider.Instance.SetValue("SidecarMHL", false);
@@ -41,17 +35,10 @@ public abstract class PresetsAndSidecarsTestsBase : IDisposable
         WorkFlowProvider.Instance.LoadWorkFlows();
         // Hermes back to not set up, as the other tests find it.
         HermesController.Instance.Initialize(null, Path.Combine(_root, "hermes-cache"), TimeSpan.FromSeconds(60), TimeSpan.FromSeconds(60));
-        try { Directory.Delete(_root, true); } catch { }
+        base.Dispose();
     }
 
-    protected string Folder(params string[] parts)
-    {
-        var path = Path.Combine(new[] { _root }.Concat(parts).ToArray());
-        Directory.CreateDirectory(path);
-        return path;
-    }
-
-    protected string Card(string name)
+    protected override string Card(string name)
     {
         var card = Folder(name);
         File.WriteAllBytes(Path.Combine(card, "A001.mov"), Enumerable.Range(0, 200_000).Select(i => (byte)(i * 7)).ToArray());
@@ -60,19 +47,7 @@ public abstract class PresetsAndSidecarsTestsBase : IDisposable
         return card;
     }
 
-    protected ITransfer TransferOne(Node source)
-    {
-        var deadline = DateTime.Now.AddSeconds(60);
-        List<ITransfer> transfers;
-        do
-        {
-            Thread.Sleep(50);
-            transfers = _engine.Transfers.OfType<ITransfer>().Where(transfer => transfer.SourceNode.Identifier == source.Identifier).ToList();
-        }
-        while ((transfers.Count < 1 || transfers.Any(transfer => transfer.EndTime == null)) && DateTime.Now < deadline);
-
-        return Assert.Single(transfers);
-    }
+    protected ITransfer TransferOne(Node source) => Assert.Single(WaitForTransfers(source, 1));
 }
 
 /// <summary>

@@ -19,47 +19,10 @@ namespace OffShoot.Tests;
 /// limit of the unlicensed mode.
 /// </summary>
 [Collection("Engine")]
-public class VerificationTests : IDisposable
+public class VerificationTests : EngineTestBase
 {
-    private readonly string _root = Path.Combine(Path.GetTempPath(), "offshoot-verify-" + Guid.NewGuid().ToString("N"));
-    private readonly LANRINIAEngineProvider _engine = LANRINIAEngineProvider.Instance;
-
-    public VerificationTests()
+    public VerificationTests() : base("verify")
     {
-        Directory.CreateDirectory(_root);
-        _engine.ResetNodes();
-    }
-
-    public void Dispose()
-    {
-        _engine.ResetNodes();
-        try { Directory.Delete(_root, true); } catch { }
-    }
-
-    private string Folder(params string[] parts)
-    {
-        var path = Path.Combine(new[] { _root }.Concat(parts).ToArray());
-        Directory.CreateDirectory(path);
-        return path;
-    }
-
-    private static void WriteFile(string path, int size, int seed)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(path));
-        var data = new byte[size];
-        new Random(seed).NextBytes(data);
-        File.WriteAllBytes(path, data);
-    }
-
-    /// <summary>
-    /// The card: a clip of a few MB and a sound file in a sub folder.
-    /// </summary>
-    private string Card(string name)
-    {
-        var card = Folder(name);
-        WriteFile(Path.Combine(card, "A001.mov"), 3 * 1024 * 1024 + 17, 1);
-        WriteFile(Path.Combine(card, "sub", "A002.wav"), 4096, 2);
-        return card;
     }
 
     private static T WaitFor<T>(Func<T> value, Func<T, bool> done)
