@@ -193,19 +193,9 @@ public class VerificationTests : EngineTestBase
 
         Stream IStreamProvider.GetStream(string fileName, FileMode fileMode, FileAccess fileAccess) => GetStream(fileName, fileMode, fileAccess);
 
-        private sealed class FailingOnCloseStream(Stream inner) : Stream
+        private sealed class FailingOnCloseStream(Stream inner) : WrappingStream(inner)
         {
             private bool _closed;
-            public override bool CanRead => false;
-            public override bool CanSeek => false;
-            public override bool CanWrite => true;
-            public override long Length => inner.Length;
-            public override long Position { get => inner.Position; set => inner.Position = value; }
-            public override void Flush() => inner.Flush();
-            public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
-            public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-            public override void SetLength(long value) => inner.SetLength(value);
-            public override void Write(byte[] buffer, int offset, int count) => inner.Write(buffer, offset, count);
             protected override void Dispose(bool disposing)
             {
                 if (disposing && !_closed)
