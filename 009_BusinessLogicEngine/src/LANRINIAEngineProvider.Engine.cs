@@ -519,9 +519,11 @@ namespace BusinessLogic.Engine
 
             foreach (var job in newJobs)
             {
-                // A chained transfer waits for the transfer that fills its source.
+                // A chained transfer waits for the transfer that fills its source, a queued one until
+                // the queuing lets it start.
                 if (job is ITransfer transfer && transfer.TransferGroup.CascadingId != Guid.Empty
-                    && Transfers.OfType<ITransfer>().Any(feeding => feeding.Identifier == transfer.TransferGroup.CascadingId && feeding.EndTime == null))
+                    && Transfers.OfType<ITransfer>().Any(feeding => feeding.Identifier == transfer.TransferGroup.CascadingId && feeding.EndTime == null)
+                    || job is ITransfer queued && !QueuingAllows(queued))
                 {
                     continue;
                 }
@@ -569,6 +571,7 @@ namespace BusinessLogic.Engine
                     var sourceNode = Sources.FirstOrDefault(source => source.Identifier == finishedTransfer.SourceNode.Identifier);
                     if (sourceNode != null)
                         sourceNode.Transferred = true;
+                    AutoEject(sourceNode);
                 }
 
                 StartMetadataAndThumbnailJob(finishedTransfer);
@@ -588,6 +591,8 @@ namespace BusinessLogic.Engine
                         cascadingTransfer.Cancel(finishedTransfer.GetErrorDescription());
                     }
                 }
+
+                StartQueuedTransfers();
             }
 
             UpdateEngineState();
@@ -688,7 +693,9 @@ namespace BusinessLogic.Engine
                 ConnectedStorage.Add(drive);
                 if (!IsStorageHidden(drive))
                 {
-                    AddNodeToList(Unused, new Node(drive, new[] { drive.Name }));
+                    var node = new Node(drive, new[] { drive.Name });
+                    AddNodeToList(Unused, node);
+                    AddAutoNodes(node);
                 }
                 NotifyPropertyChanged(nameof(HasNewDrives));
             }
