@@ -45,7 +45,7 @@ namespace MediaEngine
 
 		public bool MediaEngineInstalled
 		{
-			get { return FileFolderHelper.FileOrFolderExists(SettingProvider.ExecutablePath + Path.DirectorySeparatorChar + Constants.MEDIAENGINE_LOCATION); }
+			get { return !string.IsNullOrEmpty(Constants.MEDIAENGINE_LOCATION) && FileFolderHelper.FileOrFolderExists(SettingProvider.ExecutablePath + Path.DirectorySeparatorChar + Constants.MEDIAENGINE_LOCATION); }
 		}
 
 		private InitializationState _initializationState;

@@ -159,6 +159,21 @@ public class AppTests
     }
 
     #endregion
+
+    #region Media engine
+
+    [Fact]
+    public async Task WithoutAMediaEngineLocationTheEngineCountsAsNotInstalledAndIsNotStarted()
+    {
+        // MainWindow asks so at start; the location has no value in this source.
+        var mediaEngine = MediaEngine.MediaEngineProvider.Instance;
+
+        Assert.False(mediaEngine.MediaEngineInstalled);
+        Assert.False(await mediaEngine.IsMediaEngineRunning());
+        Assert.Equal(MediaEngine.API.InitializationState.IDLE, mediaEngine.InitializationState);
+    }
+
+    #endregion
 }
 
 /// <summary>
