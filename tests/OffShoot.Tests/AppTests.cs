@@ -160,6 +160,24 @@ public class AppTests
 
     #endregion
 
+    #region Resources
+
+    [Fact]
+    public void TheStorageBrowsersDefaultIconsAreImagesInCoresResources()
+    {
+        // 014 IconLoader loads pack://application:,,,/OffShoot.Core;component/Resources/Folder.png and File.png.
+        using var resources = new System.Resources.ResourceReader(typeof(SettingProvider).Assembly.GetManifestResourceStream("OffShoot.Core.g.resources")!);
+        var images = resources.Cast<System.Collections.DictionaryEntry>().ToDictionary(entry => (string)entry.Key, entry => entry.Value);
+        foreach (var name in new[] { "resources/folder.png", "resources/file.png" })
+        {
+            var image = new byte[8];
+            Assert.Equal(8, ((Stream)images[name]!).Read(image, 0, 8));
+            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10 }, image);
+        }
+    }
+
+    #endregion
+
     #region Media engine
 
     [Fact]
