@@ -176,6 +176,19 @@ public class AppTests
         }
     }
 
+
+    [Fact]
+    public void EveryLocalizedKeyTheXamlUsesHasItsText()
+    {
+        // {lex:Loc Key} reads the text through Localized's ResourceManager; a missing key shows as its raw name.
+        var xaml = Directory.GetFiles(ReportTests.RepositoryRoot(), "*.xaml", SearchOption.AllDirectories)
+            .Where(file => !file.Contains($"{Path.DirectorySeparatorChar}bin{Path.DirectorySeparatorChar}") && !file.Contains($"{Path.DirectorySeparatorChar}obj{Path.DirectorySeparatorChar}"));
+        var keys = xaml.SelectMany(file => System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(file), @"\{lex:Loc (?:Key=)?(\w+)").Select(match => match.Groups[1].Value))
+            .Distinct().ToList();
+
+        Assert.Contains("MenuEditLabel", keys);
+        Assert.Equal(Array.Empty<string>(), keys.Where(key => Localization.Localized.ResourceManager.GetString(key) == null));
+    }
     #endregion
 
     #region Media engine

@@ -176,7 +176,7 @@ public class ReportTests : IDisposable
         try { Directory.Delete(_root, true); } catch { }
     }
 
-    private static string RepositoryRoot()
+    internal static string RepositoryRoot()
     {
         var folder = new DirectoryInfo(AppContext.BaseDirectory);
         while (folder != null && !Directory.Exists(Path.Combine(folder.FullName, "stubs", "reports-cli")))
