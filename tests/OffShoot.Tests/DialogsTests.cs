@@ -1,5 +1,8 @@
 using System.Diagnostics;
 using BusinessLogic.Engine;
+using FenleNex.Win.SharedDependencies.StorageBrowser.Constants;
+using FenleNex.Win.SharedDependencies.StorageBrowser.Entities;
+using FenleNex.Win.SharedDependencies.StorageBrowser.Indexing.Local;
 using IBusinessLogic.Entities.Job;
 using Newtonsoft.Json;
 using OffShoot.Settings.Transfers;
@@ -218,10 +221,15 @@ public class ReportTests : IDisposable
         var transfer = CopyCard();
         var logFolder = Directory.CreateDirectory(Path.Combine(_root, "Transfer Logs", "2026-12-14")).FullName;
         File.Copy(transfer.TransferLogJson, Path.Combine(logFolder, Path.GetFileName(transfer.TransferLogJson)));
+        Directory.CreateDirectory(Path.Combine(_root, "Transfer Logs", "2026-12-13"));
         var report = Path.Combine(_root, "Reports", "OffShoot Report 2026-12-14.html");
+        // Ctrl+L's browser with one day ticked: its Generate report button hands the root to ReportHelper.GenerateReport.
+        var logs = new LocalIndexRoot(Path.Combine(_root, "Transfer Logs")) { SelectionMode = ViewMode.MultiFolderSelection };
+        logs.Directories.Single(day => day.Name == "2026-12-14").SelectionState = SelectionState.TRUE;
+        Assert.Equal(logFolder, Assert.Single(logs.GetSelectedItems().Result).FullPath);
 
-        // The arguments ReportHelper.GenerateReport passes.
-        var cli = new ProcessStartInfo(Path.Combine(RepositoryRoot(), "stubs", "reports-cli", "reports-cli.exe"))
+        // The CLI beside the entry assembly, with the arguments ReportHelper.GenerateReport passes.
+        var cli = new ProcessStartInfo(Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly()!.Location)!, "reports-cli.exe"))
         {
             RedirectStandardError = true,
             UseShellExecute = false

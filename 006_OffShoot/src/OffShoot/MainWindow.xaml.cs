@@ -415,7 +415,7 @@ namespace OffShoot
             };
 
             var settings = ViewOptions.OnlyLocal | ViewOptions.ShowFolders | ViewOptions.FileFolderSearch |
-                           ViewOptions.DefaultFile | ViewOptions.ShowFiles;
+                           ViewOptions.DefaultFile | ViewOptions.ShowFiles | ViewOptions.ReportGeneration;
 
             StorageBrowserDialog.ShowDialog(storageContainers, ViewMode.MultiFolderSelection, "Transfer Logs", UIDefines.AppIcon, this,
                 settings, eventArgs => { ReportHelper.GenerateReport(eventArgs, this); });
