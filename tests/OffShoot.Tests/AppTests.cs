@@ -159,6 +159,52 @@ public class AppTests
     }
 
     #endregion
+
+    #region Resources
+
+    [Fact]
+    public void TheStorageBrowsersDefaultIconsAreImagesInCoresResources()
+    {
+        // 014 IconLoader loads pack://application:,,,/OffShoot.Core;component/Resources/Folder.png and File.png.
+        using var resources = new System.Resources.ResourceReader(typeof(SettingProvider).Assembly.GetManifestResourceStream("OffShoot.Core.g.resources")!);
+        var images = resources.Cast<System.Collections.DictionaryEntry>().ToDictionary(entry => (string)entry.Key, entry => entry.Value);
+        foreach (var name in new[] { "resources/folder.png", "resources/file.png" })
+        {
+            var image = new byte[8];
+            Assert.Equal(8, ((Stream)images[name]!).Read(image, 0, 8));
+            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10 }, image);
+        }
+    }
+
+
+    [Fact]
+    public void EveryLocalizedKeyTheXamlUsesHasItsText()
+    {
+        // {lex:Loc Key} reads the text through Localized's ResourceManager; a missing key shows as its raw name.
+        var xaml = Directory.GetFiles(ReportTests.RepositoryRoot(), "*.xaml", SearchOption.AllDirectories)
+            .Where(file => !file.Contains($"{Path.DirectorySeparatorChar}bin{Path.DirectorySeparatorChar}") && !file.Contains($"{Path.DirectorySeparatorChar}obj{Path.DirectorySeparatorChar}"));
+        var keys = xaml.SelectMany(file => System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(file), @"\{lex:Loc (?:Key=)?(\w+)").Select(match => match.Groups[1].Value))
+            .Distinct().ToList();
+
+        Assert.Contains("MenuEditLabel", keys);
+        Assert.Equal(Array.Empty<string>(), keys.Where(key => Localization.Localized.ResourceManager.GetString(key) == null));
+    }
+    #endregion
+
+    #region Media engine
+
+    [Fact]
+    public async Task WithoutAMediaEngineLocationTheEngineCountsAsNotInstalledAndIsNotStarted()
+    {
+        // MainWindow asks so at start; the location has no value in this source.
+        var mediaEngine = MediaEngine.MediaEngineProvider.Instance;
+
+        Assert.False(mediaEngine.MediaEngineInstalled);
+        Assert.False(await mediaEngine.IsMediaEngineRunning());
+        Assert.Equal(MediaEngine.API.InitializationState.IDLE, mediaEngine.InitializationState);
+    }
+
+    #endregion
 }
 
 /// <summary>
