@@ -61,8 +61,7 @@ public class EngineSettingsTests : EngineTestBase
         Assert.True(added());
 
         File.WriteAllText(UnpluggedFile, Volume + Environment.NewLine);
-        WaitFor(() => !_engine.ConnectedStorage.Any(storage => storage.RootPath == Volume));
-        Assert.False(added());
+        WaitFor(() => !_engine.ConnectedStorage.Any(storage => storage.RootPath == Volume) && !added());
         File.Delete(UnpluggedFile);
         WaitFor(added);
     }
