@@ -675,6 +675,12 @@ namespace BusinessLogic.Engine
             DrivesLoaded = true;
         }
 
+        /// <summary>
+        /// The drives take their cards' features from the service one after another, as asking for the device
+        /// lists empties them until the service answers: they are asked for when no drive waits, and for a new drive.
+        /// </summary>
+        private Task _driveVendorFeatures = Task.CompletedTask;
+
         private void AddDrive(string rootPath, bool isNew)
         {
             if (ConnectedStorage.Any(storage => storage is Drive && storage.RootPath.TrimEnd(Path.DirectorySeparatorChar).Equals(rootPath.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase)))
@@ -686,6 +692,8 @@ namespace BusinessLogic.Engine
             {
                 var drive = new Drive(rootPath, isNew);
                 ConnectedStorage.Add(drive);
+                _driveVendorFeatures = _driveVendorFeatures.IsCompleted ? drive.InitializeDriveVendorFeatures(true)
+                    : _driveVendorFeatures.ContinueWith(previous => drive.InitializeDriveVendorFeatures(isNew)).Unwrap();
                 if (!IsStorageHidden(drive))
                 {
                     AddNodeToList(Unused, new Node(drive, new[] { drive.Name }));

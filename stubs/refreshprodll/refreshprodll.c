@@ -3,8 +3,9 @@
  * Built by 026_Service/src/Service.csproj with gcc off Windows as librefreshprodll.dll.so, the name
  * under which DllImport("refreshprodll.dll") finds it on Linux. The readers it lists are the lines
  * of refreshprodll.conf beside it: drive letter, media type (SDC/CFS/CFX), sanitize supported (0/1),
- * health check supported (0/1), reader name. It touches no device: eject, sanitize and health check
- * succeed for a listed reader that supports them, with fixed health figures.
+ * health check supported (0/1), spare life and programming life (percent), reader name. It touches no
+ * device: eject, sanitize and health check succeed for a listed reader that supports them, with fixed
+ * health figures but the two life figures of its line.
  */
 #define _GNU_SOURCE
 #include <dlfcn.h>
@@ -70,6 +71,7 @@ typedef struct
 _Static_assert(sizeof(prg_dev_t) == 512, "prg_dev_t must match 019_RalleLor Struct.cs");
 
 static prg_dev_t devices[MAX_DEVICES];
+static float spare_life[MAX_DEVICES], programming_life[MAX_DEVICES];
 
 /* Reads refreshprodll.conf beside this library into devices; returns the count. */
 static int load_devices(void)
@@ -94,7 +96,9 @@ static int load_devices(void)
     {
         char letter[16], media[16], name[64] = "";
         int sanitize, health;
-        if (line[0] == '#' || sscanf(line, "%15s %15s %d %d %63[^\n]", letter, media, &sanitize, &health, name) < 4)
+        spare_life[count] = programming_life[count] = 0;
+        if (line[0] == '#' || sscanf(line, "%15s %15s %d %d %f %f %63[^\n]", letter, media, &sanitize, &health,
+                                     &spare_life[count], &programming_life[count], name) < 4)
             continue;
 
         prg_dev_t *dev = &devices[count];
@@ -183,5 +187,7 @@ int prg_health_check(prg_dev_t *dev, void *health_args, prg_health_check_data_t 
     health_data->AvailableSpare = 95;
     health_data->AvailableSpareThreshold = 10;
     health_data->PercentageUsed = 5;
+    health_data->SpareLife = spare_life[found - devices];
+    health_data->ProgrammingLife = programming_life[found - devices];
     return SUCCESS_RETVAL;
 }

@@ -1,3 +1,5 @@
+using BusinessLogic.Engine;
+using IBusinessLogic.Entities.Storage;
 using log4net;
 using log4net.Appender;
 using log4net.Repository.Hierarchy;
@@ -37,6 +39,11 @@ namespace OffShoot.Tests
         }
     }
 
+    /// <summary>
+    /// In the engine's collection: the drives the engine loads ask the service for their cards, which
+    /// must not refresh the managers' device lists while another test reads them.
+    /// </summary>
+    [Collection("Engine")]
     public class ServiceTests : IClassFixture<ServiceWorkerFixture>
     {
         private readonly ServiceWorkerFixture _fixture;
@@ -84,6 +91,8 @@ namespace OffShoot.Tests
             Assert.Equal(3000, finished.EraseCountRecommendedLimit);
             Assert.Equal(95, finished.AvailableSpare);
             Assert.Equal(5, finished.PercentageUsed);
+            Assert.Equal(96.5f, finished.SpareLife);
+            Assert.Equal(88f, finished.ProgrammingLife);
         }
 
         [Fact]
@@ -178,6 +187,29 @@ namespace OffShoot.Tests
 
             Assert.True(finished);
             Assert.False(((IXDEFENFeatures)IXDEFEN.GetFeatures("/")).HasFirmwareUpdates);
+        }
+
+        #endregion
+
+        #region drives
+
+        [Fact]
+        public async Task ADriveTheEngineLoadsGetsTheFeaturesOfItsCard()
+        {
+            var engine = LANRINIAEngineProvider.Instance;
+            // As the app starts: no drive known yet.
+            engine.Unused.RemoveWhere(node => node.Storage is Drive);
+            engine.ConnectedStorage.RemoveWhere(storage => storage is Drive);
+
+            engine.LoadDrives(false);
+
+            var card = (Drive)engine.ConnectedStorage.Single(storage => storage is Drive && storage.RootPath == "/");
+            var deadline = DateTime.Now.AddSeconds(10);
+            while (!card.IXDEFENFeatures.Supported && DateTime.Now < deadline)
+            {
+                await Task.Delay(50);
+            }
+            Assert.Equal("IXD-CFX2-512", card.IXDEFENFeatures.Device?.Identifier);
         }
 
         #endregion
