@@ -368,13 +368,18 @@ namespace BusinessLogic.Engine
             {
                 try
                 {
-                    storage = new Drive(paths[0]);
+                    // A share path gets its share ("\\server\share\Day 1" gives "\\server\share"), kept in UNCPaths.
+                    storage = paths[0].IsPathUnc() ? new UNCDrive(string.Join('\\', paths[0].Split('\\').Take(4))) : new Drive(paths[0]);
                 }
                 catch (Exception)
                 {
                     throw new InvalidNodeException(InvalidReasonType.DRIVE_DOES_NOT_EXIST, roots[0]);
                 }
                 ConnectedStorage.Add(storage);
+                if (storage is UNCDrive)
+                {
+                    OffShootSettings.SettingProvider.Instance.SetValue("UNCPaths", string.Join(";", OffShootSettings.SettingProvider.Instance.UNCPathList.Append(storage.RootPath)));
+                }
             }
 
             return storage;

@@ -421,6 +421,39 @@ public class EngineStorageTests : IClassFixture<MotoServerFixture>, IDisposable
     }
 
     [Fact]
+    public void AStoredShareIsListedWithTheDrivesAShareDroppedIsStoredAndRemovingItTakesItOut()
+    {
+        var uncPathsBefore = SettingProvider.Instance.GetValue<string>("UNCPaths");
+        // Off Windows a share path names a folder under the working folder: made there, the dropped path exists.
+        var dropped = Directory.CreateDirectory(Path.GetFullPath(@"\\offshoot-nas\clips\Day 1"));
+        try
+        {
+            SettingProvider.Instance.SetValue("UNCPaths", @"\\nas\media");
+            _engine.LoadDrives(true);
+            var stored = _engine.Unused.Single(node => node.Storage is UNCDrive);
+            Assert.Equal((@"\\nas\media", "media"), (stored.Storage.RootPath, stored.Storage.VolumeName));
+            Assert.NotNull(UnusedNodeOf(Volume));
+
+            var source = _engine.HandleDroppedNode(_engine.Sources, null, new[] { @"\\offshoot-nas\clips\Day 1" })[0];
+            Assert.Equal(@"\\offshoot-nas\clips", Assert.IsType<UNCDrive>(source.Storage).RootPath);
+            Assert.Equal(new[] { @"\\nas\media", @"\\offshoot-nas\clips" }, SettingProvider.Instance.UNCPathList);
+
+            // "Remove network drive" (NodeEntityMenu): out of the setting, the connected storage and the unused list.
+            SettingProvider.Instance.RemoveUNCPath(stored.Storage.RootPath);
+            _engine.ConnectedStorage.Remove(stored.Storage);
+            _engine.Unused.Remove(stored);
+            _engine.LoadDrives(false);
+            Assert.DoesNotContain(_engine.Unused, node => node.Storage.RootPath == @"\\nas\media");
+            Assert.Equal(new[] { @"\\offshoot-nas\clips" }, SettingProvider.Instance.UNCPathList);
+        }
+        finally
+        {
+            SettingProvider.Instance.SetValue("UNCPaths", uncPathsBefore ?? string.Empty);
+            dropped.Delete();
+        }
+    }
+
+    [Fact]
     public async Task StoredBucketJoinsTheListsAndAsDestinationGetsTheSourceUploadedAndReadBackWithMatchingChecksums()
     {
         var bucketName = "offshoot-" + Guid.NewGuid().ToString("N")[..12];

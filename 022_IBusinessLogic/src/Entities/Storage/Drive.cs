@@ -274,11 +274,12 @@ namespace IBusinessLogic.Entities.Storage
         {
             Name = directoryInfo.Name;
             Identifier = directoryInfo.FullName;
-            RootPath = directoryInfo.Root.FullName;
+            // Off Windows a UNC path is not rooted (it would lie under the working folder): the share is its own root.
+            RootPath = OperatingSystem.IsWindows() ? directoryInfo.Root.FullName : directoryInfo.ToString();
 
             // The volume name is the last non-empty segment of the root. For example "C:\" gives
             // "C:", and the UNC root "\\server\share" gives "share".
-            VolumeName = RootPath.Split(Path.DirectorySeparatorChar, StringSplitOptions.RemoveEmptyEntries).Last();
+            VolumeName = RootPath.Split('\\', StringSplitOptions.RemoveEmptyEntries).Last();
 
             // -1 marks the size as unknown. Total is set before free space so the derived occupied
             // value uses it.
