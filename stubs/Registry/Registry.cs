@@ -30,6 +30,7 @@ namespace Microsoft.Win32
     {
         public static readonly RegistryKey CurrentUser = new RegistryKey("HKEY_CURRENT_USER", true);
         public static readonly RegistryKey ClassesRoot = new RegistryKey("HKEY_CLASSES_ROOT", true);
+        public static readonly RegistryKey LocalMachine = new RegistryKey("HKEY_LOCAL_MACHINE", true);
 
         /// <summary>
         /// Null when the key is missing, defaultValue when only the value is missing.
@@ -56,6 +57,8 @@ namespace Microsoft.Win32
                 return CurrentUser;
             if (rootName.Equals(ClassesRoot.Name, StringComparison.OrdinalIgnoreCase))
                 return ClassesRoot;
+            if (rootName.Equals(LocalMachine.Name, StringComparison.OrdinalIgnoreCase))
+                return LocalMachine;
             throw new ArgumentException($"Registry key name must start with a valid base key name: {keyName}", nameof(keyName));
         }
 
@@ -287,6 +290,7 @@ namespace Microsoft.Win32
 
             keys.TryAdd(Registry.CurrentUser.Name, RegistryKey.NewValues());
             keys.TryAdd(Registry.ClassesRoot.Name, RegistryKey.NewValues());
+            keys.TryAdd(Registry.LocalMachine.Name, RegistryKey.NewValues());
             return keys;
         }
     }

@@ -1,4 +1,6 @@
 using BusinessLogic.Engine;
+using FenleNex.Win.SharedDependencies.Connect;
+using FenleNex.Win.SharedDependencies.Utilities.Hardware;
 using IBusinessLogic.Entities.Storage;
 using log4net;
 using log4net.Appender;
@@ -270,5 +272,19 @@ namespace OffShoot.Tests
         }
 
         #endregion
+    }
+
+    public class ConnectTests
+    {
+        [Fact]
+        public void TurningConnectOnCreatesTheClientWithThisComputersId()
+        {
+            // As the settings dialog's ConnectEnabled does.
+            var hardwareId = SystemInformation.GetHardWareInformation().Guid;
+            ConnectController.Instance.CreateClient("Hedge", "Edit bay", hardwareId, null, "Release");
+
+            Assert.True(Guid.TryParse(hardwareId, out _));
+            Assert.Equal(hardwareId, SystemInformation.GetHardWareInformation().Guid);
+        }
     }
 }
