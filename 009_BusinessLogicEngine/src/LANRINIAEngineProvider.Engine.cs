@@ -368,13 +368,18 @@ namespace BusinessLogic.Engine
             {
                 try
                 {
-                    storage = new Drive(paths[0]);
+                    // A share path gets its share ("\\server\share\Day 1" gives "\\server\share"), kept in UNCPaths.
+                    storage = paths[0].IsPathUnc() ? new UNCDrive(string.Join('\\', paths[0].Split('\\').Take(4))) : new Drive(paths[0]);
                 }
                 catch (Exception)
                 {
                     throw new InvalidNodeException(InvalidReasonType.DRIVE_DOES_NOT_EXIST, roots[0]);
                 }
                 ConnectedStorage.Add(storage);
+                if (storage is UNCDrive)
+                {
+                    OffShootSettings.SettingProvider.Instance.SetValue("UNCPaths", string.Join(";", OffShootSettings.SettingProvider.Instance.UNCPathList.Append(storage.RootPath)));
+                }
             }
 
             return storage;
@@ -680,6 +685,12 @@ namespace BusinessLogic.Engine
             DrivesLoaded = true;
         }
 
+        /// <summary>
+        /// The drives take their cards' features from the service one after another, as asking for the device
+        /// lists empties them until the service answers: they are asked for when no drive waits, and for a new drive.
+        /// </summary>
+        private Task _driveVendorFeatures = Task.CompletedTask;
+
         private void AddDrive(string rootPath, bool isNew)
         {
             if (ConnectedStorage.Any(storage => storage is Drive && storage.RootPath.TrimEnd(Path.DirectorySeparatorChar).Equals(rootPath.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase)))
@@ -691,6 +702,8 @@ namespace BusinessLogic.Engine
             {
                 var drive = new Drive(rootPath, isNew);
                 ConnectedStorage.Add(drive);
+                _driveVendorFeatures = _driveVendorFeatures.IsCompleted ? drive.InitializeDriveVendorFeatures(true)
+                    : _driveVendorFeatures.ContinueWith(previous => drive.InitializeDriveVendorFeatures(isNew)).Unwrap();
                 if (!IsStorageHidden(drive))
                 {
                     var node = new Node(drive, new[] { drive.Name });

@@ -1,3 +1,7 @@
+using BusinessLogic.Engine;
+using FenleNex.Win.SharedDependencies.Connect;
+using FenleNex.Win.SharedDependencies.Utilities.Hardware;
+using IBusinessLogic.Entities.Storage;
 using log4net;
 using log4net.Appender;
 using log4net.Repository.Hierarchy;
@@ -37,6 +41,11 @@ namespace OffShoot.Tests
         }
     }
 
+    /// <summary>
+    /// In the engine's collection: the drives the engine loads ask the service for their cards, which
+    /// must not refresh the managers' device lists while another test reads them.
+    /// </summary>
+    [Collection("Engine")]
     public class ServiceTests : IClassFixture<ServiceWorkerFixture>
     {
         private readonly ServiceWorkerFixture _fixture;
@@ -84,6 +93,8 @@ namespace OffShoot.Tests
             Assert.Equal(3000, finished.EraseCountRecommendedLimit);
             Assert.Equal(95, finished.AvailableSpare);
             Assert.Equal(5, finished.PercentageUsed);
+            Assert.Equal(96.5f, finished.SpareLife);
+            Assert.Equal(88f, finished.ProgrammingLife);
         }
 
         [Fact]
@@ -182,6 +193,29 @@ namespace OffShoot.Tests
 
         #endregion
 
+        #region drives
+
+        [Fact]
+        public async Task ADriveTheEngineLoadsGetsTheFeaturesOfItsCard()
+        {
+            var engine = LANRINIAEngineProvider.Instance;
+            // As the app starts: no drive known yet.
+            engine.Unused.RemoveWhere(node => node.Storage is Drive);
+            engine.ConnectedStorage.RemoveWhere(storage => storage is Drive);
+
+            engine.LoadDrives(false);
+
+            var card = (Drive)engine.ConnectedStorage.Single(storage => storage is Drive && storage.RootPath == "/");
+            var deadline = DateTime.Now.AddSeconds(10);
+            while (!card.IXDEFENFeatures.Supported && DateTime.Now < deadline)
+            {
+                await Task.Delay(50);
+            }
+            Assert.Equal("IXD-CFX2-512", card.IXDEFENFeatures.Device?.Identifier);
+        }
+
+        #endregion
+
         #region state, error paths and load
 
         [Fact]
@@ -238,5 +272,19 @@ namespace OffShoot.Tests
         }
 
         #endregion
+    }
+
+    public class ConnectTests
+    {
+        [Fact]
+        public void TurningConnectOnCreatesTheClientWithThisComputersId()
+        {
+            // As the settings dialog's ConnectEnabled does.
+            var hardwareId = SystemInformation.GetHardWareInformation().Guid;
+            ConnectController.Instance.CreateClient("Hedge", "Edit bay", hardwareId, null, "Release");
+
+            Assert.True(Guid.TryParse(hardwareId, out _));
+            Assert.Equal(hardwareId, SystemInformation.GetHardWareInformation().Guid);
+        }
     }
 }
