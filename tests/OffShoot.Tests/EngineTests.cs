@@ -210,6 +210,48 @@ public class EngineTests : EngineTestBase
         Assert.Contains("CANCELED", File.ReadAllText(transfer.TransferLog), StringComparison.InvariantCultureIgnoreCase);
     }
 
+    /// <summary>
+    /// A card copied to two destinations, the first of which holds its first write at a gate.
+    /// </summary>
+    private (Node source, Node gated, GatedDrive drive) StartGatedTransferToTwoDestinations(string name)
+    {
+        var source = _engine.HandleDroppedNode(_engine.Sources, null, new[] { Card(name) })[0];
+        var destination = Folder("dst1");
+        var drive = new GatedDrive(destination);
+        var gated = _engine.HandleDroppedNode(_engine.Destinations, new Node(drive, new[] { destination }), null)[0];
+        _engine.HandleDroppedNode(_engine.Destinations, null, new[] { Folder("dst2") });
+        _engine.Transfer();
+        Assert.True(drive.Writing.Wait(TimeSpan.FromSeconds(30)));
+        return (source, gated, drive);
+    }
+
+    [Fact]
+    public void CancelOfOneDestinationLetsTheOtherCompleteAndTheEngineGoIdle()
+    {
+        var (source, gated, drive) = StartGatedTransferToTwoDestinations("CARD_D");
+        TransfersOf(source).Single(transfer => transfer.DestinationNode.Identifier == gated.Identifier).Cancel();
+        drive.Gate.Set();
+
+        var transfers = WaitForTransfers(source, 2);
+        Assert.Equal(JobStatus.CANCELED, transfers.Single(transfer => transfer.DestinationNode.Identifier == gated.Identifier).Status);
+        Assert.Equal(JobStatus.Completed, transfers.Single(transfer => transfer.DestinationNode.Identifier != gated.Identifier).Status);
+        // The engine state follows the last transfer's end event.
+        Assert.True(SpinWait.SpinUntil(() => _engine.EngineState == EngineState.IDLE, 5000));
+    }
+
+    [Fact]
+    public void QuitCancelsEveryRunningTransfer()
+    {
+        var (source, _, drive) = StartGatedTransferToTwoDestinations("CARD_Q");
+        var quit = _engine.CancelAllJobs();
+        drive.Gate.Set();
+
+        Assert.True(quit.Wait(TimeSpan.FromSeconds(30)));
+        Assert.All(TransfersOf(source), transfer => Assert.Equal(JobStatus.CANCELED, transfer.Status));
+        // The engine state follows the last transfer's end event.
+        Assert.True(SpinWait.SpinUntil(() => _engine.EngineState == EngineState.IDLE, 5000));
+    }
+
     [Fact]
     public void TransferIsRefusedWithoutSourceOrDestinationAndIntoItsOwnSource()
     {

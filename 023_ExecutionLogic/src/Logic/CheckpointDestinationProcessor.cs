@@ -334,9 +334,9 @@ namespace ExecutionLogic.Logic
             catch (Exception exc)
             {
                 var reason = IOLogic.GetFailureReasonByException(exc, true, out var exFileName, out var errorCode, fileName);
-                // Only an AccessDeniedFatal reason stops the thread. Other read errors fail this
-                // file only.
-                _fatalExceptionOrCanceled = reason == CopyFileFailureReason.AccessDeniedFatal;
+                // Only an AccessDeniedFatal reason (or a cancel of the write) stops the thread.
+                // Other read errors fail this file only.
+                _fatalExceptionOrCanceled |= reason == CopyFileFailureReason.AccessDeniedFatal;
 
                 TerminateBlockSynchronization(threadBlockSynchronization);
 
