@@ -1,6 +1,7 @@
 using System.IO.Hashing;
 using System.Security.Cryptography;
 using BusinessLogic.Engine;
+using IBusinessLogic.Entities.FileSystem;
 using IBusinessLogic.Entities.Job;
 using IBusinessLogic.Entities.Nodes;
 using IBusinessLogic.Entities.Storage;
@@ -253,6 +254,28 @@ public class EngineTests : EngineTestBase
     }
 
     [Fact]
+    public void StopOfATransferThatIsJustStartingStopsItsCopy()
+    {
+        var source = _engine.HandleDroppedNode(_engine.Sources, null, new[] { Card("CARD_J") })[0];
+        var destination = Folder("dst1");
+        var drive = new IndexGatedDrive(destination);
+        var gated = _engine.HandleDroppedNode(_engine.Destinations, new Node(drive, new[] { destination }), null)[0];
+        _engine.HandleDroppedNode(_engine.Destinations, null, new[] { Folder("dst2") });
+
+        // Stopped while its group already looks at the destination, before the copy starts.
+        _engine.Transfer();
+        Assert.True(drive.Indexing.Wait(TimeSpan.FromSeconds(30)));
+        var stopped = TransfersOf(source).Single(transfer => transfer.DestinationNode.Identifier == gated.Identifier);
+        stopped.Cancel();
+        drive.Gate.Set();
+
+        var transfers = WaitForTransfers(source, 2);
+        Assert.Equal(JobStatus.Completed, transfers.Single(transfer => transfer != stopped).Status);
+        Assert.Equal(JobStatus.CANCELED, stopped.Status);
+        Assert.False(File.Exists(Path.Combine(stopped.FinalDestinationRoot, "A001.mov")));
+    }
+
+    [Fact]
     public void TransferIsRefusedWithoutSourceOrDestinationAndIntoItsOwnSource()
     {
         var card = Card("CARD_R");
@@ -322,6 +345,24 @@ public class EngineTests : EngineTestBase
                 }
                 base.Write(buffer, offset, count);
             }
+        }
+    }
+
+    /// <summary>
+    /// A local disk whose first look for an existing copy waits at a gate the test opens.
+    /// </summary>
+    private sealed class IndexGatedDrive : Drive, IStorage
+    {
+        public readonly ManualResetEventSlim Indexing = new ManualResetEventSlim();
+        public readonly ManualResetEventSlim Gate = new ManualResetEventSlim();
+
+        public IndexGatedDrive(string path) : base(path) { }
+
+        bool IFileSystem.FileExists(IFileInformation fileInformation, bool renameWithoutOriginalFileName, ref string fileName, bool skipModificationDateCheck)
+        {
+            Indexing.Set();
+            Gate.Wait();
+            return FileExists(fileInformation, renameWithoutOriginalFileName, ref fileName, skipModificationDateCheck);
         }
     }
 

@@ -21,7 +21,8 @@ namespace ExecutionLogic.Job
 
         /// <summary>
         /// A transfer that has not started yet ends at once; a running one is stopped by its group
-        /// and then finishes as canceled. The reason, when given, becomes the error description.
+        /// and then finishes as canceled. The group is told in either case, as it may be starting
+        /// the transfer just now. The reason, when given, becomes the error description.
         /// </summary>
         public void Cancel(string reason = null)
         {
@@ -40,10 +41,8 @@ namespace ExecutionLogic.Job
             {
                 this.Finish(null);
             }
-            else
-            {
-                TransferGroup.Cancel(Index);
-            }
+
+            TransferGroup.Cancel(Index);
         }
 
         private bool _finishing;

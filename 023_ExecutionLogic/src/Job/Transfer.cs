@@ -416,6 +416,10 @@ namespace ExecutionLogic.Job
 
         public void StartProcessing()
         {
+            // A transfer stopped while its group was starting it stays canceled.
+            if (_finishing)
+                return;
+
             // Processing starts in Verification status. Space for the bytes still to copy is
             // reserved on the destination before timing begins.
             this.Status = JobStatus.Verification;

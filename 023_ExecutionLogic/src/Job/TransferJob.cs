@@ -307,6 +307,8 @@ namespace ExecutionLogic.Job
                 IOLogic.GetBufferSizeRules(fileCopyParameters.UseReadCache), ref _resultQueue, SourceNode.WorkFlow?.CheckpointEnabled ?? true);
             copyManager.FatalExceptionOnProcessor += TransferManager_FatalExceptionOnProcessor;
             _transferManager = copyManager;
+            // A transfer stopped before the copy manager was there is stopped on it now.
+            _runningTransfers.Where(transfer => transfer.Status == JobStatus.CANCELED).ToList().ForEach(transfer => copyManager.Cancel(transfer.Index));
 
             _transferManager.Execute();
 
