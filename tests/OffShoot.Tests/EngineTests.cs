@@ -16,7 +16,7 @@ namespace OffShoot.Tests;
 /// <summary>
 /// The engine's transfer, as the drop zones and the automation drive it. The engine is one
 /// instance, so these tests run one after the other; each empties its lists before and after.
-/// Unlicensed here, so transfers run in one GB mode: every source stays far below the limit.
+/// Unlicensed here, so transfers run in one GB mode: every source but the limit test's stays far below the limit.
 /// </summary>
 [Collection("Engine")]
 public class EngineTests : EngineTestBase
@@ -273,6 +273,38 @@ public class EngineTests : EngineTestBase
         Assert.Equal(JobStatus.Completed, transfers.Single(transfer => transfer != stopped).Status);
         Assert.Equal(JobStatus.CANCELED, stopped.Status);
         Assert.False(File.Exists(Path.Combine(stopped.FinalDestinationRoot, "A001.mov")));
+    }
+
+    [Fact]
+    public void UnlicensedTransferOverOneGbEndsLimited()
+    {
+        // A sparse clip of 1.2 GiB, so only the copy writes its bytes, and a small sound file.
+        var card = Folder("CARD_G");
+        using (var clip = new FileStream(Path.Combine(card, "A001.mov"), FileMode.CreateNew))
+        {
+            clip.SetLength(1229L * 1024 * 1024);
+        }
+        WriteFile(Path.Combine(card, "B001.wav"), 4096, 2);
+        var source = _engine.HandleDroppedNode(_engine.Sources, null, new[] { card })[0];
+        _engine.HandleDroppedNode(_engine.Destinations, null, new[] { Folder("dst") });
+
+        // With checkpoint, the source is read twice as well.
+        var checkpointEnabled = SettingProvider.Instance.GetValue<bool>("CheckpointEnabled");
+        SettingProvider.Instance.SetValue("CheckpointEnabled", true);
+        try
+        {
+            _engine.Transfer();
+        }
+        finally
+        {
+            SettingProvider.Instance.SetValue("CheckpointEnabled", checkpointEnabled);
+        }
+        var transfer = WaitForTransfers(source, 1)[0];
+
+        Assert.Equal(JobStatus.LIMITED, transfer.Status);
+        var log = File.ReadAllText(transfer.TransferLog);
+        Assert.Contains("Status: Stopped", log);
+        Assert.DoesNotContain("Inconsistent", log);
     }
 
     [Fact]

@@ -1234,6 +1234,7 @@ namespace ExecutionLogic.Job
                                 break;
                             case CopyFileFailureReason.FailedOnConfiguration:
                             case CopyFileFailureReason.MediaMissing:
+                            case CopyFileFailureReason.LIMITED:
                                 _iExecutionLog.LogNotTransferred(
                                         cfrf.FileInformation.FullPath,
                                         cfrf.FileInformation.Size,
@@ -1452,6 +1453,13 @@ namespace ExecutionLogic.Job
                     else
                     {
                         this.Status = JobStatus.Aborted;
+                    }
+
+                    // Files left at the transfer limit of one GB mode, and nothing else failed.
+                    if (_processResults.Any(result => result is CopyFileResultFailure { Reason: CopyFileFailureReason.LIMITED })
+                        && _processResults.OfType<IProcessFailure>().All(result => result is CopyFileResultFailure { Reason: CopyFileFailureReason.LIMITED or CopyFileFailureReason.FILTERED } || result is CopyDirectoryResultFailure { Reason: CopyDirectoryFailureReason.FILTERED }))
+                    {
+                        this.Status = JobStatus.LIMITED;
                     }
                 }
             }

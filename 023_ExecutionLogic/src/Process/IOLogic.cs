@@ -498,8 +498,8 @@ namespace ExecutionLogic.Process
                                 // This file has a valid source read and source write hash.
                                 destinationHash_VerificationSource = hpS.Hash;
                                 // An equal hash on both reads falls through to the per-destination
-                                // comparison below.
-                                if (sourceReadHash == destinationHash_VerificationSource)
+                                // comparison below, as do reads cut short by the transfer limit.
+                                if (sourceReadHash == destinationHash_VerificationSource || processWithResults.Item2.Any(threadResult => threadResult is FileProcessFailure { Exception: TransferLimitException }))
                                 {
                                     // do nothing
                                 }
