@@ -416,15 +416,11 @@ namespace BusinessLogic.Engine
         }
 
         /// <summary>
-        /// Why the transfer can not start, or null when it can.
+        /// Why the transfer can not start, or null when it can. Without sources or destinations
+        /// there is nothing to refuse: the transfer starts nothing.
         /// </summary>
         public CanNotStartTransferInformation ValidateTransferPossible()
         {
-            if (Sources.Count == 0)
-            {
-                return new CanNotStartTransferInformation(Sources.ToList(), 0) { Reason = BlockingType.SOURCE_NOT_AVAILABLE };
-            }
-
             var missingSource = Sources.FirstOrDefault(source => source.Paths == null || !source.Paths.All(source.Storage.FileOrFolderExists));
             if (missingSource != null)
             {
@@ -432,12 +428,6 @@ namespace BusinessLogic.Engine
             }
 
             var information = new CanNotStartTransferInformation(Sources.ToList(), Sources.Sum(source => source.TotalBytesToCopy));
-            if (Destinations.Count == 0)
-            {
-                information.Reason = BlockingType.DESTINATION_NOT_AVAILABLE;
-                return information;
-            }
-
             var blocked = false;
             foreach (var destination in Destinations)
             {

@@ -308,19 +308,22 @@ public class EngineTests : EngineTestBase
     }
 
     [Fact]
-    public void TransferIsRefusedWithoutSourceOrDestinationAndIntoItsOwnSource()
+    public void NothingToTransferIsNoRefusalAndEachRefusalNamesWhatItRefuses()
     {
+        // Without a source or a destination there is nothing to refuse (and nothing starts);
+        // every refusal names what it refuses in its message.
         var card = Card("CARD_R");
-        Assert.Equal(BlockingType.SOURCE_NOT_AVAILABLE, _engine.ValidateTransferPossible().Reason);
+        Assert.Null(_engine.ValidateTransferPossible());
 
         var source = _engine.HandleDroppedNode(_engine.Sources, null, new[] { card })[0];
-        Assert.Equal(BlockingType.DESTINATION_NOT_AVAILABLE, _engine.ValidateTransferPossible().Reason);
+        Assert.Null(_engine.ValidateTransferPossible());
 
         // A destination inside the source would copy its own copy.
         var inside = _engine.HandleDroppedNode(_engine.Destinations, null, new[] { Path.Combine(card, "sub") })[0];
         var refusal = _engine.ValidateTransferPossible();
         Assert.Equal(BlockingType.DESTINATION_NOT_AVAILABLE, refusal.Reason);
         Assert.Same(inside, Assert.Single(refusal.InvalidDestinations).DestinationNode);
+        Assert.Contains(Path.Combine(card, "sub"), refusal.GetUserMessage());
 
         _engine.ResetNodes("Destinations");
         var destination = Folder("dst");
@@ -334,6 +337,7 @@ public class EngineTests : EngineTestBase
         var gone = _engine.ValidateTransferPossible();
         Assert.Equal(BlockingType.SOURCE_NOT_AVAILABLE, gone.Reason);
         Assert.Same(source, Assert.Single(gone.Sources));
+        Assert.Contains("CARD_R", gone.GetUserMessage());
     }
 
     [Fact]
