@@ -177,6 +177,12 @@ namespace ExecutionLogic.Job
 
                 _state = State.RUNNING;
                 _runningTransfers = Transfers.Where(transfer => transfer.Status == JobStatus.Waiting).ToList();
+                // A pass stopped by cancelling all of its transfers leaves the token cancelled;
+                // the transfers started meanwhile get a pass of their own with a new one.
+                if (_transferTokenSource.IsCancellationRequested)
+                {
+                    _transferTokenSource = new CancellationTokenSource();
+                }
             }
 
             try
