@@ -506,6 +506,7 @@ namespace BusinessLogic.Engine
             EngineState = EngineState.TRANSFER;
             NotifyPropertyChanged(nameof(TransfersInInstanceCount));
             SetTransferPossibleAndNewTransfersCount();
+            RaiseTransfersAdded(newJobs);
 
             foreach (var job in newJobs)
             {
@@ -539,6 +540,7 @@ namespace BusinessLogic.Engine
             {
                 ThreadPool.QueueUserWorkItem(job.Execute);
             }
+            UpdateDiskBusyStates();
         }
 
         private void Job_ExecutionEvent(object sender, JobExecutionEventArgs eventArgs)
@@ -581,6 +583,7 @@ namespace BusinessLogic.Engine
             }
 
             UpdateEngineState();
+            UpdateDiskBusyStates();
         }
 
         private void UpdateEngineState()

@@ -4,16 +4,24 @@ using log4net.Appender;
 using log4net.Core;
 using log4net.Repository.Hierarchy;
 using OffShootSettings;
+using Resources.Types;
+using System.Reflection;
 using Xunit;
 
 namespace OffShoot.Tests
 {
     /// <summary>
     /// Script events of 012: a user script assigned to an event runs only when scripting is allowed
-    /// and the Pro option is allowed by the licence, which is refused here.
+    /// and the Pro option is allowed by the licence, which is refused here. Some are raised by the
+    /// engine's transfers, so these tests take their turn with the engine's.
     /// </summary>
-    public class EventLoggingTests
+    [Collection("Engine")]
+    public class EventLoggingTests : EngineTestBase
     {
+        public EventLoggingTests() : base("events")
+        {
+        }
+
         private const string NotApproved = "Running scripts was not approved";
 
         /// <summary>
@@ -101,6 +109,50 @@ namespace OffShoot.Tests
             {
                 SettingProvider.Instance.SetValue("EventScriptCheckpointIssue", string.Empty);
             }
+        }
+
+        [Fact]
+        public void TransferRaisesTransfersAddedAndTheDiskBusyAndIdleEventsUpToTheGate()
+        {
+            var (script, _) = WriteMarkerScript();
+            var events = new[] { "TransfersAdded", "DiskBusy", "DiskIdle", "AllDisksIdle" };
+            foreach (var scriptEvent in events)
+            {
+                SettingProvider.Instance.SetValue("EventScript" + scriptEvent, script);
+            }
+            SettingProvider.Instance.SetValue("EventScriptAllowScripting", true);
+            try
+            {
+                using (var log = new ProviderLog())
+                {
+                    // Card and destination are on one disk: it is busy once and idle once.
+                    var source = _engine.HandleDroppedNode(_engine.Sources, null, new[] { Card("CARD_E") })[0];
+                    _engine.HandleDroppedNode(_engine.Destinations, null, new[] { Folder("dst") });
+                    _engine.Transfer();
+                    WaitForTransfers(source, 1);
+
+                    Assert.True(SpinWait.SpinUntil(() => log.Messages.Length >= events.Length, 5000));
+                    Assert.Equal(Enumerable.Repeat(NotApproved, events.Length), log.Messages);
+                }
+            }
+            finally
+            {
+                foreach (var scriptEvent in events)
+                {
+                    SettingProvider.Instance.SetValue("EventScript" + scriptEvent, string.Empty);
+                }
+                SettingProvider.Instance.SetValue("EventScriptAllowScripting", false);
+            }
+        }
+
+        [Fact]
+        public void EveryStateATransferEndsInHasItsLabelForScripts()
+        {
+            var convertState = typeof(EventLogsProvider).GetMethod("ConvertState", BindingFlags.NonPublic | BindingFlags.Instance);
+            var labels = new[] { JobStatus.Completed, JobStatus.Rolled_Back, JobStatus.COMPLETED_WITH_WARNINGS, JobStatus.LIMITED, JobStatus.Aborted, JobStatus.FAILED, JobStatus.CANCELED }
+                .Select(status => (string)convertState.Invoke(EventLogsProvider.Instance, new object[] { status.ToString() }));
+
+            Assert.Equal(new[] { "Success", "Success", "Warnings", "Limited", "Stopped", "Failed", "Canceled" }, labels);
         }
 
         [Fact]

@@ -261,8 +261,9 @@ namespace EventLogging
         }
         /// <summary>
         /// Maps copy-engine state names, in any letter case, to the labels scripts receive. Several
-        /// states share a label: PAUSED, PROCESSING and FINISHING all report "Copying". Any other
-        /// value gets the default label.
+        /// states share a label: PAUSED, PROCESSING and FINISHING all report "Copying". The
+        /// transfers' own names for an end state map as their status line shows them (Completed
+        /// and Rolled_Back as a success, Aborted as stopped). Any other value gets the default label.
         /// </summary>
         private string ConvertState(string copyInformationState)
         {
@@ -288,6 +289,8 @@ namespace EventLogging
                     return "Failed";
 
                 case "SUCCEEDED":
+                case "COMPLETED":
+                case "ROLLED_BACK":
                     return "Success";
 
                 case "COMPLETED_WITH_WARNINGS":
@@ -297,6 +300,7 @@ namespace EventLogging
                     return "Limited";
 
                 case "STOPPED":
+                case "ABORTED":
                     return "Stopped";
 
                 default:
