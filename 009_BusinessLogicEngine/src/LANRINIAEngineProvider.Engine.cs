@@ -483,6 +483,13 @@ namespace BusinessLogic.Engine
                         trees.Add(new Tuple<SourceNode, DestinationNode[]>(
                             new SourceNode(source),
                             newDestinations.Select(destination => new DestinationNode(destination, destinations.IndexOf(destination))).ToArray()));
+                        if (TransferReviews.Contains(source))
+                        {
+                            // Its review values are kept, and the next source counts on from it.
+                            var workFlow = source.WorkFlow?.DeepCopy();
+                            workFlow?.IncrementSourceReviewCounters();
+                            WorkFlowProvider.Instance.SaveSourceReviewValuesAndIncrementer(workFlow);
+                        }
                         RemoveNodeFromTransferReviews(source);
                     }
                 }

@@ -6,6 +6,7 @@ using IBusinessLogic.Entities.Job;
 using IBusinessLogic.Entities.Nodes;
 using IBusinessLogic.Entities.Storage;
 using IBusinessLogic.Entities.TransferStartFailureInformation;
+using IBusinessLogic.Entities.WorkFlow;
 using OffShootSettings;
 using Resources.Types;
 using FenleNex.Win.SharedDependencies.StorageBrowser.FileSystemInfo;
@@ -338,6 +339,42 @@ public class EngineTests : EngineTestBase
         Assert.Equal(BlockingType.SOURCE_NOT_AVAILABLE, gone.Reason);
         Assert.Same(source, Assert.Single(gone.Sources));
         Assert.Contains("CARD_R", gone.GetUserMessage());
+    }
+
+    [Fact]
+    public void SourceCounterOfThePresetAdvancesWithEachCardTransferred()
+    {
+        var provider = WorkFlowProvider.Instance;
+        SettingProvider.Instance.SetValue("PresetsLocation", Folder("presets"));
+        try
+        {
+            provider.LoadWorkFlows();
+            var workFlow = WorkFlowProvider.GetDefaultWorkFlows().OfType<WorkFlowCopy>().First();
+            workFlow.Name = "Counter";
+            workFlow.FolderFormat = "{YYYY}-{MM}-{DD}/{Source Name}_{Source Counter}";
+            workFlow.Incrementer = "007";
+            provider.SaveWorkFlow(workFlow);
+            var destination = Folder("dst");
+            _engine.HandleDroppedNode(_engine.Destinations, null, new[] { destination });
+
+            // Two cards, one after the other, as the drop zone and Ctrl+Return take them.
+            foreach (var (name, counter) in new[] { ("CARD_1", "007"), ("CARD_2", "008") })
+            {
+                var source = _engine.HandleDroppedNode(_engine.Sources, null, new[] { Card(name) })[0];
+                Assert.True(_engine.ReviewValid());
+                Assert.Null(_engine.ValidateTransferPossible());
+                _engine.Transfer(null, false);
+                var transfer = WaitForTransfers(source, 1)[0];
+                Assert.Equal(JobStatus.Completed, transfer.Status);
+                Assert.Equal(Path.Combine(destination, DateTime.Now.ToString("yyyy-MM-dd"), $"{name}_{counter}"), transfer.FinalDestinationRoot);
+            }
+            Assert.Equal("009", provider.SelectedPreset.Incrementer);
+        }
+        finally
+        {
+            SettingProvider.Instance.DeleteValue("PresetsLocation");
+            provider.LoadWorkFlows();
+        }
     }
 
     [Fact]
