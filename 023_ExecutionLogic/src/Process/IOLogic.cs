@@ -639,10 +639,8 @@ namespace ExecutionLogic.Process
 
                                     var hashResult = new Hash.HashValues(hashType, sourceHashMismatch, sourceReadHash, destinationHash_CopySource, destinationHash_VerificationSource, destinationHash_CopyFile, legacySourceHashes);
 
-                                    // This branch can never match, because the destination slot is
-                                    // also the one cast to FileProcessResult above and a success
-                                    // was required to reach it. It is checked on its own as a
-                                    // failure.
+                                    // A destination whose write failed (at the transfer limit, say)
+                                    // reports its own failure.
                                     if (processWithResults.Item2[i] is FileProcessFailure fpF1)
                                     {
                                         result[resultCounter] = new CopyFileResultFailure(((ProcessFile)processWithResults.Item1).FileInformation, fpF1.Target, fpS.BytesProcessed, GetFailureReasonByException(fpF1.Exception, false, out message, out numError, fpF1.Target), false, message, numError)
