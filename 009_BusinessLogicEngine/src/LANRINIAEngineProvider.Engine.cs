@@ -421,15 +421,11 @@ namespace BusinessLogic.Engine
         }
 
         /// <summary>
-        /// Why the transfer can not start, or null when it can.
+        /// Why the transfer can not start, or null when it can. Without sources or destinations
+        /// there is nothing to refuse: the transfer starts nothing.
         /// </summary>
         public CanNotStartTransferInformation ValidateTransferPossible()
         {
-            if (Sources.Count == 0)
-            {
-                return new CanNotStartTransferInformation(Sources.ToList(), 0) { Reason = BlockingType.SOURCE_NOT_AVAILABLE };
-            }
-
             var missingSource = Sources.FirstOrDefault(source => source.Paths == null || !source.Paths.All(source.Storage.FileOrFolderExists));
             if (missingSource != null)
             {
@@ -437,12 +433,6 @@ namespace BusinessLogic.Engine
             }
 
             var information = new CanNotStartTransferInformation(Sources.ToList(), Sources.Sum(source => source.TotalBytesToCopy));
-            if (Destinations.Count == 0)
-            {
-                information.Reason = BlockingType.DESTINATION_NOT_AVAILABLE;
-                return information;
-            }
-
             var blocked = false;
             foreach (var destination in Destinations)
             {
@@ -498,6 +488,13 @@ namespace BusinessLogic.Engine
                         trees.Add(new Tuple<SourceNode, DestinationNode[]>(
                             new SourceNode(source),
                             newDestinations.Select(destination => new DestinationNode(destination, destinations.IndexOf(destination))).ToArray()));
+                        if (TransferReviews.Contains(source))
+                        {
+                            // Its review values are kept, and the next source counts on from it.
+                            var workFlow = source.WorkFlow?.DeepCopy();
+                            workFlow?.IncrementSourceReviewCounters();
+                            WorkFlowProvider.Instance.SaveSourceReviewValuesAndIncrementer(workFlow);
+                        }
                         RemoveNodeFromTransferReviews(source);
                     }
                 }
@@ -521,6 +518,7 @@ namespace BusinessLogic.Engine
             EngineState = EngineState.TRANSFER;
             NotifyPropertyChanged(nameof(TransfersInInstanceCount));
             SetTransferPossibleAndNewTransfersCount();
+            RaiseTransfersAdded(newJobs);
 
             foreach (var job in newJobs)
             {
@@ -556,6 +554,7 @@ namespace BusinessLogic.Engine
             {
                 ThreadPool.QueueUserWorkItem(job.Execute);
             }
+            UpdateDiskBusyStates();
         }
 
         private void Job_ExecutionEvent(object sender, JobExecutionEventArgs eventArgs)
@@ -601,6 +600,7 @@ namespace BusinessLogic.Engine
             }
 
             UpdateEngineState();
+            UpdateDiskBusyStates();
         }
 
         private void UpdateEngineState()

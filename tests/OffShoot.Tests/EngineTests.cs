@@ -1,10 +1,12 @@
 using System.IO.Hashing;
 using System.Security.Cryptography;
 using BusinessLogic.Engine;
+using IBusinessLogic.Entities.FileSystem;
 using IBusinessLogic.Entities.Job;
 using IBusinessLogic.Entities.Nodes;
 using IBusinessLogic.Entities.Storage;
 using IBusinessLogic.Entities.TransferStartFailureInformation;
+using IBusinessLogic.Entities.WorkFlow;
 using OffShootSettings;
 using Resources.Types;
 using FenleNex.Win.SharedDependencies.StorageBrowser.FileSystemInfo;
@@ -15,7 +17,7 @@ namespace OffShoot.Tests;
 /// <summary>
 /// The engine's transfer, as the drop zones and the automation drive it. The engine is one
 /// instance, so these tests run one after the other; each empties its lists before and after.
-/// Unlicensed here, so transfers run in one GB mode: every source stays far below the limit.
+/// Unlicensed here, so transfers run in one GB mode: every source but the limit test's stays far below the limit.
 /// </summary>
 [Collection("Engine")]
 public class EngineTests : EngineTestBase
@@ -210,20 +212,119 @@ public class EngineTests : EngineTestBase
         Assert.Contains("CANCELED", File.ReadAllText(transfer.TransferLog), StringComparison.InvariantCultureIgnoreCase);
     }
 
-    [Fact]
-    public void TransferIsRefusedWithoutSourceOrDestinationAndIntoItsOwnSource()
+    /// <summary>
+    /// A card copied to two destinations, the first of which holds its first write at a gate.
+    /// </summary>
+    private (Node source, Node gated, GatedDrive drive) StartGatedTransferToTwoDestinations(string name)
     {
+        var source = _engine.HandleDroppedNode(_engine.Sources, null, new[] { Card(name) })[0];
+        var destination = Folder("dst1");
+        var drive = new GatedDrive(destination);
+        var gated = _engine.HandleDroppedNode(_engine.Destinations, new Node(drive, new[] { destination }), null)[0];
+        _engine.HandleDroppedNode(_engine.Destinations, null, new[] { Folder("dst2") });
+        _engine.Transfer();
+        Assert.True(drive.Writing.Wait(TimeSpan.FromSeconds(30)));
+        return (source, gated, drive);
+    }
+
+    [Fact]
+    public void CancelOfOneDestinationLetsTheOtherCompleteAndTheEngineGoIdle()
+    {
+        var (source, gated, drive) = StartGatedTransferToTwoDestinations("CARD_D");
+        TransfersOf(source).Single(transfer => transfer.DestinationNode.Identifier == gated.Identifier).Cancel();
+        drive.Gate.Set();
+
+        var transfers = WaitForTransfers(source, 2);
+        Assert.Equal(JobStatus.CANCELED, transfers.Single(transfer => transfer.DestinationNode.Identifier == gated.Identifier).Status);
+        Assert.Equal(JobStatus.Completed, transfers.Single(transfer => transfer.DestinationNode.Identifier != gated.Identifier).Status);
+        // The engine state follows the last transfer's end event.
+        Assert.True(SpinWait.SpinUntil(() => _engine.EngineState == EngineState.IDLE, 5000));
+    }
+
+    [Fact]
+    public void QuitCancelsEveryRunningTransfer()
+    {
+        var (source, _, drive) = StartGatedTransferToTwoDestinations("CARD_Q");
+        var quit = _engine.CancelAllJobs();
+        drive.Gate.Set();
+
+        Assert.True(quit.Wait(TimeSpan.FromSeconds(30)));
+        Assert.All(TransfersOf(source), transfer => Assert.Equal(JobStatus.CANCELED, transfer.Status));
+        // The engine state follows the last transfer's end event.
+        Assert.True(SpinWait.SpinUntil(() => _engine.EngineState == EngineState.IDLE, 5000));
+    }
+
+    [Fact]
+    public void StopOfATransferThatIsJustStartingStopsItsCopy()
+    {
+        var source = _engine.HandleDroppedNode(_engine.Sources, null, new[] { Card("CARD_J") })[0];
+        var destination = Folder("dst1");
+        var drive = new IndexGatedDrive(destination);
+        var gated = _engine.HandleDroppedNode(_engine.Destinations, new Node(drive, new[] { destination }), null)[0];
+        _engine.HandleDroppedNode(_engine.Destinations, null, new[] { Folder("dst2") });
+
+        // Stopped while its group already looks at the destination, before the copy starts.
+        _engine.Transfer();
+        Assert.True(drive.Indexing.Wait(TimeSpan.FromSeconds(30)));
+        var stopped = TransfersOf(source).Single(transfer => transfer.DestinationNode.Identifier == gated.Identifier);
+        stopped.Cancel();
+        drive.Gate.Set();
+
+        var transfers = WaitForTransfers(source, 2);
+        Assert.Equal(JobStatus.Completed, transfers.Single(transfer => transfer != stopped).Status);
+        Assert.Equal(JobStatus.CANCELED, stopped.Status);
+        Assert.False(File.Exists(Path.Combine(stopped.FinalDestinationRoot, "A001.mov")));
+    }
+
+    [Fact]
+    public void UnlicensedTransferOverOneGbEndsLimited()
+    {
+        // A sparse clip of 1.2 GiB, so only the copy writes its bytes, and a small sound file.
+        var card = Folder("CARD_G");
+        using (var clip = new FileStream(Path.Combine(card, "A001.mov"), FileMode.CreateNew))
+        {
+            clip.SetLength(1229L * 1024 * 1024);
+        }
+        WriteFile(Path.Combine(card, "B001.wav"), 4096, 2);
+        var source = _engine.HandleDroppedNode(_engine.Sources, null, new[] { card })[0];
+        _engine.HandleDroppedNode(_engine.Destinations, null, new[] { Folder("dst") });
+
+        // With checkpoint, the source is read twice as well.
+        var checkpointEnabled = SettingProvider.Instance.GetValue<bool>("CheckpointEnabled");
+        SettingProvider.Instance.SetValue("CheckpointEnabled", true);
+        try
+        {
+            _engine.Transfer();
+        }
+        finally
+        {
+            SettingProvider.Instance.SetValue("CheckpointEnabled", checkpointEnabled);
+        }
+        var transfer = WaitForTransfers(source, 1)[0];
+
+        Assert.Equal(JobStatus.LIMITED, transfer.Status);
+        var log = File.ReadAllText(transfer.TransferLog);
+        Assert.Contains("Status: Stopped", log);
+        Assert.DoesNotContain("Inconsistent", log);
+    }
+
+    [Fact]
+    public void NothingToTransferIsNoRefusalAndEachRefusalNamesWhatItRefuses()
+    {
+        // Without a source or a destination there is nothing to refuse (and nothing starts);
+        // every refusal names what it refuses in its message.
         var card = Card("CARD_R");
-        Assert.Equal(BlockingType.SOURCE_NOT_AVAILABLE, _engine.ValidateTransferPossible().Reason);
+        Assert.Null(_engine.ValidateTransferPossible());
 
         var source = _engine.HandleDroppedNode(_engine.Sources, null, new[] { card })[0];
-        Assert.Equal(BlockingType.DESTINATION_NOT_AVAILABLE, _engine.ValidateTransferPossible().Reason);
+        Assert.Null(_engine.ValidateTransferPossible());
 
         // A destination inside the source would copy its own copy.
         var inside = _engine.HandleDroppedNode(_engine.Destinations, null, new[] { Path.Combine(card, "sub") })[0];
         var refusal = _engine.ValidateTransferPossible();
         Assert.Equal(BlockingType.DESTINATION_NOT_AVAILABLE, refusal.Reason);
         Assert.Same(inside, Assert.Single(refusal.InvalidDestinations).DestinationNode);
+        Assert.Contains(Path.Combine(card, "sub"), refusal.GetUserMessage());
 
         _engine.ResetNodes("Destinations");
         var destination = Folder("dst");
@@ -237,6 +338,43 @@ public class EngineTests : EngineTestBase
         var gone = _engine.ValidateTransferPossible();
         Assert.Equal(BlockingType.SOURCE_NOT_AVAILABLE, gone.Reason);
         Assert.Same(source, Assert.Single(gone.Sources));
+        Assert.Contains("CARD_R", gone.GetUserMessage());
+    }
+
+    [Fact]
+    public void SourceCounterOfThePresetAdvancesWithEachCardTransferred()
+    {
+        var provider = WorkFlowProvider.Instance;
+        SettingProvider.Instance.SetValue("PresetsLocation", Folder("presets"));
+        try
+        {
+            provider.LoadWorkFlows();
+            var workFlow = WorkFlowProvider.GetDefaultWorkFlows().OfType<WorkFlowCopy>().First();
+            workFlow.Name = "Counter";
+            workFlow.FolderFormat = "{YYYY}-{MM}-{DD}/{Source Name}_{Source Counter}";
+            workFlow.Incrementer = "007";
+            provider.SaveWorkFlow(workFlow);
+            var destination = Folder("dst");
+            _engine.HandleDroppedNode(_engine.Destinations, null, new[] { destination });
+
+            // Two cards, one after the other, as the drop zone and Ctrl+Return take them.
+            foreach (var (name, counter) in new[] { ("CARD_1", "007"), ("CARD_2", "008") })
+            {
+                var source = _engine.HandleDroppedNode(_engine.Sources, null, new[] { Card(name) })[0];
+                Assert.True(_engine.ReviewValid());
+                Assert.Null(_engine.ValidateTransferPossible());
+                _engine.Transfer(null, false);
+                var transfer = WaitForTransfers(source, 1)[0];
+                Assert.Equal(JobStatus.Completed, transfer.Status);
+                Assert.Equal(Path.Combine(destination, DateTime.Now.ToString("yyyy-MM-dd"), $"{name}_{counter}"), transfer.FinalDestinationRoot);
+            }
+            Assert.Equal("009", provider.SelectedPreset.Incrementer);
+        }
+        finally
+        {
+            SettingProvider.Instance.DeleteValue("PresetsLocation");
+            provider.LoadWorkFlows();
+        }
     }
 
     [Fact]
@@ -280,6 +418,24 @@ public class EngineTests : EngineTestBase
                 }
                 base.Write(buffer, offset, count);
             }
+        }
+    }
+
+    /// <summary>
+    /// A local disk whose first look for an existing copy waits at a gate the test opens.
+    /// </summary>
+    private sealed class IndexGatedDrive : Drive, IStorage
+    {
+        public readonly ManualResetEventSlim Indexing = new ManualResetEventSlim();
+        public readonly ManualResetEventSlim Gate = new ManualResetEventSlim();
+
+        public IndexGatedDrive(string path) : base(path) { }
+
+        bool IFileSystem.FileExists(IFileInformation fileInformation, bool renameWithoutOriginalFileName, ref string fileName, bool skipModificationDateCheck)
+        {
+            Indexing.Set();
+            Gate.Wait();
+            return FileExists(fileInformation, renameWithoutOriginalFileName, ref fileName, skipModificationDateCheck);
         }
     }
 

@@ -177,6 +177,12 @@ namespace ExecutionLogic.Job
 
                 _state = State.RUNNING;
                 _runningTransfers = Transfers.Where(transfer => transfer.Status == JobStatus.Waiting).ToList();
+                // A pass stopped by cancelling all of its transfers leaves the token cancelled;
+                // the transfers started meanwhile get a pass of their own with a new one.
+                if (_transferTokenSource.IsCancellationRequested)
+                {
+                    _transferTokenSource = new CancellationTokenSource();
+                }
             }
 
             try
@@ -307,6 +313,8 @@ namespace ExecutionLogic.Job
                 IOLogic.GetBufferSizeRules(fileCopyParameters.UseReadCache), ref _resultQueue, SourceNode.WorkFlow?.CheckpointEnabled ?? true);
             copyManager.FatalExceptionOnProcessor += TransferManager_FatalExceptionOnProcessor;
             _transferManager = copyManager;
+            // A transfer stopped before the copy manager was there is stopped on it now.
+            _runningTransfers.Where(transfer => transfer.Status == JobStatus.CANCELED).ToList().ForEach(transfer => copyManager.Cancel(transfer.Index));
 
             _transferManager.Execute();
 
