@@ -710,6 +710,10 @@ namespace BusinessLogic.Engine
                     AddNodeToList(Unused, node);
                     AddAutoNodes(node);
                 }
+                if (isNew)
+                {
+                    RaiseDiskAdded(drive);
+                }
                 NotifyPropertyChanged(nameof(HasNewDrives));
             }
             catch (Exception exception)
@@ -745,6 +749,7 @@ namespace BusinessLogic.Engine
             }
 
             ConnectedStorage.Remove(drive);
+            RaiseDiskRemoved(drive);
             foreach (var node in Unused.Concat(Sources).Concat(Destinations).Concat(TransferReviews).Where(node => node.Storage == drive).Distinct().ToList())
             {
                 RemoveNodeFromLists(node);

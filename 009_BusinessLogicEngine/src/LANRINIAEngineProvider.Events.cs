@@ -12,8 +12,8 @@ using FenleNex.Win.SharedDependencies.Utilities.Collection;
 namespace BusinessLogic.Engine
 {
     /// <summary>
-    /// The script events of the engine: the transfers it adds, and the disks that become busy or
-    /// idle with its transfers.
+    /// The script events of the engine: the disks that come and go, the transfers it adds, and
+    /// the disks that become busy or idle with its transfers.
     /// </summary>
     public partial class LANRINIAEngineProvider
     {
@@ -45,6 +45,27 @@ namespace BusinessLogic.Engine
                     }).ToArray()
                 }).ToArray(),
                 DateTime.Now);
+        }
+
+        /// <summary>
+        /// A disk that the drive detector finds connected.
+        /// </summary>
+        private void RaiseDiskAdded(IStorage drive)
+        {
+            EventLogsProvider.Instance.DiskAdded(new DiskInformation
+            {
+                Title = drive.VolumeName,
+                RootFilePath = drive.RootPath,
+                DiskSize = drive.TotalBytesSize,
+                AvailableDiskSpace = drive.BytesAvailable,
+                MountedAt = DateTime.Now,
+                Hidden = IsStorageHidden(drive)
+            });
+        }
+
+        private static void RaiseDiskRemoved(IStorage drive)
+        {
+            EventLogsProvider.Instance.DiskRemoved(new DiskInformation { Title = drive.VolumeName, RootFilePath = drive.RootPath });
         }
 
         /// <summary>

@@ -146,6 +146,36 @@ namespace OffShoot.Tests
         }
 
         [Fact]
+        public void ADiskUnpluggedAndPluggedInRaisesDiskRemovedAndDiskAddedUpToTheGate()
+        {
+            var (script, _) = WriteMarkerScript();
+            var unplugged = Path.Combine(AppContext.BaseDirectory, "unplugged-disks.conf");
+            SettingProvider.Instance.SetValue("EventScriptDiskAdded", script);
+            SettingProvider.Instance.SetValue("EventScriptDiskRemoved", script);
+            SettingProvider.Instance.SetValue("EventScriptAllowScripting", true);
+            try
+            {
+                _engine.LoadDrives(true);
+                using (var log = new ProviderLog())
+                {
+                    // Through the drive detector's stand-in: /dev/shm goes, then comes back.
+                    File.WriteAllText(unplugged, "/dev/shm" + Environment.NewLine);
+                    Assert.True(SpinWait.SpinUntil(() => log.Messages.Length == 1, 10000));
+                    File.Delete(unplugged);
+                    Assert.True(SpinWait.SpinUntil(() => log.Messages.Length == 2, 10000));
+                    Assert.Equal(new[] { NotApproved, NotApproved }, log.Messages);
+                }
+            }
+            finally
+            {
+                File.Delete(unplugged);
+                SettingProvider.Instance.SetValue("EventScriptDiskAdded", string.Empty);
+                SettingProvider.Instance.SetValue("EventScriptDiskRemoved", string.Empty);
+                SettingProvider.Instance.SetValue("EventScriptAllowScripting", false);
+            }
+        }
+
+        [Fact]
         public void EveryStateATransferEndsInHasItsLabelForScripts()
         {
             var convertState = typeof(EventLogsProvider).GetMethod("ConvertState", BindingFlags.NonPublic | BindingFlags.Instance);
