@@ -131,18 +131,25 @@ namespace BusinessLogic.Engine
         }
 
         /// <summary>
-        /// Starts the waiting transfers, in their order, that the queuing now lets start (a chained
-        /// one once the transfer that fills its source has ended).
+        /// A chained transfer waits for the transfer that fills its source, a queued one until the
+        /// queuing lets it start.
+        /// </summary>
+        private bool MayStart(ITransfer transfer)
+        {
+            return !Transfers.OfType<ITransfer>().Any(feeding => feeding.Identifier == transfer.TransferGroup.CascadingId && feeding.EndTime == null)
+                && QueuingAllows(transfer);
+        }
+
+        /// <summary>
+        /// Starts the waiting transfers, in their order, that may start now.
         /// </summary>
         private void StartQueuedTransfers()
         {
             lock (_transfersLock)
             {
-                var transfers = Transfers.OfType<ITransfer>().ToList();
-                foreach (var transfer in transfers.Where(transfer => transfer.Status == JobStatus.None
-                    && !transfers.Any(feeding => feeding.Identifier == transfer.TransferGroup.CascadingId && feeding.EndTime == null)))
+                foreach (var transfer in Transfers.OfType<ITransfer>().Where(transfer => transfer.Status == JobStatus.None).ToList())
                 {
-                    if (QueuingAllows(transfer))
+                    if (MayStart(transfer))
                     {
                         StartJob(transfer);
                     }

@@ -378,7 +378,7 @@ namespace BusinessLogic.Engine
                 ConnectedStorage.Add(storage);
                 if (storage is UNCDrive)
                 {
-                    OffShootSettings.SettingProvider.Instance.SetValue("UNCPaths", string.Join(";", OffShootSettings.SettingProvider.Instance.UNCPathList.Append(storage.RootPath)));
+                    OffShootSettings.SettingProvider.Instance.AddUNCPath(storage.RootPath);
                 }
             }
 
@@ -522,11 +522,7 @@ namespace BusinessLogic.Engine
 
             foreach (var job in newJobs)
             {
-                // A chained transfer waits for the transfer that fills its source, a queued one until
-                // the queuing lets it start.
-                if (job is ITransfer transfer && transfer.TransferGroup.CascadingId != Guid.Empty
-                    && Transfers.OfType<ITransfer>().Any(feeding => feeding.Identifier == transfer.TransferGroup.CascadingId && feeding.EndTime == null)
-                    || job is ITransfer queued && !QueuingAllows(queued))
+                if (job is ITransfer transfer && !MayStart(transfer))
                 {
                     continue;
                 }

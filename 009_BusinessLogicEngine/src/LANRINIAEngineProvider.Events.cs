@@ -52,20 +52,22 @@ namespace BusinessLogic.Engine
         /// </summary>
         private void RaiseDiskAdded(IStorage drive)
         {
-            EventLogsProvider.Instance.DiskAdded(new DiskInformation
-            {
-                Title = drive.VolumeName,
-                RootFilePath = drive.RootPath,
-                DiskSize = drive.TotalBytesSize,
-                AvailableDiskSpace = drive.BytesAvailable,
-                MountedAt = DateTime.Now,
-                Hidden = IsStorageHidden(drive)
-            });
+            var information = DiskInformationOf(drive);
+            information.DiskSize = drive.TotalBytesSize;
+            information.AvailableDiskSpace = drive.BytesAvailable;
+            information.MountedAt = DateTime.Now;
+            information.Hidden = IsStorageHidden(drive);
+            EventLogsProvider.Instance.DiskAdded(information);
         }
 
         private static void RaiseDiskRemoved(IStorage drive)
         {
-            EventLogsProvider.Instance.DiskRemoved(new DiskInformation { Title = drive.VolumeName, RootFilePath = drive.RootPath });
+            EventLogsProvider.Instance.DiskRemoved(DiskInformationOf(drive));
+        }
+
+        private static DiskInformation DiskInformationOf(IStorage storage)
+        {
+            return new DiskInformation { Title = storage.VolumeName, RootFilePath = storage.RootPath };
         }
 
         /// <summary>
@@ -88,11 +90,11 @@ namespace BusinessLogic.Engine
                 _busyStorages.UnionWith(busy);
             }
 
-            nowBusy.ForEach(storage => EventLogsProvider.Instance.DiskBusy(new DiskInformation { Title = storage.VolumeName, RootFilePath = storage.RootPath }));
+            nowBusy.ForEach(storage => EventLogsProvider.Instance.DiskBusy(DiskInformationOf(storage)));
             foreach (var storage in nowIdle)
             {
                 var used = transfers.Where(transfer => transfer.SourceNode.Storage == storage || transfer.DestinationNode.Storage == storage).ToList();
-                EventLogsProvider.Instance.DiskIdle(new DiskInformation { Title = storage.VolumeName, RootFilePath = storage.RootPath },
+                EventLogsProvider.Instance.DiskIdle(DiskInformationOf(storage),
                     used.Any(transfer => transfer.SourceNode.Storage == storage), used.Any(transfer => transfer.DestinationNode.Storage == storage),
                     used.Any(transfer => transfer.Status.In(JobStatus.FAILED, JobStatus.Aborted)));
             }

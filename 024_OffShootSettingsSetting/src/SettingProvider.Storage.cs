@@ -10,6 +10,11 @@ namespace OffShootSettings
         public List<string> UNCPathList =>
             (GetValue<string>("UNCPaths") ?? string.Empty).Split(';', StringSplitOptions.RemoveEmptyEntries).ToList();
 
+        public void AddUNCPath(string uncPath)
+        {
+            SetValue("UNCPaths", string.Join(";", UNCPathList.Append(uncPath)));
+        }
+
         public void RemoveUNCPath(string uncPath)
         {
             SetValue("UNCPaths", string.Join(";", UNCPathList.Where(path => !path.Equals(uncPath, StringComparison.OrdinalIgnoreCase))));
