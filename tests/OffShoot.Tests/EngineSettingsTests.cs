@@ -17,7 +17,6 @@ namespace OffShoot.Tests;
 public class EngineSettingsTests : EngineTestBase
 {
     private const string Volume = "/dev/shm";
-    private static readonly string UnpluggedFile = Path.Combine(AppContext.BaseDirectory, "unplugged-disks.conf");
     private static readonly string HedgeEnabledFile = Path.Combine(Volume, "HedgeEnabled", "HedgeEnabled.json");
     private readonly string _volumeFolder = Path.Combine(Volume, "offshoot-settings-" + Guid.NewGuid().ToString("N"));
     private readonly List<Action> _restore = new();
@@ -40,16 +39,6 @@ public class EngineSettingsTests : EngineTestBase
         var before = SettingProvider.Instance.GetValue<T>(key);
         _restore.Insert(0, () => SettingProvider.Instance.SetValue(key, before));
         SettingProvider.Instance.SetValue(key, value);
-    }
-
-    private static void WaitFor(Func<bool> condition)
-    {
-        var deadline = DateTime.Now.AddSeconds(20);
-        while (!condition() && DateTime.Now < deadline)
-        {
-            Thread.Sleep(100);
-        }
-        Assert.True(condition());
     }
 
     /// <summary>

@@ -54,6 +54,21 @@ public abstract class EngineTestBase : IDisposable
         return card;
     }
 
+    /// <summary>
+    /// A mount point listed in this file counts as unplugged for the drive detector's stand-in.
+    /// </summary>
+    internal static readonly string UnpluggedFile = Path.Combine(AppContext.BaseDirectory, "unplugged-disks.conf");
+
+    internal static void WaitFor(Func<bool> condition)
+    {
+        var deadline = DateTime.Now.AddSeconds(20);
+        while (!condition() && DateTime.Now < deadline)
+        {
+            Thread.Sleep(100);
+        }
+        Assert.True(condition());
+    }
+
     protected List<ITransfer> TransfersOf(Node source) =>
         _engine.Transfers.OfType<ITransfer>().Where(transfer => transfer.SourceNode.Identifier == source.Identifier).ToList();
 

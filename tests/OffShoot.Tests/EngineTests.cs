@@ -125,13 +125,11 @@ public class EngineTests : EngineTestBase
         Assert.Contains(Checksum(hashType, File.ReadAllBytes(Path.Combine(card, "A001.mov"))), File.ReadAllText(transfer.TransferLog));
     }
 
-    [Fact]
-    public void WithCheckpointTheSourceIsReadTwiceAndBothReadsAgree()
+    /// <summary>
+    /// Starts the transfers with checkpoint on (the source is read twice); the setting is put back after.
+    /// </summary>
+    private void TransferWithCheckpoint()
     {
-        var card = Card("CARD_K");
-        var source = _engine.HandleDroppedNode(_engine.Sources, null, new[] { card })[0];
-        _engine.HandleDroppedNode(_engine.Destinations, null, new[] { Folder("dst") });
-
         var checkpointEnabled = SettingProvider.Instance.GetValue<bool>("CheckpointEnabled");
         SettingProvider.Instance.SetValue("CheckpointEnabled", true);
         try
@@ -142,6 +140,16 @@ public class EngineTests : EngineTestBase
         {
             SettingProvider.Instance.SetValue("CheckpointEnabled", checkpointEnabled);
         }
+    }
+
+    [Fact]
+    public void WithCheckpointTheSourceIsReadTwiceAndBothReadsAgree()
+    {
+        var card = Card("CARD_K");
+        var source = _engine.HandleDroppedNode(_engine.Sources, null, new[] { card })[0];
+        _engine.HandleDroppedNode(_engine.Destinations, null, new[] { Folder("dst") });
+
+        TransferWithCheckpoint();
         var transfer = WaitForTransfers(source, 1)[0];
 
         Assert.Equal(JobStatus.Completed, transfer.Status);
@@ -290,16 +298,7 @@ public class EngineTests : EngineTestBase
         _engine.HandleDroppedNode(_engine.Destinations, null, new[] { Folder("dst") });
 
         // With checkpoint, the source is read twice as well.
-        var checkpointEnabled = SettingProvider.Instance.GetValue<bool>("CheckpointEnabled");
-        SettingProvider.Instance.SetValue("CheckpointEnabled", true);
-        try
-        {
-            _engine.Transfer();
-        }
-        finally
-        {
-            SettingProvider.Instance.SetValue("CheckpointEnabled", checkpointEnabled);
-        }
+        TransferWithCheckpoint();
         var transfer = WaitForTransfers(source, 1)[0];
 
         Assert.Equal(JobStatus.LIMITED, transfer.Status);

@@ -149,7 +149,6 @@ namespace OffShoot.Tests
         public void ADiskUnpluggedAndPluggedInRaisesDiskRemovedAndDiskAddedUpToTheGate()
         {
             var (script, _) = WriteMarkerScript();
-            var unplugged = Path.Combine(AppContext.BaseDirectory, "unplugged-disks.conf");
             SettingProvider.Instance.SetValue("EventScriptDiskAdded", script);
             SettingProvider.Instance.SetValue("EventScriptDiskRemoved", script);
             SettingProvider.Instance.SetValue("EventScriptAllowScripting", true);
@@ -159,16 +158,16 @@ namespace OffShoot.Tests
                 using (var log = new ProviderLog())
                 {
                     // Through the drive detector's stand-in: /dev/shm goes, then comes back.
-                    File.WriteAllText(unplugged, "/dev/shm" + Environment.NewLine);
+                    File.WriteAllText(UnpluggedFile, "/dev/shm" + Environment.NewLine);
                     Assert.True(SpinWait.SpinUntil(() => log.Messages.Length == 1, 10000));
-                    File.Delete(unplugged);
+                    File.Delete(UnpluggedFile);
                     Assert.True(SpinWait.SpinUntil(() => log.Messages.Length == 2, 10000));
                     Assert.Equal(new[] { NotApproved, NotApproved }, log.Messages);
                 }
             }
             finally
             {
-                File.Delete(unplugged);
+                File.Delete(UnpluggedFile);
                 SettingProvider.Instance.SetValue("EventScriptDiskAdded", string.Empty);
                 SettingProvider.Instance.SetValue("EventScriptDiskRemoved", string.Empty);
                 SettingProvider.Instance.SetValue("EventScriptAllowScripting", false);

@@ -10,6 +10,7 @@ using IBusinessLogic.Entities.Job;
 using IBusinessLogic.Entities.Nodes;
 using IBusinessLogic.Entities.Storage;
 using OffShootSettings;
+using static OffShoot.Tests.EngineTestBase;
 using Resources.Types;
 using FenleNex.Win.SharedDependencies.S3Controller.Client;
 using FenleNex.Win.SharedDependencies.S3Controller.Exceptions;
@@ -336,7 +337,6 @@ public class S3StorageTests : IClassFixture<MotoServerFixture>
 public class EngineStorageTests : IClassFixture<MotoServerFixture>, IDisposable
 {
     private const string Volume = "/dev/shm";
-    private static readonly string UnpluggedFile = Path.Combine(AppContext.BaseDirectory, "unplugged-disks.conf");
     private readonly LANRINIAEngineProvider _engine = LANRINIAEngineProvider.Instance;
     private readonly string _hiddenBefore = SettingProvider.Instance.GetValue<string>("HideDisks");
     private readonly MotoServerFixture _moto;
@@ -364,16 +364,6 @@ public class EngineStorageTests : IClassFixture<MotoServerFixture>, IDisposable
     }
 
     private Node UnusedNodeOf(string volume) => _engine.Unused.SingleOrDefault(node => node.Storage is Drive && node.Storage.RootPath == volume);
-
-    private static void WaitFor(Func<bool> condition)
-    {
-        var deadline = DateTime.Now.AddSeconds(20);
-        while (!condition() && DateTime.Now < deadline)
-        {
-            Thread.Sleep(100);
-        }
-        Assert.True(condition());
-    }
 
     [Fact]
     public void LoadedVolumesAreUnusedNodesAndADriveThatGoesOrComesLeavesOrJoinsTheLists()
