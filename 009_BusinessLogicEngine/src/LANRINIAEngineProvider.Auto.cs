@@ -147,13 +147,7 @@ namespace BusinessLogic.Engine
         {
             lock (_transfersLock)
             {
-                foreach (var transfer in Transfers.OfType<ITransfer>().Where(transfer => transfer.Status == JobStatus.None).ToList())
-                {
-                    if (MayStart(transfer))
-                    {
-                        StartJob(transfer);
-                    }
-                }
+                StartJobs(Transfers.OfType<ITransfer>().Where(transfer => transfer.Status == JobStatus.None).ToList().Where(MayStart));
             }
         }
 

@@ -378,7 +378,9 @@ namespace BusinessLogic.Engine
                 ConnectedStorage.Add(storage);
                 if (storage is UNCDrive)
                 {
+                    // Stored and listed as LoadDrives gives a stored share.
                     OffShootSettings.SettingProvider.Instance.AddUNCPath(storage.RootPath);
+                    AddNodeToList(Unused, new Node(storage, new[] { storage.RootPath }));
                 }
             }
 
@@ -472,6 +474,7 @@ namespace BusinessLogic.Engine
                 var existingTransfers = Transfers.OfType<ITransfer>().ToList();
                 var destinations = Destinations.ToList();
                 var trees = new List<Tuple<SourceNode, DestinationNode[]>>();
+                var reviewedSources = 0;
 
                 foreach (var source in Sources.ToList())
                 {
@@ -485,16 +488,24 @@ namespace BusinessLogic.Engine
 
                     if (newDestinations.Any(destination => destination.ParentCascadingNode == null))
                     {
-                        trees.Add(new Tuple<SourceNode, DestinationNode[]>(
-                            new SourceNode(source),
-                            newDestinations.Select(destination => new DestinationNode(destination, destinations.IndexOf(destination))).ToArray()));
                         if (TransferReviews.Contains(source))
                         {
+                            // The n-th card started together counts n on from its review values, in
+                            // its folder, label and review; setting its workflow again renews its label.
+                            if (reviewedSources > 0 && source.WorkFlow != null)
+                            {
+                                source.WorkFlow.IncrementSourceReviewCounters(reviewedSources);
+                                source.WorkFlow = source.WorkFlow;
+                            }
+                            reviewedSources++;
                             // Its review values are kept, and the next source counts on from it.
                             var workFlow = source.WorkFlow?.DeepCopy();
                             workFlow?.IncrementSourceReviewCounters();
                             WorkFlowProvider.Instance.SaveSourceReviewValuesAndIncrementer(workFlow);
                         }
+                        trees.Add(new Tuple<SourceNode, DestinationNode[]>(
+                            new SourceNode(source),
+                            newDestinations.Select(destination => new DestinationNode(destination, destinations.IndexOf(destination))).ToArray()));
                         RemoveNodeFromTransferReviews(source);
                     }
                 }
@@ -520,15 +531,7 @@ namespace BusinessLogic.Engine
             SetTransferPossibleAndNewTransfersCount();
             RaiseTransfersAdded(newJobs);
 
-            foreach (var job in newJobs)
-            {
-                if (job is ITransfer transfer && !MayStart(transfer))
-                {
-                    continue;
-                }
-
-                StartJob(job);
-            }
+            StartJobs(newJobs.Where(job => !(job is ITransfer transfer) || MayStart(transfer)));
         }
 
         /// <summary>
@@ -546,7 +549,16 @@ namespace BusinessLogic.Engine
 
         private void StartJob(IJob job)
         {
-            if (job.Start())
+            StartJobs(new[] { job });
+        }
+
+        /// <summary>
+        /// Jobs that start together are made waiting one by one (so queuing sees those before
+        /// them) and only then run, so a group's pass reads its source once for all of its transfers.
+        /// </summary>
+        private void StartJobs(IEnumerable<IJob> jobs)
+        {
+            foreach (var job in jobs.Where(job => job.Start()).ToList())
             {
                 ThreadPool.QueueUserWorkItem(job.Execute);
             }

@@ -341,6 +341,23 @@ public class EngineTests : EngineTestBase
     }
 
     [Fact]
+    public void CardsStartedTogetherAreEachReadInOnePassForAllDestinations()
+    {
+        var drives = new[] { "CARD_1", "CARD_2" }.Select(name => new ListCountingDrive(Card(name))).ToList();
+        var sources = drives.Select(drive => _engine.HandleDroppedNode(_engine.Sources, new Node(drive, new[] { drive.Card }), null)[0]).ToList();
+        _engine.HandleDroppedNode(_engine.Destinations, null, new[] { Folder("dst1") });
+        _engine.HandleDroppedNode(_engine.Destinations, null, new[] { Folder("dst2") });
+
+        _engine.Transfer(null, false);
+
+        foreach (var source in sources)
+        {
+            Assert.All(WaitForTransfers(source, 2), transfer => Assert.Equal(JobStatus.Completed, transfer.Status));
+        }
+        Assert.All(drives, drive => Assert.Equal(1, drive.CardListings));
+    }
+
+    [Fact]
     public void SourceCounterOfThePresetAdvancesWithEachCardTransferred()
     {
         var provider = WorkFlowProvider.Instance;
@@ -368,6 +385,17 @@ public class EngineTests : EngineTestBase
                 Assert.Equal(Path.Combine(destination, DateTime.Now.ToString("yyyy-MM-dd"), $"{name}_{counter}"), transfer.FinalDestinationRoot);
             }
             Assert.Equal("009", provider.SelectedPreset.Incrementer);
+
+            // Two cards started together: the second counts one on, the preset goes past both.
+            var cards = new[] { "CARD_3", "CARD_4" }.Select(name => _engine.HandleDroppedNode(_engine.Sources, null, new[] { Card(name) })[0]).ToList();
+            _engine.Transfer(null, false);
+            foreach (var (card, counter) in cards.Zip(new[] { "009", "010" }))
+            {
+                var transfer = WaitForTransfers(card, 1)[0];
+                Assert.Equal(JobStatus.Completed, transfer.Status);
+                Assert.Equal(Path.Combine(destination, DateTime.Now.ToString("yyyy-MM-dd"), $"{card.StandardLabel}_{counter}"), transfer.FinalDestinationRoot);
+            }
+            Assert.Equal("011", provider.SelectedPreset.Incrementer);
         }
         finally
         {
@@ -417,6 +445,26 @@ public class EngineTests : EngineTestBase
                 }
                 base.Write(buffer, offset, count);
             }
+        }
+    }
+
+    /// <summary>
+    /// A local disk holding a card, that counts how often the card's own folder is listed: once a pass over it.
+    /// </summary>
+    private sealed class ListCountingDrive : Drive, IStorage
+    {
+        public readonly string Card;
+        public int CardListings;
+
+        public ListCountingDrive(string card) : base(card) => Card = card;
+
+        bool IFileSystem.GetItemsFromDirectory(string directory, out string[] files, out string[] directories, out string[] invalidFiles, out string[] invalidDirectories, out string errorMessage, bool sortDirectories, string searchPattern)
+        {
+            if (Path.TrimEndingDirectorySeparator(directory) == Card)
+            {
+                Interlocked.Increment(ref CardListings);
+            }
+            return GetItemsFromDirectory(directory, out files, out directories, out invalidFiles, out invalidDirectories, out errorMessage, sortDirectories, searchPattern);
         }
     }
 

@@ -427,6 +427,8 @@ public class EngineStorageTests : IClassFixture<MotoServerFixture>, IDisposable
             var source = _engine.HandleDroppedNode(_engine.Sources, null, new[] { @"\\offshoot-nas\clips\Day 1" })[0];
             Assert.Equal(@"\\offshoot-nas\clips", Assert.IsType<UNCDrive>(source.Storage).RootPath);
             Assert.Equal(new[] { @"\\nas\media", @"\\offshoot-nas\clips" }, SettingProvider.Instance.UNCPathList);
+            // It is listed with the disks as well, where the disk menu can remove it once unused.
+            Assert.Single(_engine.Unused, node => node.Storage == source.Storage);
 
             // "Remove network drive" (NodeEntityMenu): out of the setting, the connected storage and the unused list.
             SettingProvider.Instance.RemoveUNCPath(stored.Storage.RootPath);

@@ -656,18 +656,18 @@ public static class WorkFlowHelper
     }
 
     /// <summary>
-    /// Increments field values that are auto incrementable
+    /// Increments field values that are auto incrementable, by step
     /// </summary>
-    public static void IncrementSourceReviewCounters(this WorkFlowCopy workFlow)
+    public static void IncrementSourceReviewCounters(this WorkFlowCopy workFlow, int step = 1)
     {
         if(workFlow.SourceReview != null)
         {
             // ToList takes a snapshot before incrementing every auto-increment integer field by
-            // one.
+            // step.
             workFlow.SourceReview
                 .Fields.Where(srf => srf is ReviewFieldInteger && (srf as ReviewFieldInteger).AutoIncrement)
                 .ToList()
-                .ForEach(field => (field as ReviewFieldInteger).Increment(1));
+                .ForEach(field => (field as ReviewFieldInteger).Increment(step));
 
             // The workflow's Incrementer mirrors the source counter field, so patterns using
             // Incrementer see the incremented value.
