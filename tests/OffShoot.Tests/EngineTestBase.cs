@@ -61,8 +61,15 @@ public abstract class EngineTestBase : IDisposable
 
     internal static void WaitFor(Func<bool> condition)
     {
+        // The engine's lists change on other threads, so a look that meets a change looks again.
+        bool Holds()
+        {
+            try { return condition(); }
+            catch (InvalidOperationException) { return false; }
+        }
+
         var deadline = DateTime.Now.AddSeconds(20);
-        while (!condition() && DateTime.Now < deadline)
+        while (!Holds() && DateTime.Now < deadline)
         {
             Thread.Sleep(100);
         }
