@@ -378,9 +378,8 @@ public class EngineStorageTests : IClassFixture<MotoServerFixture>, IDisposable
         Assert.Contains(source, _engine.Sources);
 
         File.WriteAllText(UnpluggedFile, Volume + Environment.NewLine);
-        WaitFor(() => !_engine.ConnectedStorage.Any(storage => storage.RootPath == Volume));
-        Assert.DoesNotContain(source, _engine.Sources);
-        Assert.Null(UnusedNodeOf(Volume));
+        // Gone from the connected storage first, then from the lists.
+        WaitFor(() => !_engine.ConnectedStorage.Any(storage => storage.RootPath == Volume) && !_engine.Sources.Contains(source) && UnusedNodeOf(Volume) == null);
 
         File.Delete(UnpluggedFile);
         WaitFor(() => UnusedNodeOf(Volume) != null);
