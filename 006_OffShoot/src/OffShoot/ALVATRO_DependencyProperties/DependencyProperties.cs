@@ -345,11 +345,11 @@ namespace OffShoot.ALVATRO_DependencyProperties
 			new PropertyMetadata(OnValuePropertyChanged));
 
 		/// <summary>
-		/// NewValue is dereferenced directly, so clearing the value to null throws here.
+		/// A null NewValue, as when the value is cleared, is passed on as null.
 		/// </summary>
 		private static void OnValuePropertyChanged(DependencyObject obj, DependencyPropertyChangedEventArgs args)
 		{			
-			((obj as ValueHolder)!).Value = args.NewValue.ToString();
+			((obj as ValueHolder)!).Value = args.NewValue?.ToString();
 		}
 
 		protected override Freezable CreateInstanceCore()
