@@ -196,8 +196,8 @@ public partial class App
             var delay = TimeSpan.FromSeconds(1);
             for (var i = 0; i < 10; i++)
             {
-                // A Mutex object is created on every try even when the mutex is not owned. Only
-                // the one from the last try stays in _applicationMutex.
+                // A Mutex that is not owned is disposed before the next try, so this process holds no
+                // handle that keeps the old instance's mutex alive.
                 _applicationMutex = new Mutex(true, "b2fad2ff-a8b9-47d2-8031-ec01da977a24",
                     out _ownsApplicationMutex);
                 if (_ownsApplicationMutex)
@@ -205,6 +205,7 @@ public partial class App
                     break;
                 }
 
+                _applicationMutex.Dispose();
                 await Task.Delay(delay);
 
                 _logger.Info("Waiting for OffShoot instance to shut down");
@@ -369,6 +370,10 @@ public partial class App
                             CommandAutomationProvider.Instance.ProcessCommands();
                         }
                     }
+                }
+                else
+                {
+                    Application.Current?.Dispatcher.Invoke(Application.Current.Shutdown);
                 }
 
                 EventLogging.EventLogsProvider.Instance.AppStarted();
