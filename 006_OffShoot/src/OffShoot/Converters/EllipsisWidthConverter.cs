@@ -52,7 +52,7 @@ namespace OffShoot.Converters
 			}
 
 			// When the flag is true the text is returned in full, whatever its width.
-			if (values.Length > 2 && (bool)values[2])
+			if (values.Length > 2 && values[2] is bool && (bool)values[2])
 			{
 				return values[0];
 			}
@@ -61,7 +61,7 @@ namespace OffShoot.Converters
 			if (values.Length > 1 && values[1] != DependencyProperty.UnsetValue && (double)values[1] > 0)
 			{
 				var availableWidth = (double)values[1];
-				if (values.Length > 3)
+				if (values.Length > 3 && values[3] is double)
 				{
 					availableWidth -= (double)values[3];
 				}
