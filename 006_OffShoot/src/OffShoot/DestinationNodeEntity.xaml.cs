@@ -113,6 +113,18 @@ namespace OffShoot
         {
             var node = DataContext as Node;
 
+            var oldNode = e.OldValue as Node;
+            if (oldNode != null)
+            {
+                oldNode.PropertyChanged -= Node_PropertyChanged;
+                oldNode.Disposed -= Node_Disposed;
+                oldNode.CascadingNodes.CollectionChanged -= Node_CascadeCollectionChanged;
+                if (oldNode.ParentCascadingNode != null)
+                {
+                    oldNode.ParentCascadingNode.CascadingNodes.CollectionChanged -= Node_CascadeCollectionChanged;
+                }
+            }
+
             NodeEntityMenu.DataContext = node;
             // Handlers are added on every data context change and are not removed here, so
             // repeated changes add them again.
@@ -121,6 +133,9 @@ namespace OffShoot
             NodeEntityMenuRightClick.SetAsContextMenu();
             NodeEntityMenuRightClick.DataContext = node;
             NodeEntityMenuRightClick.MouseMove += NodeEntityMenu_MouseMove;
+
+            if (node == null)
+                return;
 
             node.PropertyChanged += Node_PropertyChanged;
             // Kept so the teardown branch above can detach from this node later.
