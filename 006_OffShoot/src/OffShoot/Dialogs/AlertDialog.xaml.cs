@@ -140,6 +140,7 @@ namespace OffShoot.Dialogs
             // There are only four button slots in the XAML, so a longer array cannot be shown.
             if (buttons?.Length > 4)
                 throw new NotImplementedException();
+            buttons ??= Array.Empty<Tuple<string, bool, Action>>();
 
             DialogHelper.SetStartupLocation(this, owner);
             Title = title;
@@ -212,6 +213,7 @@ namespace OffShoot.Dialogs
         {
             if (buttons?.Length > 4)
                 throw new NotImplementedException();
+            buttons ??= Array.Empty<Tuple<string, bool, Action, bool>>();
 
             DialogHelper.SetStartupLocation(this, owner);
             Title = title;
@@ -363,6 +365,7 @@ namespace OffShoot.Dialogs
             {
                 return (MessageBoxResult)Application.Current.Dispatcher.Invoke<int>(() =>
                 {
+                    _result = (int)MessageBoxResult.None;
                     Window? mainWindow = owner != null ? Window.GetWindow(owner) : Application.Current?.MainWindow;
                     _alertDialog = new AlertDialog(mainWindow, title, description, buttons, alertOptOut);
                     _alertDialog.ShowDialog();
@@ -375,7 +378,8 @@ namespace OffShoot.Dialogs
         }
 
         /// <summary>
-        /// Returns the int paired with the clicked button, or -1 when no Application exists.
+        /// Returns the int paired with the clicked button, or -1 when no Application exists or the
+        /// dialog is closed without a button.
         /// </summary>
         public static int ShowCustomDialog(DependencyObject? owner, string title, string description, Tuple<string, bool, int>[] buttons, Tuple<bool, Action>? optOut = null)
         {
@@ -383,6 +387,7 @@ namespace OffShoot.Dialogs
             {
                 return Application.Current.Dispatcher.Invoke(() =>
                 {
+                    _result = -1;
                     Window? mainWindow = owner != null ? Window.GetWindow(owner) : Application.Current?.MainWindow;
                     _alertDialog = new AlertDialog(mainWindow, title, description, buttons, optOut);
                     _alertDialog.ShowDialog();
@@ -549,7 +554,7 @@ namespace OffShoot.Dialogs
             // repeated clicks overwrite it.
             if (_closeOnClick == null || _closeOnClick[(int)((sender as System.Windows.Controls.Button).Tag)])
             {
-                _alertDialog.Close();
+                Close();
                 _alertDialog = null;
             }
         }
