@@ -1166,6 +1166,10 @@ namespace OffShoot.Dialogs
                             workFlowCopy,
                             true);
                     }
+                    else
+                    {
+                        return null;
+                    }
                 }
                 else
                 {
