@@ -144,7 +144,7 @@ namespace OffShoot.Dialogs
                 // gives "0001".
                 if (string.IsNullOrEmpty(value))
                 {
-                    value = (1).ToString("D" + Math.Max(3, Incrementer.Length));
+                    value = (1).ToString("D" + Math.Max(3, Incrementer?.Length ?? 3));
                 }
                 else
                 {
