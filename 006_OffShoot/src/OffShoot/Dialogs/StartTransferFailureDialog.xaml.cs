@@ -25,9 +25,11 @@ namespace OffShoot.Dialogs
                 throw new ArgumentNullException("CannotStartTransferInformation is null");
             }
 
-            // UserMessage has no change notification, so the binding reads it only once the
-            // DataContext is set; it is set once here and never changes.
+            // UserMessage has no change notification, and the private constructor already set the
+            // DataContext, so it is set again here for the binding to read the message.
             this.UserMessage            = cannotStartTransferInformation.GetUserMessage();
+            this.DataContext            = null;
+            this.DataContext            = this;
         }
 
 
