@@ -134,6 +134,10 @@ namespace OffShoot
         {
             // The cast gives null when the new DataContext is not a verification job, so the check
             // below guards all setup.
+            if (Job != null)
+            {
+                Job.PropertyChanged -= VerificationJob_PropertyChanged;
+            }
             Job = (DataContext as IMhlVerificationJob)!;
 
             if (Job != null)
@@ -143,6 +147,7 @@ namespace OffShoot
                 // The status is filled before subscribing, so the row shows the job's current
                 // state even if no change event ever arrives.
                 SetVerificationInfo();
+                MhlVerificationLogAvailable = Job.MhlVerificationLogAvailable;
 
                 // This handler keeps the control reachable from the job until Dispose removes it.
                 Job.PropertyChanged += VerificationJob_PropertyChanged;
