@@ -106,19 +106,33 @@ namespace OffShoot
 
         /// <summary>
         /// Binds both menus to the new node and listens for its changes and its disposal.
-        /// DataContext is cast to Node without a check, so it must be a Node here.
+        /// When DataContext is not a Node, only the menus are updated.
         /// </summary>
         protected virtual void NodeEntity_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
             var node = this.DataContext as Node;
+            if (e.OldValue is Node oldNode)
+            {
+                oldNode.PropertyChanged -= Node_PropertyChanged;
+                oldNode.Disposed -= Node_Disposed;
+            }
             this.NodeEntityMenu.DataContext = node;
+            this.NodeEntityMenu.EditDiskLabelClicked -= NodeEntityMenu_EditDiskLabelClicked;
             this.NodeEntityMenu.EditDiskLabelClicked += NodeEntityMenu_EditDiskLabelClicked;
+            this.NodeEntityMenu.MouseMove -= NodeEntityMenu_MouseMove;
             this.NodeEntityMenu.MouseMove += NodeEntityMenu_MouseMove;
 
             this.NodeEntityMenuRightClick.SetAsContextMenu();
             NodeEntityMenuRightClick.DataContext = node;
+            NodeEntityMenuRightClick.EditDiskLabelClicked -= NodeEntityMenu_EditDiskLabelClicked;
             NodeEntityMenuRightClick.EditDiskLabelClicked += NodeEntityMenu_EditDiskLabelClicked;
+            NodeEntityMenuRightClick.MouseMove -= NodeEntityMenu_MouseMove;
             NodeEntityMenuRightClick.MouseMove += NodeEntityMenu_MouseMove;
+
+            if (node == null)
+            {
+                return;
+            }
 
             node.PropertyChanged += Node_PropertyChanged;
 
@@ -806,6 +820,11 @@ namespace OffShoot
         private void SetTimer()
         {
             // A node must hover over this tile for 500 ms before a drop is accepted as a cascade.
+            if (this.cascadingTimer != null)
+            {
+                this.cascadingTimer.Elapsed -= this.CascadingTimerElapsed;
+                this.cascadingTimer.Dispose();
+            }
             this.cascadingTimer = new Timer(500); //Half a second
             cascadingTimer.Elapsed += this.CascadingTimerElapsed;
             cascadingTimer.AutoReset = true; //start timer repeats until stopped.
