@@ -198,9 +198,14 @@ internal static class ReportHelper
 
                     if (!reportGenerationCanceled)
                     {
+                        Task<string> errorTask = Task.FromResult(string.Empty);
+                        bool reportProcessStarted = false;
                         try
                         {
                             reportProcess.Start();
+                            reportProcessStarted = true;
+                            errorTask = reportProcess.StandardError.ReadToEndAsync();
+                            _ = reportProcess.StandardOutput.ReadToEndAsync();
                             // Waits synchronously, so the UI thread is blocked while the CLI runs.
                             reportProcess.WaitForExit();
                         }
@@ -212,7 +217,7 @@ internal static class ReportHelper
                         AlertDialog.CloseDialogObject(alertProgress);
 
                         // Only exit code 0 counts as success.
-                        if (reportProcess.ExitCode == 0)
+                        if (reportProcessStarted && reportProcess.ExitCode == 0)
                         {
                             var pdfPrintSettings = new PdfPrintSettings { MarginType = FenleNex.Win.SharedDependencies.Utilities.PDF.MarginType.Default };
                             
@@ -243,9 +248,9 @@ internal static class ReportHelper
                         }
                         else
                         {
-                            // ReadToEnd after WaitForExit: stdout is also redirected but never
-                            // read.
-                            string error = reportProcess.StandardError.ReadToEnd();
+                            // stderr and stdout are both drained while the CLI runs; only stderr
+                            // is logged.
+                            string error = await errorTask;
                             _logger.Error(error);
                             AlertDialog.ShowCustomDialog(owner, Localization.Localized.ReportFailedTitle, Localization.Localized.ReportFailedDescription, [new(Localization.Localized.AlertOk, true, 0)]);
                         }
