@@ -91,6 +91,10 @@ namespace OffShoot
         {
             // Job becomes null when the new DataContext is not an ITransfer. The setup below is
             // then skipped.
+            if (Job is not null)
+            {
+                Job.PropertyChanged -= TransferJob_PropertyChanged;
+            }
             Job = DataContext as ITransfer;
 
             if (Job is { })
