@@ -193,8 +193,14 @@ namespace OffShoot
 			else
 			{
 				// Falls back to the first entry when the active preset is not in the list or there
-				// is none. This assignment is never suppressed, so it can raise SelectionChanged.
+				// is none. The handler is detached when asked, or when the list holds only the two
+				// command entries, so this does not run a command.
+				var detach = suppressSelectionChanged || PresetOptions.Count <= 2;
+				if (detach)
+					PresetSelection.SelectionChanged -= PresetSelection_SelectionChanged;
 				PresetSelection.SelectedIndex = 0;
+				if (detach)
+					PresetSelection.SelectionChanged += PresetSelection_SelectionChanged;
 			}
 		}
 
