@@ -198,7 +198,10 @@ namespace RalvaRel
                 {
                     m_ApplicationMutex = new Mutex(true, "b2fad2ff-a8b9-47d2-8031-ec01da977a24", out m_OwnsApplicationMutex);
                     if (!m_OwnsApplicationMutex)
+                    {
+                        m_ApplicationMutex.Dispose();
                         await Task.Delay(timeSpan);
+                    }
                     m_Logger.Info("Waiting for Hedge instance to shut down");
                 }
 
@@ -313,6 +316,10 @@ namespace RalvaRel
                             hedge.Show();
                         }
                     }
+                }
+                else
+                {
+                    Application.Current?.Dispatcher.Invoke(Application.Current.Shutdown);
                 }
 
                 EventLogging.EventLogsProvider.Instance.AppStarted();
