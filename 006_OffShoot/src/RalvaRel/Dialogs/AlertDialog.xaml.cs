@@ -25,7 +25,7 @@ namespace RalvaRel.Dialogs
 
     /// <summary>
     /// This is static so the static ShowDialog and ShowCustomDialog can read it after the instance
-    /// has closed. Button_Click is the only place that sets it.
+    /// has closed. Button_Click sets it; ShowDialog and ShowCustomDialog reset it before showing.
     /// </summary>
     private static int m_Result;
     private Action[] m_Actions;
@@ -208,6 +208,7 @@ namespace RalvaRel.Dialogs
       ButtonYes.Visibility = Visibility.Collapsed;
       ButtonNo.Visibility = Visibility.Collapsed;
 
+      buttons = buttons ?? new Tuple<string, bool, Action>[0];
       if (buttons.Length > 0)
       {
         // There is one action per button, indexed by Tag. A null action is skipped on click.
@@ -310,6 +311,7 @@ namespace RalvaRel.Dialogs
       ButtonYes.Visibility = Visibility.Collapsed;
       ButtonNo.Visibility = Visibility.Collapsed;
 
+      buttons = buttons ?? new Tuple<string, bool, Action, bool>[0];
       if (buttons.Length > 0)
       {
         m_Actions = buttons.Select(b => b.Item3).ToArray();
@@ -510,6 +512,7 @@ namespace RalvaRel.Dialogs
         m_AlertDialog = new AlertDialog(owner != null ? Window.GetWindow(owner) : null, title, description, buttons, alertOptOut)
         {
         };
+        m_Result = (int)MessageBoxResult.None;
         m_AlertDialog.ShowDialog();
         return m_Result;
       });
@@ -535,6 +538,7 @@ namespace RalvaRel.Dialogs
       // button's return value.
       return Application.Current == null ? -1 : Application.Current.Dispatcher.Invoke(delegate()
       {
+        m_Result = -1;
         m_AlertDialog = new AlertDialog(owner != null ? Window.GetWindow(owner) : null, title, description, buttons, alertOptOut)
         {
         };
@@ -710,7 +714,7 @@ namespace RalvaRel.Dialogs
       // run repeatedly.
       if ((m_CloseOnClick == null) || (m_CloseOnClick[(int)((Button)sender).Tag]))
       {
-        m_AlertDialog.Close();
+        Close();
         m_AlertDialog = null;
       }
     }
