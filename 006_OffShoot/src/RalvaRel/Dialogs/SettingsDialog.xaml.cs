@@ -842,12 +842,10 @@ namespace RalvaRel.Dialogs
                         m_WorkFlowCopy.Incrementer = value;
 
                         // The counter is also copied into the preset's source-review counter field
-                        // when there is one. When the preset has no source review the setter
-                        // returns here, without saving the preset and without notifying.
+                        // when there is one. The preset is saved either way.
                         var reviewCollection = m_WorkFlowCopy.SourceReview;
-                        if (reviewCollection == null) return;
 
-                        var counterField = reviewCollection.Fields.FirstOrDefault(field => field.Variable == SettingProvider.Instance.VAR_SOURCECOUNTER);
+                        var counterField = reviewCollection?.Fields.FirstOrDefault(field => field.Variable == SettingProvider.Instance.VAR_SOURCECOUNTER);
                         if (counterField != null)
                         {
                             counterField.SetValue(value);
@@ -1042,7 +1040,7 @@ namespace RalvaRel.Dialogs
         /// <summary>
         /// With newPreset the user is asked for a name. Forbidden file characters are stripped
         /// while typing, existing preset names are rejected, and the result is trimmed; an empty
-        /// answer saves nothing. Returns workFlowCopy.Name whether or not a save happened. For a
+        /// answer saves nothing and returns null. Otherwise returns workFlowCopy.Name. For a
         /// null workFlowCopy it only calls SelectPreset() and returns null.
         /// </summary>
         private string SavePreset(WorkFlowCopy workFlowCopy, bool newPreset = false)
@@ -1068,6 +1066,10 @@ namespace RalvaRel.Dialogs
                     {
                         workFlowCopy.Name = workFlowName.Trim();
                         WorkFlowProvider.Instance.SaveWorkFlow(workFlowCopy);
+                    }
+                    else
+                    {
+                        return null;
                     }
                 }
                 else
