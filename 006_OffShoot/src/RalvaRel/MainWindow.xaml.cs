@@ -66,6 +66,7 @@ namespace RalvaRel
         private Visibility m_DebugMenuVisibility;
 
         private int m_ClipReviewCount = 0;
+        private bool m_QuitCompleted = false;
 
         #endregion Member variables
 
@@ -364,7 +365,8 @@ namespace RalvaRel
             // show overview on exit if enabled
             TempSettings.TempSettingsProvider.Instance.GetTempSetting("ShowOnboarding").SetValue(showOnboardingOnQuit);
 
-            Close();
+            m_QuitCompleted = true;
+            System.Windows.Application.Current.Shutdown();
         }
         #endregion Quit application
 
@@ -836,6 +838,10 @@ namespace RalvaRel
 
         private void Window_Closing(object sender, CancelEventArgs e)
         {
+            if (m_QuitCompleted)
+            {
+                return;
+            }
             // No sync dialogue... call async method..
             e.Cancel = true;
             CloseApplication();
