@@ -78,9 +78,9 @@ namespace RalvaRel.Settings.Scripting
             set
             {
                 _selectedEvent = value;
-                // The value must not be null, since its ScriptPath is read here. Clear is offered
+                // The value may be null, which leaves Clear unavailable. Clear is offered
                 // only when the selected event already has a script.
-                ClearButtonEnabled = !string.IsNullOrEmpty(SelectedEvent.ScriptPath);
+                ClearButtonEnabled = !string.IsNullOrEmpty(SelectedEvent?.ScriptPath);
                 OnPropertyChanged("SelectedEvent");
             }
         }
