@@ -56,6 +56,7 @@ namespace RalvaRel.Settings.Transfers
                 {
                     SettingProvider.Instance.GetSetting("Queuing").SetValue(value);
                     OnPropertyChanged();
+                    OnPropertyChanged(nameof(QueuingTypeDescription));
                 }
             }
         }
