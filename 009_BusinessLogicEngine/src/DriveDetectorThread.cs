@@ -147,13 +147,14 @@ namespace BusinessLogic.Engine
 
             try
             {
-                // Properties are stored before reading them, so an empty slot still gets an entry
-                // and a later card insertion arrives as a change rather than an add.
+                // Properties are stored before reading them; an empty slot is then stored as
+                // removed, so a later card insertion arrives as an add.
                 UpdateProperties(driveLetter, driveInfo.Properties, _logProperties);
                 DriveAdded?.Invoke(this, driveLetter, driveInfo.Properties["VolumeName"].Value.ToString(), (DriveType)Convert.ToInt32(driveInfo.Properties["DriveType"].Value), Convert.ToInt64(driveInfo.Properties["Size"].Value), Convert.ToInt64(driveInfo.Properties["FreeSpace"].Value));
             }
             catch
             {
+                UpdateProperties(driveLetter, null, _logProperties);
                 _logger.Debug($"Empty cardreader mapped to {driveLetter}");
             }
         }
