@@ -231,10 +231,11 @@ namespace BusinessLogic.Engine
                     break;
             }
 
-            // Count already includes CascadeTo, so this lands just after the existing children.
-            // For example, with the parent at 2 and 3 children (the new one included), the index
-            // is 5, after the children at 3 and 4.
-            insertIndex = Destinations.IndexOf(CascadeFrom) + CascadeFrom.CascadingNodes.Count;
+            // CascadeTo lands just after the block of the child before it, that child's own
+            // children included, or right after CascadeFrom when it is the first child.
+            var previousChild = CascadeFrom.CascadingNodes.Count > 1 ? CascadeFrom.CascadingNodes[CascadeFrom.CascadingNodes.Count - 2] : null;
+            insertIndex = previousChild == null ? Destinations.IndexOf(CascadeFrom) + 1
+                : (previousChild.CascadingNodes.Count > 0 ? findKeepCascadingEndIndex(previousChild) : Destinations.IndexOf(previousChild)) + 1;
 
             Destinations.Insert(insertIndex, CascadeTo);
         }
@@ -251,10 +252,10 @@ namespace BusinessLogic.Engine
         /// </summary>
         private int findKeepCascadingEndIndex(Node keepCascadingNode)
         {
-            // The search follows the first child that has children of its own and recurses until
-            // it reaches a child with none. The last child there marks the end of the block.
-            var lastCannotKeepCascadingParent = keepCascadingNode.CascadingNodes.FirstOrDefault(
-                n => n.CascadingNodes.Count > 0);
+            // The search follows the last child while it has children of its own and recurses until
+            // it reaches a last child with none. That last child marks the end of the block.
+            var lastChild = keepCascadingNode.CascadingNodes.Last();
+            var lastCannotKeepCascadingParent = lastChild.CascadingNodes.Count > 0 ? lastChild : null;
             if (lastCannotKeepCascadingParent == null)
             {
                 return Destinations.IndexOf(keepCascadingNode.CascadingNodes.Last());
@@ -280,7 +281,7 @@ namespace BusinessLogic.Engine
                     node.ParentCascadingNode = null;
                 }
             }
-            else if (removedNode.ParentCascadingNode != null)
+            if (removedNode.ParentCascadingNode != null)
             {
                 removedNode.ParentCascadingNode.CascadingNodes.Remove(removedNode);
             }
