@@ -136,8 +136,8 @@ namespace FenleNex.Win.SharedDependencies.MHL{
                 // After FinalizeMhlProcessing the loop still drains what is queued. Cancellation
                 // stops it at once, even if items remain.
                 while ((_processQueue.Count > 0 || !_finalized) && !_cancellationTokenSource.IsCancellationRequested){
-                    if (_processQueue.Count == 0){
-                        lock (_processThreadSync){
+                    lock (_processThreadSync){
+                        if (_processQueue.Count == 0 && !_finalized && !_cancellationTokenSource.IsCancellationRequested){
                             Monitor.Wait(_processThreadSync);
                         }
                     }
