@@ -424,9 +424,10 @@ namespace FenleNex.Win.SharedDependencies.MHL{
 
         private Scope CreateScopeTree(string root, HashSet<string> scopes){
             Scope returnScope = new Scope(root, "");
-            // Sorting puts each parent scope before the scopes beneath it, because a prefix sorts
-            // first.
-            returnScope.CreateScopeTree(scopes.OrderBy(s => s).ToList());
+            // Sorting puts each parent scope right before the scopes beneath it: the separator is
+            // compared as the lowest character, so a sibling such as "A001_1" cannot sort between
+            // "A001" and "A001\B".
+            returnScope.CreateScopeTree(scopes.OrderBy(s => s.Replace(Path.DirectorySeparatorChar, '\0'), StringComparer.Ordinal).ToList());
             return returnScope;
         }
 

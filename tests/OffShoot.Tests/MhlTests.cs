@@ -220,5 +220,22 @@ namespace OffShoot.Tests
             Assert.Equal(new[] { "A001" }, reader.Scopes);
             Assert.Equal(new[] { a, b }.OrderBy(p => p), reader.FileHashes.Keys.OrderBy(p => p));
         }
+
+        [Fact]
+        public void AscMhl_ScopeTakesOnlyItsOwnFolder_SiblingsWithTheSameStartStayWithTheParent()
+        {
+            var files = new[] { "a.mov", Path.Combine("A001", "b.mov"), Path.Combine("A001", "B", "c.mov"), Path.Combine("A001_1", "d.mov"), Path.Combine("A001B", "e.mov") };
+            var hashes = files.Select(f => HashInfo(WriteFile(f, f), DateTime.UtcNow)).ToList();
+
+            var rootManifest = Create(hashes, new HashSet<string> { "A001", "A001_1", Path.Combine("A001", "B") });
+
+            XNamespace ns = "urn:ASC:MHL:v2.0";
+            string[] Listed(string manifest, string element) => XDocument.Load(manifest).Descendants(ns + element).Select(e => e.Element(ns + "path").Value.Split("/ascmhl/")[0]).OrderBy(p => p, StringComparer.Ordinal).ToArray();
+            var scopeManifest = Directory.GetFiles(Path.Combine(_root, "A001", "ascmhl"), "*.mhl").Single();
+            Assert.Equal(new[] { "A001", "A001_1" }, Listed(rootManifest, "hashlistreference"));
+            Assert.Equal(new[] { "A001B/e.mov", "a.mov" }, Listed(rootManifest, "hash"));
+            Assert.Equal(new[] { "B" }, Listed(scopeManifest, "hashlistreference"));
+            Assert.Equal(new[] { "b.mov" }, Listed(scopeManifest, "hash"));
+        }
     }
 }

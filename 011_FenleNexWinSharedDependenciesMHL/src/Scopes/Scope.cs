@@ -31,9 +31,9 @@ namespace FenleNex.Win.SharedDependencies.MHL.Scopes
         {
             // Relative paths are relative to the root, so the root folder is found by removing
             // this scope's relative part. For example, C:\Root\A\B with A\B gives C:\Root\.
-            string parentAbsolutePath = string.IsNullOrEmpty(this.RelativePath) ? this.AbsolutePath : this.AbsolutePath.Replace(this.RelativePath, string.Empty);
+            string parentAbsolutePath = string.IsNullOrEmpty(this.RelativePath) ? this.AbsolutePath : this.AbsolutePath.EndsWith(this.RelativePath) ? this.AbsolutePath.Substring(0, this.AbsolutePath.Length - this.RelativePath.Length) : this.AbsolutePath.Replace(this.RelativePath, string.Empty);
 
-            while (scopePaths.Count > 0 && scopePaths[0].StartsWith(this.RelativePath))
+            while (scopePaths.Count > 0 && IsWithin(scopePaths[0], this.RelativePath, StringComparison.CurrentCulture))
             {
                 var absoluteScopePath = System.IO.Path.Combine(parentAbsolutePath, scopePaths[0]);
                 if (absoluteScopePath.StartsWith(this.AbsolutePath))
@@ -43,7 +43,21 @@ namespace FenleNex.Win.SharedDependencies.MHL.Scopes
                     scopePaths.RemoveAt(0);
                     scope.CreateScopeTree(scopePaths);
                 }
+                else
+                {
+                    break;
+                }
             }
+        }
+
+        private static bool IsWithin(string path, string folder, StringComparison comparison)
+        {
+            if (string.IsNullOrEmpty(folder))
+            {
+                return true;
+            }
+            string trimmed = folder.TrimEnd('\\', '/');
+            return path.StartsWith(trimmed, comparison) && path.Length > trimmed.Length && (path[trimmed.Length] == '\\' || path[trimmed.Length] == '/');
         }
         /// <summary>
         /// Must run before CreateMHL, which reads FileHashInfos. Children claim their files first,
@@ -61,7 +75,7 @@ namespace FenleNex.Win.SharedDependencies.MHL.Scopes
             }
 
             // The prefix match ignores case.
-            this.FileHashInfos = fileHashInfos.FindAll(fhi => fhi.FileNameDestination.StartsWith(AbsolutePath, StringComparison.InvariantCultureIgnoreCase));
+            this.FileHashInfos = fileHashInfos.FindAll(fhi => IsWithin(fhi.FileNameDestination, AbsolutePath, StringComparison.InvariantCultureIgnoreCase));
             // Removing the claimed entries stops a parent scope from claiming them again; the
             // caller's list is replaced, not modified.
             fileHashInfos = fileHashInfos.Except(FileHashInfos).ToList();
