@@ -10,6 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using FenleNex.Win.SharedDependencies.Utilities.Python;
 
@@ -240,8 +241,9 @@ namespace EventLogging
                     try
                     {
                         // The JSON goes in as the single script argument, with a backslash before
-                        // every double quote: {"a":1} becomes {\"a\":1}.
-                        var result = PythonHelper.RunScript(script, new[] { JsonConvert.SerializeObject(scriptEvent).Replace("\"", "\\\"") });
+                        // every double quote: {"a":1} becomes {\"a\":1}. Backslashes directly before a
+                        // double quote are doubled so they survive command-line parsing.
+                        var result = PythonHelper.RunScript(script, new[] { Regex.Replace(JsonConvert.SerializeObject(scriptEvent), @"(\\*)""", m => m.Groups[1].Value + m.Groups[1].Value + "\\\"") });
                         // Only non-empty script output is logged.
                         if (!string.IsNullOrEmpty(result))
                             _logger.Info("Python Script returned: " + result);
