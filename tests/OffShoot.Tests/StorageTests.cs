@@ -55,6 +55,19 @@ public class StorageBrowserIndexTests : IDisposable
     private static T Child<T>(IEnumerable<T> items, string name) where T : IIndexItem => items.Single(item => item.Name == name);
 
     [Fact]
+    public void AMissingFileIsReadAsMissingAndAFolderReadThroughTheDriveAsItIs()
+    {
+        var missing = new FileInformation(Path.Combine(_root, "A001", "gone.mov"));
+        Assert.False(missing.Exists);
+        Assert.False(missing.Hidden);
+
+        var folder = Path.Combine(_root, "A001");
+        var read = new Drive(_root, false, false).GetDirectoryInformation(folder);
+        Assert.True(read.Exists);
+        Assert.Equal(Directory.GetLastWriteTimeUtc(folder), read.LastWriteTimeUtc);
+    }
+
+    [Fact]
     public async Task BrowserIndexListsAFoldersDirectoriesAndFilesAndReturnsTheSelectionItWasGiven()
     {
         var root = Root(ViewMode.MultiSourceSelection);

@@ -42,6 +42,10 @@ public abstract class FileSystemInformation : IFileSystemInformation
         {
             FullPath = info.FullName;
             Name = info.Name;
+            // A FileInfo may stand for a folder (Drive.GetDirectoryInformation), which it reads
+            // although its own Exists is false.
+            if (!info.Exists && !Directory.Exists(info.FullName))
+                return;
             LastAccessTimeUtc = info.LastAccessTimeUtc;
             CreationTimeUtc = info.CreationTimeUtc;
             LastWriteTimeUtc = info.LastWriteTimeUtc;
@@ -60,6 +64,8 @@ public abstract class FileSystemInformation : IFileSystemInformation
         {
             FullPath = info.FullName;
             Name = info.Name;
+            if (!info.Exists)
+                return;
             LastAccessTimeUtc = info.LastAccessTimeUtc;
             CreationTimeUtc = info.CreationTimeUtc;
             LastWriteTimeUtc = info.LastWriteTimeUtc;
