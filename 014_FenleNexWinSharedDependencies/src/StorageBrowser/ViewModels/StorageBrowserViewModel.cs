@@ -137,6 +137,7 @@ namespace FenleNex.Win.SharedDependencies.StorageBrowser.ViewModels
         /// </summary>
         public void setIndexRoot(IIndexRoot indexRoot)
         {
+            this._indexRoot = indexRoot;
             this._indexRootVM = new StorageBrowserFolderViewModel(indexRoot, null, _viewMode, _viewOptions);
             this.TreeviewRoot = new System.Collections.ObjectModel.Collection<StorageBrowserFolderViewModel>(new StorageBrowserFolderViewModel[]{
             _indexRootVM});
