@@ -604,11 +604,11 @@ namespace FenleNex.Win.SharedDependencies.StorageBrowserComponent.ViewModels
             if (SelectedDirectory == _treeviewRoot[0])
             {
                 // Wrap around selection
-                if (e.Key == Key.Up)
+                if (e.Key == Key.Up && _treeviewRoot[0].Children.Any())
                 {
                     _treeviewRoot[0].Children.Last().IsSelected = true;
                 }
-                else if (e.Key == Key.Down)
+                else if (e.Key == Key.Down && _treeviewRoot[0].Children.Any())
                 {
                     _treeviewRoot[0].Children.First().IsSelected = true;
                 }
