@@ -43,6 +43,10 @@ namespace FenleNex.Win.SharedDependencies.StorageBrowserComponent.Views
         public void OnTreeViewKeyUp(object sender, KeyEventArgs e)
         {
             TreeViewItemViewModel selectedItem = (sender as TreeView).SelectedItem as TreeViewItemViewModel;
+            if (selectedItem == null)
+            {
+                return;
+            }
             if (e.Key == Key.Space)
             {
                 // Space flips a ticked or unticked item; a partly selected item (null) stays null.
