@@ -76,7 +76,14 @@ namespace RalleLor
         {
             bool ret = false;
 
-            if (_mappedDevices.TryGetValue(driveLetter, out prg_dev_t device))
+            prg_dev_t device;
+            bool found;
+            lock (_mappedDevices)
+            {
+                found = _mappedDevices.TryGetValue(driveLetter, out device);
+            }
+
+            if (found)
             {
                 ret = EjectDevice(device);
                 _logger.Info($"EjectDevice: {ret}");
@@ -92,7 +99,14 @@ namespace RalleLor
         {
             bool ret = false;
 
-            if (_mappedDevices.TryGetValue(driveLetter, out prg_dev_t device))
+            prg_dev_t device;
+            bool found;
+            lock (_mappedDevices)
+            {
+                found = _mappedDevices.TryGetValue(driveLetter, out device);
+            }
+
+            if (found)
             {
                 ret = SanitizeDevice(device);
                 _logger.Info($"SanitizeDevice: {ret}");
@@ -111,7 +125,14 @@ namespace RalleLor
             // zeros, even when the drive is unknown.
             var blankHealthCheckData = ConvertHealthCheckDataToDictionary(new());
 
-            if (_mappedDevices.TryGetValue(driveLetter, out prg_dev_t device))
+            prg_dev_t device;
+            bool found;
+            lock (_mappedDevices)
+            {
+                found = _mappedDevices.TryGetValue(driveLetter, out device);
+            }
+
+            if (found)
             {
                 ret = HealthCheckDevice(device, out prg_health_check_data_t healthCheckData);
                 _logger.Info($"HealthCheckDevice: {ret}");
