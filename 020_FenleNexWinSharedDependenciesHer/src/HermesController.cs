@@ -518,7 +518,7 @@ namespace FenleNex.Win.SharedDependencies.HermesController
             additionalArguments ??= string.Empty;
 
             var arguments =
-                $"{filesArg} -d \"{destinationFolderPath}\" -t -c {thumbCount} -o {thumbOffset} -x {thumbSize} {colorArg} {waveformSizeArg} {lutArg} {thumbNameArg} {additionalArguments}{LogLevelArgument(logLevel)}";
+                $"{filesArg} -d \"{(destinationFolderPath.EndsWith('\\') ? destinationFolderPath + '\\' : destinationFolderPath)}\" -t -c {thumbCount} -o {thumbOffset} -x {thumbSize} {colorArg} {waveformSizeArg} {lutArg} {thumbNameArg} {additionalArguments}{LogLevelArgument(logLevel)}";
 
             try
             {
@@ -614,7 +614,7 @@ namespace FenleNex.Win.SharedDependencies.HermesController
             additionalArguments ??= string.Empty;
 
             var arguments =
-                $"{filesArg} -d \"{destinationFolderPath}\" -t -c {thumbCount} -o {thumbOffset} -x {thumbSize} {colorArg} {waveformSizeArg} {lutArg} {thumbNameArg} -m \"{metadataFilePath}\" {additionalArguments}{LogLevelArgument(logLevel)}";
+                $"{filesArg} -d \"{(destinationFolderPath.EndsWith('\\') ? destinationFolderPath + '\\' : destinationFolderPath)}\" -t -c {thumbCount} -o {thumbOffset} -x {thumbSize} {colorArg} {waveformSizeArg} {lutArg} {thumbNameArg} -m \"{metadataFilePath}\" {additionalArguments}{LogLevelArgument(logLevel)}";
 
             var results = new Dictionary<string, HermesProcessedClip>();
             try
