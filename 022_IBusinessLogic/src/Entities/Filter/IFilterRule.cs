@@ -31,6 +31,8 @@ namespace IBusinessLogic.Entities.Filter
 
             foreach (IFilterRule filterRule in filterRules)
             {
+                if (filterRule == null)
+                    continue;
                 bool? passes = filterRule.Passes(fileSystemInformation);
                 if (passes.HasValue)
                 {
