@@ -34,7 +34,7 @@ public class Bucket : IStorage, IStorageContainer
     private string _secretKey;
     private string _region;
     private bool _usePathStyle;
-    private readonly IS3Client _indexS3Client;
+    private IS3Client _indexS3Client;
     private string _optionalPath;
     private string _volumeName;
     private long _bytesAvailable;
@@ -191,9 +191,8 @@ public class Bucket : IStorage, IStorageContainer
 
         ExtendedInformation = GetExtendedInformation();
         HedgeEnabled = new HedgeEnabledModel(bucket);
-        // The index client is readonly and only built here. UpdateBucket does not rebuild it, so
-        // listing and existence checks keep the constructor's endpoint and credentials, while
-        // StreamProvider reads the updated fields.
+        // The index client is built here and rebuilt by UpdateBucket, so listing and existence
+        // checks use the current endpoint and credentials, as StreamProvider does.
         _indexS3Client = S3ClientProvider.GetS3Client(endpoint, bucket, accessKey, secretKey, usePathStyle, region);
         // Written to the field, bypassing the setter, so TotalBytesOfData is not recomputed and no
         // notification is raised.
@@ -214,6 +213,7 @@ public class Bucket : IStorage, IStorageContainer
         _secretKey = secretKey;
         _region = region;
         _usePathStyle = usePathStyle;
+        _indexS3Client = S3ClientProvider.GetS3Client(endpoint, bucket, accessKey, secretKey, usePathStyle, region);
     }
 
     /// <summary>
@@ -222,7 +222,8 @@ public class Bucket : IStorage, IStorageContainer
     /// </summary>
     public string GetFullPath(string relativePath)
     {
-        if (relativePath.StartsWith(Name, StringComparison.InvariantCultureIgnoreCase))
+        if (relativePath.StartsWith(Name, StringComparison.InvariantCultureIgnoreCase)
+            && (relativePath.Length == Name.Length || relativePath[Name.Length] == '\\' || relativePath[Name.Length] == '/'))
         {
             return relativePath.Substring(Name.Length).TrimStart('\\');
         }
@@ -439,13 +440,13 @@ public class Bucket : IStorage, IStorageContainer
                         return true;
                     }
 
-                    if (dirFolders != null && dirFolders.Length > 0)
+                    if (dirFolders != null && dirFolders.Length > 0 && ContainsFiles(dirFolders.Select(d => Path.Combine(path, d)).ToArray(), true))
                     {
-                        return ContainsFiles(dirFolders.Select(d => Path.Combine(path, d)).ToArray(), true);
+                        return true;
                     }
                 }
 
-                return false;
+                continue;
             }
 
             return false;
