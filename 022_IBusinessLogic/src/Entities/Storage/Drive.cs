@@ -337,14 +337,13 @@ namespace IBusinessLogic.Entities.Storage
             // TotalBytesSize must be assigned before BytesAvailable, because the BytesAvailable
             // setter derives TotalBytesOfData from it. Network drives are not queried, and -1
             // marks their size as unknown.
+            _sizeOfRecycleBin = StorageType == StorageType.NETWORK ? 0 : RecycleBinHelper.GetSizeOfRecycleBin(RootPath);
             TotalBytesSize = StorageType == StorageType.NETWORK ? -1 : driveInfo.TotalSize;
             BytesAvailable = StorageType == StorageType.NETWORK ? -1 : driveInfo.TotalFreeSpace;
 
             // ExtendedInformation must be loaded before Initialize, because SetEjectableState
             // reads it and a null value makes the drive non-ejectable and write-protected.
             ExtendedInformation = StorageInformation.GetExtendedDriveInfo(RootPath, reloadExtendedInfo);
-
-            _sizeOfRecycleBin = RecycleBinHelper.GetSizeOfRecycleBin(RootPath);
 
             Initialize(reloadExtendedInfo);
         }
@@ -387,7 +386,7 @@ namespace IBusinessLogic.Entities.Storage
 
             // Read-only drives that report zero occupied bytes have their size computed by walking
             // the files, instead of trusting TotalBytesOfData.
-            var getTotalSizeManually = ExtendedInformation.Access == AccessType.ReadOnly && TotalBytesOfData == 0; // Calculate the size manually for read-only drives that report no occupied space
+            var getTotalSizeManually = ExtendedInformation?.Access == AccessType.ReadOnly && TotalBytesOfData == 0; // Calculate the size manually for read-only drives that report no occupied space
 
             if (paths == null)
             {
@@ -400,7 +399,7 @@ namespace IBusinessLogic.Entities.Storage
                 }
 
                 // With no paths given, the drive's Name, which is its root, is indexed in full.
-                paths = new[] { Name }; // Use Name as the path if paths is null, basically root which is calculated in background
+                paths = new[] { Path.IsPathRooted(Name) ? Name : Identifier }; // Use Name as the path if paths is null, basically root which is calculated in background
             }
 
             foreach (var path in paths)
@@ -873,7 +872,7 @@ namespace IBusinessLogic.Entities.Storage
                             {
                                 ProcessingState = currentProcessingState;
                             }
-                        });
+                        }).ContinueWith(t => { _logger.Error($"Exception occurred in Eject, Message: {t.Exception?.GetBaseException().Message}"); ProcessingState = currentProcessingState; }, TaskContinuationOptions.OnlyOnFaulted);
                     }
                     else if (IXDEFENFeatures.Supported)
                     {
@@ -883,7 +882,7 @@ namespace IBusinessLogic.Entities.Storage
                             {
                                 ProcessingState = currentProcessingState;
                             }
-                        });
+                        }).ContinueWith(t => { _logger.Error($"Exception occurred in Eject, Message: {t.Exception?.GetBaseException().Message}"); ProcessingState = currentProcessingState; }, TaskContinuationOptions.OnlyOnFaulted);
                     }
                     else
                     {
@@ -894,7 +893,7 @@ namespace IBusinessLogic.Entities.Storage
                             {
                                 ProcessingState = currentProcessingState;
                             }
-                        });
+                        }).ContinueWith(t => { _logger.Error($"Exception occurred in Eject, Message: {t.Exception?.GetBaseException().Message}"); ProcessingState = currentProcessingState; }, TaskContinuationOptions.OnlyOnFaulted);
                     }
                 }
             }
