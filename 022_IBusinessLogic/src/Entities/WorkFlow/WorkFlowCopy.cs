@@ -46,7 +46,7 @@ namespace IBusinessLogic.Entities.WorkFlow
         /// <summary>
         /// A boolean value which indicates if we are using a filter.
         /// </summary>
-        public bool FileFilterIsUsed => FilterRules is null || FilterRules.Length != 0;
+        public bool FileFilterIsUsed => FilterRules is not null && FilterRules.Length != 0;
 
         /// <summary>
         /// A boolean value which indicates if we are renaming the file, based on a pattern in the rename configuration field.
