@@ -1243,12 +1243,12 @@ public static class WorkFlowHelper
             {
                 reviewParameter.AutoIncrement = null;
                 // The AutoIncrement element type maps to an integer field with AutoIncrement set
-                // to false.
+                // to true.
                 field = new ReviewFieldInteger
                         {
                             DefaultValue = string.IsNullOrEmpty(reviewParameter.DefaultValue) ? "0" : reviewParameter.DefaultValue,
                             Value = string.IsNullOrEmpty(reviewParameter.Value) ? string.IsNullOrEmpty(reviewParameter.DefaultValue) ? "0" : reviewParameter.DefaultValue : reviewParameter.Value,
-                            AutoIncrement = false
+                            AutoIncrement = true
                         };
             }
             else
@@ -1261,7 +1261,7 @@ public static class WorkFlowHelper
 
                 // This Global persistence is overwritten below by the element's Persistency, or by
                 // the enum default when none is set.
-                if((field as ReviewFieldString).DefaultValue.Equals(SettingProvider.Instance.VAR_SOURCENAME))
+                if(SettingProvider.Instance.VAR_SOURCENAME.Equals((field as ReviewFieldString).DefaultValue))
                 {
                     (field as ReviewFieldString).Persistent = PersistenceType.Global;
                 }
@@ -1622,7 +1622,7 @@ public static class WorkFlowHelper
 
     /// <summary>
     /// Turns the label pattern into a regex with one named group per supported token. Only the
-    /// counter and date groups can capture. The source name is inserted as given and other tokens
+    /// counter and date groups can capture. The source name is matched literally and other tokens
     /// are kept as they are.
     /// </summary>
     private static Regex BuildRegexFromLabelPattern(string labelPattern, string sourceName, int incrementerLength)
@@ -1685,7 +1685,7 @@ public static class WorkFlowHelper
         }
 
         regexLabelPattern =
-            regexLabelPattern.Replace(SettingProvider.Instance.VAR_SOURCENAME, sourceName)
+            regexLabelPattern.Replace(SettingProvider.Instance.VAR_SOURCENAME, Regex.Escape(sourceName ?? string.Empty))
                    .Replace(SettingProvider.Instance.VAR_SOURCECOUNTER, $"(?<{GetRegexGroupName(SettingProvider.Instance.VAR_SOURCECOUNTER)}>[0-9]{{{incrementerLength},}})")
                    .Replace(SettingProvider.Instance.VAR_YEAR4, $@"(?<{GetRegexGroupName(SettingProvider.Instance.VAR_YEAR4)}>[0-9]{{4}})")
                    .Replace(SettingProvider.Instance.VAR_YEAR2, $@"(?<{GetRegexGroupName(SettingProvider.Instance.VAR_YEAR2)}>[0-9]{{2}})")
