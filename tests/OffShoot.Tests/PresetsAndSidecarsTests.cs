@@ -275,6 +275,16 @@ public class MetadataAndThumbnailTests : PresetsAndSidecarsTestsBase
             Assert.Equal($"{(string)clip["id"]}_0.jpg", Path.GetFileName((string)clip["thumbnailLocation"]));
             Assert.True(File.Exists((string)clip["thumbnailLocation"]));
         }
+
+        // Run again, as the plan makes it, with only the last clip's still gone: that one is made
+        // again after the first clip's was found in place.
+        var lastThumbnail = (string)clips.Last()["thumbnailLocation"];
+        File.Delete(lastThumbnail);
+        var again = new ExecutionLogic.Job.MetadataAndThumbnailJob(new SourceNode(transfer.DestinationNode, transfer.FinalDestinationRoot), transfer.TransferGroup.Clips, transfer.TransferLogJson);
+        again.Execute(null);
+        WaitFor(() => again.Status != JobStatus.INITIAL && again.Status != JobStatus.EXECUTING);
+        Assert.Equal(JobStatus.Completed, again.Status);
+        Assert.True(File.Exists(lastThumbnail));
     }
 
     /// <summary>

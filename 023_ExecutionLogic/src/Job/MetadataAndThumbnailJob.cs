@@ -94,6 +94,7 @@ namespace ExecutionLogic.Job
         public MetadataAndThumbnailJob(SourceNode sourceNode, List<HermesParsedClip> parsedClips, string transferLogJson)
         {
             CreationTime = DateTime.Now;
+            this._startTime = CreationTime;
             SourceNode = sourceNode;
             _parsedClipsOnOriginalSource = parsedClips;
             _transferLogJson = transferLogJson;
@@ -131,7 +132,7 @@ namespace ExecutionLogic.Job
             // Only the first caller moves the job to EXECUTING and runs it. Later calls just log.
             lock (_lock) //because Execute() could be started from multiple threads
             {
-                if (this.Status != JobStatus.EXECUTING)
+                if (this.Status == JobStatus.INITIAL || this.Status == JobStatus.STARTED || this.Status == JobStatus.PAUSED)
                 {
                     this.Status = JobStatus.EXECUTING;
                     execute = true;
@@ -190,6 +191,7 @@ namespace ExecutionLogic.Job
                     if (transferLogJson != null)
                     {
                         var hermesSettings = GetHermesSettings();
+                        var configuredThumbCount = hermesSettings.ThumbCount;
                         var parsedAssetLookup = GetClipsFromTransferLogJson(transferLogJson);
 
                         var clipCountToProcess = transferLogJson.Clips.Length;
@@ -227,7 +229,7 @@ namespace ExecutionLogic.Job
                             hermesSettings.ExtractMetadata = !metadataExists;
                             // A ThumbCount of zero skips thumbnail extraction when the thumbnail
                             // already exists. Otherwise the configured count is kept.
-                            hermesSettings.ThumbCount = thumbnailExists ? 0 : hermesSettings.ThumbCount;
+                            hermesSettings.ThumbCount = thumbnailExists ? 0 : configuredThumbCount;
 
                             var parsed = GetHermesParsedClip(clip, parsedAssetLookup);
 
@@ -366,7 +368,7 @@ namespace ExecutionLogic.Job
         {
             this.Status = JobStatus.PAUSED;
             this.StartStopDurationMeasurement(start: false);
-            this._tokenSource.Cancel();
+            this._tokenSource?.Cancel();
             this.InvokeExecutionEvent();
         }
 
