@@ -59,7 +59,7 @@ namespace ExecutionLogic.Job
         private string _mhlVerificationLogFileName;
         private CancellationTokenSource _tokenSource;
         private MhlController _mhlController;
-        // Stays empty when indexing fails or is cancelled: only the manifest entries are then queued.
+        // Stays empty when indexing fails or is cancelled; the job then finishes as cancelled.
         private IEnumerable<ProcessFile> _indexedFiles = Enumerable.Empty<ProcessFile>();
 
         /// <summary>
@@ -922,11 +922,18 @@ namespace ExecutionLogic.Job
                 // case-insensitively, so manifest files are not reported as added.
                 _indexedFiles = fileQueue.ProcessList.OfType<ProcessFile>().Where(file => !file.RelativePath.Contains("ascmhl", StringComparison.OrdinalIgnoreCase));
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Exceptions are only logged at Debug level, and _indexedFiles keeps its previous
-                // value.
-                _logger.Debug($"Exception during indexing of {(SourceNode.Paths.Length > 1 ? $"{SourceNode.Paths.Length} items in " : "")}{SourceNode.CommonPath}");
+                // Indexing stopped by a cancel (Pauze, Cancel, or a manifest error that finishes the
+                // job itself) keeps that finish. Any other exception is logged and the job finishes
+                // as cancelled with its message.
+                if (!_tokenSource.IsCancellationRequested)
+                {
+                    _logger.Error($"Exception during indexing of {(SourceNode.Paths.Length > 1 ? $"{SourceNode.Paths.Length} items in " : "")}{SourceNode.CommonPath}. Message: {ex.Message}");
+                    _tokenSource.Cancel();
+                    VerificationProgress = 100;
+                    FinishMhlVerificationJob(JobStatus.CANCELED, ex.Message);
+                }
             }
         }
     }
