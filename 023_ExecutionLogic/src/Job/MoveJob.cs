@@ -53,7 +53,7 @@ namespace ExecutionLogic.Job
             // Set to FINISHED before the waiting check, so the Start and Execute below can begin a
             // new pass.
             _state = TransferJob.State.FINISHED;
-            Parallel.ForEach(_runningTransfers, async transfer => await Task.Run(() => transfer.Finish(null)));
+            Parallel.ForEach(_runningTransfers, transfer => Task.Run(() => transfer.Finish(null)).Wait());
 
             // Any transfer still WAITING after this pass sends the job through another full pass,
             // which repeats until none is left waiting.
