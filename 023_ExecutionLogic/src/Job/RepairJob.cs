@@ -120,7 +120,8 @@ public class RepairJob : IRepairJob, IJob
         bool executing = false;
         lock (_lock)
         {
-            if (Status != JobStatus.RUNNING)
+            if (Status != JobStatus.RUNNING && Status != JobStatus.CANCELED && Status != JobStatus.DISCARDED
+                && Status != JobStatus.FINISHED && Status != JobStatus.FAILED)
             {
                 Status = JobStatus.RUNNING;
                 executing = true;
@@ -132,7 +133,7 @@ public class RepairJob : IRepairJob, IJob
             _logger.Debug($"Executing Repair {Identifier} with {_processQueue.Count} process");
             StartStopDurationMeasurement(true);
             InvokeExecutionEvent();
-            // A new token replaces one that Pauze or Cancel already cancelled, so a resumed run
+            // A new token replaces one that Pauze already cancelled, so a resumed run
             // does not stop at once.
             _tokenSource = new CancellationTokenSource();
             ExecuteProcessQueue();
