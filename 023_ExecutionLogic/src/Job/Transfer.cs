@@ -1755,7 +1755,7 @@ namespace ExecutionLogic.Job
             // The biggest candidate is chosen across files still queued and files skipped because
             // they already exist. Skips that carry a failure reason are ignored. On a tie, the
             // queued file wins.
-            if (biggestSkippedFile == null || biggestSourceFile.FileInformation.Size >= biggestSkippedFile.FileSize)
+            if (biggestSkippedFile == null || (biggestSourceFile != null && biggestSourceFile.FileInformation.Size >= biggestSkippedFile.FileSize))
                 return (biggestSourceFile.FileInformation.FullPath, biggestSourceFile.FileInformation.Size, biggestSourceFile.FileInformation.LastWriteTimeUtc);
             else
                 return (biggestSkippedFile.FileNameSource, biggestSkippedFile.FileSize, biggestSkippedFile.LastModification);
