@@ -113,11 +113,11 @@ namespace ExecutionLogic.Logic
 			{
 				IProcess process = _sourceReadInformation.ProcessQueue.Dequeue();
 
+                _processResults = new IThreadProcessResult[1];
                 _processResults[0] = MovefileOrFolder(process);
 
-                // The same one-element array is enqueued for every item and its slot is
-                // overwritten on the next pass, so readers of earlier queue entries see the latest
-                // result unless they consume it before the next move.
+                // Each item gets its own one-element array, so readers of earlier queue entries
+                // keep that item's result even after later moves run.
                 _resultQueue.Enqueue(new Tuple<IProcess, IThreadProcessResult[]>(process, _processResults));
 			}
 			_stopWatchMove.Stop();
