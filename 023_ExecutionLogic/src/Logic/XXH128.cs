@@ -27,6 +27,7 @@ public class XXH128 : HashAlgorithm
     private XXH128()
     {
         _hash128 = new XxHash128();
+        HashSizeValue = 128;
     }
 
     /// <summary>
