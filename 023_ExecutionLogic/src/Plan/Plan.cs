@@ -436,6 +436,8 @@ namespace ExecutionLogic.Plan
 
 		private ITransfer GetTransferJobByFileNameOnDestination(string fileName)
 		{
+			lock (_lock)
+			{
 			try
 			{
 				// Matches a transfer whose destination root prefixes the file and that recorded a
@@ -460,6 +462,7 @@ namespace ExecutionLogic.Plan
 				SentrySdk.CaptureException(e);
 				return null;
 			}
+			}
 		}
 
 		/// <summary>
@@ -473,6 +476,8 @@ namespace ExecutionLogic.Plan
 			string originalSource = (originalTransferJob.ProcessResults.First((result) => result is CopyFileResultSucces && (result as CopyFileResultSucces).Destination == brokenFile) as CopyFileResultSucces).Source;
 			nodes.Add(new Tuple<SourceNode, string>(originalTransferJob.SourceNode, originalSource));
 
+			lock (_lock)
+			{
 			foreach (ITransfer transferJob in Jobs.Where((job) => job is ITransfer && job.SourceNode.Identifier == originalTransferJob.SourceNode.Identifier && (job as ITransfer).DestinationNode.Identifier != originalTransferJob.DestinationNode.Identifier))
 			{
 				string copyLoc = null;
@@ -489,6 +494,7 @@ namespace ExecutionLogic.Plan
 				{
 					nodes.Add(new Tuple<SourceNode, string>(new SourceNode(transferJob.DestinationNode, transferJob.FinalDestinationRoot), copyLoc));
 				}
+			}
 			}
 
 			return nodes;
