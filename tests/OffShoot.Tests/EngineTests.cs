@@ -61,6 +61,10 @@ public class EngineTests : EngineTestBase
             Assert.Equal(copy, transfer.FinalDestinationRoot);
             Assert.Equal(clip, File.ReadAllBytes(Path.Combine(copy, "A001.mov")));
             Assert.Equal(File.ReadAllBytes(Path.Combine(card, "sub", "A002.wav")), File.ReadAllBytes(Path.Combine(copy, "sub", "A002.wav")));
+            // Each folder made on the destination is reported with its destination path.
+            var folders = transfer.ProcessResults.OfType<ExecutionLogic.Process.CopyDirectoryResultSucces>().ToList();
+            Assert.NotEmpty(folders);
+            Assert.All(folders, folder => Assert.StartsWith(copy, folder.Destination));
 
             // The transfer log (beside the app's and on the destination), the JSON log and the
             // MHL carry the checksums, xxHash64 by default.

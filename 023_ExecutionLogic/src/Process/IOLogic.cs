@@ -235,7 +235,7 @@ namespace ExecutionLogic.Process
                     // Now try to verify if the the CreationTime and UpdateTime are changed in a manner that indicates a network drive experienced a temporary file creation race condition.
                     if(file.LastAccessTimeUtc < file.CreationTimeUtc && file.CreationTimeUtc > transferStart && file.LastAccessTimeUtc < TransferEnd)
                     {
-                        return PostTransferFileStatus.ACCEPTED;
+                        return size != file.Length ? PostTransferFileStatus.REJECTED : PostTransferFileStatus.ACCEPTED;
                     }
                     else
                     {
@@ -598,8 +598,8 @@ namespace ExecutionLogic.Process
                                 destinationHash_CopySource = null;
                                 destinationHash_CopyFile = null;
                                 // The array is cleared only when the source gave no legacy hashes.
-                                // Otherwise the source array is reused and overwritten by each
-                                // destination below.
+                                // Otherwise the source array is kept, and each destination below
+                                // fills its own array.
                                 if (sourceLegacyChecksumCount == 0)
                                 {
                                     legacySourceHashes = null;
@@ -620,24 +620,24 @@ namespace ExecutionLogic.Process
                                         destinationHash_CopyFile = hpR1.Hash;
                                     }
 
+                                    var legacyHashes = legacySourceHashes;
                                     if (destinationLegacyChecksumCount > 0)
                                     {
-                                        // The array is allocated only once and is shared by every
-                                        // later destination in this loop, so each HashValues built
-                                        // afterwards refers to the same array.
-                                        legacySourceHashes ??= new string[destinationLegacyChecksumCount];
+                                        // Each destination gets its own copy of the source's
+                                        // values, so every HashValues built below refers to its own.
+                                        legacyHashes = legacySourceHashes?.Clone() as string[] ?? new string[destinationLegacyChecksumCount];
                                         for (int b = 0; b < destinationLegacyChecksumCount; b++)
                                         {
                                             // Destination legacy hashes follow the four fixed
                                             // slots of that destination's block.
                                             if (processWithResults.Item2[i + 4 + b] is HashProcessSucces hpS2)
                                             {
-                                                legacySourceHashes[b] = hpS2.Hash;
+                                                legacyHashes[b] = hpS2.Hash;
                                             }
                                         }
                                     }
 
-                                    var hashResult = new Hash.HashValues(hashType, sourceHashMismatch, sourceReadHash, destinationHash_CopySource, destinationHash_VerificationSource, destinationHash_CopyFile, legacySourceHashes);
+                                    var hashResult = new Hash.HashValues(hashType, sourceHashMismatch, sourceReadHash, destinationHash_CopySource, destinationHash_VerificationSource, destinationHash_CopyFile, legacyHashes);
 
                                     // A destination whose write failed (at the transfer limit, say)
                                     // reports its own failure.
@@ -733,9 +733,8 @@ namespace ExecutionLogic.Process
                                 }
                                 else
                                 {
-                                    // The success reports the target of slot 0, not the target of
-                                    // this destination's entry.
-                                    result[resultCounter] = new CopyDirectoryResultSucces(((ProcessFolder)processWithResults.Item1).DirectoryInformation, fS.Target);
+                                    // The success reports the target of this destination's entry.
+                                    result[resultCounter] = new CopyDirectoryResultSucces(((ProcessFolder)processWithResults.Item1).DirectoryInformation, fP.Target);
                                 }
                             }
                             else if (processWithResults.Item2[i] is FolderProcessFailure fpFF)
