@@ -56,7 +56,7 @@ namespace OffShootSettings.Setting
         case "CURRENT":
           ValidateIsOfType<T>(typeof(DateTime));
           // Only the day is stored, in the same dd-MM-yyyy format that the read parses.
-          SetRegistryKeyValue(((DateTime)(object)newValue).ToString("dd-MM-yyyy"), "Current");
+          SetRegistryKeyValue(((DateTime)(object)newValue).ToString("dd-MM-yyyy", CultureInfo.InvariantCulture), "Current");
           return;
         case "OFFSET":
           ValidateIsOfType<T>(typeof(TimeSpan));
