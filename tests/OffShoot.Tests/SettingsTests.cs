@@ -137,4 +137,32 @@ public class SettingsTests
         Assert.Throws<ArgumentException>(() => SettingProvider.Instance.GetSetting("NoSuchSetting"));
         Assert.Throws<NotSupportedException>(() => SettingProvider.Instance.SetValue("CheckpointEnabled", "yes"));
     }
+
+    [Fact]
+    public void RoamingDataOfTheEarlierNameJoinsTheCurrentFolderThatHoldsTheSameNamesKeepingItsFiles()
+    {
+        var root = Directory.CreateTempSubdirectory("offshoot-roaming-").FullName;
+        try
+        {
+            void Write(string path, string text) { Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, path))); File.WriteAllText(Path.Combine(root, path), text); }
+            Write(Path.Combine("Legacy", "Presets", "p.hedge"), "old");
+            Write(Path.Combine("Legacy", "Presets", "q.hedge"), "only old");
+            Write(Path.Combine("Legacy", "x.txt"), "old");
+            Write(Path.Combine("Current", "Presets", "p.hedge"), "new");
+            Write(Path.Combine("Current", "x.txt"), "new");
+            var junction = false;
+
+            new RoamingDataMigrator(root, "Legacy", "Current", (link, target) => junction = true, path => false).Migrate();
+
+            Assert.True(junction);
+            Assert.False(Directory.Exists(Path.Combine(root, "Legacy")));
+            Assert.Equal("new", File.ReadAllText(Path.Combine(root, "Current", "Presets", "p.hedge")));
+            Assert.Equal("only old", File.ReadAllText(Path.Combine(root, "Current", "Presets", "q.hedge")));
+            Assert.Equal("new", File.ReadAllText(Path.Combine(root, "Current", "x.txt")));
+        }
+        finally
+        {
+            Directory.Delete(root, true);
+        }
+    }
 }

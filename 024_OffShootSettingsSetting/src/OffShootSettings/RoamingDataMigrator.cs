@@ -77,9 +77,9 @@ namespace OffShootSettings
                         }
 
                         actions.Add($"Moving directory '{dir}' to '{Path.Combine(currentPath, Path.GetFileName(dir))}'");
-                        // Directory.Move throws if a same-named folder already exists under the
-                        // current path, aborting the rest of the migration.
-                        Directory.Move(dir, Path.Combine(currentPath, Path.GetFileName(dir)));
+                        // A same-named folder already under the current path is merged into,
+                        // keeping its own files.
+                        MergeDirectory(dir, Path.Combine(currentPath, Path.GetFileName(dir)));
                     }
 
                     foreach (var file in Directory.GetFiles(legacyPath))
@@ -95,9 +95,10 @@ namespace OffShootSettings
                         }
 
                         actions.Add($"Moving file '{file}' to '{Path.Combine(currentPath, Path.GetFileName(file))}'");
-                        // File.Move without overwrite throws if the current folder already has the
-                        // same file, leaving the legacy folder partly emptied.
-                        File.Move(file, Path.Combine(currentPath, Path.GetFileName(file)));
+                        // A same-named file already in the current folder is newer and is kept;
+                        // the legacy copy goes with the legacy folder below.
+                        if (!File.Exists(Path.Combine(currentPath, Path.GetFileName(file))))
+                            File.Move(file, Path.Combine(currentPath, Path.GetFileName(file)));
                     }
 
                     actions.Add($"Deleting legacy directory '{legacyPath}'");
@@ -125,6 +126,21 @@ namespace OffShootSettings
                 actions.ForEach(log => { _logger.Info(log); });
                 _logger.Error($"Failed to migrate roaming folder '{legacyPath}' to '{currentPath}'", ex);
             }
+        }
+
+        private static void MergeDirectory(string source, string target)
+        {
+            if (!Directory.Exists(target))
+            {
+                Directory.Move(source, target);
+                return;
+            }
+            foreach (var dir in Directory.GetDirectories(source))
+                MergeDirectory(dir, Path.Combine(target, Path.GetFileName(dir)));
+            foreach (var file in Directory.GetFiles(source))
+                if (!File.Exists(Path.Combine(target, Path.GetFileName(file))))
+                    File.Move(file, Path.Combine(target, Path.GetFileName(file)));
+            Directory.Delete(source, true);
         }
 
         private static readonly ILog _logger = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
