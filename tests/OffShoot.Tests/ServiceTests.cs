@@ -2,6 +2,7 @@ using BusinessLogic.Engine;
 using FenleNex.Win.SharedDependencies.Connect;
 using FenleNex.Win.SharedDependencies.Utilities.Hardware;
 using IBusinessLogic.Entities.Storage;
+using IXDEFEN;
 using log4net;
 using log4net.Appender;
 using log4net.Repository.Hierarchy;
@@ -9,6 +10,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Service;
 using Service.DriveVendors.IXDEFEN;
 using Service.DriveVendors.RalleLor;
+using System.Globalization;
 using Xunit;
 
 namespace OffShoot.Tests
@@ -162,6 +164,21 @@ namespace OffShoot.Tests
             Assert.Equal(97.5, finished.Health);
             Assert.Equal("CFexpress Type B", finished.MediaType);
             Assert.Equal("1.0.0", finished.FirmwareVersion);
+        }
+
+        [Fact]
+        public void IXDEFENHealthIsReadWithTheToolsDecimalPointWhateverTheLocale()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(97.5, IXDEFENHelper.HealthCheckSupportedDevice("/").Device.Health);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

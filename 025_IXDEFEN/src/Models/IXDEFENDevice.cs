@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Globalization;
 
 namespace IXDEFEN.Models
 {
@@ -49,9 +50,9 @@ namespace IXDEFEN.Models
             {
                 try
                 {
-                    // Parses with the current culture, so a decimal comma or point depends on the
-                    // machine's locale.
-                    health = Double.Parse(healthStr);
+                    // Parses with the invariant culture, since the tool prints a decimal point
+                    // whatever the machine's locale.
+                    health = Double.Parse(healthStr, CultureInfo.InvariantCulture);
                 }
                 catch
                 {
