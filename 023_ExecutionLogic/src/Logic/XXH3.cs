@@ -27,6 +27,7 @@ public class XXH3 : HashAlgorithm
     private XXH3()
     {
         _hash3 = new XxHash3();
+        HashSizeValue = 64;
     }
 
     /// <summary>

@@ -27,6 +27,7 @@ public class XXH64 : HashAlgorithm
     private XXH64()
     {
         _hash64 = new XxHash64();
+        HashSizeValue = 64;
     }
 
     /// <summary>
