@@ -44,9 +44,8 @@ namespace OffShoot.Settings.Scripting
             set
             {
                 _selectedEvent = value;
-                // Dereferences the new value, so setting null throws; when the list is empty,
-                // FirstOrDefault makes this null.
-                ClearButtonEnabled = !string.IsNullOrEmpty(SelectedEvent.ScriptPath);
+                // The value may be null, as when the list is empty, which leaves Clear unavailable.
+                ClearButtonEnabled = !string.IsNullOrEmpty(SelectedEvent?.ScriptPath);
                 OnPropertyChanged(nameof(SelectedEvent));
             }
         }
