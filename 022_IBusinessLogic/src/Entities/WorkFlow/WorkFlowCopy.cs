@@ -226,7 +226,7 @@ namespace IBusinessLogic.Entities.WorkFlow
                 workFlow.FilterRules = new IFilterRule[FilterRules.Length];
                 for (int i = 0; i < FilterRules.Length; i++)
                 {
-                    workFlow.FilterRules[i] = FilterRules[i].DeepCopy();
+                    workFlow.FilterRules[i] = FilterRules[i]?.DeepCopy();
                 }
             }
 
