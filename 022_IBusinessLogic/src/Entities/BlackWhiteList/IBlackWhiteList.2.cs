@@ -1,7 +1,0 @@
-namespace IBusinessLogic.Entities.BlackWhiteList
-{
-    public interface IBlackWhiteList
-    {
-        string Value { get; }
-    }
-}
