@@ -1,5 +1,5 @@
 // Stand-in for HedgeDialogComponent, the maker's dialog-service library (not served): only the members that
-// 006's cloud settings call. A view (UserControl) is registered for a view model; ShowDialog builds the view
+// OffShoot's cloud settings call. A view (UserControl) is registered for a view model; ShowDialog builds the view
 // model from the given parameters followed by this service, hosts the view in a modal window with the view model
 // as DataContext, and hands DialogCallbackResult to the callback when the window closes.
 using System.Windows;

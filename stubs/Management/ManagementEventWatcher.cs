@@ -1,5 +1,5 @@
 // Stand-in for System.Management.ManagementEventWatcher (WMI events), compiled into OffShoot.Core only off
-// Windows, where WMI does not exist. It answers the three Win32_LogicalDisk queries of 009's
+// Windows, where WMI does not exist. It answers the three Win32_LogicalDisk queries of BusinessLogic.Engine's
 // DriveDetectorThread (__InstanceCreationEvent, __InstanceDeletionEvent, __InstanceModificationEvent,
 // "WITHIN n" seconds) by looking at the mounted volumes (DriveInfo) every n seconds and raising an event
 // for each volume that came, went or changed. A volume named in unplugged-disks.conf beside the program

@@ -1,5 +1,5 @@
 // Stand-in for System.Management.ManagementObjectSearcher (WMI), compiled into OffShoot.Core only off
-// Windows, where WMI does not exist. It answers the two queries 025_IXDEFEN IXDEFENHelper makes to map
+// Windows, where WMI does not exist. It answers the two queries IXDEFENHelper makes to map
 // a volume to its physical disk (Win32_LogicalDiskToPartition, Win32_DiskDriveToDiskPartition) from
 // ixdefen-cards.conf beside the program: a "[\\.\PHYSICALDRIVEn]" block with "Volume: <volume>".
 using System.Text.RegularExpressions;

@@ -1,5 +1,5 @@
 // Stand-in for the NokitaKaze.Base58Check package (not served): only the member the code calls
-// (011 AscMhlHelper and 023 IOLogic, for the C4 id), handed on to SimpleBase's Bitcoin alphabet.
+// (the MHL part's AscMhlHelper and ExecutionLogic's IOLogic, for the C4 id), handed on to SimpleBase's Bitcoin alphabet.
 namespace NokitaKaze.Base58Check
 {
     public static class Base58CheckEncoding

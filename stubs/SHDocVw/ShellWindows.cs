@@ -1,6 +1,6 @@
 // Stand-in for the SHDocVw interop assembly (COM "Microsoft Internet Controls", no package): ShellWindows and
 // InternetExplorer with the members CommandAutomationProvider calls (FullName, Document), and the base interface
-// Shell32.IShellFolderViewDual that 002's IShellFolderViewDual2 declaration derives from. On Windows the open shell
+// Shell32.IShellFolderViewDual that CommandAutomation's IShellFolderViewDual2 declaration derives from. On Windows the open shell
 // windows come from the Shell.Application COM object through late binding; elsewhere there are none.
 using System.Collections;
 using System.Runtime.InteropServices;

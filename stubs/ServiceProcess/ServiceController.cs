@@ -1,7 +1,7 @@
 // Stand-in for System.ServiceProcess.ServiceController (the Windows service control manager),
 // compiled into OffShoot.Core only off Windows. There is no service manager here: a service counts as
 // installed and running while a process listens on its named pipe (the pipe of the same name, e.g.
-// "OffShootService" once `dotnet run --project 026_Service/src` runs; read from Linux's
+// "OffShootService" once `dotnet run --project Service/src` runs; read from Linux's
 // /proc/net/unix). It cannot start a service.
 namespace System.ServiceProcess
 {

@@ -1,4 +1,4 @@
-// Stand-in for the exception types of wyDay's TurboActivate wrapper (016's TurboActivateException.cs carries
+// Stand-in for the exception types of wyDay's TurboActivate wrapper (FenleNex.Win.SharedDependencies.LicenseController's TurboActivateException.cs carries
 // stripped string-hiding code and stays out of the build). Same names and hierarchy; each carries a plain message.
 namespace wyDay.TurboActivate
 {

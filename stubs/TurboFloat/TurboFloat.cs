@@ -1,7 +1,7 @@
 // Stand-in for wyDay's TurboFloat .NET wrapper (class wyDay.TF.TurboFloat), which calls the native TurboFloat library
 // and leases a licence from a TurboFloat server. Neither can be had here, so this stand-in always refuses: it holds
 // no lease, a lease request fails as the library does when the server cannot be reached, and no feature can be read.
-// Also here: the wrapper's StatusArgs and InternetException, which 016's TF folder lacks. Only called members.
+// Also here: the wrapper's StatusArgs and InternetException, which FenleNex.Win.SharedDependencies.LicenseController's TF folder lacks. Only called members.
 using System;
 
 namespace wyDay.TF

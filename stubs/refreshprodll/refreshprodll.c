@@ -1,6 +1,6 @@
 /*
- * Stand-in for refreshprodll, the RalleLor card-reader library (019_RalleLor NativeMethods).
- * Built by 026_Service/src/Service.csproj with gcc off Windows as librefreshprodll.dll.so, the name
+ * Stand-in for refreshprodll, the RalleLor card-reader library (RalleLor's NativeMethods).
+ * Built by Service/src/Service.csproj with gcc off Windows as librefreshprodll.dll.so, the name
  * under which DllImport("refreshprodll.dll") finds it on Linux. The readers it lists are the lines
  * of refreshprodll.conf beside it: drive letter, media type (SDC/CFS/CFX), sanitize supported (0/1),
  * health check supported (0/1), spare life and programming life (percent), reader name. It touches no
@@ -68,7 +68,7 @@ typedef struct
 } prg_health_check_data_t;
 #pragma pack(pop)
 
-_Static_assert(sizeof(prg_dev_t) == 512, "prg_dev_t must match 019_RalleLor Struct.cs");
+_Static_assert(sizeof(prg_dev_t) == 512, "prg_dev_t must match RalleLor's Struct.cs");
 
 static prg_dev_t devices[MAX_DEVICES];
 static float spare_life[MAX_DEVICES], programming_life[MAX_DEVICES];

@@ -26,7 +26,7 @@ internal static class StandInRegistry
 }
 
 /// <summary>
-/// 002's parsers (internal ExtensionMethods), as CommandAutomationProvider.AddCommands calls them once it has taken the
+/// CommandAutomation's parsers (internal ExtensionMethods), as CommandAutomationProvider.AddCommands calls them once it has taken the
 /// protocol off an argument. The provider itself holds its owner window (a WPF DependencyObject), so it can not be
 /// created where WPF does not run; its static hand-off to the running instance can.
 /// </summary>
@@ -52,7 +52,7 @@ internal static class Automation
 }
 
 /// <summary>
-/// The app's jobs below its windows: the Explorer menu (008) and automation (002).
+/// The app's jobs below its windows: the Explorer menu (ExplorerExtension) and automation (CommandAutomation).
 /// </summary>
 public class AppTests
 {
@@ -165,7 +165,7 @@ public class AppTests
     [Fact]
     public void TheStorageBrowsersDefaultIconsAreImagesInCoresResources()
     {
-        // 014 IconLoader loads pack://application:,,,/OffShoot.Core;component/Resources/Folder.png and File.png.
+        // IconLoader loads pack://application:,,,/OffShoot.Core;component/Resources/Folder.png and File.png.
         using var resources = new System.Resources.ResourceReader(typeof(SettingProvider).Assembly.GetManifestResourceStream("OffShoot.Core.g.resources")!);
         var images = resources.Cast<System.Collections.DictionaryEntry>().ToDictionary(entry => (string)entry.Key, entry => entry.Value);
         foreach (var name in new[] { "resources/folder.png", "resources/file.png" })

@@ -112,7 +112,7 @@ public class DialogsTests
     public void ScriptingTabStoresTheScriptOfEachListedEventWhereItsEventHandlerReadsIt()
     {
         // The Scripting tab lists the events EventLogsProvider supports and stores a chosen script through
-        // SetEventScriptPath; the event's handler in 012 reads the setting "EventScript<Setting>".
+        // SetEventScriptPath; the event's handler in EventLogging reads the setting "EventScript<Setting>".
         foreach (var scriptEvent in EventLogging.EventLogsProvider.Instance.GetSupportedEvents())
         {
             var before = SettingProvider.Instance.GetEventScriptPath(scriptEvent.Setting);

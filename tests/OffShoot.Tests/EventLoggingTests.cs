@@ -11,7 +11,7 @@ using Xunit;
 namespace OffShoot.Tests
 {
     /// <summary>
-    /// Script events of 012: a user script assigned to an event runs only when scripting is allowed
+    /// Script events of EventLogging: a user script assigned to an event runs only when scripting is allowed
     /// and the Pro option is allowed by the licence, which is refused here. Some are raised by the
     /// engine's transfers, so these tests take their turn with the engine's.
     /// </summary>

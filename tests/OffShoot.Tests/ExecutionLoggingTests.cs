@@ -12,7 +12,7 @@ using Xunit;
 namespace OffShoot.Tests
 {
     /// <summary>
-    /// The reports of 018: what ExecutionLog.Finish writes for a transfer, and what
+    /// The reports of ExecutionLogging: what ExecutionLog.Finish writes for a transfer, and what
     /// MhlVerificationExecutionLog writes for an MHL verification.
     /// </summary>
     public class ExecutionLoggingTests : IDisposable

@@ -13,7 +13,7 @@ using Xunit;
 namespace OffShoot.Tests;
 
 /// <summary>
-/// Licensing (016 through LicenseController.Instance, with the always-refusing TurboActivate stand-in) and updates.
+/// Licensing (through LicenseController.Instance, with the always-refusing TurboActivate stand-in) and updates.
 /// The licence controller is one process-wide instance: each test starts it again from the settings.
 /// </summary>
 [Collection("LicenseController")]

@@ -1,7 +1,7 @@
 namespace FenleNex.Win.SharedDependencies.UpdateController.Types
 {
     /// <summary>
-    /// The release channel of a build; 2 is a release build (the value 024 ReleaseType fixes).
+    /// The release channel of a build; 2 is a release build (the value the ReleaseType setting fixes).
     /// The capitalised names are the same values under the names the app and the logs use.
     /// </summary>
     public enum ReleaseTypeEnum

@@ -14,7 +14,7 @@ namespace Resources.Types
 		IOERROR,
 		CORRUPTED,
 		OTHER,
-		// named so by the engine's jobs (022/023)
+		// named so by the engine's jobs (IBusinessLogic/ExecutionLogic)
 		CONSTRAINT_CHANGED,
 		ChecksumError,
 		DIdNOT_MODIFIED,

@@ -1,7 +1,7 @@
 namespace OffShootSettings.Setting
 {
     /// <summary>
-    /// Whether the Explorer context menu entries (008 ExplorerExtensionManager) are installed; the Integrations
+    /// Whether the Explorer context menu entries (ExplorerExtensionManager) are installed; the Integrations
     /// tab installs or removes them when it changes this.
     /// </summary>
     internal class ExplorerExtensionEnabled : SpecificSettingBase

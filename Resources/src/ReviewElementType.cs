@@ -25,7 +25,7 @@ namespace Resources.Types
         HIDDEN,
         [EnumMember(Value = "number")]
         NUMBER,
-        // named so by the engine's jobs (022/023)
+        // named so by the engine's jobs (IBusinessLogic/ExecutionLogic)
         AutoIncrement,
         AutoIncremental,
         Boolean,

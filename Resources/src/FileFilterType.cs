@@ -11,7 +11,7 @@ namespace Resources.Types
         EXCLUDE,
         [Description("Copy only files")]
         INCLUDE,
-        // named so by the engine's jobs (022/023)
+        // named so by the engine's jobs (IBusinessLogic/ExecutionLogic)
         NoFileFilter
     }
 }

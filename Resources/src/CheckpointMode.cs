@@ -11,7 +11,7 @@ namespace Resources.Types
         BACKUP,
         [Description("Source & Destination")]
         ARCHIVE,
-        // named so by the engine's jobs (022/023)
+        // named so by the engine's jobs (IBusinessLogic/ExecutionLogic)
         Checksum,
         Medium
     }

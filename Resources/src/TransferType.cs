@@ -9,7 +9,7 @@ namespace Resources.Types
         BACKUP,
         ARCHIVE,
         MOVE,
-        // named so by the engine's jobs (022/023)
+        // named so by the engine's jobs (IBusinessLogic/ExecutionLogic)
         Copy,
         Verify,
         FullVerify

@@ -13,7 +13,7 @@ namespace Resources.Types
         ASC_MHL,
         [Description("MHL seeds")]
         MHLSeed,
-        // named so by the engine's jobs (022/023)
+        // named so by the engine's jobs (IBusinessLogic/ExecutionLogic)
         None
     }
 }

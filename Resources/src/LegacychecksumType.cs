@@ -15,7 +15,7 @@ namespace Resources.Types
         C4, 
         [Description("All")]    
         All,
-        // named so by the engine's jobs (022/023)
+        // named so by the engine's jobs (IBusinessLogic/ExecutionLogic)
         XXH64,
         XXH128
     }

@@ -17,7 +17,7 @@ namespace Resources.Types
         SESSION,
         [EnumMember(Value = "none")]
         NONE,
-        // named so by the engine's jobs (022/023)
+        // named so by the engine's jobs (IBusinessLogic/ExecutionLogic)
         Global,
         Hedge,
         Preset,

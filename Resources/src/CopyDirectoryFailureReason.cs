@@ -8,7 +8,7 @@ namespace Resources.Types
         INDEXINGFAILED,
         OTHER,
         FILTERED,
-        // named so by the engine's jobs (022/023)
+        // named so by the engine's jobs (IBusinessLogic/ExecutionLogic)
         FailedMHL
     }
 }

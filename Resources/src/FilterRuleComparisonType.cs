@@ -33,7 +33,7 @@ namespace Resources.Types
         CONTAINS,
 		[Description("!contains")]      
         NOT_CONTAINS,
-        // named so by the engine's jobs (022/023)
+        // named so by the engine's jobs (IBusinessLogic/ExecutionLogic)
         DoesFileContain,
         DoesFileEnd,
         DoesFileNotContain,

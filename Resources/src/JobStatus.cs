@@ -18,7 +18,7 @@ namespace Resources.Types
 		COMPLETED_WITH_WARNINGS,
 		LIMITED,
 		STOPPED,
-		// named so by the engine's jobs (022/023)
+		// named so by the engine's jobs (IBusinessLogic/ExecutionLogic)
 		None,
 		Waiting,
 		Copy,

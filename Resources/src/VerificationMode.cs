@@ -14,7 +14,7 @@ namespace Resources.Types
 		BACKUP, // continuously verify source, when job is complete verify destination(s)
 		[Description("Source & Destination")]
 		ARCHIVE, // after transfer finished, verify both source and destination
-		// named so by the engine's jobs (022/023)
+		// named so by the engine's jobs (IBusinessLogic/ExecutionLogic)
 		ChecksumVerificationEnabled,
 		MHLVerificationEnabled
 	}

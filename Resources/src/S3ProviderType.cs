@@ -14,7 +14,7 @@ namespace Resources.Types
 		STORJ,
 		AMOVE,
 		SYMPLY,
-		// named so by the engine's storage (022)
+		// named so by the engine's storage (IBusinessLogic)
 		StorageGRID,
 		MinIO
 	}

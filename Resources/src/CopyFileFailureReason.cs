@@ -49,7 +49,7 @@ namespace Resources.Types
         DESTINATIONFILE_EXISTS,
         [Description("destination file equals source")]
         DESTINATIONFILE_EQUALS,
-        // named so by the engine's jobs (022/023)
+        // named so by the engine's jobs (IBusinessLogic/ExecutionLogic)
         AccessDeniedFatal,
         AccessUnknown,
         DiskWriteError,

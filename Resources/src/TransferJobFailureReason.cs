@@ -18,7 +18,7 @@ namespace Resources.Types
 		INDEXINGERROR,
 		WRITE_PROTECTED,
 		OTHER,
-		// named so by the engine's jobs (022/023)
+		// named so by the engine's jobs (IBusinessLogic/ExecutionLogic)
 		DestinationDiskFull,
 		DestinationStorageWriteFailure,
 		DestinationStructureCreationFailed,
