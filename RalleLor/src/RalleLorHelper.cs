@@ -76,14 +76,7 @@ namespace RalleLor
         {
             bool ret = false;
 
-            prg_dev_t device;
-            bool found;
-            lock (_mappedDevices)
-            {
-                found = _mappedDevices.TryGetValue(driveLetter, out device);
-            }
-
-            if (found)
+            if (TryGetMappedDevice(driveLetter, out prg_dev_t device))
             {
                 ret = EjectDevice(device);
                 _logger.Info($"EjectDevice: {ret}");
@@ -99,14 +92,7 @@ namespace RalleLor
         {
             bool ret = false;
 
-            prg_dev_t device;
-            bool found;
-            lock (_mappedDevices)
-            {
-                found = _mappedDevices.TryGetValue(driveLetter, out device);
-            }
-
-            if (found)
+            if (TryGetMappedDevice(driveLetter, out prg_dev_t device))
             {
                 ret = SanitizeDevice(device);
                 _logger.Info($"SanitizeDevice: {ret}");
@@ -125,14 +111,7 @@ namespace RalleLor
             // zeros, even when the drive is unknown.
             var blankHealthCheckData = ConvertHealthCheckDataToDictionary(new());
 
-            prg_dev_t device;
-            bool found;
-            lock (_mappedDevices)
-            {
-                found = _mappedDevices.TryGetValue(driveLetter, out device);
-            }
-
-            if (found)
+            if (TryGetMappedDevice(driveLetter, out prg_dev_t device))
             {
                 ret = HealthCheckDevice(device, out prg_health_check_data_t healthCheckData);
                 _logger.Info($"HealthCheckDevice: {ret}");
@@ -142,6 +121,18 @@ namespace RalleLor
             else
             {
                 return new(ret, blankHealthCheckData);
+            }
+        }
+
+        /// <summary>
+        /// Copies the cached device struct out under the lock that GetSupportedDevices refills the
+        /// cache under; the native call then runs on the copy, outside the lock.
+        /// </summary>
+        private static bool TryGetMappedDevice(string driveLetter, out prg_dev_t device)
+        {
+            lock (_mappedDevices)
+            {
+                return _mappedDevices.TryGetValue(driveLetter, out device);
             }
         }
 
