@@ -860,41 +860,45 @@ namespace IBusinessLogic.Entities.Storage
                 {
                     // RalleLor takes precedence over IXDEFEN, and the generic volume eject is used
                     // only when neither vendor reports support.
+                    Task ejecting;
                     if (RalleLorFeatures.Supported)
                     {
                         // The vendor eject runs in the background and Eject returns at once. On
                         // success the state stays EJECTING. On failure the state is restored from
                         // a pool thread, so PropertyChanged is raised off the caller's thread. The
                         // catch below covers only the synchronous part of this method.
-                        _ = Task.Run(async () =>
+                        ejecting = Task.Run(async () =>
                         {
                             if (!await ServiceProvider.Instance.RalleLorManager.EjectDeviceAsync(RootPath))
                             {
                                 ProcessingState = currentProcessingState;
                             }
-                        }).ContinueWith(t => { _logger.Error($"Exception occurred in Eject, Message: {t.Exception?.GetBaseException().Message}"); ProcessingState = currentProcessingState; }, TaskContinuationOptions.OnlyOnFaulted);
+                        });
                     }
                     else if (IXDEFENFeatures.Supported)
                     {
-                        _ = Task.Run(async () =>
+                        ejecting = Task.Run(async () =>
                         {
                             if (!await ServiceProvider.Instance.IXDEFENManager.EjectDeviceAsync(RootPath))
                             {
                                 ProcessingState = currentProcessingState;
                             }
-                        }).ContinueWith(t => { _logger.Error($"Exception occurred in Eject, Message: {t.Exception?.GetBaseException().Message}"); ProcessingState = currentProcessingState; }, TaskContinuationOptions.OnlyOnFaulted);
+                        });
                     }
                     else
                     {
                         string errorMessage = string.Empty;
-                        _ = Task.Run(() =>
+                        ejecting = Task.Run(() =>
                         {
                             if (!VolumeHelper.EjectDrive(RootPath, ExtendedInformation.FileSystem, ref errorMessage))
                             {
                                 ProcessingState = currentProcessingState;
                             }
-                        }).ContinueWith(t => { _logger.Error($"Exception occurred in Eject, Message: {t.Exception?.GetBaseException().Message}"); ProcessingState = currentProcessingState; }, TaskContinuationOptions.OnlyOnFaulted);
+                        });
                     }
+
+                    // An eject that throws is logged and restores the state, as a refused one does.
+                    _ = ejecting.ContinueWith(t => { _logger.Error($"Exception occurred in Eject, Message: {t.Exception?.GetBaseException().Message}"); ProcessingState = currentProcessingState; }, TaskContinuationOptions.OnlyOnFaulted);
                 }
             }
             catch
