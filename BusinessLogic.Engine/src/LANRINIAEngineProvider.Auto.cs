@@ -120,7 +120,7 @@ namespace BusinessLogic.Engine
         /// </summary>
         private bool QueuingAllows(ITransfer transfer)
         {
-            var running = Transfers.OfType<ITransfer>().Where(other => other != transfer && other.EndTime == null && other.Status != JobStatus.None).ToList();
+            var running = Transfers.OfType<ITransfer>().Where(other => other != transfer && IsRunning(other)).ToList();
             return SettingProvider.Instance.GetValue<QueuingType>("Queuing") switch
             {
                 QueuingType.SINGLESOURCE => running.All(other => other.SourceNode.Identifier == transfer.SourceNode.Identifier),
@@ -128,6 +128,14 @@ namespace BusinessLogic.Engine
                 QueuingType.SINGLETRANSFER => running.Count == 0,
                 _ => true
             };
+        }
+
+        /// <summary>
+        /// A transfer that has started (it is no longer planned only) and not ended yet.
+        /// </summary>
+        private static bool IsRunning(ITransfer transfer)
+        {
+            return transfer.EndTime == null && transfer.Status != JobStatus.None;
         }
 
         /// <summary>

@@ -82,7 +82,7 @@ namespace BusinessLogic.Engine
             lock (_busyStorages)
             {
                 transfers = Transfers.OfType<ITransfer>().ToList();
-                busy = transfers.Where(transfer => transfer.EndTime == null && transfer.Status != JobStatus.None)
+                busy = transfers.Where(IsRunning)
                     .SelectMany(transfer => new[] { transfer.SourceNode.Storage, transfer.DestinationNode.Storage }).ToHashSet();
                 nowBusy = busy.Except(_busyStorages).ToList();
                 nowIdle = _busyStorages.Except(busy).ToList();
