@@ -138,12 +138,20 @@ namespace OffShoot.Tests
                 "<xxhash64be>0123456789abcdef</xxhash64be><hashdate>2024-01-02T13:05:30Z</hashdate></hash>\n" +
                 "</hashlist>\n");
 
-            var reader = Read(c => c.ProcessSingleManifest(mhl));
+            // An earlier manifest lists the same clip without the optional hashdate; the clip that
+            // follows it in the later one is still read.
+            var earlier = Path.Combine(folder, "Card_2024-01-01_120000.mhl");
+            File.WriteAllText(earlier, File.ReadAllText(mhl).Replace("<hashdate>2024-01-02T13:05:30Z</hashdate>", ""));
+            File.WriteAllText(mhl, File.ReadAllText(mhl).Replace("</hash>\n", "</hash>\n  <hash><file>Clips/c.mov</file><size>5</size>" +
+                "<lastmodificationdate>2024-01-02T13:00:00Z</lastmodificationdate><xxhash64be>00000000000000ff</xxhash64be></hash>\n"));
+
+            var reader = Read(c => { c.ProcessSingleManifest(earlier); c.ProcessSingleManifest(mhl); });
 
             var key = Path.Combine(folder, "Clips", "b.mov");
             var hash = Assert.IsType<Hash>(Assert.Single(reader.FileHashes, kv => kv.Key == key).Value);
             Assert.Equal("0123456789abcdef", hash.Xx64HashBE);
             Assert.Equal(11, hash.Size);
+            Assert.Contains(Path.Combine(folder, "Clips", "c.mov"), reader.FileHashes.Keys);
         }
 
         [Fact]

@@ -37,10 +37,11 @@ namespace FenleNex.Win.SharedDependencies.MHL.Legacy
         [System.Xml.Serialization.XmlElement("c4")]
         public string C4Hash { get; set; } //  stores the hash of the file as c4 (base58 encoded) (optional)
         /// <summary>
-        /// Read by GetHashDate; reading parses HashDateCreation, so that field must be set first.
+        /// Read by GetHashDate; an entry without the optional hashdate element reads as
+        /// DateTime.MinValue.
         /// </summary>
         [System.Xml.Serialization.XmlIgnore()]
-        public DateTime HashDate { get => XmlHelpers.ToUniversalSortableDateTime(this.HashDateCreation); set => this.HashDateCreation = value.ToUniversalSortableDateTimeString(); }
+        public DateTime HashDate { get => this.HashDateCreation == null ? DateTime.MinValue : XmlHelpers.ToUniversalSortableDateTime(this.HashDateCreation); set => this.HashDateCreation = value.ToUniversalSortableDateTimeString(); }
         [System.Xml.Serialization.XmlElement("hashdate")]
         public string HashDateCreation { get; set; } // indicates the date when the hash was generated (optional)
         [System.Xml.Serialization.XmlElement("clipinfo")]
