@@ -136,7 +136,8 @@ public class PresetsAndSidecarsTests : PresetsAndSidecarsTestsBase
 
     /// <summary>
     /// The presets folder as the provider loads it: a preset of the first file format (no
-    /// version) is upgraded and written back, an unreadable file is skipped without stopping the
+    /// version) is upgraded and written back, also with a review parameter that has no default
+    /// value, an unreadable file is skipped without stopping the
     /// others, an unnamed preset takes its file's name, and a preset with a source review (Pro)
     /// is not offered without the Pro option.
     /// </summary>
@@ -146,6 +147,9 @@ public class PresetsAndSidecarsTests : PresetsAndSidecarsTestsBase
         var presets = Folder("presets");
         File.WriteAllText(Path.Combine(presets, "Old.hedge"), "[{\"folderPattern\":\"{Source Name}_old\",\"renamePattern\":\"{File Name}\",\"labelPattern\":\"\"}]");
         File.WriteAllText(Path.Combine(presets, "Broken.hedge"), "this is no preset");
+        // An old review parameter may have no default value.
+        File.WriteAllText(Path.Combine(presets, "OldReview.hedge"), "[{\"folderPattern\":\"{Camera}\",\"renamePattern\":\"{File Name}\",\"labelPattern\":\"\"," +
+            "\"sourceReviewParameters\":[{\"parameterName\":\"{Camera}\"}]}]");
         File.WriteAllText(Path.Combine(presets, "Two.offshoot"),
             "[{\"version\":\"1.0\",\"name\":\"Day\",\"folderPattern\":\"{Source Name}\",\"renamePattern\":\"{File Name}\",\"labelPattern\":\"\"}," +
             "{\"version\":\"1.0\",\"folderPattern\":\"{Source Name}_two\",\"renamePattern\":\"{File Name}\",\"labelPattern\":\"\"}]");
@@ -155,7 +159,7 @@ public class PresetsAndSidecarsTests : PresetsAndSidecarsTestsBase
             "\"sourceReviewElements\":[{\"name\":\"{Camera}\",\"type\":\"text\",\"defaultValue\":\"A\"}]}]");
         SettingProvider.Instance.SetValue("PresetsLocation", presets);
         Assert.False(SettingProvider.Instance.AllowProOption);
-        Assert.Equal(4, PresetHelper.LoadPresets(presets).Count);
+        Assert.Equal(5, PresetHelper.LoadPresets(presets).Count);
 
         var provider = WorkFlowProvider.Instance;
         provider.LoadWorkFlows("Old");
@@ -166,6 +170,7 @@ public class PresetsAndSidecarsTests : PresetsAndSidecarsTestsBase
         Assert.Equal("{Source Name}_two", provider.Presets.Single(preset => preset.Name == "Two - 0").FolderFormat);
         // The upgraded file now carries the current format's version.
         Assert.Equal("1.0", (string)JArray.Parse(File.ReadAllText(Path.Combine(presets, "Old.hedge")))[0]["version"]);
+        Assert.Equal("1.0", (string)JArray.Parse(File.ReadAllText(Path.Combine(presets, "OldReview.hedge")))[0]["version"]);
         Assert.Equal("this is no preset", File.ReadAllText(Path.Combine(presets, "Broken.hedge")));
     }
 

@@ -215,11 +215,11 @@ namespace IBusinessLogic.Entities.Preset
                         {
                             preset.SourceReviewElements[i].Type = ReviewElementType.AutoIncremental;
                         }
-                        else if (CollectionHelper.In(srp.DefaultValue.ToLowerInvariant(), "true", "false"))
+                        else if (CollectionHelper.In(srp.DefaultValue?.ToLowerInvariant(), "true", "false"))
                         {
                             preset.SourceReviewElements[i].Type = ReviewElementType.CHECKBOX;
                         }
-                        else if (srp.DefaultValue.ToLowerInvariant() == "{date}")
+                        else if (srp.DefaultValue?.ToLowerInvariant() == "{date}")
                         {
                             preset.SourceReviewElements[i].Type = ReviewElementType.DATE;
                         }
