@@ -111,6 +111,25 @@ public class EngineSettingsTests : EngineTestBase
     }
 
     [Fact]
+    public void AutoCheckpointingChecksOnlyTheSourcesOnAVolumeThatItsPatternNames()
+    {
+        Set("CheckpointEnabled", false);
+        Set("CheckpointAutoEnabled", true);
+        Set("CheckpointAutoEnabledMode", VerificationMode.ChecksumVerificationEnabled);
+        Set("CheckpointAutoEnabledSearchPattern", "*shm");
+        var card = Path.Combine(_volumeFolder, "CARD");
+        WriteFile(Path.Combine(card, "A001.mov"), 1024 * 1024 + 3, 1);
+        var named = _engine.HandleDroppedNode(_engine.Sources, null, new[] { card })[0];
+        var other = _engine.HandleDroppedNode(_engine.Sources, null, new[] { Card("B001") })[0];
+        _engine.HandleDroppedNode(_engine.Destinations, null, new[] { Folder("backup") });
+
+        _engine.Transfer();
+
+        Assert.Equal(TransferType.Verify, WaitForTransfers(named, 1)[0].TransferType);
+        Assert.NotEqual(TransferType.Verify, WaitForTransfers(other, 1)[0].TransferType);
+    }
+
+    [Fact]
     public void WithSingleSourceQueuingASourcesTransfersStartOnlyOnceTheOtherSourcesHaveEnded()
     {
         Set("Queuing", QueuingType.SINGLESOURCE);

@@ -115,10 +115,8 @@ namespace ExecutionLogic.Plan
 			List<HashTypeEnum> legacyChecksums = GetselectedLegacyChecksums();
 			// Sidecar MHL files are created only when logging is enabled as well.
 			bool sidecarMHLEnabled = SettingProvider.Instance.GetValue<bool>("SidecarMHL") && SettingProvider.Instance.GetValue<bool>("LogEnabled");
-			bool checkpointEnabled = SettingProvider.Instance.GetValue<bool>("CheckpointEnabled");
 
 			bool checkpointAutoEnabled = SettingProvider.Instance.GetValue<bool>("CheckpointAutoEnabled");
-			CheckpointMode checkpointType = SettingProvider.Instance.GetValue<CheckpointMode>("CheckpointMode");
 			VerificationMode verificationModeType = SettingProvider.Instance.GetValue<VerificationMode>("CheckpointAutoEnabledMode");
 			string checkpointAutoEnabledSearchPattern = SettingProvider.Instance.GetValue<string>("CheckpointAutoEnabledSearchPattern");
 
@@ -147,9 +145,10 @@ namespace ExecutionLogic.Plan
 					tree.Item1.WorkFlow.CreateMHLSidecars = sidecarMHLEnabled;
 
 					// Auto checkpointing overrides the global checkpoint settings for sources
-					// whose storage name or volume matches the search pattern. Because it writes
-					// to the shared variables, the override also carries on to every later tree in
-					// the loop.
+					// whose storage name or volume matches the search pattern. They are read for
+					// each tree, so the override does not carry on to later trees.
+					bool checkpointEnabled = SettingProvider.Instance.GetValue<bool>("CheckpointEnabled");
+					CheckpointMode checkpointType = SettingProvider.Instance.GetValue<CheckpointMode>("CheckpointMode");
 					if (checkpointAutoEnabled)
 					{
 						if (tree.Item1.Storage.VolumeName.MatchesSearchPattern(tree.Item1.Storage.Name, tree.Item1.Storage.VolumeName, checkpointAutoEnabledSearchPattern))
