@@ -84,7 +84,7 @@ namespace ExplorerExtension
                             subKey.SetValue("Icon", executablePath + ",0");
                             subKey.SetValue("SeparatorAfter", "");
                             subKey.SetValue("Position", "Bottom");
-                            subKey.CreateSubKey("command").SetValue("", executablePath + @" """ + urlProtocol + @"setContextSource?path=""%v""");
+                            subKey.CreateSubKey("command").SetValue("", executablePath + @" """ + urlProtocol + @"setContextSource?path=""%v""""");
                         }
                         else
                         {

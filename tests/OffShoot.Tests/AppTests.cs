@@ -69,7 +69,7 @@ public class AppTests
         var entries = new[]
         {
             (@"*\shell\Copy ", " \"offshoot://copyToClipboard?path=\"%v\"\"&showOffShoot=False"),
-            (@"*\shell\Set as source", " \"offshoot://setContextSource?path=\"%v\""),
+            (@"*\shell\Set as source", " \"offshoot://setContextSource?path=\"%v\"\""),
             (@"Directory\shell\Copy to clipboard", " \"offshoot://copyToClipboard?path=\"%v\"\"&showOffShoot=False"),
             (@"Directory\shell\Paste from clipboard", " \"offshoot://pasteFromClipboard?path=\"%v\"\""),
             (@"Directory\shell\Set as source", " \"offshoot://setContextSource?path=\"%v\"\""),
