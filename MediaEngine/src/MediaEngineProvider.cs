@@ -147,6 +147,7 @@ namespace MediaEngine
 			// 8089. The URLs are rebuilt on each attempt, so they always point at the last started
 			// process.
 			_port = SettingProvider.Instance.GetValue<int>("MediaEnginePort");
+			Task<string> errorOutput = null;
 			for (var attempt = 0; attempt < 10; attempt++)
 			{
 				InitializationState = InitializationState.INITIALIZING;
@@ -177,6 +178,8 @@ namespace MediaEngine
 				{
 					_mediaEngineProcess.Start();
 					_mediaEngineProcess.BeginOutputReadLine();
+					// Read from the start, so a full error pipe cannot block the engine's startup.
+					errorOutput = _mediaEngineProcess.StandardError.ReadToEndAsync();
 				}
 				catch (Exception ex)
 				{
@@ -208,13 +211,13 @@ namespace MediaEngine
 
 			if (InitializationState != InitializationState.ERROR)
 			{
-				// Runs only after a successful start. ReadToEnd returns once the engine closes
+				// Runs only after a successful start. The error output ends once the engine closes
 				// stderr, so the thread lives as long as the engine. A non-zero exit code is
 				// logged with the captured stderr. IsBackground keeps the thread from holding the
 				// app open.
 				_mediaEngineThread = new Thread(() =>
 				{
-					_mediaEngineError = _mediaEngineProcess.StandardError.ReadToEnd();
+					_mediaEngineError = errorOutput.Result;
 					_mediaEngineProcess.WaitForExit();
 					if (_mediaEngineProcess.ExitCode != 0)
 					{
@@ -233,8 +236,9 @@ namespace MediaEngine
 
 		/// <summary>
 		/// Runs on a pool thread for each output line. Lines are appended without separators and
-		/// searched case-insensitively for the start and failure markers. Unsubscribing stops
-		/// further buffering.
+		/// searched case-insensitively for the start and failure markers. The end of the output
+		/// (a null line) before either marker, as when the engine exits, counts as a failure.
+		/// Unsubscribing stops further buffering.
 		/// </summary>
 		private void _mediaEngineProcess_OutputDataReceived(object sender, DataReceivedEventArgs e)
 		{
@@ -248,7 +252,7 @@ namespace MediaEngine
 				_mediaEngineProcess.OutputDataReceived -= _mediaEngineProcess_OutputDataReceived;
 				InitializationState = InitializationState.INITIALIZED;
 			}
-			else if (_initializationOutput.ToString().IndexOf("APPLICATION FAILED TO START", StringComparison.OrdinalIgnoreCase) >= 0)
+			else if (e.Data == null || _initializationOutput.ToString().IndexOf("APPLICATION FAILED TO START", StringComparison.OrdinalIgnoreCase) >= 0)
 			{
 				_mediaEngineProcess.OutputDataReceived -= _mediaEngineProcess_OutputDataReceived;
 				InitializationState = InitializationState.ERROR;
