@@ -47,9 +47,10 @@ namespace OffShoot.UiUtils
                 else if (node.Storage is Bucket)
                 {
                     var containerList = new List<IStorageContainer> { (Bucket)node.Storage };
-                    // A bucket allows only a single directory to be picked. The result is cast to
-                    // a string.
-                    paths.Add((string)StorageBrowserDialog.ShowDialog(containerList, ViewMode.SingleFolderSelection, Localization.Localized.StorageBrowserSelectSource, UIDefines.AppIcon));
+                    // A bucket allows only a single directory to be picked. A cancelled dialog
+                    // returns null, which adds no path.
+                    if (StorageBrowserDialog.ShowDialog(containerList, ViewMode.SingleFolderSelection, Localization.Localized.StorageBrowserSelectSource, UIDefines.AppIcon) is string path)
+                        paths.Add(path);
                 }
 
                 // With no paths selected, the node is left untouched.
