@@ -39,6 +39,8 @@ namespace FenleNex.Win.SharedDependencies.StorageBrowserComponent.FileSystemInfo
                 CreationTimeUtc = info.CreationTimeUtc;
                 LastWriteTimeUtc = info.LastWriteTimeUtc;
                 Attributes = info.Attributes;
+                // A FileInfo may stand for a folder, which its own Exists does not count.
+                Exists = info.Exists || Directory.Exists(info.FullName);
             }
             catch
             {
@@ -55,6 +57,7 @@ namespace FenleNex.Win.SharedDependencies.StorageBrowserComponent.FileSystemInfo
                 CreationTimeUtc = info.CreationTimeUtc;
                 LastWriteTimeUtc = info.LastWriteTimeUtc;
                 Attributes = info.Attributes;
+                Exists = info.Exists;
             }
             catch
             {
